@@ -1,0 +1,6 @@
+public enum ErrorReplacement
+{
+    ParseError = 0,
+    ReplaceByEmpty = 1,
+    ReplaceByNull = 2,
+}

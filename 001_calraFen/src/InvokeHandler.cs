@@ -1,0 +1,1 @@
+public delegate object InvokeHandler(string name, object[] args);

@@ -1,0 +1,5 @@
+using Galvira.FinTS;
+
+namespace Galvira.FinTS.Admin
+{
+} // namespace Galvira.FinTS.Admin

@@ -1,0 +1,658 @@
+using System;
+using System.Windows.Forms;
+
+using Galvira.Crypto;
+using Galvira.SmartCard;
+
+using Xenocode.Client.Attributes;
+
+#nullable disable
+namespace Galvira.FinTS
+{
+  /// <summary>
+  /// Implementation für Cards with VR-Networld Software Version 1.x.
+  /// </summary>
+  [RenameSymbol(false)]
+  public class FinSecurityMediaVRN : FinSecurityMediaSmartCard
+  {
+    private const int MAXCONTACTCAPACITY = 5;
+    private const int FID_EF_GDO = 12034;
+    private const int FID_EF_KEY_LOG = 40962;
+    private const int FID_EF_SEQ = 42497;
+    private const int FID_EF_BNK = 42499;
+    private const int FID_EF_ZERT_SIG = 49153;
+    private const int FID_EF_ZERT_CHIF = 49921;
+    private const int FID_IPF = 45824;
+    private const int BNK_COUNTRYCODE_OFFSET = 0;
+    private const int BNK_COUNTRYCODE_LENGTH = 3;
+    private const int BNK_BANKCODE_OFFSET = 3;
+    private const int BNK_BANKCODE_LENGTH = 30;
+    private const int BNK_USERID_OFFSET = 33;
+    private const int BNK_USERID_LENGTH = 30;
+    private const int BNK_COMMSERVICE_OFFSET = 63;
+    private const int BNK_COMMSERVICE_LENGTH = 1;
+    private const int BNK_COMMADDRESS_OFFSET = 64;
+    private const int BNK_COMMADDRESS_LENGTH = 28;
+    private const int BNK_COMMSUFFIX_OFFSET = 92;
+    private const int BNK_COMMSUFFIX_LENGTH = 2;
+    private const int BNK_BANKUSERID_OFFSET = 94;
+    private const int BNK_BANKUSERID_LENGTH = 30;
+    private const int BNK_CUSTSYSID_OFFSET = 124;
+    private const int BNK_CUSTSYSID_LENGTH = 30;
+    private const int BNK_USERSIGKEYSTATUS_OFFSET = 154;
+    private const int BNK_USERSIGKEYSTATUS_LENGTH = 1;
+    private const int BNK_BANKSIGKEYSTATUS_OFFSET = 155;
+    private const int BNK_BANKSIGKEYSTATUS_LENGTH = 1;
+    private const int BNK_BANKSIGKEYNUM_OFFSET = 156;
+    private const int BNK_BANKSIGKEYNUM_LENGTH = 3;
+    private const int BNK_BANKSIGKEYVER_OFFSET = 159;
+    private const int BNK_BANKSIGKEYVER_LENGTH = 3;
+    private const int BNK_USERCIPKEYSTATUS_OFFSET = 162;
+    private const int BNK_USERCIPKEYSTATUS_LENGTH = 1;
+    private const int BNK_BANKCIPKEYSTATUS_OFFSET = 163;
+    private const int BNK_BANKCIPKEYSTATUS_LENGTH = 1;
+    private const int BNK_BANKCIPKEYNUM_OFFSET = 164;
+    private const int BNK_BANKCIPKEYNUM_LENGTH = 3;
+    private const int BNK_BANKCIPKEYVER_OFFSET = 167;
+    private const int BNK_BANKCIPKEYVER_LENGTH = 3;
+    private const int BNK_CUSTID_OFFSET = 170;
+    private const int BNK_CUSTID_LENGTH = 30;
+    private const int BNK_MAXLENGTH = 200;
+    private byte[] m_vbUserKeyLog;
+    private FinSecureKey m_aUserAuthenticationKey;
+    private FinSecureKey m_aUserCipheringKey;
+    private byte[][] m_vvbBnkCache;
+
+    /// <summary>
+    /// Default constructor
+    /// </summary>
+    [EntryPoint]
+    public FinSecurityMediaVRN()
+    {
+      m_vvbBnkCache = new byte[5][];
+    }
+
+    protected override int OnGetContactCapacity() => 5;
+
+    protected override FinSecurityMediaCaps OnGetCapabilities() => FinSecurityMediaCaps.CanStoreContact | FinSecurityMediaCaps.CanStoreBankKeys | FinSecurityMediaCaps.CanUpdateUserKeys | FinSecurityMediaCaps.CanVerifyEncrypt;
+
+    protected override int OnGetPassphraseMaxLength() => 6;
+
+    protected override FinSecurityMediaPassphraseFlags OnGetPassphraseFlags() => FinSecurityMediaPassphraseFlags.Numeric;
+
+    protected override byte[] OnSelectCard(CardExpress aCard)
+    {
+      CardCommandAPDU aCmdAPDU1 = new((byte) 0, (byte) 176, (byte) 144, (byte) 0, 0);
+      CardResponseAPDU cardResponseApdu1 = ((CardPcScTerminalBase) aCard).SendCommand(aCmdAPDU1);
+      if (cardResponseApdu1.IsError)
+        return (byte[]) null;
+      byte[] data3 = cardResponseApdu1.GetData();
+      CardCommandAPDU aCmdAPDU2 = new((byte) 0, (byte) 176, (byte) 145, (byte) 1, 16);
+      CardResponseAPDU cardResponseApdu2 = ((CardPcScTerminalBase) aCard).SendCommand(aCmdAPDU2);
+      if (cardResponseApdu2.IsError)
+        return (byte[]) null;
+      byte[] data4 = cardResponseApdu2.GetData();
+      CardResponseAPDU cardResponseApdu3 = aCard.SelectApplication(CardHex.ToByteArray("D27600006748420100"));
+      if (cardResponseApdu3.IsError)
+        return (byte[]) null;
+      m_vbUserKeyLog = data4;
+      return data3;
+    }
+
+    protected override void OnReleaseCard()
+    {
+      m_vbUserKeyLog = (byte[]) null;
+      m_aUserAuthenticationKey = (FinSecureKey) null;
+      m_aUserCipheringKey = (FinSecureKey) null;
+      Array.Clear((Array) m_vvbBnkCache, 0, ((Array) m_vvbBnkCache).Length);
+    }
+
+    protected override FinAuthenticateResult OnVerifyPin(string sPin) => VerifyPin(_GetPinControl(), sPin);
+
+    protected override FinAuthenticateResult OnVerifyPinSecure(
+      Form aOwner,
+      string sHeader,
+      string sPrompt)
+    {
+      return VerifyPinSecure(_GetPinControl(), aOwner, sHeader, sPrompt);
+    }
+
+    protected override void OnVerifyPinOK()
+    {
+      byte[] vbCmdData = new byte[1]{ (byte) 1 };
+      CardCommandAPDU aCmdAPDU = new((byte) 128, (byte) 240, (byte) 156, (byte) 0, vbCmdData, 0);
+      CardResponseAPDU cardResponseApdu1 = SendCommand(aCmdAPDU);
+      m_aUserAuthenticationKey = _CreateKey(cardResponseApdu1.GetData());
+      m_aUserAuthenticationKey.KeyType = FinSecureKeyType.UserAuthenticationKey;
+      m_aUserAuthenticationKey.KeyVersion = ExtractInteger(m_vbUserKeyLog, 13, 3);
+      m_aUserAuthenticationKey.KeyNumber = ExtractInteger(m_vbUserKeyLog, 10, 3);
+      vbCmdData[0] = (byte) 6;
+      CardResponseAPDU cardResponseApdu2 = SendCommand(aCmdAPDU);
+      m_aUserCipheringKey = _CreateKey(cardResponseApdu2.GetData());
+      m_aUserCipheringKey.KeyType = FinSecureKeyType.UserCipheringKey;
+      m_aUserCipheringKey.KeyVersion = ExtractInteger(m_vbUserKeyLog, 5, 3);
+      m_aUserCipheringKey.KeyNumber = ExtractInteger(m_vbUserKeyLog, 2, 3);
+      byte[] vbCert1 = _ReadCert(49153);
+      if (vbCert1 != null)
+      {
+        m_aUserAuthenticationKey.Certificate = vbCert1;
+        m_aUserAuthenticationKey.CertificateType = (byte) 3;
+      }
+      byte[] vbCert2 = _ReadCert(49921);
+      if (vbCert2 == null)
+        return;
+      m_aUserCipheringKey.Certificate = vbCert2;
+      m_aUserCipheringKey.CertificateType = (byte) 3;
+    }
+
+    protected override void OnReadContact(FinContact aContact, int nContactIndex)
+    {
+      byte[] num = _ReadBnk((byte) (nContactIndex + 1));
+      if (num == null || FinSecurityMediaVRN.IsBlank(num))
+        return;
+      string str1 = FinSecurityMediaVRN.ExtractField(num, 0, 3);
+      string str2 = FinSecurityMediaVRN.ExtractField(num, 3, 30);
+      string str3 = FinSecurityMediaVRN.ExtractField(num, 33, 30);
+      if (str1 != null)
+      {
+        try
+        {
+          aContact.CountryCode = str1;
+        }
+        catch
+        {
+        }
+      }
+      if (str2 != null)
+      {
+        try
+        {
+          aContact.BankCode = str2;
+        }
+        catch
+        {
+        }
+      }
+      if (str3 != null)
+      {
+        try
+        {
+          aContact.UserID = str3;
+        }
+        catch
+        {
+        }
+      }
+      string str4 = FinSecurityMediaVRN.ExtractField(num, 64, 28);
+      if (str4 != null)
+      {
+        try
+        {
+          aContact.SetCommService(FinCommService.TcpIp, str4, (string) null);
+        }
+        catch
+        {
+        }
+      }
+      if (num.Length >= 124)
+        aContact["BankUserID"] = FinSecurityMediaVRN.ExtractField(num, 94, 30);
+      if (num.Length < 200)
+        return;
+      aContact["DefaultCustID"] = FinSecurityMediaVRN.ExtractField(num, 170, 30);
+    }
+
+    protected override void OnWriteContact(FinContact aContact, int nContactIndex)
+    {
+      byte[] vbData = _ReadBnk((byte) (nContactIndex + 1));
+      if (vbData == null)
+        return;
+      FinSecurityMediaVRN.InsertField(vbData, 0, 3, aContact.CountryCode);
+      FinSecurityMediaVRN.InsertField(vbData, 3, 30, aContact.BankCode);
+      FinSecurityMediaVRN.InsertField(vbData, 33, 30, aContact.UserID);
+      vbData[63] = (byte) (48 + (int) aContact.CommService);
+      FinSecurityMediaVRN.InsertField(vbData, 64, 28, aContact.CommAddress);
+      FinSecurityMediaVRN.InsertField(vbData, 92, 2, aContact.CommAddressSuffix);
+      string sField = aContact["BankUserID"];
+      if (sField != null && vbData.Length >= 124)
+        FinSecurityMediaVRN.InsertField(vbData, 94, 30, sField);
+      string sField1 = aContact["DefaultCustID"];
+      if (sField1 != null && vbData.Length >= 200)
+        FinSecurityMediaVRN.InsertField(vbData, 170, 30, sField1);
+      _WriteBnk((byte) (nContactIndex + 1), vbData);
+    }
+
+    protected override void OnEraseContact(int nContactIndex)
+    {
+      byte[] vbData = _ReadBnk((byte) (nContactIndex + 1));
+      if (vbData == null)
+        return;
+      for (int index = 0; index < vbData.Length; ++index)
+        vbData[index] = byte.MaxValue;
+      _WriteBnk((byte) (nContactIndex + 1), vbData);
+    }
+
+    protected override FinSecureKey OnReadKey(
+      FinContact aContact,
+      FinSecureKeyType nKeyType,
+      int nKeyNumber,
+      int nKeyVersion)
+    {
+      switch (nKeyType)
+      {
+        case FinSecureKeyType.UserAuthenticationKey:
+        case FinSecureKeyType.UserCipheringKey:
+        case FinSecureKeyType.UserSignatureKey:
+          return _ReadPublicUserKey(aContact, nKeyType);
+        case FinSecureKeyType.BankAuthenticationKey:
+        case FinSecureKeyType.BankCipheringKey:
+          return _ReadPublicBankKey(aContact, nKeyType);
+        default:
+          throw new InvalidOperationException();
+      }
+    }
+
+    protected override void OnWriteKey(FinContact aContact, FinSecureKey aKey)
+    {
+      _WritePublicBankKey(aContact, aKey);
+    }
+
+    protected override void OnEraseKey(FinContact aContact, FinSecureKey aKey)
+    {
+      _SetKeyStatus(aKey.KeyID, aKey.KeyType, (byte) 8);
+    }
+
+    protected override void OnUpdateKeyState(FinContact aContact, FinSecureKey aKey)
+    {
+      byte nKeyStatus;
+      if (aKey.KeyType == FinSecureKeyType.BankAuthenticationKey || aKey.KeyType == FinSecureKeyType.BankCipheringKey)
+      {
+        switch (aKey.KeyState)
+        {
+          case FinSecureKeyState.Passive:
+            nKeyStatus = 0;
+            break;
+          case FinSecureKeyState.Active:
+            nKeyStatus = 16;
+            break;
+          default:
+            throw new InvalidProgramException();
+        }
+      }
+      else if (aKey.KeyType == FinSecureKeyType.UserAuthenticationKey || aKey.KeyType == FinSecureKeyType.UserCipheringKey || aKey.KeyType == FinSecureKeyType.UserSignatureKey)
+      {
+        switch (aKey.KeyState)
+        {
+          case FinSecureKeyState.New:
+            nKeyStatus = 6;
+            break;
+          case FinSecureKeyState.Passive:
+            nKeyStatus = 8;
+            break;
+          case FinSecureKeyState.Active:
+            nKeyStatus = 16;
+            break;
+          default:
+            throw new InvalidProgramException();
+        }
+      }
+      else
+        throw new NotSupportedException();
+      _SetKeyStatus(aKey.KeyID, aKey.KeyType, nKeyStatus);
+    }
+
+    protected override byte[] OnSignHash(
+      FinContact aContact,
+      FinSecureKey aKey,
+      FinOperationMode nOpMode,
+      FinHash nHash,
+      byte[] vbHash)
+    {
+      _SelectKID((byte) 1, (byte) 182);
+      CardCommandAPDU aCmdAPDU1 = new((byte) 0, (byte) 42, (byte) 144, (byte) 129, vbHash);
+      SendCommand(aCmdAPDU1);
+      CardCommandAPDU aCmd = new((byte) 0, (byte) 42, (byte) 158, (byte) 154, 0);
+      CardResponseAPDU cardResponseApdu = SendCommand(aCmd);
+      ++aKey.SignatureID;
+      _WriteSeq((int) aKey.SignatureID);
+      return cardResponseApdu.GetData();
+    }
+
+    protected override byte[] OnDecrypt(
+      FinContact aContact,
+      FinSecureKey aKey,
+      FinOperationMode nOpMode,
+      byte[] vbCrypt)
+    {
+      _SelectKID((byte) 6, (byte) 184);
+      CardCommandAPDU aCmdAPDU = new((byte) 0, (byte) 42, (byte) 128, (byte) 134, 0);
+      CardCommandAPDU cardCommandApdu = aCmdAPDU;
+      byte[] vbData = new byte[1];
+      cardCommandApdu.AppendData(vbData);
+      aCmdAPDU.AppendData(vbCrypt);
+      CardResponseAPDU aRspAPDU = SendCommand(aCmdAPDU);
+      return aRspAPDU.GetData();
+    }
+
+    private CardPinControl _GetPinControl()
+    {
+      CardCommandAPDU base_cmd = new((byte) 0, (byte) 32, (byte) 0, (byte) 16, new byte[8]
+      {
+        (byte) 32,
+        byte.MaxValue,
+        byte.MaxValue,
+        byte.MaxValue,
+        byte.MaxValue,
+        byte.MaxValue,
+        byte.MaxValue,
+        byte.MaxValue
+      });
+      return new CardPinControl(base_cmd, CardPinEncoding.Fpin2, 0);
+    }
+
+    private byte[] _ReadBnk(byte nRecNo)
+    {
+      byte[] vvbBnkCach = m_vvbBnkCache[(int) nRecNo - 1];
+      if (vvbBnkCach == null)
+      {
+        SelectFile(42499);
+        byte[] vbBnk = ReadRecord(nRecNo, 0);
+        m_vvbBnkCache[(int) nRecNo - 1] = vbBnk;
+        vvbBnkCach = vbBnk;
+      }
+      return vvbBnkCach;
+    }
+
+    private void _WriteBnk(byte nRecNo, byte[] vbBnk)
+    {
+      m_vvbBnkCache[(int) nRecNo - 1] = vbBnk;
+      SelectFile(42499);
+      UpdateRecord(nRecNo, vbBnk);
+    }
+
+    private FinSecureKey _ReadPublicUserKey(
+      FinContact aContact,
+      FinSecureKeyType nKeyType)
+    {
+      FinSecureKey src;
+      long nSignatureID = -1;
+      switch (nKeyType)
+      {
+        case FinSecureKeyType.UserAuthenticationKey:
+        case FinSecureKeyType.UserSignatureKey:
+          src = m_aUserAuthenticationKey.Clone();
+          nSignatureID = _ReadSeq();
+          break;
+        case FinSecureKeyType.UserCipheringKey:
+          src = m_aUserCipheringKey.Clone();
+          break;
+        default:
+          return (FinSecureKey) null;
+      }
+      src.CountryCode = aContact.CountryCode;
+      src.BankCode = aContact.BankCode;
+      src.UserID = aContact.UserID;
+      src.KeyID = GetContactIndex(aContact);
+      src.SignatureID = nSignatureID;
+      int contactIndex = GetContactIndex(aContact);
+      byte[] ipf = _ReadBnk((byte) (contactIndex + 1));
+      byte num = 0;
+      switch (nKeyType)
+      {
+        case FinSecureKeyType.UserAuthenticationKey:
+        case FinSecureKeyType.UserSignatureKey:
+          num = ipf[154];
+          break;
+        case FinSecureKeyType.UserCipheringKey:
+          num = ipf[162];
+          break;
+      }
+      switch (num)
+      {
+        case 16:
+          src.KeyState = FinSecureKeyState.Active;
+          break;
+        case 6:
+        case byte.MaxValue:
+          src.KeyState = FinSecureKeyState.New;
+          break;
+        default:
+          src.KeyState = FinSecureKeyState.Passive;
+          break;
+      }
+      return src;
+    }
+
+    private FinSecureKey _ReadPublicBankKey(FinContact aContact, FinSecureKeyType nKeyType)
+    {
+      int contactIndex = GetContactIndex(aContact);
+      byte[] num1 = _ReadBnk((byte) (contactIndex + 1));
+      byte num2;
+      int nOutIntegerVal1;
+      int nOutIntegerVal2;
+      switch (nKeyType)
+      {
+        case FinSecureKeyType.BankAuthenticationKey:
+          num2 = num1[155];
+          nOutIntegerVal1 = FinSecurityMediaVRN.ExtractInteger(num1, 156, 3);
+          nOutIntegerVal2 = FinSecurityMediaVRN.ExtractInteger(num1, 159, 3);
+          break;
+        case FinSecureKeyType.BankCipheringKey:
+          num2 = num1[163];
+          nOutIntegerVal1 = FinSecurityMediaVRN.ExtractInteger(num1, 164, 3);
+          nOutIntegerVal2 = FinSecurityMediaVRN.ExtractInteger(num1, 167, 3);
+          break;
+        default:
+          throw new InvalidProgramException();
+      }
+      FinSecureKeyState nKeyState;
+      switch (num2)
+      {
+        case 16:
+          nKeyState = FinSecureKeyState.Active;
+          break;
+        case 8:
+        case byte.MaxValue:
+          nKeyState = FinSecureKeyState.Null;
+          break;
+        default:
+          nKeyState = FinSecureKeyState.Passive;
+          break;
+      }
+      if (nKeyState == FinSecureKeyState.Null)
+        return (FinSecureKey) null;
+      int offsetInIpf = _FindOffsetInIPF(contactIndex, nKeyType);
+      byte[] vbIpfData = _ReadKeyIPF(offsetInIpf);
+      FinSecureKey aKey = _CreateKey(vbIpfData);
+      aKey.KeyType = nKeyType;
+      aKey.KeyID = contactIndex;
+      aKey.KeyState = nKeyState;
+      aKey.KeyVersion = nOutIntegerVal2;
+      aKey.KeyNumber = nOutIntegerVal1;
+      aKey.CountryCode = aContact.CountryCode;
+      aKey.BankCode = aContact.BankCode;
+      aKey.UserID = _GetBankUserID(aContact);
+      return aKey;
+    }
+
+    private string _GetBankUserID(FinContact aContact)
+    {
+      string bankUserId = aContact["BankUserID"];
+      if (bankUserId == null)
+      {
+        int contactIndex = GetContactIndex(aContact);
+        byte[] num = _ReadBnk((byte) (contactIndex + 1));
+        if (num.Length >= 124)
+        {
+          bankUserId = FinSecurityMediaVRN.ExtractField(num, 94, 30);
+          aContact["BankUserID"] = bankUserId;
+        }
+      }
+      return bankUserId;
+    }
+
+    private void _WritePublicBankKey(FinContact aContact, FinSecureKey aKey)
+    {
+      int contactIndex = GetContactIndex(aContact);
+      aKey.KeyID = contactIndex;
+      byte[] publicModulus = aKey.GetPublicModulus();
+      int length = publicModulus.Length;
+      if (length > 128 /*0x80*/)
+        throw new InvalidOperationException();
+      int ipfOffset = _FindOffsetInIPF(contactIndex, aKey.KeyType);
+      byte[] vbIpfData = _ReadKeyIPF(ipfOffset);
+      vbIpfData[5] = (byte) 1;
+      vbIpfData[14] = (byte) length;
+      vbIpfData[18] = (byte) (128 /*0x80*/ - length);
+      int destinationIndex1 = 20;
+      Buffer.BlockCopy((Array) publicModulus, 0, (Array) vbIpfData, destinationIndex1, length);
+      int destinationIndex2 = destinationIndex1 + length;
+      int destinationIndex3 = destinationIndex2 + 1;
+      vbIpfData[destinationIndex2] = (byte) 0;
+      int num1 = destinationIndex3 + 1;
+      vbIpfData[destinationIndex3] = (byte) 1;
+      int num2 = num1 + 1;
+      vbIpfData[num1] = (byte) 0;
+      vbIpfData[num2] = (byte) 1;
+      _UpdateKeyIPF(ipfOffset, vbIpfData);
+      string bankUserId = aKey.UserID;
+      aContact["BankUserID"] = bankUserId;
+      byte nRecNo = (byte) (contactIndex + 1);
+      byte[] bnk = _ReadBnk(nRecNo);
+      if (bnk.Length >= 124)
+        FinSecurityMediaVRN.InsertField(bnk, 94, 30, bankUserId);
+      byte nKeyStatus = aKey.KeyState == FinSecureKeyState.Active ? (byte) 16 /*0x10*/ : (byte) 0;
+      switch (aKey.KeyType)
+      {
+        case FinSecureKeyType.BankAuthenticationKey:
+          bnk[155] = nKeyStatus;
+          FinSecurityMediaVRN.InsertInteger(bnk, 156, 3, aKey.KeyNumber);
+          FinSecurityMediaVRN.InsertInteger(bnk, 159, 3, aKey.KeyVersion);
+          break;
+        case FinSecureKeyType.BankCipheringKey:
+          bnk[163] = nKeyStatus;
+          FinSecurityMediaVRN.InsertInteger(bnk, 164, 3, aKey.KeyNumber);
+          FinSecurityMediaVRN.InsertInteger(bnk, 167, 3, aKey.KeyVersion);
+          break;
+        default:
+          throw new InvalidProgramException();
+      }
+      _WriteBnk(nRecNo, bnk);
+    }
+
+    private int _FindOffsetInIPF(int nContactIndex, FinSecureKeyType nKeyType)
+    {
+      switch (nKeyType)
+      {
+        case FinSecureKeyType.BankAuthenticationKey:
+          return 1 + 308 * nContactIndex;
+        case FinSecureKeyType.BankCipheringKey:
+          return 155 + 308 * nContactIndex;
+        default:
+          throw new InvalidProgramException();
+      }
+    }
+
+    private byte[] _ReadKeyIPF(int nOffset)
+    {
+      SelectFile(45824);
+      return ReadBinary(nOffset, 154);
+    }
+
+    private void _UpdateKeyIPF(int nOffset, byte[] vbKeyData)
+    {
+      SelectFile(45824);
+      UpdateBinary(nOffset, vbKeyData);
+    }
+
+    private FinSecureKey _CreateKey(byte[] vbKeyInIPF)
+    {
+      byte count = vbKeyInIPF[14];
+      byte[] vbKeyData = new byte[(int) count];
+      Buffer.BlockCopy((Array) vbKeyInIPF, 20, (Array) vbKeyData, 0, (int) count);
+      if ((vbKeyInIPF[6] & 8) != 0)
+        Array.Reverse((Array) vbKeyData, 0, vbKeyData.Length);
+      return new FinSecureKey(vbKeyData, (byte[]) null);
+    }
+
+    private int _ReadSeq()
+    {
+      SelectFile(42497);
+      byte[] numArray = ReadRecord((byte) 1, 4);
+      return ((int) numArray[0] << 24) + ((int) numArray[1] << 16) + ((int) numArray[2] << 8) + (int) numArray[3];
+    }
+
+    private void _WriteSeq(int nSeq)
+    {
+      byte[] vbData = new byte[4]
+      {
+        (byte) (nSeq >> 24 & (int) byte.MaxValue),
+        (byte) (nSeq >> 16 & (int) byte.MaxValue),
+        (byte) (nSeq >> 8 & (int) byte.MaxValue),
+        (byte) (nSeq & (int) byte.MaxValue)
+      };
+      SelectFile(42497);
+      UpdateRecord((byte) 1, vbData);
+    }
+
+    private void _SelectKID(byte nKID, byte nP2)
+    {
+      byte[] vbData = new byte[6]
+      {
+        (byte) 132,
+        (byte) 1,
+        (byte) 0,
+        (byte) 131,
+        (byte) 1,
+        (byte) 0
+      };
+      vbData[2] = nKID;
+      vbData[5] = nKID;
+      CardCommandAPDU aCmdAPDU = new((byte) 0, (byte) 34, (byte) 65, nP2, vbData);
+      SendCommand(aCmdAPDU);
+    }
+
+    private byte[] _ReadCert(int nFID)
+    {
+      SelectFile(nFID);
+      byte[] binary1 = ReadBinary(0, 4);
+      if ((int) binary1[0] != 48 /*0x30*/ || (int) binary1[1] != 130)
+        return (byte[]) null;
+      int binary2 = 4;
+      int length = ((int) binary1[2] << 8) + (int) binary1[3];
+      byte[] binary3 = new byte[length + 4];
+      Buffer.BlockCopy((Array) binary1, 0, (Array) binary3, 0, 4);
+      while (length > 0)
+      {
+        int num = Math.Min(byte.MaxValue, length);
+        byte[] numArray = ReadBinary(binary2, num);
+        Buffer.BlockCopy((Array) numArray, 0, (Array) binary3, binary2, num);
+        binary2 += num;
+        length -= num;
+      }
+      return binary3;
+    }
+
+    private void _SetKeyStatus(int nContactIndex, FinSecureKeyType nKeyType, byte nKeyStatus)
+    {
+      byte nRecNo = (byte) (nContactIndex + 1);
+      byte[] bnk = _ReadBnk(nRecNo);
+      switch (nKeyType)
+      {
+        case FinSecureKeyType.UserAuthenticationKey:
+        case FinSecureKeyType.UserSignatureKey:
+          bnk[154] = nKeyStatus;
+          break;
+        case FinSecureKeyType.UserCipheringKey:
+          bnk[162] = nKeyStatus;
+          break;
+        case FinSecureKeyType.BankAuthenticationKey:
+          bnk[155] = nKeyStatus;
+          break;
+        case FinSecureKeyType.BankCipheringKey:
+          bnk[163] = nKeyStatus;
+          break;
+      }
+      _WriteBnk(nRecNo, bnk);
+    }
+  }
+}
