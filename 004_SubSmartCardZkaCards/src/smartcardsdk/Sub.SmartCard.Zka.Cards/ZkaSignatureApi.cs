@@ -148,6 +148,7 @@ namespace Galvira.SmartCard.Zka
 			m_vbEFID = null;
 			m_aEFSSD = null;
 			m_fKeyFlag = false;
+			m_nSE = 0;
 		}
 
 		/// <summary>
@@ -535,7 +536,7 @@ namespace Galvira.SmartCard.Zka
 			aResponse = m_aCard.SendCommand(aCommand);
 			if (aResponse.IsError && aResponse.SW != 0x6A83)	// ignore that Empty Record
 				throw new ZkaSigException(aResponse.SW, "READ RECORD");			
-			vbResult = aResponse.GetData();
+			vbResult = aResponse.SW == 0x6A83 ? null : aResponse.GetData();
 
 			aResponse = m_aCard.SelectApplication(AID_DF_SIG);
 			if (aResponse.IsError)
