@@ -1,7 +1,8 @@
 // Stand-in for a ZKA signature card (a German banking signature card, as Galvira.SmartCard.Zka.ZkaSigApi
 // drives it): MF with EF_ID 0003; DF_SIG (AID D27600006601) with EF_SSD 1F00, the public keys
 // EF 0E04/0E02/0E03, the key usage counters EF_KEYD 0013 (records 1-3, DO 91), the CSA password
-// (reference 03, ASCII) and the signature PIN (reference 81, format 2 PIN block) with retry counters;
+// (reference 03, ASCII) and the signature PIN (reference 81, format 2 PIN block) with retry counters,
+// usable once SE 1 is restored after reset (MSE RESTORE 00 22 F3 01);
 // DF_NOTEPAD (AID D2760000254E500100) with 10 records under SFI 1A. Signatures (PSO HASH + PSO COMPUTE
 // DIGITAL SIGNATURE, PKCS #1 v1.5 over SHA-1 or RIPEMD-160), INTERNAL AUTHENTICATE and PSO DECIPHER are
 // computed with the card's RSA keys. PINs, counters, keys and notepad are kept in the state file.
@@ -32,6 +33,7 @@ namespace Stubs.Cards
 		// volatile state
 		private string m_sDF;
 		private int m_nEF;
+		private int m_nSE;
 		private bool m_fPinOK;
 		private bool m_fCsaOK;
 		private int m_nHashAlg;
@@ -70,6 +72,7 @@ namespace Stubs.Cards
 		{
 			m_sDF = "MF";
 			m_nEF = -1;
+			m_nSE = 0;
 			m_fPinOK = m_fCsaOK = false;
 			m_nHashAlg = m_nSigAlg = m_nKey = 0;
 			m_vbHash = null;
@@ -181,6 +184,8 @@ namespace Stubs.Cards
 			string sName = nRef == 0x03 ? "CSA" : nRef == 0x81 ? "PIN" : null;
 			if (sName == null || nRef == 0x81 && m_sDF != "SIG")
 				return Sw(0x6A88);
+			if (m_nSE != 1)
+				return Sw(0x6985);				// the password access rules are those of SE 1
 			int nTries = m_aState.GetInt(sName + "_TRIES");
 			string sStored = m_aState.Get(sName);
 			if (vbChange == null && vbData.Length == 0)
@@ -231,6 +236,9 @@ namespace Stubs.Cards
 		{
 			if (nP1 == 0xF3)
 			{
+				if (nP2 != 0x01)
+					return Sw(0x6A88);
+				m_nSE = nP2;
 				m_nHashAlg = m_nSigAlg = m_nKey = 0;
 				return Sw(SW_OK);
 			}

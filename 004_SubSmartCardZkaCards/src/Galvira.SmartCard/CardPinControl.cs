@@ -107,8 +107,8 @@ namespace Galvira.SmartCard
 			int nPosition = (fModify ? 0 : m_nPinOffset) + (fBlock2 ? 1 : 0);
 			int nCoding = m_nEncoding == CardPinEncoding.Ascii || m_nEncoding == CardPinEncoding.Format1 ? 2 : 1;
 			byte bFormat = (byte)(0x80 | (nPosition << 3) | nCoding);
-			// bmPINBlockString: PIN length field size in bits, block size in bytes
-			int nBlockSize = fBlock2 || m_nEncoding == CardPinEncoding.Format1 ? 8
+			// bmPINBlockString: PIN length field size in bits, block size in bytes from the PIN position
+			int nBlockSize = fBlock2 ? 7 : m_nEncoding == CardPinEncoding.Format1 ? 8
 				: m_nEncoding == CardPinEncoding.BCD ? (m_nMaxLength + 1) / 2 : 0;
 			byte bBlock = (byte)((fBlock2 ? 0x40 : 0x00) | nBlockSize);
 			// bmPINLengthFormat: bit position of the length field (format 2: the low nibble of the first byte)
