@@ -1,5 +1,5 @@
 // Stand-in smart cards: the persistent memory of a card, kept as "name=value" lines in a file
-// named on the card program's command line (hex for byte values).
+// named on the card program's command line (hex for byte values), read again at each power-up.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,9 +18,18 @@ namespace Stubs.Cards
 		public CardState(string sPath)
 		{
 			m_sPath = sPath;
-			if (File.Exists(sPath))
+			Load();
+		}
+
+		/// <summary>
+		/// Reads the file (again): the card reads its memory at power-up.
+		/// </summary>
+		public void Load()
+		{
+			m_vValues.Clear();
+			if (File.Exists(m_sPath))
 			{
-				foreach (string sLine in File.ReadAllLines(sPath))
+				foreach (string sLine in File.ReadAllLines(m_sPath))
 				{
 					int n = sLine.IndexOf('=');
 					if (n > 0)

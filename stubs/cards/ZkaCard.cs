@@ -70,6 +70,7 @@ namespace Stubs.Cards
 
 		protected override void Reset()
 		{
+			m_aState.Load();
 			m_sDF = "MF";
 			m_nEF = -1;
 			m_nSE = 0;
