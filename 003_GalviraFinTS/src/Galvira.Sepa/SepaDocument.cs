@@ -1,0 +1,220 @@
+using System;
+using System.Collections;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using System.Xml;
+
+namespace Galvira.Sepa
+{
+	/// <summary>
+	/// A SEPA credit transfer initiation document (pain.001), written with its namespace,
+	/// schema location and encoding.
+	/// </summary>
+	public class SepaDocument
+	{
+		private const string XsiNamespace = "http://www.w3.org/2001/XMLSchema-instance";
+
+		private readonly SepaPaymentInitiation m_aPaymentInitiation;
+
+		/// <summary>
+		/// Constructs an empty document of the given message type.
+		/// </summary>
+		/// <param name="sPainTag">The message type, e.g. "pain.001.001.02".</param>
+		public SepaDocument(string sPainTag)
+		{
+			if (sPainTag == null)
+				throw new ArgumentNullException();
+			m_aPaymentInitiation = new SepaPaymentInitiation(sPainTag);
+		}
+
+		/// <summary>
+		/// The payment initiation the document carries.
+		/// </summary>
+		public SepaPaymentInitiation PaymentInitiation
+		{
+			get { return m_aPaymentInitiation; }
+		}
+
+		/// <summary>
+		/// The encoding of the written document; UTF-8 (without byte order mark) when null.
+		/// </summary>
+		public Encoding XmlEncoding { get; set; }
+
+		/// <summary>
+		/// The namespace of the document's elements, e.g. "urn:sepade:xsd:pain.001.001.02"; none when null.
+		/// </summary>
+		public string XmlNamespace { get; set; }
+
+		/// <summary>
+		/// The schema file named in xsi:schemaLocation beside the namespace; not written when null.
+		/// </summary>
+		public string XmlSchemaLocation { get; set; }
+
+		/// <summary>
+		/// Writes the document to a stream.
+		/// </summary>
+		public void WriteDocument(Stream aStream)
+		{
+			if (aStream == null)
+				throw new ArgumentNullException();
+			Encoding aEncoding = XmlEncoding;
+			if (aEncoding == null || aEncoding.CodePage == 65001)
+				aEncoding = new UTF8Encoding(false);
+			XmlWriterSettings aSettings = new XmlWriterSettings();
+			aSettings.Encoding = aEncoding;
+			aSettings.Indent = true;
+			string sNs = XmlNamespace ?? "";
+			using (XmlWriter w = XmlWriter.Create(aStream, aSettings))
+			{
+				w.WriteStartDocument();
+				w.WriteStartElement("Document", sNs);
+				if (XmlSchemaLocation != null)
+				{
+					w.WriteAttributeString("xmlns", "xsi", null, XsiNamespace);
+					w.WriteAttributeString("schemaLocation", XsiNamespace, (sNs + " " + XmlSchemaLocation).Trim());
+				}
+				m_aPaymentInitiation.Write(w, sNs);
+				w.WriteEndElement();
+				w.WriteEndDocument();
+			}
+		}
+
+		/// <summary>
+		/// Writes an element holding text.
+		/// </summary>
+		internal static void _Text(XmlWriter w, string sNs, string sName, string sText)
+		{
+			w.WriteElementString(sName, sNs, sText ?? "");
+		}
+
+		/// <summary>
+		/// Writes an amount with two decimals and a point.
+		/// </summary>
+		internal static string _Amount(decimal dAmount)
+		{
+			return dAmount.ToString("0.00", CultureInfo.InvariantCulture);
+		}
+	}
+
+	/// <summary>
+	/// The payment initiation of a document: group header and payment informations.
+	/// </summary>
+	public class SepaPaymentInitiation
+	{
+		private readonly string m_sTagName;
+		private readonly SepaGroupHeader m_aGroupHeader;
+		private readonly ArrayList m_vPaymentInformations = new ArrayList();
+
+		internal SepaPaymentInitiation(string sTagName)
+		{
+			m_sTagName = sTagName;
+			m_aGroupHeader = new SepaGroupHeader(this);
+		}
+
+		/// <summary>
+		/// The message type, e.g. "pain.001.001.02".
+		/// </summary>
+		public string TagName
+		{
+			get { return m_sTagName; }
+		}
+
+		/// <summary>
+		/// The group header.
+		/// </summary>
+		public SepaGroupHeader GroupHeader
+		{
+			get { return m_aGroupHeader; }
+		}
+
+		/// <summary>
+		/// The payment informations (<see cref="SepaCreditTransferPaymentInformation"/> objects).
+		/// </summary>
+		public IList PaymentInformations
+		{
+			get { return m_vPaymentInformations; }
+		}
+
+		/// <summary>
+		/// Writes the element of the initiation: named after the message type in version 02
+		/// ("pain.001.001.02", "pain.001.002.02"), CstmrCdtTrfInitn in later versions.
+		/// </summary>
+		internal void Write(XmlWriter w, string sNs)
+		{
+			bool fVersion2 = m_sTagName.EndsWith(".02");
+			w.WriteStartElement(fVersion2 ? m_sTagName : "CstmrCdtTrfInitn", sNs);
+			m_aGroupHeader.Write(w, sNs, fVersion2);
+			foreach (SepaCreditTransferPaymentInformation aInfo in m_vPaymentInformations)
+				aInfo.Write(w, sNs);
+			w.WriteEndElement();
+		}
+	}
+
+	/// <summary>
+	/// The group header of a payment initiation.
+	/// </summary>
+	public class SepaGroupHeader
+	{
+		private readonly SepaPaymentInitiation m_aOwner;
+
+		internal SepaGroupHeader(SepaPaymentInitiation aOwner)
+		{
+			m_aOwner = aOwner;
+			CreationDateTime = DateTime.Now;
+		}
+
+		/// <summary>The message identification (MsgId).</summary>
+		public string MessageId { get; set; }
+
+		/// <summary>The time the message was created (CreDtTm); the time of construction unless set.</summary>
+		public DateTime CreationDateTime { get; set; }
+
+		/// <summary>The name of the initiating party (InitgPty/Nm).</summary>
+		public string InitiatingPartyName { get; set; }
+
+		/// <summary>
+		/// The number of transactions in all payment informations (NbOfTxs).
+		/// </summary>
+		private int NumberOfTransactions
+		{
+			get
+			{
+				int nCount = 0;
+				foreach (SepaCreditTransferPaymentInformation aInfo in m_aOwner.PaymentInformations)
+					nCount += aInfo.TransactionInformations.Count;
+				return nCount;
+			}
+		}
+
+		/// <summary>
+		/// The sum of the amounts of all transactions (CtrlSum).
+		/// </summary>
+		public decimal ControlSum
+		{
+			get
+			{
+				decimal dSum = 0M;
+				foreach (SepaCreditTransferPaymentInformation aInfo in m_aOwner.PaymentInformations)
+					foreach (SepaCreditTransferTransactionInformation aTx in aInfo.TransactionInformations)
+						dSum += aTx.Amount;
+				return dSum;
+			}
+		}
+
+		internal void Write(XmlWriter w, string sNs, bool fVersion2)
+		{
+			w.WriteStartElement("GrpHdr", sNs);
+			SepaDocument._Text(w, sNs, "MsgId", MessageId);
+			SepaDocument._Text(w, sNs, "CreDtTm", CreationDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture));
+			SepaDocument._Text(w, sNs, "NbOfTxs", NumberOfTransactions.ToString(CultureInfo.InvariantCulture));
+			SepaDocument._Text(w, sNs, "CtrlSum", SepaDocument._Amount(ControlSum));
+			if (fVersion2)
+				SepaDocument._Text(w, sNs, "Grpg", "MIXD");
+			w.WriteStartElement("InitgPty", sNs);
+			SepaDocument._Text(w, sNs, "Nm", InitiatingPartyName);
+			w.WriteEndElement();
+			w.WriteEndElement();
+		}
+	}
+}
