@@ -13,29 +13,54 @@ namespace Galvira.Sepa
 	public class SepaCreditTransferPaymentInformation
 	{
 		private readonly ArrayList m_vTransactionInformations = new ArrayList();
+		private string m_sPaymentInformationId;
+		private DateTime m_tRequestedExecutionDate;
+		private string m_sDebtorName;
+		private SepaIBAN m_aDebtorAccountIBAN;
+		private SepaBIC m_aDebtorAgentBIC;
 
 		/// <summary>
 		/// Constructs a payment information to be executed as soon as possible (1999-01-01).
 		/// </summary>
 		public SepaCreditTransferPaymentInformation()
 		{
-			RequestedExecutionDate = new DateTime(1999, 1, 1);
+			m_tRequestedExecutionDate = new DateTime(1999, 1, 1);
 		}
 
 		/// <summary>The payment information identification (PmtInfId).</summary>
-		public string PaymentInformationId { get; set; }
+		public string PaymentInformationId
+		{
+			get { return m_sPaymentInformationId; }
+			set { m_sPaymentInformationId = value; }
+		}
 
 		/// <summary>The requested execution date (ReqdExctnDt); 1999-01-01 for as soon as possible.</summary>
-		public DateTime RequestedExecutionDate { get; set; }
+		public DateTime RequestedExecutionDate
+		{
+			get { return m_tRequestedExecutionDate; }
+			set { m_tRequestedExecutionDate = value; }
+		}
 
 		/// <summary>The debtor's name (Dbtr/Nm).</summary>
-		public string DebtorName { get; set; }
+		public string DebtorName
+		{
+			get { return m_sDebtorName; }
+			set { m_sDebtorName = value; }
+		}
 
 		/// <summary>The debtor's account (DbtrAcct/Id/IBAN).</summary>
-		public SepaIBAN DebtorAccountIBAN { get; set; }
+		public SepaIBAN DebtorAccountIBAN
+		{
+			get { return m_aDebtorAccountIBAN; }
+			set { m_aDebtorAccountIBAN = value; }
+		}
 
 		/// <summary>The debtor's bank (DbtrAgt/FinInstnId/BIC).</summary>
-		public SepaBIC DebtorAgentBIC { get; set; }
+		public SepaBIC DebtorAgentBIC
+		{
+			get { return m_aDebtorAgentBIC; }
+			set { m_aDebtorAgentBIC = value; }
+		}
 
 		/// <summary>
 		/// The transactions (<see cref="SepaCreditTransferTransactionInformation"/> objects).
@@ -45,26 +70,26 @@ namespace Galvira.Sepa
 			get { return m_vTransactionInformations; }
 		}
 
-		internal void Write(XmlWriter w, string sNs)
+		internal void Write(XmlWriter aWriter, string sNs)
 		{
-			w.WriteStartElement("PmtInf", sNs);
-			SepaDocument._Text(w, sNs, "PmtInfId", PaymentInformationId);
-			SepaDocument._Text(w, sNs, "PmtMtd", "TRF");
-			w.WriteStartElement("PmtTpInf", sNs);
-			w.WriteStartElement("SvcLvl", sNs);
-			SepaDocument._Text(w, sNs, "Cd", "SEPA");
-			w.WriteEndElement();
-			w.WriteEndElement();
-			SepaDocument._Text(w, sNs, "ReqdExctnDt", RequestedExecutionDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-			w.WriteStartElement("Dbtr", sNs);
-			SepaDocument._Text(w, sNs, "Nm", DebtorName);
-			w.WriteEndElement();
-			SepaIBAN._Write(w, sNs, "DbtrAcct", DebtorAccountIBAN);
-			SepaBIC._Write(w, sNs, "DbtrAgt", DebtorAgentBIC);
-			SepaDocument._Text(w, sNs, "ChrgBr", "SLEV");
+			aWriter.WriteStartElement("PmtInf", sNs);
+			SepaDocument._Text(aWriter, sNs, "PmtInfId", PaymentInformationId);
+			SepaDocument._Text(aWriter, sNs, "PmtMtd", "TRF");
+			aWriter.WriteStartElement("PmtTpInf", sNs);
+			aWriter.WriteStartElement("SvcLvl", sNs);
+			SepaDocument._Text(aWriter, sNs, "Cd", "SEPA");
+			aWriter.WriteEndElement();
+			aWriter.WriteEndElement();
+			SepaDocument._Text(aWriter, sNs, "ReqdExctnDt", RequestedExecutionDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+			aWriter.WriteStartElement("Dbtr", sNs);
+			SepaDocument._Text(aWriter, sNs, "Nm", DebtorName);
+			aWriter.WriteEndElement();
+			SepaIBAN._Write(aWriter, sNs, "DbtrAcct", DebtorAccountIBAN);
+			SepaBIC._Write(aWriter, sNs, "DbtrAgt", DebtorAgentBIC);
+			SepaDocument._Text(aWriter, sNs, "ChrgBr", "SLEV");
 			foreach (SepaCreditTransferTransactionInformation aTx in m_vTransactionInformations)
-				aTx.Write(w, sNs);
-			w.WriteEndElement();
+				aTx.Write(aWriter, sNs);
+			aWriter.WriteEndElement();
 		}
 	}
 
@@ -73,49 +98,80 @@ namespace Galvira.Sepa
 	/// </summary>
 	public class SepaCreditTransferTransactionInformation
 	{
+		private string m_sEndToEndId;
+		private decimal m_dAmount;
+		private SepaBIC m_aCreditorAgentBIC;
+		private string m_sCreditorName;
+		private SepaIBAN m_aCreditorAccountIBAN;
+		private string m_sRemittanceInformation;
+
 		/// <summary>The end-to-end identification (PmtId/EndToEndId); "NOTPROVIDED" when null.</summary>
-		public string EndToEndId { get; set; }
+		public string EndToEndId
+		{
+			get { return m_sEndToEndId; }
+			set { m_sEndToEndId = value; }
+		}
 
 		/// <summary>The amount in euro (Amt/InstdAmt).</summary>
-		public decimal Amount { get; set; }
+		public decimal Amount
+		{
+			get { return m_dAmount; }
+			set { m_dAmount = value; }
+		}
 
 		/// <summary>The creditor's bank (CdtrAgt/FinInstnId/BIC); not written when null.</summary>
-		public SepaBIC CreditorAgentBIC { get; set; }
+		public SepaBIC CreditorAgentBIC
+		{
+			get { return m_aCreditorAgentBIC; }
+			set { m_aCreditorAgentBIC = value; }
+		}
 
 		/// <summary>The creditor's name (Cdtr/Nm).</summary>
-		public string CreditorName { get; set; }
+		public string CreditorName
+		{
+			get { return m_sCreditorName; }
+			set { m_sCreditorName = value; }
+		}
 
 		/// <summary>The creditor's account (CdtrAcct/Id/IBAN).</summary>
-		public SepaIBAN CreditorAccountIBAN { get; set; }
+		public SepaIBAN CreditorAccountIBAN
+		{
+			get { return m_aCreditorAccountIBAN; }
+			set { m_aCreditorAccountIBAN = value; }
+		}
 
 		/// <summary>The unstructured remittance information (RmtInf/Ustrd); not written when null.</summary>
-		public string RemittanceInformation { get; set; }
-
-		internal void Write(XmlWriter w, string sNs)
+		public string RemittanceInformation
 		{
-			w.WriteStartElement("CdtTrfTxInf", sNs);
-			w.WriteStartElement("PmtId", sNs);
-			SepaDocument._Text(w, sNs, "EndToEndId", EndToEndId ?? "NOTPROVIDED");
-			w.WriteEndElement();
-			w.WriteStartElement("Amt", sNs);
-			w.WriteStartElement("InstdAmt", sNs);
-			w.WriteAttributeString("Ccy", "EUR");
-			w.WriteString(SepaDocument._Amount(Amount));
-			w.WriteEndElement();
-			w.WriteEndElement();
+			get { return m_sRemittanceInformation; }
+			set { m_sRemittanceInformation = value; }
+		}
+
+		internal void Write(XmlWriter aWriter, string sNs)
+		{
+			aWriter.WriteStartElement("CdtTrfTxInf", sNs);
+			aWriter.WriteStartElement("PmtId", sNs);
+			SepaDocument._Text(aWriter, sNs, "EndToEndId", EndToEndId ?? "NOTPROVIDED");
+			aWriter.WriteEndElement();
+			aWriter.WriteStartElement("Amt", sNs);
+			aWriter.WriteStartElement("InstdAmt", sNs);
+			aWriter.WriteAttributeString("Ccy", "EUR");
+			aWriter.WriteString(SepaDocument._Amount(Amount));
+			aWriter.WriteEndElement();
+			aWriter.WriteEndElement();
 			if (CreditorAgentBIC != null)
-				SepaBIC._Write(w, sNs, "CdtrAgt", CreditorAgentBIC);
-			w.WriteStartElement("Cdtr", sNs);
-			SepaDocument._Text(w, sNs, "Nm", CreditorName);
-			w.WriteEndElement();
-			SepaIBAN._Write(w, sNs, "CdtrAcct", CreditorAccountIBAN);
+				SepaBIC._Write(aWriter, sNs, "CdtrAgt", CreditorAgentBIC);
+			aWriter.WriteStartElement("Cdtr", sNs);
+			SepaDocument._Text(aWriter, sNs, "Nm", CreditorName);
+			aWriter.WriteEndElement();
+			SepaIBAN._Write(aWriter, sNs, "CdtrAcct", CreditorAccountIBAN);
 			if (RemittanceInformation != null)
 			{
-				w.WriteStartElement("RmtInf", sNs);
-				SepaDocument._Text(w, sNs, "Ustrd", RemittanceInformation);
-				w.WriteEndElement();
+				aWriter.WriteStartElement("RmtInf", sNs);
+				SepaDocument._Text(aWriter, sNs, "Ustrd", RemittanceInformation);
+				aWriter.WriteEndElement();
 			}
-			w.WriteEndElement();
+			aWriter.WriteEndElement();
 		}
 	}
 
@@ -150,13 +206,13 @@ namespace Galvira.Sepa
 			get { return m_sIBAN; }
 		}
 
-		internal static void _Write(XmlWriter w, string sNs, string sElement, SepaIBAN aIBAN)
+		internal static void _Write(XmlWriter aWriter, string sNs, string sElement, SepaIBAN aIBAN)
 		{
-			w.WriteStartElement(sElement, sNs);
-			w.WriteStartElement("Id", sNs);
-			SepaDocument._Text(w, sNs, "IBAN", aIBAN == null ? null : aIBAN.IBAN);
-			w.WriteEndElement();
-			w.WriteEndElement();
+			aWriter.WriteStartElement(sElement, sNs);
+			aWriter.WriteStartElement("Id", sNs);
+			SepaDocument._Text(aWriter, sNs, "IBAN", aIBAN == null ? null : aIBAN.IBAN);
+			aWriter.WriteEndElement();
+			aWriter.WriteEndElement();
 		}
 	}
 
@@ -184,13 +240,13 @@ namespace Galvira.Sepa
 			get { return m_sBIC; }
 		}
 
-		internal static void _Write(XmlWriter w, string sNs, string sElement, SepaBIC aBIC)
+		internal static void _Write(XmlWriter aWriter, string sNs, string sElement, SepaBIC aBIC)
 		{
-			w.WriteStartElement(sElement, sNs);
-			w.WriteStartElement("FinInstnId", sNs);
-			SepaDocument._Text(w, sNs, "BIC", aBIC == null ? null : aBIC.BIC);
-			w.WriteEndElement();
-			w.WriteEndElement();
+			aWriter.WriteStartElement(sElement, sNs);
+			aWriter.WriteStartElement("FinInstnId", sNs);
+			SepaDocument._Text(aWriter, sNs, "BIC", aBIC == null ? null : aBIC.BIC);
+			aWriter.WriteEndElement();
+			aWriter.WriteEndElement();
 		}
 	}
 }

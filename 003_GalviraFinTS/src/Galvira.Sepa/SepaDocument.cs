@@ -16,6 +16,9 @@ namespace Galvira.Sepa
 		private const string XsiNamespace = "http://www.w3.org/2001/XMLSchema-instance";
 
 		private readonly SepaPaymentInitiation m_aPaymentInitiation;
+		private Encoding m_aXmlEncoding;
+		private string m_sXmlNamespace;
+		private string m_sXmlSchemaLocation;
 
 		/// <summary>
 		/// Constructs an empty document of the given message type.
@@ -39,17 +42,29 @@ namespace Galvira.Sepa
 		/// <summary>
 		/// The encoding of the written document; UTF-8 (without byte order mark) when null.
 		/// </summary>
-		public Encoding XmlEncoding { get; set; }
+		public Encoding XmlEncoding
+		{
+			get { return m_aXmlEncoding; }
+			set { m_aXmlEncoding = value; }
+		}
 
 		/// <summary>
 		/// The namespace of the document's elements, e.g. "urn:sepade:xsd:pain.001.001.02"; none when null.
 		/// </summary>
-		public string XmlNamespace { get; set; }
+		public string XmlNamespace
+		{
+			get { return m_sXmlNamespace; }
+			set { m_sXmlNamespace = value; }
+		}
 
 		/// <summary>
 		/// The schema file named in xsi:schemaLocation beside the namespace; not written when null.
 		/// </summary>
-		public string XmlSchemaLocation { get; set; }
+		public string XmlSchemaLocation
+		{
+			get { return m_sXmlSchemaLocation; }
+			set { m_sXmlSchemaLocation = value; }
+		}
 
 		/// <summary>
 		/// Writes the document to a stream.
@@ -65,27 +80,27 @@ namespace Galvira.Sepa
 			aSettings.Encoding = aEncoding;
 			aSettings.Indent = true;
 			string sNs = XmlNamespace ?? "";
-			using (XmlWriter w = XmlWriter.Create(aStream, aSettings))
+			using (XmlWriter aWriter = XmlWriter.Create(aStream, aSettings))
 			{
-				w.WriteStartDocument();
-				w.WriteStartElement("Document", sNs);
+				aWriter.WriteStartDocument();
+				aWriter.WriteStartElement("Document", sNs);
 				if (XmlSchemaLocation != null)
 				{
-					w.WriteAttributeString("xmlns", "xsi", null, XsiNamespace);
-					w.WriteAttributeString("schemaLocation", XsiNamespace, (sNs + " " + XmlSchemaLocation).Trim());
+					aWriter.WriteAttributeString("xmlns", "xsi", null, XsiNamespace);
+					aWriter.WriteAttributeString("schemaLocation", XsiNamespace, (sNs + " " + XmlSchemaLocation).Trim());
 				}
-				m_aPaymentInitiation.Write(w, sNs);
-				w.WriteEndElement();
-				w.WriteEndDocument();
+				m_aPaymentInitiation.Write(aWriter, sNs);
+				aWriter.WriteEndElement();
+				aWriter.WriteEndDocument();
 			}
 		}
 
 		/// <summary>
 		/// Writes an element holding text.
 		/// </summary>
-		internal static void _Text(XmlWriter w, string sNs, string sName, string sText)
+		internal static void _Text(XmlWriter aWriter, string sNs, string sName, string sText)
 		{
-			w.WriteElementString(sName, sNs, sText ?? "");
+			aWriter.WriteElementString(sName, sNs, sText ?? "");
 		}
 
 		/// <summary>
@@ -140,14 +155,14 @@ namespace Galvira.Sepa
 		/// Writes the element of the initiation: named after the message type in version 02
 		/// ("pain.001.001.02", "pain.001.002.02"), CstmrCdtTrfInitn in later versions.
 		/// </summary>
-		internal void Write(XmlWriter w, string sNs)
+		internal void Write(XmlWriter aWriter, string sNs)
 		{
 			bool fVersion2 = m_sTagName.EndsWith(".02");
-			w.WriteStartElement(fVersion2 ? m_sTagName : "CstmrCdtTrfInitn", sNs);
-			m_aGroupHeader.Write(w, sNs, fVersion2);
+			aWriter.WriteStartElement(fVersion2 ? m_sTagName : "CstmrCdtTrfInitn", sNs);
+			m_aGroupHeader.Write(aWriter, sNs, fVersion2);
 			foreach (SepaCreditTransferPaymentInformation aInfo in m_vPaymentInformations)
-				aInfo.Write(w, sNs);
-			w.WriteEndElement();
+				aInfo.Write(aWriter, sNs);
+			aWriter.WriteEndElement();
 		}
 	}
 
@@ -157,21 +172,36 @@ namespace Galvira.Sepa
 	public class SepaGroupHeader
 	{
 		private readonly SepaPaymentInitiation m_aOwner;
+		private string m_sMessageId;
+		private DateTime m_tCreationDateTime;
+		private string m_sInitiatingPartyName;
 
 		internal SepaGroupHeader(SepaPaymentInitiation aOwner)
 		{
 			m_aOwner = aOwner;
-			CreationDateTime = DateTime.Now;
+			m_tCreationDateTime = DateTime.Now;
 		}
 
 		/// <summary>The message identification (MsgId).</summary>
-		public string MessageId { get; set; }
+		public string MessageId
+		{
+			get { return m_sMessageId; }
+			set { m_sMessageId = value; }
+		}
 
 		/// <summary>The time the message was created (CreDtTm); the time of construction unless set.</summary>
-		public DateTime CreationDateTime { get; set; }
+		public DateTime CreationDateTime
+		{
+			get { return m_tCreationDateTime; }
+			set { m_tCreationDateTime = value; }
+		}
 
 		/// <summary>The name of the initiating party (InitgPty/Nm).</summary>
-		public string InitiatingPartyName { get; set; }
+		public string InitiatingPartyName
+		{
+			get { return m_sInitiatingPartyName; }
+			set { m_sInitiatingPartyName = value; }
+		}
 
 		/// <summary>
 		/// The number of transactions in all payment informations (NbOfTxs).
@@ -202,19 +232,19 @@ namespace Galvira.Sepa
 			}
 		}
 
-		internal void Write(XmlWriter w, string sNs, bool fVersion2)
+		internal void Write(XmlWriter aWriter, string sNs, bool fVersion2)
 		{
-			w.WriteStartElement("GrpHdr", sNs);
-			SepaDocument._Text(w, sNs, "MsgId", MessageId);
-			SepaDocument._Text(w, sNs, "CreDtTm", CreationDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture));
-			SepaDocument._Text(w, sNs, "NbOfTxs", NumberOfTransactions.ToString(CultureInfo.InvariantCulture));
-			SepaDocument._Text(w, sNs, "CtrlSum", SepaDocument._Amount(ControlSum));
+			aWriter.WriteStartElement("GrpHdr", sNs);
+			SepaDocument._Text(aWriter, sNs, "MsgId", MessageId);
+			SepaDocument._Text(aWriter, sNs, "CreDtTm", CreationDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture));
+			SepaDocument._Text(aWriter, sNs, "NbOfTxs", NumberOfTransactions.ToString(CultureInfo.InvariantCulture));
+			SepaDocument._Text(aWriter, sNs, "CtrlSum", SepaDocument._Amount(ControlSum));
 			if (fVersion2)
-				SepaDocument._Text(w, sNs, "Grpg", "MIXD");
-			w.WriteStartElement("InitgPty", sNs);
-			SepaDocument._Text(w, sNs, "Nm", InitiatingPartyName);
-			w.WriteEndElement();
-			w.WriteEndElement();
+				SepaDocument._Text(aWriter, sNs, "Grpg", "MIXD");
+			aWriter.WriteStartElement("InitgPty", sNs);
+			SepaDocument._Text(aWriter, sNs, "Nm", InitiatingPartyName);
+			aWriter.WriteEndElement();
+			aWriter.WriteEndElement();
 		}
 	}
 }

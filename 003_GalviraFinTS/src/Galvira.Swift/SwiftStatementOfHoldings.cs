@@ -8,16 +8,22 @@ namespace Galvira.Swift
 	/// </summary>
 	public class SwiftStatementOfHoldings
 	{
+		private string m_sBankCode;
+		private string m_sAcctNo;
+		private SwiftDate m_tStatementDate;
+		private SwiftAmt m_tTotalValue;
+		private SwiftHolding[] m_vPositions;
+
 		/// <summary>The bank code of the securities account (:97A::SAFE//); null when not given.</summary>
-		public string BankCode { get; private set; }
-		/// <summary>The number of the securities account (:97A::SAFE//).</summary>
-		public string AcctNo { get; private set; }
+		public string BankCode { get { return m_sBankCode; } }
+		/// <summary>The number of the securities account (:97A::SAFE//); null when not given.</summary>
+		public string AcctNo { get { return m_sAcctNo; } }
 		/// <summary>The date of the statement (:98A::STAT// or :98C::STAT//); null when not given.</summary>
-		public SwiftDate StatementDate { get; private set; }
+		public SwiftDate StatementDate { get { return m_tStatementDate; } }
 		/// <summary>The total value of the holdings (:19A::HOLP//); null when not given.</summary>
-		public SwiftAmt TotalValue { get; private set; }
+		public SwiftAmt TotalValue { get { return m_tTotalValue; } }
 		/// <summary>The positions, one per security, in their order.</summary>
-		public SwiftHolding[] Positions { get; private set; }
+		public SwiftHolding[] Positions { get { return m_vPositions; } }
 
 		/// <summary>
 		/// Reads all messages the reader holds into one statement; their positions follow one another.
@@ -51,20 +57,20 @@ namespace Galvira.Swift
 				switch (sTag)
 				{
 					case "97A":
-						if (sQualifier == "SAFE" && aStmt.AcctNo == null)
+						if (sQualifier == "SAFE" && aStmt.m_sAcctNo == null)
 						{
 							string[] vsAcct = SwiftStatementReader._SplitAcct(sData);
-							aStmt.BankCode = vsAcct[0];
-							aStmt.AcctNo = vsAcct[1];
+							aStmt.m_sBankCode = vsAcct[0];
+							aStmt.m_sAcctNo = vsAcct[1];
 						}
 						break;
 					case "98A":
 					case "98C":
-						if (sQualifier == "STAT" && aStmt.StatementDate.IsNull)
+						if (sQualifier == "STAT" && aStmt.m_tStatementDate.IsNull)
 						{
 							if (sData.Length < 8)
 								throw new FormatException();
-							aStmt.StatementDate = SwiftDate.Parse(sData.Substring(0, 8), SwiftDateFormat.Yyyymmdd);
+							aStmt.m_tStatementDate = SwiftDate.Parse(sData.Substring(0, 8), SwiftDateFormat.Yyyymmdd);
 						}
 						break;
 					case "16S":
@@ -82,7 +88,7 @@ namespace Galvira.Swift
 							string sQty = sData.Substring(sData.IndexOf('/') + 1);
 							bool fShort = sQty.StartsWith("N");
 							decimal dQty = SwiftAmt.Parse(fShort ? sQty.Substring(1) : sQty);
-							aPos.Quantity = fShort ? -dQty : dQty;
+							aPos.m_dQuantity = fShort ? -dQty : dQty;
 						}
 						break;
 					case "90A":
@@ -91,21 +97,21 @@ namespace Galvira.Swift
 						{
 							// 90B: MRKT//ACTU/EUR15,23; 90A: MRKT//PRCT/101,5 (percent)
 							string sPrice = sData.Substring(sData.IndexOf('/') + 1);
-							aPos.Price = (sTag == "90B")
+							aPos.m_tPrice = (sTag == "90B")
 								? new SwiftAmt(sPrice.Substring(3), sPrice.Substring(0, 3))
 								: new SwiftAmt(sPrice, "PCT");
 						}
 						break;
 					case "19A":
 						if (sQualifier == "HOLD" && aPos != null)
-							aPos.Value = _ParseValue(sData);
+							aPos.m_tValue = _ParseValue(sData);
 						else if (sQualifier == "HOLP")
-							aStmt.TotalValue = _ParseValue(sData);
+							aStmt.m_tTotalValue = _ParseValue(sData);
 						break;
 				}
 			}
 			if (aStmt != null)
-				aStmt.Positions = (SwiftHolding[]) vPositions.ToArray(typeof(SwiftHolding));
+				aStmt.m_vPositions = (SwiftHolding[]) vPositions.ToArray(typeof(SwiftHolding));
 			return aStmt;
 		}
 
@@ -147,7 +153,7 @@ namespace Galvira.Swift
 			int nLine = 0;
 			if (vsLines[0].StartsWith("ISIN "))
 			{
-				ISIN = vsLines[0].Substring(5).Trim();
+				m_sISIN = vsLines[0].Substring(5).Trim();
 				nLine = 1;
 			}
 			if (nLine < vsLines.Length && vsLines[nLine].StartsWith("/"))
@@ -155,18 +161,24 @@ namespace Galvira.Swift
 			string sName = "";
 			for (; nLine < vsLines.Length; nLine++)
 				sName += (sName.Length > 0 ? " " : "") + vsLines[nLine].Trim();
-			Name = sName;
+			m_sName = sName;
 		}
 
+		private string m_sISIN;
+		private string m_sName;
+		internal decimal m_dQuantity;
+		internal SwiftAmt m_tPrice;
+		internal SwiftAmt m_tValue;
+
 		/// <summary>The ISIN; null when the security is identified otherwise.</summary>
-		public string ISIN { get; private set; }
+		public string ISIN { get { return m_sISIN; } }
 		/// <summary>The name of the security.</summary>
-		public string Name { get; private set; }
+		public string Name { get { return m_sName; } }
 		/// <summary>The quantity held (:93B::AGGR//), units or face amount; negative for a short position.</summary>
-		public decimal Quantity { get; internal set; }
+		public decimal Quantity { get { return m_dQuantity; } }
 		/// <summary>The price (:90B: with its currency, :90A: in percent with the currency "PCT"); null when not given.</summary>
-		public SwiftAmt Price { get; internal set; }
+		public SwiftAmt Price { get { return m_tPrice; } }
 		/// <summary>The value of the position (:19A::HOLD//); null when not given.</summary>
-		public SwiftAmt Value { get; internal set; }
+		public SwiftAmt Value { get { return m_tValue; } }
 	}
 }

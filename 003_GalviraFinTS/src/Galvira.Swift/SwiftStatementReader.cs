@@ -51,17 +51,17 @@ namespace Galvira.Swift
 				{
 					case "25":
 						string[] vsAcct = _SplitAcct(sValue);
-						aStmt.BankCode = vsAcct[0];
-						aStmt.AcctNo = vsAcct[1];
+						aStmt.m_sBankCode = vsAcct[0];
+						aStmt.m_sAcctNo = vsAcct[1];
 						break;
 					case "60F":
 					case "60M":
-						aStmt.OpeningBalance = _ParseBalance(sValue);
+						aStmt.m_aOpeningBalance = _ParseBalance(sValue);
 						sCurrency = aStmt.OpeningBalance.Currency;
 						break;
 					case "62F":
 					case "62M":
-						aStmt.ClosingBalance = _ParseBalance(sValue);
+						aStmt.m_aClosingBalance = _ParseBalance(sValue);
 						break;
 					case "34F":
 						if (sValue.Length < 3)
@@ -84,9 +84,9 @@ namespace Galvira.Swift
 			bool fComplete = (m_nMsgType == 940)
 				? aStmt.OpeningBalance != null && aStmt.ClosingBalance != null
 				: sCurrency != null;
-			if (aStmt.AcctNo == null || !fComplete)
+			if (aStmt.m_sAcctNo == null || !fComplete)
 				throw new FormatException();
-			aStmt.Lines = (SwiftStatementLine[]) vLines.ToArray(typeof(SwiftStatementLine));
+			aStmt.m_vLines = (SwiftStatementLine[]) vLines.ToArray(typeof(SwiftStatementLine));
 			return aStmt;
 		}
 
@@ -120,16 +120,22 @@ namespace Galvira.Swift
 	/// </summary>
 	public class SwiftStatement
 	{
+		internal string m_sBankCode;
+		internal string m_sAcctNo;
+		internal SwiftBalance m_aOpeningBalance;
+		internal SwiftBalance m_aClosingBalance;
+		internal SwiftStatementLine[] m_vLines;
+
 		/// <summary>The bank code of the account (:25:), null when the account is given as an IBAN.</summary>
-		public string BankCode { get; internal set; }
+		public string BankCode { get { return m_sBankCode; } }
 		/// <summary>The account number or IBAN (:25:).</summary>
-		public string AcctNo { get; internal set; }
+		public string AcctNo { get { return m_sAcctNo; } }
 		/// <summary>The opening balance (:60F:/:60M:); null in an MT942.</summary>
-		public SwiftBalance OpeningBalance { get; internal set; }
+		public SwiftBalance OpeningBalance { get { return m_aOpeningBalance; } }
 		/// <summary>The closing balance (:62F:/:62M:); null in an MT942.</summary>
-		public SwiftBalance ClosingBalance { get; internal set; }
+		public SwiftBalance ClosingBalance { get { return m_aClosingBalance; } }
 		/// <summary>The transactions (:61: with :86:) in their order.</summary>
-		public SwiftStatementLine[] Lines { get; internal set; }
+		public SwiftStatementLine[] Lines { get { return m_vLines; } }
 	}
 
 	/// <summary>
