@@ -75,9 +75,10 @@ namespace Galvira.Swift
 					case "86":
 						if (aLine != null)
 							aLine.SetDetails(sValue);
-						aLine = null;
 						break;
 				}
+				if (sTag != "61")
+					aLine = null; // a later :86: informs about the statement, not a line
 			}
 			if (aStmt == null)
 				return null;

@@ -34,6 +34,7 @@ namespace FinTS.Tests.Swift
 			"Kartenzahlung\r\n" +
 			":61:270103D55,5NMSCNONREF\r\n" +
 			":62M:D270103EUR20,00\r\n" +
+			":86:Ihr Dispositionskredit\r\n" +
 			"-\r\n";
 
 		private static SwiftReader _Reader(string sText, SwiftOptions nOptions)
