@@ -77,19 +77,19 @@ namespace Galvira.Crypto.Tests
 
 		/// <summary>
 		///     The path of an external signer (Certgate): EncodeHash, a raw private operation
-		///     elsewhere, then EncodeSignature gives a valid ISO 9796 signature (the smaller of
-		///     s and n - s).
+		///     elsewhere, then EncodeSignature. For this hash the raw value s lies above n/2, so the
+		///     ISO 9796 signature must be n - s, which is smaller.
 		/// </summary>
 		[Fact]
 		public void ExternallySignedRepresentativeVerifies()
 		{
-			byte[] vbHash = _Hash(CryDigestAlgorithm.RIPEMD160, "HNSHK message");
-			CrySignature aScheme = new CrySignatureDINSIG(_PublicKey());
+			byte[] vbHash = _Hash(CryDigestAlgorithm.RIPEMD160, "INI letter");
+			CrySignature aScheme = new CrySignatureISO9796(_PublicKey());
 			byte[] vbEncoded = aScheme.EncodeHash(vbHash, CryDigestAlgorithm.RIPEMD160);
 			byte[] vbRaw = new CryKeyExchangeZeroPad(_PrivateKey()).Decrypt(vbEncoded);
 			byte[] vbSignature = aScheme.EncodeSignature(CryNN.Decode(vbRaw));
 
-			Assert.True(string.CompareOrdinal(ToHex(vbSignature), ToHex(vbRaw)) <= 0);
+			Assert.True(string.CompareOrdinal(ToHex(vbSignature), ToHex(vbRaw)) < 0);
 			Assert.True(aScheme.VerifyHash(vbHash, CryDigestAlgorithm.RIPEMD160, vbSignature));
 		}
 
