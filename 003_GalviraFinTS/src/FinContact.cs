@@ -377,7 +377,7 @@ namespace Galvira.FinTS
 			if (m_nSecurityMediaType != FinSecurityMediaType.None)
 			{
 				IFinSecurityMedia aSecurityMedia = this.SecurityMedia;
-				if ((aSecurityMedia.State == FinSecurityMediaState.NotSelected)
+				if ((aSecurityMedia.State == FinSecurityMediaState.Null)
 					|| (aSecurityMedia.State == FinSecurityMediaState.Error))
 				{
 					// try selecting improved media device
@@ -398,7 +398,7 @@ namespace Galvira.FinTS
 			if (m_nSecurityMediaType != FinSecurityMediaType.None)
 			{
 				IFinSecurityMedia aSecurityMedia = this.SecurityMedia;
-				if (aSecurityMedia.State == FinSecurityMediaState.NotSelected)
+				if (aSecurityMedia.State == FinSecurityMediaState.Null)
 				{
 					string[] vsSecurityMediaIDs = aSecurityMedia.Detect();
 					if ((vsSecurityMediaIDs != null) && (vsSecurityMediaIDs.Length == 1))
@@ -434,7 +434,7 @@ namespace Galvira.FinTS
 				if (m_sSecurityMediaID == null)
 				{ return FinAuthenticateResult.NoSecurityMedia; }
 
-				if ((aSecurityMedia.State == FinSecurityMediaState.NotSelected)
+				if ((aSecurityMedia.State == FinSecurityMediaState.Null)
 					|| (aSecurityMedia.State == FinSecurityMediaState.Error))
 				{
 					// try selecting improved media device
@@ -480,7 +480,7 @@ namespace Galvira.FinTS
 			if (m_sSecurityMediaID == null)
 			{ return FinAuthenticateResult.NoSecurityMedia; }
 
-			if ((aSecurityMedia.State == FinSecurityMediaState.NotSelected)
+			if ((aSecurityMedia.State == FinSecurityMediaState.Null)
 				|| (aSecurityMedia.State == FinSecurityMediaState.Error))
 			{
 				// try selecting improved media device

@@ -169,7 +169,7 @@ public void             InitDocket                      (string
 {
     if (m_nState==FinDocketState.Closed)
         throw new ObjectDisposedException("FinDocketForm");
-    else if (m_nState!=FinDocketState.Undefined &&
+    else if (m_nState!=FinDocketState.Null &&
         m_nState!=FinDocketState.Ready)
             throw new InvalidOperationException();
     m_aDocketListView.Items.Clear();

@@ -890,12 +890,9 @@ namespace Galvira.FinTS
 			int nGD,
 			FinAcct aAcct)
 		{
-			this.SetStringElement(nDEG, nGD++, aAcct.IBAN);
-			this.SetStringElement(nDEG, nGD++, aAcct.BIC);
-			this.SetStringElement(nDEG, nGD++, aAcct.AcctNo);
-			this.SetStringElement(nDEG, nGD++, aAcct.SubAcctCharacteristic);
-			this.SetStringElement(nDEG, nGD++, aAcct.CountryCode);
-			this.SetStringElement(nDEG, nGD++, aAcct.BankCode);
+			string[] vsParts = { aAcct.IBAN, aAcct.BIC, aAcct.AcctNo, aAcct.SubAcctCharacteristic, aAcct.CountryCode, aAcct.BankCode };
+			foreach (string sPart in vsParts)
+				if (sPart != null) this.SetStringElement(nDEG, nGD++, sPart); else nGD++;
 		}
 
 		/// <summary>

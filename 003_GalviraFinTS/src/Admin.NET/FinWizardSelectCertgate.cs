@@ -228,7 +228,7 @@ namespace Galvira.FinTS.Admin
 			// Select the just detected Certgate
 			//
 			FinAuthenticateResult nAuthRes = aSecMediaCertgate.Select(sSecMediaID);
-			if (nAuthRes != FinAuthenticateResult.PinAccepted) {
+			if (nAuthRes != FinAuthenticateResult.Success) {
 				_ShowAuthRes(sCaption, nAuthRes);
 				return false;
 			}
@@ -236,7 +236,7 @@ namespace Galvira.FinTS.Admin
 			// Authenticate Certgate using specified PIN
 			//
 			nAuthRes = aSecMediaCertgate.Authenticate(null, sUserPin);
-			if (nAuthRes != FinAuthenticateResult.PinAccepted) {
+			if (nAuthRes != FinAuthenticateResult.Success) {
 				_ShowAuthRes(sCaption, nAuthRes);
 				return false;
 			}
@@ -244,7 +244,7 @@ namespace Galvira.FinTS.Admin
 			// Authenticate adminstrator of the Certgate using specified admin PIN.
 			//
 			nAuthRes = aSecMediaCertgate.AuthenticateAdmin(null, sAdminPin);
-			if (nAuthRes != FinAuthenticateResult.PinAccepted) {
+			if (nAuthRes != FinAuthenticateResult.Success) {
 				_ShowAuthRes(sCaption, nAuthRes);
 				return false;
 			}

@@ -81,7 +81,7 @@ namespace Galvira.FinTS.Admin
 			FinCommService nService = FinAdmin.ValidateCommAddress(
 				sCommAddress, aWiz.Text, aWiz.Contact.IsPinTan); 
 
-			if (nService == FinCommService.None)
+			if (nService == FinCommService.Null)
 				{
 				m_aCommAddressTextBox.SelectAll();
 				m_aCommAddressTextBox.Select();

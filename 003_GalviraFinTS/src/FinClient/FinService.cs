@@ -172,12 +172,13 @@ namespace Galvira.FinTS
 
 			if (m_aAcctInfo == null)
 			{
+				string sAcctBankCode = (m_sAcctBankCode != null) ? m_sAcctBankCode : m_aContact.BankCode;
 				if (	m_sAcctNo != null
-					&& m_sAcctBankCode != null
+					&& sAcctBankCode != null
 					&& m_sAcctCurrency != null)
 				{
 					aAcct = new FinAcct(m_sAcctNo, 
-						m_aContact.CountryCode, m_sAcctBankCode);
+						m_aContact.CountryCode, sAcctBankCode);
 					aAcct.Currency = m_sAcctCurrency;
 				}
 			}
@@ -704,7 +705,7 @@ namespace Galvira.FinTS
 		private	bool _Synchronize(string sPIN)
 		{
 			FinDialogType nDialogType = (m_aContact.CustSysStat != FinCustSysStat.Exists)
-				? FinDialogType.Sync : FinDialogType.SyncCustSysID;
+				? FinDialogType.Standard : FinDialogType.SyncCustSysID;
 
 			// the initial dialog may permit anonymous access if not synchronized
 			bool fSuccess = _BeginDialog(sPIN, null, nDialogType);

@@ -302,6 +302,7 @@ namespace Galvira.FinTS
 							_SetChallengeParameters(aHKTAN, nDEG, aTanProc, aAssocOrder);
 							nDEG++;
 						}
+						else nDEG += 2;		// Skip challenge class and challenge parameters.
 					}
 
 					if( aHKTAN.Version >= 3 )

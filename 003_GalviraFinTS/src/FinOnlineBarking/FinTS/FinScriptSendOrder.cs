@@ -33,14 +33,14 @@ namespace Galvira.FinTS.Online
     {
       FinOnlineBankingResult nResult;
       nResult = aBanking.BeginDialog(aContact, m_sCustID);
-      if (nResult != FinOnlineBankingResult.Ok) {
+      if (nResult != FinOnlineBankingResult.Success) {
         return;
       }
       foreach (FinOrder aOrder in m_vOrders) {
         int nTanNumber = aContact.BPD.TanRequired(aOrder.OrderType);
         bool fAskTan = aContact.IsPinTan && (nTanNumber > 0);
         nResult  = aBanking.SendOrder(aOrder, fAskTan);
-        if (nResult != FinOnlineBankingResult.Ok) {
+        if (nResult != FinOnlineBankingResult.Success) {
           break;
         }
       }

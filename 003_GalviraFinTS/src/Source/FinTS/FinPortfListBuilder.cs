@@ -58,7 +58,7 @@ namespace Galvira.FinTS
 					aHKWPD.SetStringElement(nParamOpt, 1, sPortfolioSecurListCcy);
 				}
 				++nParamOpt;
-				if (nExchRateQuality != FinExchRateQuality.None)
+				if (nExchRateQuality != FinExchRateQuality.Unknown)
 				{
 					aHKWPD.SetIntegerElement(nParamOpt, 1, (int)nExchRateQuality);
 				}

@@ -1484,7 +1484,7 @@ namespace Galvira.FinTS
 					aBankKey.KeyState = 
 						((aBankKey.KeyType == FinSecureKeyType.BankCipheringKey) ? 
 						FinSecureKeyState.Passive :   // HBCI 2.01
-						FinSecureKeyState.Verified);  // HBCI 2.2
+						FinSecureKeyState.Passive);  // HBCI 2.2
 					break;
 				case FinMessageBankSignature.None:
 					aBankKey.KeyState = FinSecureKeyState.Passive;

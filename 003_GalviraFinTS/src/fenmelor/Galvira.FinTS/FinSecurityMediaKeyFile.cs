@@ -673,7 +673,7 @@ namespace Galvira.FinTS
                 throw new ArgumentNullException();
 
             if (aKey.KeyState == FinSecureKeyState.Null 
-                || nNewKeyState < FinSecureKeyState.Syncing)
+                || nNewKeyState < FinSecureKeyState.Passive)
                 throw new ArgumentException();
 
             if (nNewKeyState < aKey.KeyState 

@@ -567,8 +567,8 @@ namespace Galvira.FinTS
             }
 
             m_nBankSignature = fNewBankKey
-              ? FinMessageBankSignature.VerifyOkNewKey
-              : FinMessageBankSignature.VerifyOkOldKey;
+              ? FinMessageBankSignature.TentativelyVerified
+              : FinMessageBankSignature.Verified;
           }
         }
 

@@ -125,7 +125,7 @@ namespace Galvira.FinTS
 			if(!m_tExecuteFirstTimeOn.IsNull)
 				aXmlWriter.WriteElementString("Execute_FirstTimeOn", m_tExecuteFirstTimeOn.ToString(SwiftDateFormat.XML));
 			// Writing TimeUnit as a single character string.
-			if(m_nTimeUnit != FinStoTimeUnit.None)
+			if(m_nTimeUnit != FinStoTimeUnit.Null)
 				aXmlWriter.WriteElementString("TimeUnit", ((char)m_nTimeUnit).ToString());
 			if(m_nPeriodLen != 0)
 				aXmlWriter.WriteElementString("PeriodLen", System.Xml.XmlConvert.ToString(m_nPeriodLen));

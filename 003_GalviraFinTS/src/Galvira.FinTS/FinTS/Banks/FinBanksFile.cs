@@ -261,6 +261,7 @@ namespace Galvira.FinTS.Banks
               string sValue = g_aEncoding.GetString( vbBuffer, 4, nLength - 4 );
               // new string instance
               m_vStrings.Add( nID, sValue );
+              if ( nID > m_nMaxStringID ) m_nMaxStringID = nID;
               break;
             }
 
@@ -277,6 +278,7 @@ namespace Galvira.FinTS.Banks
               FinBanksServer aServer = new FinBanksServer( this );
               aServer.Decode( vbBuffer, 0, nLength );
               m_vServers.Add( aServer.ServerID, aServer );
+              if ( aServer.ServerID > m_nMaxServerID ) m_nMaxServerID = aServer.ServerID;
               break;
             }
 

@@ -92,7 +92,7 @@ namespace Galvira.FinTS
             aSegment.SetAmount(8, 1, aIntRemitt.Amount);
             // S.62 4.6
             FinIntRemittCostBearer aCostBearer = aIntRemitt.CostBearer;
-            if (aCostBearer == FinIntRemittCostBearer.Unknown)
+            if (aCostBearer == FinIntRemittCostBearer.Null)
                 aCostBearer = FinIntRemittCostBearer.SHA;
             aSegment.SetIntegerElement(9, 1, (int)aCostBearer);
             string sPaymtPurpose = aIntRemitt.PaymtPurpose.Pack(35);

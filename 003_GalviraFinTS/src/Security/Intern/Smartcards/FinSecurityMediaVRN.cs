@@ -6,7 +6,6 @@ using Galvira.SmartCard;
 
 using Xenocode.Client.Attributes;
 
-#nullable disable
 namespace Galvira.FinTS
 {
   /// <summary>
@@ -148,11 +147,11 @@ namespace Galvira.FinTS
     protected override void OnReadContact(FinContact aContact, int nContactIndex)
     {
       byte[] num = _ReadBnk((byte) (nContactIndex + 1));
-      if (num == null || FinSecurityMediaVRN.IsBlank(num))
+      if (num == null || this.IsBlank(num))
         return;
-      string str1 = FinSecurityMediaVRN.ExtractField(num, 0, 3);
-      string str2 = FinSecurityMediaVRN.ExtractField(num, 3, 30);
-      string str3 = FinSecurityMediaVRN.ExtractField(num, 33, 30);
+      string str1 = this.ExtractField(num, 0, 3);
+      string str2 = this.ExtractField(num, 3, 30);
+      string str3 = this.ExtractField(num, 33, 30);
       if (str1 != null)
       {
         try
@@ -183,7 +182,7 @@ namespace Galvira.FinTS
         {
         }
       }
-      string str4 = FinSecurityMediaVRN.ExtractField(num, 64, 28);
+      string str4 = this.ExtractField(num, 64, 28);
       if (str4 != null)
       {
         try
@@ -195,10 +194,10 @@ namespace Galvira.FinTS
         }
       }
       if (num.Length >= 124)
-        aContact["BankUserID"] = FinSecurityMediaVRN.ExtractField(num, 94, 30);
+        aContact["BankUserID"] = this.ExtractField(num, 94, 30);
       if (num.Length < 200)
         return;
-      aContact["DefaultCustID"] = FinSecurityMediaVRN.ExtractField(num, 170, 30);
+      aContact["DefaultCustID"] = this.ExtractField(num, 170, 30);
     }
 
     protected override void OnWriteContact(FinContact aContact, int nContactIndex)
@@ -206,18 +205,18 @@ namespace Galvira.FinTS
       byte[] vbData = _ReadBnk((byte) (nContactIndex + 1));
       if (vbData == null)
         return;
-      FinSecurityMediaVRN.InsertField(vbData, 0, 3, aContact.CountryCode);
-      FinSecurityMediaVRN.InsertField(vbData, 3, 30, aContact.BankCode);
-      FinSecurityMediaVRN.InsertField(vbData, 33, 30, aContact.UserID);
+      this.InsertField(vbData, 0, 3, aContact.CountryCode);
+      this.InsertField(vbData, 3, 30, aContact.BankCode);
+      this.InsertField(vbData, 33, 30, aContact.UserID);
       vbData[63] = (byte) (48 + (int) aContact.CommService);
-      FinSecurityMediaVRN.InsertField(vbData, 64, 28, aContact.CommAddress);
-      FinSecurityMediaVRN.InsertField(vbData, 92, 2, aContact.CommAddressSuffix);
+      this.InsertField(vbData, 64, 28, aContact.CommAddress);
+      this.InsertField(vbData, 92, 2, aContact.CommAddressSuffix);
       string sField = aContact["BankUserID"];
       if (sField != null && vbData.Length >= 124)
-        FinSecurityMediaVRN.InsertField(vbData, 94, 30, sField);
+        this.InsertField(vbData, 94, 30, sField);
       string sField1 = aContact["DefaultCustID"];
       if (sField1 != null && vbData.Length >= 200)
-        FinSecurityMediaVRN.InsertField(vbData, 170, 30, sField1);
+        this.InsertField(vbData, 170, 30, sField1);
       _WriteBnk((byte) (nContactIndex + 1), vbData);
     }
 
@@ -433,13 +432,13 @@ namespace Galvira.FinTS
       {
         case FinSecureKeyType.BankAuthenticationKey:
           num2 = num1[155];
-          nOutIntegerVal1 = FinSecurityMediaVRN.ExtractInteger(num1, 156, 3);
-          nOutIntegerVal2 = FinSecurityMediaVRN.ExtractInteger(num1, 159, 3);
+          nOutIntegerVal1 = this.ExtractInteger(num1, 156, 3);
+          nOutIntegerVal2 = this.ExtractInteger(num1, 159, 3);
           break;
         case FinSecureKeyType.BankCipheringKey:
           num2 = num1[163];
-          nOutIntegerVal1 = FinSecurityMediaVRN.ExtractInteger(num1, 164, 3);
-          nOutIntegerVal2 = FinSecurityMediaVRN.ExtractInteger(num1, 167, 3);
+          nOutIntegerVal1 = this.ExtractInteger(num1, 164, 3);
+          nOutIntegerVal2 = this.ExtractInteger(num1, 167, 3);
           break;
         default:
           throw new InvalidProgramException();
@@ -483,7 +482,7 @@ namespace Galvira.FinTS
         byte[] num = _ReadBnk((byte) (contactIndex + 1));
         if (num.Length >= 124)
         {
-          bankUserId = FinSecurityMediaVRN.ExtractField(num, 94, 30);
+          bankUserId = this.ExtractField(num, 94, 30);
           aContact["BankUserID"] = bankUserId;
         }
       }
@@ -519,19 +518,19 @@ namespace Galvira.FinTS
       byte nRecNo = (byte) (contactIndex + 1);
       byte[] bnk = _ReadBnk(nRecNo);
       if (bnk.Length >= 124)
-        FinSecurityMediaVRN.InsertField(bnk, 94, 30, bankUserId);
+        this.InsertField(bnk, 94, 30, bankUserId);
       byte nKeyStatus = aKey.KeyState == FinSecureKeyState.Active ? (byte) 16 /*0x10*/ : (byte) 0;
       switch (aKey.KeyType)
       {
         case FinSecureKeyType.BankAuthenticationKey:
           bnk[155] = nKeyStatus;
-          FinSecurityMediaVRN.InsertInteger(bnk, 156, 3, aKey.KeyNumber);
-          FinSecurityMediaVRN.InsertInteger(bnk, 159, 3, aKey.KeyVersion);
+          this.InsertInteger(bnk, 156, 3, aKey.KeyNumber);
+          this.InsertInteger(bnk, 159, 3, aKey.KeyVersion);
           break;
         case FinSecureKeyType.BankCipheringKey:
           bnk[163] = nKeyStatus;
-          FinSecurityMediaVRN.InsertInteger(bnk, 164, 3, aKey.KeyNumber);
-          FinSecurityMediaVRN.InsertInteger(bnk, 167, 3, aKey.KeyVersion);
+          this.InsertInteger(bnk, 164, 3, aKey.KeyNumber);
+          this.InsertInteger(bnk, 167, 3, aKey.KeyVersion);
           break;
         default:
           throw new InvalidProgramException();

@@ -196,7 +196,7 @@ namespace Galvira.FinTS
             _CancelSecureState();
             if (!_CheckUserPin(sPassphrase))
                 return FinAuthenticateResult.BadPassphrase;
-            CertgateResult nCertRes = m_aCertgate.Verify(CertgateTag.KeyUser, sPassphrase);
+            CertgateResult nCertRes = m_aCertgate.Verify(CertgateTag.CGT_CHV_USER, sPassphrase);
             FinAuthenticateResult nRes = _GetAuthRes(nCertRes);
             if (nRes == FinAuthenticateResult.Success)
                 m_nState = FinSecurityMediaState.Authenticated;
@@ -213,7 +213,7 @@ namespace Galvira.FinTS
             _CancelSecureState();
             if (!_CheckAdminPin(sPassphrase))
                 return FinAuthenticateResult.BadPassphrase;
-            CertgateResult nCertRes = m_aCertgate.Verify(CertgateTag.KeyAdmin, sPassphrase);
+            CertgateResult nCertRes = m_aCertgate.Verify(CertgateTag.CGT_CHV_ADMIN, sPassphrase);
             FinAuthenticateResult nRes = _GetAuthRes(nCertRes);
             if (nRes == FinAuthenticateResult.Success)
             {
@@ -247,7 +247,7 @@ namespace Galvira.FinTS
             FinAuthenticateResult nRes = FinAuthenticateResult.Success;
             try
             {
-                m_aCertgate.Write(CertgateTag.KeyUser, vbNewPin);
+                m_aCertgate.Write(CertgateTag.CGT_CHV_USER, vbNewPin);
             }
             catch (CertgateException eCert)
             {
@@ -289,7 +289,7 @@ namespace Galvira.FinTS
 
             FinContact aContact = new FinContact(this);
             _SetContactIndex(aContact, nContactIndex);
-            byte[] vbContact = m_aCertgate.Read(CertgateTag.UsrProt + (1 + nContactIndex));
+            byte[] vbContact = m_aCertgate.Read(CertgateTag.CGT_CLASS_SLOT_NAME + (1 + nContactIndex));
             if (vbContact != null)
             {
                 string sContact = g_aEncoding.GetString(vbContact, 0, vbContact.Length);
@@ -345,7 +345,7 @@ namespace Galvira.FinTS
             aMessage.Append(aContact.FinTSVersion.ToString());
             aMessage.Append('|');
             aMessage.Append(aContact.SecurityProcVersion.ToString());
-            m_aCertgate.Write(CertgateTag.UsrProt + (1 + nContactIndex), g_aEncoding.GetBytes(aMessage.ToString()));
+            m_aCertgate.Write(CertgateTag.CGT_CLASS_SLOT_NAME + (1 + nContactIndex), g_aEncoding.GetBytes(aMessage.ToString()));
         }
 
         public void EraseContact(int nContactIndex)
@@ -360,8 +360,8 @@ namespace Galvira.FinTS
             int nSlot = 1 + nContactIndex;
             try
             {
-                m_aCertgate.Delete(CertgateTag.UsrProt + nSlot);
-                m_aCertgate.Delete(CertgateTag.KeySlot + nSlot);
+                m_aCertgate.Delete(CertgateTag.CGT_CLASS_SLOT_NAME + nSlot);
+                m_aCertgate.Delete(CertgateTag.CGT_CLASS_APPLICATION + nSlot);
             }
             catch
             {
@@ -389,9 +389,9 @@ namespace Galvira.FinTS
                 int nCryptNum = _FindCrypt(nKeyLength);
                 if (nCryptNum > 0)
                 {
-                    byte[] vbKey = m_aCertgate.Read(CertgateTag.Public + nCryptNum);
+                    byte[] vbKey = m_aCertgate.Read(CertgateTag.CGT_CLASS_PUBLIC_KEY + nCryptNum);
                     if (vbKey == null || vbKey.Length == 0)
-                        m_aCertgate.Create(CertgateTag.Private + nCryptNum, nKeyLength);
+                        m_aCertgate.Create(CertgateTag.CGT_CLASS_PRIVATE_KEY + nCryptNum, nKeyLength);
                     m_aUserCipheringKey = _CreateKey(nCryptNum, aContact, FinSecureKeyType.UserCipheringKey, nKeyLength, 1, 1);
                     m_aUserCipheringKey.KeyState = FinSecureKeyState.Passive;
                 }
@@ -426,7 +426,7 @@ namespace Galvira.FinTS
                 return;
 
             int nSlot = 1 + _GetContactIndex(aContact);
-            aKey.KeyID = (int)CertgateTag.Public + nSlot;
+            aKey.KeyID = (int)CertgateTag.CGT_CLASS_PUBLIC_KEY + nSlot;
             if (!m_fDidReadKeys)
             {
                 _ReadKeys(nSlot);
@@ -469,7 +469,7 @@ namespace Galvira.FinTS
                     nKeyNum = nContactNum;
                     break;
             }
-            m_aCertgate.Create(CertgateTag.Private + nKeyNum, nKeyLength);
+            m_aCertgate.Create(CertgateTag.CGT_CLASS_PRIVATE_KEY + nKeyNum, nKeyLength);
             FinSecureKey aKey = _CreateKey(nKeyNum, aContact, nKeyType, nKeyLength, nKeyNumber, nKeyVersion);
             switch (aKey.KeyType)
             {
@@ -617,7 +617,7 @@ namespace Galvira.FinTS
             try
             {
                 aCertgate.Open(0);
-                byte[] vbSerialNumber = aCertgate.Read(CertgateTag.Serial);
+                byte[] vbSerialNumber = aCertgate.Read(CertgateTag.CGT_CARDSERIAL);
                 StringBuilder aSerialNumber = new StringBuilder(8);
                 for (int i = vbSerialNumber.Length - 1; i >= 0; i--)
                     aSerialNumber.AppendFormat("{0:X2}", vbSerialNumber[i]);
@@ -655,16 +655,16 @@ namespace Galvira.FinTS
         {
             switch (nCertRes)
             {
-                case CertgateResult.Success:
+                case CertgateResult.CERTGATE_OK:
                     return FinAuthenticateResult.Success;
-                case CertgateResult.VerificationFailed:
+                case CertgateResult.CERTGATE_CHV_1_ATTEMPT_LEFT:
                     return FinAuthenticateResult.WrongPassphraseOneTryLeft;
-                case CertgateResult.VerificationFailed2:
+                case CertgateResult.CERTGATE_CHV_2_ATTEMPTS_LEFT:
                     return FinAuthenticateResult.WrongPassphraseTwoTriesLeft;
-                case CertgateResult.VerificationFailed3:
+                case CertgateResult.CERTGATE_CHV_3_ATTEMPTS_LEFT:
                     return FinAuthenticateResult.WrongPassphraseThreeTriesLeft;
-                case CertgateResult.MediaBlocked:
-                case CertgateResult.Blocked:
+                case CertgateResult.CERTGATE_CARD_LOCKED:
+                case CertgateResult.CERTGATE_CARD_PERMANENTLY_LOCKED:
                     return FinAuthenticateResult.MediaBlocked;
             }
             return FinAuthenticateResult.WrongPassphrase;
@@ -692,7 +692,7 @@ namespace Galvira.FinTS
             m_aUserAuthenticationKey = null;
             m_aBankCipheringKey = null;
             m_aBankAuthenticationKey = null;
-            byte[] vbKeyData = m_aCertgate.Read(CertgateTag.KeySlot + nSlot);
+            byte[] vbKeyData = m_aCertgate.Read(CertgateTag.CGT_CLASS_APPLICATION + nSlot);
             if (vbKeyData != null)
             {
                 MemoryStream aMS = new MemoryStream(vbKeyData);
@@ -754,12 +754,12 @@ namespace Galvira.FinTS
                 aSegKEY = m_aBankAuthenticationKey.GenerateINKEY(FinOperationMode.None);
                 aByteBuf.AppendByteBuffer(aSegKEY.GenerateBytes());
             }
-            m_aCertgate.Write(CertgateTag.KeySlot + nSlot, aByteBuf.ToArray());
+            m_aCertgate.Write(CertgateTag.CGT_CLASS_APPLICATION + nSlot, aByteBuf.ToArray());
         }
 
         private int _FindCrypt(int nKeyLength)
         {
-            int[] vSlots = m_aCertgate.Find(CertgateTag.UsrProt, CertgateFilter.None);
+            int[] vSlots = m_aCertgate.Find(CertgateTag.CGT_CLASS_SLOT_NAME, CertgateFilter.CGF_NONE);
             if (vSlots == null)
                 return 0;
             string sCryptName = _MakeCryptName(nKeyLength);
@@ -785,7 +785,7 @@ namespace Galvira.FinTS
             if (nSlot > 0)
             {
 				string sCryptName = _MakeCryptName(nKeyLength);
-				m_aCertgate.Write(CertgateTag.UsrProt + nSlot, g_aEncoding.GetBytes(sCryptName));
+				m_aCertgate.Write(CertgateTag.CGT_CLASS_SLOT_NAME + nSlot, g_aEncoding.GetBytes(sCryptName));
             }
             return nSlot;
         }
@@ -798,7 +798,7 @@ namespace Galvira.FinTS
         private FinSecureKey _CreateKey(int nSlot, FinContact aContact, FinSecureKeyType nKeyType, int nKeyLength, int nKeyNumber, int nKeyVersion)
         {
 			byte[] vbPublicKey = null;
-            byte[] vbKey = m_aCertgate.Read(CertgateTag.Public + nSlot);
+            byte[] vbKey = m_aCertgate.Read(CertgateTag.CGT_CLASS_PUBLIC_KEY + nSlot);
 			if (vbKey != null && vbKey.Length >= nKeyLength)
 			{
 				vbPublicKey = new byte[nKeyLength];
@@ -807,7 +807,7 @@ namespace Galvira.FinTS
 			FinSecureKey aKey = new FinSecureKey(vbPublicKey, null);
             aKey.KeyType = nKeyType;
             aKey.KeyState = FinSecureKeyState.New;
-            aKey.KeyID = (int)CertgateTag.Private | nSlot;
+            aKey.KeyID = (int)CertgateTag.CGT_CLASS_PRIVATE_KEY | nSlot;
             aKey.KeyVersion = nKeyVersion;
             aKey.KeyNumber = nKeyNumber;
             aKey.CountryCode = aContact.CountryCode;
@@ -818,13 +818,13 @@ namespace Galvira.FinTS
 
         private bool _IsSlotEmpty(int nSlot)
         {
-            byte[] vbData = m_aCertgate.Read(CertgateTag.UsrProt + nSlot);
+            byte[] vbData = m_aCertgate.Read(CertgateTag.CGT_CLASS_SLOT_NAME + nSlot);
 			if (vbData != null && vbData.Length > 0)
                 return false;
-            vbData = m_aCertgate.Read(CertgateTag.KeySlot + nSlot);
+            vbData = m_aCertgate.Read(CertgateTag.CGT_CLASS_APPLICATION + nSlot);
 			if (vbData != null && vbData.Length > 0)
                 return false;
-            vbData = m_aCertgate.Read(CertgateTag.Public + nSlot);
+            vbData = m_aCertgate.Read(CertgateTag.CGT_CLASS_PUBLIC_KEY + nSlot);
 			if (vbData != null && vbData.Length > 0)
                 return false;
             return true;

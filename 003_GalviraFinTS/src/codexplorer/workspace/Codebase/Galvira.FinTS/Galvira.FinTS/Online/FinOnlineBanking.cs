@@ -841,8 +841,8 @@ namespace Galvira.FinTS.Online
 
 			FinDialogType nDialogType =
 				(aContact.CustSysStat == (int)FinSynchronisationMode.New)
-				? FinDialogType.Initial
-				: FinDialogType.User;
+				? FinDialogType.SyncCustSysID
+				: FinDialogType.Standard;
 
 			FinMessageResult nInitMsgResult;
 			
@@ -877,7 +877,7 @@ namespace Galvira.FinTS.Online
 					if (nRetries == 0)
 					{
 						// Try again with complementary ProcPreparation version
-						int nProcPrepVer = 5 - nSaveProcPrepVer;
+						int nProcPrepVer = 5 - m_aDialog.ProcPreparationVersion;
 						m_aDialog.ProcPreparationVersion = nProcPrepVer;
 						aContact["ProcPreparationVersion"] = nProcPrepVer.ToString();
 						m_aDocket.Append(FinDocketIcon.Info,
