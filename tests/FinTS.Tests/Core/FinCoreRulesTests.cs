@@ -208,5 +208,28 @@ namespace FinTS.Tests.Core
 				File.Delete(sFile);
 			}
 		}
+
+		/// <summary>
+		/// SEPA data of HISPA reach the UPD account they belong to (same account
+		/// number up to leading zeros, same country and bank code), and no other.
+		/// </summary>
+		[Fact]
+		public void SepaInfoJoinsMatchingUpdAccount()
+		{
+			string sUPD =
+				"HIUPA:1:4:4+user1+3+0'" +
+				"HIUPD:2:6:4+0001234567::280:12345678++user1+1+EUR+Max Muster'" +
+				"HIUPD:3:6:4+999::280:12345678++user1+1+EUR+Max Muster'" +
+				"HISPA:4:1:4+J:DE02120300000000202051:BYLADEM1001:1234567::280:12345678+J:DE44500105175407324931:INGDDEFFXXX:999::280:87654321'";
+			FinUserParamData aUPD = FinUserParamData.Read(new MemoryStream(Encoding.GetEncoding(1252).GetBytes(sUPD)));
+
+			FinAcct aAcct = aUPD.FindAccount("1234567").Acct;
+			Assert.Equal("DE02120300000000202051", aAcct.IBAN);
+			Assert.Equal("BYLADEM1001", aAcct.BIC);
+			Assert.True(aAcct.SepaAcct);
+			FinAcct aOther = aUPD.FindAccount("999").Acct;
+			Assert.NotEqual("DE44500105175407324931", aOther.IBAN);
+			Assert.False(aOther.SepaAcct);
+		}
 	}
 }
