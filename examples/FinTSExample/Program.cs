@@ -34,7 +34,7 @@ namespace FinTSExample
 				{
 					SwiftBalance aBal = aResp.CurrentBal;
 					Console.WriteLine("{0} {1}: {2} {3} ({4})", aResp.Account.AcctNo, aResp.AcctName,
-						SwiftAmt.Format(aBal.Value), aBal.Currency, aBal.Date.ToString(SwiftDateFormat.Yyyymmdd));
+						SwiftAmt.Format(aBal.Value, ',', 2), aBal.Currency, aBal.Date.ToString(SwiftDateFormat.Yyyymmdd));
 
 					aService.ChangeAcct(null, aResp.Account.AcctNo, aResp.AcctCcy);
 					FinAcctMvmtsSpecifiedPeriod aStatement = aService.DownloadStatement(tFrom);
@@ -43,7 +43,7 @@ namespace FinTSExample
 					{
 						foreach (SwiftStatementLine aLine in aStmt.Lines)
 							Console.WriteLine("  {0} {1}{2,12} {3} {4}", aLine.EntryDate.ToString(SwiftDateFormat.Yyyymmdd),
-								aLine.DebitCredit.EndsWith("D") ? "-" : "+", SwiftAmt.Format(aLine.Amount.Value),
+								aLine.DebitCredit.EndsWith("D") ? "-" : "+", SwiftAmt.Format(aLine.Amount.Value, ',', 2),
 								aLine.PayeePayerName1, String.Join(" ", aLine.PaymtPurpose));
 					}
 				}
