@@ -218,6 +218,7 @@ namespace TALVORIX.Certgate {
 		}
 
 		public void Close() {
+			if (m_nOpenCount == 0) return;
 			m_nOpenCount--;
 			if (m_nOpenCount == 0) _Close();
 		}
