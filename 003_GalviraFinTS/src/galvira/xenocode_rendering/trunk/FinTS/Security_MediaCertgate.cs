@@ -247,7 +247,9 @@ namespace Galvira.FinTS
             FinAuthenticateResult nRes = FinAuthenticateResult.Success;
             try
             {
-                m_aCertgate.Write(CertgateTag.CGT_CHV_USER, vbNewPin);
+                nRes = _GetAuthRes(m_aCertgate.Verify(CertgateTag.CGT_CHV_USER, sOldPassphrase));
+                if (nRes == FinAuthenticateResult.Success)
+                    m_aCertgate.Write(CertgateTag.CGT_CHV_USER, vbNewPin);
             }
             catch (CertgateException eCert)
             {
