@@ -94,7 +94,7 @@ internal sealed class MonthlyTagChart : ReportChartBase
 					{
 						// Summe über den Namen der Farbe
 
-						string colorName = AppData.Workspace.GetColorEntry(entry.Color).Name;
+						string colorName = AppData.Workspace.FindColor(entry.Color).Name;
 
 						if(!string.IsNullOrEmpty(colorName) && colorName == item)
 						{

@@ -513,11 +513,11 @@ f.Alignment = StringAlignment.Near;
 bool selected = (e.State & DrawItemState.Selected) == DrawItemState.Selected;
 e.Graphics.FillRectangle(new SolidBrush(selected ? SystemColors.Highlight : box.BackColor), e.Bounds);
 char sign = '#';
-if (item.Type == bralevoComboBoxItem.ItemStatus.Minus)
+if (item.Type == bralevoComboBoxItem.ItemStatus.Ausgabe)
 sign = '-';
-else if (item.Type == bralevoComboBoxItem.ItemStatus.Plus)
+else if (item.Type == bralevoComboBoxItem.ItemStatus.Einnahme)
 sign = '+';
-else if (item.Type == bralevoComboBoxItem.ItemStatus.Transit)
+else if (item.Type == bralevoComboBoxItem.ItemStatus.undefiniert)
 sign = ' ';
 string text;
 if (!item.IsSubItem) {

@@ -32,7 +32,7 @@ public class ParseException : Exception
         this.lineNumber = lineNumber;
         this.offset = offset;
         this.columnNumber = columnNumber;
-        message = string.Format(CultureInfo.InvariantCulture, ResourceStrings.LocalizedText08(), this.offset, this.columnNumber, this.lineNumber, this.sourceName);
+        message = string.Format(CultureInfo.InvariantCulture, ResourceStrings2.LocalizedText008(), this.offset, this.columnNumber, this.lineNumber, this.sourceName);
 
     }
     protected ParseException(SerializationInfo info, StreamingContext context) : base(info, context)

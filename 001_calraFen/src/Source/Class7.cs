@@ -1,3 +1,4 @@
+using calraFen;
 using System;
 using System.Collections.Generic;
 using ZedGraph;

@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using System.Windows.Forms;
 using System.IO;
-using calraFen.Data;
+using static calraFen.Data;
 
 public sealed class OptionsControl : UserControl
 {

@@ -573,7 +573,7 @@ static class AppData
         }
         else if (value is decimal || value is double)
         {
-            strValue = ((decimal)value).ToString(NumberFormatInfo.InvariantInfo);
+            strValue = Convert.ToDecimal(value).ToString(NumberFormatInfo.InvariantInfo);
         }
         else
         {
@@ -593,7 +593,7 @@ static class AppData
         if (!DirtyAccounts.Contains(account.ID) && !force)
             return;
 
-        string fileName = account.Filename + StringResolver.DecodeString(678237881);
+        if (account.IsFilenameNull()) account.Filename = Path.Combine(GetDataFolder(), account.ID + ".mn3"); string fileName = account.Filename + StringResolver.DecodeString(678237881);
 
         try
         {
@@ -791,7 +791,7 @@ static class AppData
                 foreach (FilterDefinition r in Rules)
                 {
                     writer.WriteStartElement(StringResolver.DecodeString(678237820));
-                    writer.WriteAttributeString(StringResolver.DecodeString(678245341), r.csv);
+                    writer.WriteAttributeString(StringResolver.DecodeString(678245341), r.Name);
                     writer.WriteAttributeString(StringResolver.DecodeString(678237815), r.IsDefault.ToString(NumberFormatInfo.InvariantInfo));
                     writer.WriteAttributeString(StringResolver.DecodeString(678234525), r.ShowInList.ToString(NumberFormatInfo.InvariantInfo));
                     writer.WriteAttributeString(StringResolver.DecodeString(678234533), r.IsEnabled.ToString(NumberFormatInfo.InvariantInfo));
@@ -817,7 +817,7 @@ static class AppData
                                 writer.WriteAttributeString(StringResolver.DecodeString(678234383), c.Comparison.ToString());
                                 writer.WriteAttributeString(StringResolver.DecodeString(678234393), (string)c.caption);
                             }
-                            writer.WriteAttributeString(StringResolver.DecodeString(678246100), Convert.ToString(c.aup, NumberFormatInfo.InvariantInfo));
+                            writer.WriteAttributeString(StringResolver.DecodeString(678246100), Convert.ToString(c.value, NumberFormatInfo.InvariantInfo));
                             writer.WriteEndElement();
                         }
                         writer.WriteEndElement();
@@ -844,7 +844,7 @@ static class AppData
                                 writer.WriteAttributeString(StringResolver.DecodeString(678234383), cef.Comparison.ToString());
                                 writer.WriteAttributeString(StringResolver.DecodeString(678234393), (string)cef.caption);
                             }
-                            writer.WriteAttributeString(StringResolver.DecodeString(678246100), Convert.ToString(cef.aup, NumberFormatInfo.InvariantInfo));
+                            writer.WriteAttributeString(StringResolver.DecodeString(678246100), Convert.ToString(cef.value, NumberFormatInfo.InvariantInfo));
                             writer.WriteEndElement();
                         }
                         writer.WriteEndElement(); // Effect
@@ -865,7 +865,7 @@ static class AppData
                             {
                                 writer.WriteAttributeString(StringResolver.DecodeString(678234393), (string)cae.caption);
                             }
-                            writer.WriteAttributeString(StringResolver.DecodeString(678246100), Convert.ToString(cae.aup, NumberFormatInfo.InvariantInfo));
+                            writer.WriteAttributeString(StringResolver.DecodeString(678246100), Convert.ToString(cae.value, NumberFormatInfo.InvariantInfo));
                             writer.WriteEndElement();
                         }
                         writer.WriteEndElement(); // Additional Effect
@@ -1126,7 +1126,7 @@ static class AppData
                         if (reader.Name == StringResolver.DecodeString(678237820))
                         {
                             rule = new FilterDefinition();
-                            rule.csv = reader.GetAttribute(StringResolver.DecodeString(678245341));
+                            rule.Name = reader.GetAttribute(StringResolver.DecodeString(678245341));
                             rule.IsDefault = Convert.ToBoolean(reader.GetAttribute(StringResolver.DecodeString(678237815)), NumberFormatInfo.InvariantInfo);
                             rule.ShowInList = Convert.ToBoolean(reader.GetAttribute(StringResolver.DecodeString(678234525)), NumberFormatInfo.InvariantInfo);
                             rule.IsEnabled = Convert.ToBoolean(reader.GetAttribute(StringResolver.DecodeString(678234533)), NumberFormatInfo.InvariantInfo);
@@ -1562,7 +1562,7 @@ static class AppData
                     // ask user for password
                     if (guReturn == Guid.Empty)
                     {
-                        PasswordDialog dlg = new PasswordDialog(PasswordDialog.PromptMode.Open, strFilename);
+                        PasswordDialog dlg = new PasswordDialog(PasswordDialog.PromptMode.Dictionary, strFilename);
 
                         for (int i = 0; i < 3; i++)
                         {
@@ -1906,7 +1906,7 @@ static class AppData
     /// </summary>
     internal static void RaiseAccountChanged(bool value)
     {
-        accountChanged(null, new CacheLoadedEventArgs(value));
+        if (accountChanged != null) accountChanged(null, new CacheLoadedEventArgs(value));
     }
 
     /// <summary>

@@ -341,7 +341,7 @@ using System.Windows.Forms;
             this.txtInitValue.Text = this.myActRow.IsInitialValueNull() ? string.Empty : this.myActRow.InitialValue.ToString(AppData.GetFolderSuffix());
 
             this.nudPosition.Value = this.myActRow.Position;
-            this.chkPassword.Checked = AppData.Keys.IsIndividual(this.myActRow.ID);
+            this.chkPassword.Checked = AppData.Keys.ContainsId(this.myActRow.ID);
         }
 
         ///// <summary>
@@ -361,9 +361,9 @@ using System.Windows.Forms;
                 if (this.chkPassword.Checked == false)
                 {
                     // Kennwort wird von der Instanz verwaltet!
-                    if (AppData.Keys.IsIndividual(this.myActRow.ID))
+                    if (AppData.Keys.ContainsId(this.myActRow.ID))
                     {
-                        PasswordDialog PWCheck = new PasswordDialog(PasswordDialog.PromptMode.Get, this.myActRow.Accountname);
+                        PasswordDialog PWCheck = new PasswordDialog(PasswordDialog.PromptMode.Import, this.myActRow.Accountname);
                         PWCheck.ShowDialog();
                         if (PWCheck.GetPassword() != AppData.Keys[this.myActRow.ID])
                         {
@@ -382,9 +382,9 @@ using System.Windows.Forms;
                         e.Cancel = true;
                         return;
                     }
-                    if (AppData.Keys.IsIndividual(this.myActRow.ID))
+                    if (AppData.Keys.ContainsId(this.myActRow.ID))
                     {
-                        PasswordDialog PWCheck = new PasswordDialog(PasswordDialog.PromptMode.Change, this.myActRow.Accountname);
+                        PasswordDialog PWCheck = new PasswordDialog(PasswordDialog.PromptMode.CryptoDictionary, this.myActRow.Accountname);
                         PWCheck.ShowDialog();
                         if (PWCheck.GetPassword() != AppData.Keys[this.myActRow.ID])
                         {
@@ -393,7 +393,7 @@ using System.Windows.Forms;
                             return;
                         }
                     }
-                    AppData.Keys.ChangePasswd(this.myActRow.ID, this.txtPassword.Text);
+                    AppData.Keys.SetValue(this.myActRow.ID, this.txtPassword.Text);
                 }
                 this.myActRow.Accountname = this.txtAccountname.Text;
                 this.myActRow.AccountType = this.txtAccountType.Text;
@@ -402,7 +402,7 @@ using System.Windows.Forms;
                 this.myActRow.Owner = this.txtOwner.Text;
                 this.myActRow.Accountnumber = this.txtAccountno.Text;
                 this.myActRow.Currency = this.txtCurrency.Text;
-                this.myActRow.InitialValue = Convert.ToDecimal(this.txtInitValue.Text);
+                this.myActRow.InitialValue = (this.txtInitValue.Text.Length == 0 ? 0 : Convert.ToDecimal(this.txtInitValue.Text));
                 this.myActRow.Position = Convert.ToInt32(this.nudPosition.Value);
                 this.SavedId = this.myActRow.ID;
                 AppData.MarkDirty(this.myActRow.ID);

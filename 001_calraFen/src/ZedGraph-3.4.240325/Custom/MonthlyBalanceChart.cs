@@ -1,3 +1,4 @@
+using calraFen;
 using System;
 using System.Drawing;
 using System.Windows.Forms;

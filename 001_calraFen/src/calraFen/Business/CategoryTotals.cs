@@ -24,7 +24,7 @@ internal sealed class CategoryTotals : ChartReportBase
 			EntriesRow row = (EntriesRow)dataRow;
 			if (isCredit && row.Value > 0 || sortDescending && row.Value < 0)
 			{
-				string category = AppData.Workspace.FindCategory(row.Color).Name;
+				string category = AppData.Workspace.FindColor(row.Color).Name;
 				if (!String.IsNullOrEmpty(category))
 				{
 					if (totals.ContainsKey(category))

@@ -37,7 +37,7 @@ public sealed class TextCompareFilter : ComparisonFilter
 		caption = column;
 		Comparison = comparison;
 		emptyText = ResourceStrings2.LocalizedText239();
-		filterValue = value;
+		this.value = value;
 	}
 
 	public override bool Matches(object item)
@@ -56,7 +56,7 @@ public sealed class TextCompareFilter : ComparisonFilter
 				case CompareType.Contains:
 					if (cellValue == null)
 						return false;
-					if (cellValue.ToString().ToLowerInvariant().Contains(filterValue.ToString().ToLowerInvariant()))
+					if (cellValue.ToString().ToLowerInvariant().Contains(value.ToString().ToLowerInvariant()))
 						return true;
 					break;
 				case CompareType.Empty:
@@ -66,7 +66,7 @@ public sealed class TextCompareFilter : ComparisonFilter
 				case CompareType.Equals:
 					if (cellValue == null)
 						return false;
-					if (cellValue.ToString().ToLowerInvariant() == filterValue.ToString().ToLowerInvariant())
+					if (cellValue.ToString().ToLowerInvariant() == value.ToString().ToLowerInvariant())
 						return true;
 					break;
 			}
@@ -78,9 +78,9 @@ public sealed class TextCompareFilter : ComparisonFilter
 	{
 		Form form = (Form)owner;
 		TextInputDialog dialog = new TextInputDialog();
-		if (dialog.ShowPrompt(form, HasValue() ? filterValue.ToString() : String.Empty) == DialogResult.OK)
+		if (dialog.ShowPrompt(form, HasValue() ? value.ToString() : String.Empty) == DialogResult.OK)
 		{
-			filterValue = dialog.EnteredText;
+			value = dialog.EnteredText;
 			return true;
 		}
 		return false;
@@ -88,6 +88,6 @@ public sealed class TextCompareFilter : ComparisonFilter
 
 	public override object Clone()
 	{
-		return new TextCompareFilter(filterValue, caption, Comparison, Negate);
+		return new TextCompareFilter(value, caption, Comparison, Negate);
 	}
 }

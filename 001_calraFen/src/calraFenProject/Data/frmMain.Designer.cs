@@ -1,3 +1,4 @@
+using calraFen;
 public sealed class LinkPanel : System.Windows.Forms.UserControl
 {
     /// <summary> 

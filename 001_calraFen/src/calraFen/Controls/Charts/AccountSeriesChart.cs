@@ -5,7 +5,7 @@ using System.Drawing;
 using System.Linq;
 using ZedGraph;
 using calraFen;
-using calraFen.Data;
+using static calraFen.Data;
 
 internal sealed class AccountSeriesChart : ReportChartBase
 {

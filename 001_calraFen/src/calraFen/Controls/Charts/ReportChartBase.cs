@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using ZedGraph;
-using calraFen.Data;
+using static calraFen.Data;
 using calraFen;
 
 internal abstract class ReportChartBase : ChartBase

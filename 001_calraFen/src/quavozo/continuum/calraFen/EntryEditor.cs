@@ -548,7 +548,7 @@ public sealed class EntryEditor : UserControl
 			tagsRow.TagName = current3;
 			AppData.Database.GetReportsTable().AddTagsRow(tagsRow);
 		}
-		AppData.ApplyRules(entriesRow, RuleScope.Edit);
+		AppData.ApplyRules(entriesRow, RuleScope.AfterEdit);
 		if (!this.dgvColumnImageLeft.Equals(Guid.Empty))
 		{
 			if (entriesRow.Type == StringResolver.DecodeString(678247473))
@@ -1310,8 +1310,8 @@ public sealed class EntryEditor : UserControl
 		{
 			if (this.categoryCombo.SelectedItem != null && AppData.Settings.ChangeByCategory)
 			{
-				this.rbCredit.Checked = ((bralevoComboBoxItem)this.categoryCombo.SelectedItem).Type == bralevoComboBoxItem.ItemStatus.Income;
-				this.rbDebit.Checked = !(((bralevoComboBoxItem)this.categoryCombo.SelectedItem).Type == bralevoComboBoxItem.ItemStatus.Income);
+				this.rbCredit.Checked = ((bralevoComboBoxItem)this.categoryCombo.SelectedItem).Type == bralevoComboBoxItem.ItemStatus.Einnahme;
+				this.rbDebit.Checked = !(((bralevoComboBoxItem)this.categoryCombo.SelectedItem).Type == bralevoComboBoxItem.ItemStatus.Einnahme);
 			}
 		});
 		this.categoryCombo.PreviewKeyDown += new PreviewKeyDownEventHandler(this.OnInputPreviewKeyDown);

@@ -9,17 +9,17 @@ public sealed class TagFilterAction : ActionBase {
     }
 
     public TagFilterAction(object value) {
-        this.tagColumn = ResourceStrings2.LocalizedText239();
-        this.tagCaption = ResourceStrings2.LocalizedText001();
-        this.tagValue = value;
+        this.emptyText = ResourceStrings2.LocalizedText239();
+        this.displayFormat = ResourceStrings2.LocalizedText001();
+        this.value = value;
     }
 
     public override void ApplyToEntry(object target) {
         Data.EntriesRow erow = target as Data.EntriesRow;
-        if (erow != null && IsString() && ! string.IsNullOrEmpty (tagValue.ToString ()) && ! erow.Tags ().Contains (tagValue.ToString ())) {
+        if (erow != null && IsString() && ! string.IsNullOrEmpty (value.ToString ()) && ! erow.Tags ().Contains (value.ToString ())) {
             Data.TagsRow tagsRow = AppData.Database.GetReportsTable().NewTagsRow ();
             tagsRow.EntryID = erow.ID;
-            tagsRow.TagName = tagValue.ToString ();
+            tagsRow.TagName = value.ToString ();
             AppData.Database.GetReportsTable().AddTagsRow(tagsRow);
         }
     }
@@ -28,8 +28,8 @@ public sealed class TagFilterAction : ActionBase {
         Form ownerForm = (Form)owner;
         //Open Editor Dialog
         EditTagDialog dialog =  new EditTagDialog();
-        if (dialog.ShowDialog (ownerForm, IsString() ? tagValue.ToString() : String.Empty) == DialogResult.OK) {
-            tagValue = dialog.Value;
+        if (dialog.ShowDialog (ownerForm, IsString() ? value.ToString() : String.Empty) == DialogResult.OK) {
+            value = dialog.Value;
             return true;
         }
         return false;
@@ -37,12 +37,12 @@ public sealed class TagFilterAction : ActionBase {
 
     public override string GetDisplayText() {
         if (IsString()) {
-            return tagValue.ToString ();
+            return value.ToString ();
         }
         return base.GetDisplayText();
     }
 
     public override object Clone() {
-        return new TagFilterAction (this.tagValue);
+        return new TagFilterAction (this.value);
     }
 }
