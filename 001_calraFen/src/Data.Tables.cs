@@ -373,10 +373,10 @@ namespace calraFen
 			public DataColumn GetSorterColumn() { return Columns["Sorter"]; }
 			public DataColumn dkk() { return Columns["Sorter"]; }
 			public DataColumn GetColorColumn() { return Columns["Color"]; }
-			public DataColumn GetMarkedColumn() { return Columns["Color"]; }
+			public DataColumn GetMarkedColumn() { return Columns["Favorit"]; }
 			public DataColumn dkp() { return Columns["Color"]; }
 			public DataColumn GetFavoritColumn() { return Columns["Favorit"]; }
-			public DataColumn GetTaggedColumn() { return Columns["Favorit"]; }
+			public DataColumn GetTaggedColumn() { return Columns["Color"]; }
 			public DataColumn FavoritColumn { get { return Columns["Favorit"]; } }
 			public DataColumn GetObjectValueColumn() { return Columns["ObjectValue"]; }
 			public DataColumn dkd() { return Columns["ObjectValue"]; }
@@ -386,7 +386,7 @@ namespace calraFen
 			public DataColumn GetObjectCostColumn() { return Columns["ObjectCost"]; }
 			public DataColumn djy() { return Columns["ObjectCost"]; }
 			public DataColumn GetCalculatedColumn1() { return Columns["CategoryName"]; }
-			public DataColumn dkl() { return Columns["CategoryName"]; }
+			public DataColumn dkl() { return Columns["CategoryID"]; }
 			public DataColumn GetCalculatedColumn2() { return Columns["ObjectName"]; }
 			public DataColumn GetObjectNameColumn() { return Columns["ObjectName"]; }
 			public DataColumn dkv() { return Columns["ObjectName"]; }
@@ -442,6 +442,8 @@ namespace calraFen
 			public decimal ObjectValue { get { return Get<decimal>("ObjectValue"); } set { this["ObjectValue"] = value; } }
 			public decimal ObjectAmount { get { return Get<decimal>("ObjectAmount"); } set { this["ObjectAmount"] = value; } }
 			public decimal ObjectCost { get { return Get<decimal>("ObjectCost"); } set { this["ObjectCost"] = value; } }
+			public decimal Debit { get { return Get<decimal>("Debit"); } }
+			public decimal Credit { get { return Get<decimal>("Credit"); } }
 			public string CategoryName { get { return Text("CategoryName"); } }
 			public string ObjectName { get { return Text("ObjectName"); } }
 

@@ -26,7 +26,7 @@ public static class MessageDialogs
 	/// <summary>
 	/// Deutsche Texte der Gruppenzeilen statt der Ressourcennamen aus dem Designer
 	/// </summary>
-	public static void SetUpList(ListControl list)
+	public static void SetUpList(BinaryComponents.SuperList.ListControl list)
 	{
 		list.GroupSectionTextSingular = "1 Eintrag";
 		list.GroupSectionTextPlural = "{0} Einträge";
