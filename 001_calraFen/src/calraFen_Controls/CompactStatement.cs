@@ -163,7 +163,7 @@ public sealed class CollapsiblePanel2 : Panel
     {
         get
         {
-            return this.csx;
+            return this.csx ?? string.Empty;
         }
         set
         {

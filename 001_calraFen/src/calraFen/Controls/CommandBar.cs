@@ -20,7 +20,6 @@ public sealed class CommandBar : Control
 		foreach (LinkLabel link in new LinkLabel[] { cancelLink, saveLink })
 		{
 			link.AutoSize = true;
-			link.Dock = DockStyle.Right;
 			link.LinkBehavior = LinkBehavior.HoverUnderline;
 			link.LinkColor = Color.FromArgb(21, 66, 146);
 			link.BackColor = Color.Transparent;
@@ -28,6 +27,20 @@ public sealed class CommandBar : Control
 			Controls.Add(link);
 		}
 		SetEditMode(false);
+	}
+
+	// die sichtbaren Links rechtsbündig nebeneinander
+	protected override void OnLayout(LayoutEventArgs e)
+	{
+		base.OnLayout(e);
+		int right = Width;
+		foreach (LinkLabel link in new LinkLabel[] { cancelLink, saveLink })
+		{
+			if (!link.Visible)
+				continue;
+			link.Location = new Point(right - link.PreferredWidth, 0);
+			right = link.Left;
+		}
 	}
 
 	public void AddSaveClick(EventHandler handler)
@@ -48,6 +61,7 @@ public sealed class CommandBar : Control
 		saveLink.Text = edit ? "Speichern" : "Hinzufügen";
 		cancelLink.Text = "Abbrechen";
 		cancelLink.Visible = edit;
+		PerformLayout();
 		Invalidate();
 	}
 }

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using BinaryComponents.SuperList;
 using calraFen;
 
 /// <summary>
@@ -26,7 +25,7 @@ public static class MessageDialogs
 	/// <summary>
 	/// Deutsche Texte der Gruppenzeilen statt der Ressourcennamen aus dem Designer
 	/// </summary>
-	public static void SetUpList(ListControl list)
+	public static void SetUpList(BinaryComponents.SuperList.ListControl list)
 	{
 		list.GroupSectionTextSingular = "1 Eintrag";
 		list.GroupSectionTextPlural = "{0} Einträge";
