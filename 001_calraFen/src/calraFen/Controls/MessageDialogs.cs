@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using BinaryComponents.SuperList;
 using calraFen;
 
 /// <summary>
