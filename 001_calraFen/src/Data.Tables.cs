@@ -643,7 +643,7 @@ namespace calraFen
 				Add("Width", typeof(int), 100);
 				Add("Align", typeof(string), null);
 				Add("Format", typeof(string), null);
-				Add("DisplayOrder", typeof(int), 0);
+				Add("BounceIndex", typeof(int), 0);
 				Add("Visible", typeof(bool), true);
 				Add("Sortable", typeof(bool), true);
 				Add("Sort", typeof(string), null);
@@ -652,7 +652,7 @@ namespace calraFen
 
 			protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new ColumnsRow(builder); }
 
-			public DataColumn dtc() { return Columns["DisplayOrder"]; }
+			public DataColumn dtc() { return Columns["BounceIndex"]; }
 
 			public ColumnsRow FindByName(string name) { return Find(name); }
 			public ColumnsRow FindByColumn(string name) { return Find(name); }
@@ -670,7 +670,7 @@ namespace calraFen
 				row["Width"] = width;
 				row["Align"] = align;
 				row["Format"] = format;
-				row["DisplayOrder"] = displayOrder;
+				row["BounceIndex"] = displayOrder;
 				row["Visible"] = visible;
 				row["Sortable"] = sortable;
 				row["Sort"] = sort;
@@ -688,7 +688,7 @@ namespace calraFen
 			public int Width { get { return Get<int>("Width"); } set { this["Width"] = value; } }
 			public string Align { get { return IsNull("Align") ? string.Empty : Get<string>("Align"); } set { this["Align"] = value; } }
 			public string Format { get { return IsNull("Format") ? string.Empty : Get<string>("Format"); } set { this["Format"] = value; } }
-			public int DisplayOrder { get { return Get<int>("DisplayOrder"); } set { this["DisplayOrder"] = value; } }
+			public int DisplayOrder { get { return Get<int>("BounceIndex"); } set { this["BounceIndex"] = value; } }
 			public bool Visible { get { return Get<bool>("Visible"); } set { this["Visible"] = value; } }
 		}
 
