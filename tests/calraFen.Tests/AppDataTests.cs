@@ -17,8 +17,11 @@ namespace calraFen.Tests
 	/// <summary>
 	/// The data layer as the program drives it: AppData on a temporary data folder
 	/// </summary>
-	public class AppDataTests
+	public class AppDataTests : IDisposable
 	{
+		/// <summary>Temporary folder of the running test (the application data folder)</summary>
+		private static string root;
+
 		/// <summary>Titles of the windows that opened during a test (each is answered with Cancel)</summary>
 		private static readonly List<string> Windows = new List<string>();
 
@@ -47,7 +50,7 @@ namespace calraFen.Tests
 		{
 			Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
 			Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
-			string root = Path.Combine(Path.GetTempPath(), "calraFen-test-" + Guid.NewGuid().ToString("N"));
+			root = Path.Combine(Path.GetTempPath(), "calraFen-test-" + Guid.NewGuid().ToString("N"));
 			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
 			AppData.Database.Clear();
 			AppData.Keys.Clear();
@@ -121,10 +124,17 @@ namespace calraFen.Tests
 			return table.Rows.Cast<DataRow>().Select(r => string.Join("|", columns.Select(c => c.ColumnName + "=" + Convert.ToString(r[c], CultureInfo.InvariantCulture)))).OrderBy(s => s).ToList();
 		}
 
+		public void Dispose()
+		{
+			if (root != null && Directory.Exists(root))
+				Directory.Delete(root, true);
+			root = null;
+		}
+
 		[Fact]
 		public void FirstStart_CreatesFolderSettingsAndDefaultCategories()
 		{
-			string root = Path.Combine(Path.GetTempPath(), "calraFen-test-" + Guid.NewGuid().ToString("N"));
+			root = Path.Combine(Path.GetTempPath(), "calraFen-test-" + Guid.NewGuid().ToString("N"));
 			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calraFen.Tests.exe") + "\" \"" + root + "\"");
 			start.UseShellExecute = false;
 			using (Process process = Process.Start(start))
