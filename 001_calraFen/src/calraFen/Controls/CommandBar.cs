@@ -23,7 +23,6 @@ public sealed class CommandBar : Control
 			link.LinkBehavior = LinkBehavior.HoverUnderline;
 			link.LinkColor = Color.FromArgb(21, 66, 146);
 			link.BackColor = Color.Transparent;
-			link.Padding = new Padding(6, 3, 0, 0);
 			Controls.Add(link);
 		}
 		SetEditMode(false);
@@ -38,8 +37,8 @@ public sealed class CommandBar : Control
 		{
 			if (!link.Visible)
 				continue;
-			link.Location = new Point(right - link.PreferredWidth, 0);
-			right = link.Left;
+			link.Location = new Point(right - link.Width, 3);
+			right = link.Left - 6;
 		}
 	}
 

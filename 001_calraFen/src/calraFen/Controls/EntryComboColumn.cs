@@ -1,13 +1,69 @@
+using System;
 using System.Windows.Forms;
+using calraFen;
 
 /// <summary>
-/// Kategoriespalte der Teilbuchungen: Zellen mit der Kategorienauswahl
+/// Kategoriespalte der Teilbuchungen: Zellen mit der Kategorienauswahl; zeigt zur Kategorie-ID den Namen
+/// und liest aus dem gewählten Namen die ID zurück
 /// </summary>
 public sealed class EntryComboColumn : DataGridViewComboBoxColumn
 {
+	private DataGridView grid;
+
 	public EntryComboColumn()
 	{
 		CellTemplate = new calraFen.CategoryComboCell();
+	}
+
+	protected override void OnDataGridViewChanged()
+	{
+		base.OnDataGridViewChanged();
+		if (grid != null)
+		{
+			grid.CellFormatting -= OnCellFormatting;
+			grid.CellParsing -= OnCellParsing;
+		}
+		grid = DataGridView;
+		if (grid != null)
+		{
+			grid.CellFormatting += OnCellFormatting;
+			grid.CellParsing += OnCellParsing;
+		}
+	}
+
+	private void OnCellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
+	{
+		if (e.ColumnIndex != Index || !(e.Value is Guid))
+			return;
+		foreach (bralevoComboBoxItem item in Items)
+		{
+			if (item.ID == (Guid)e.Value)
+			{
+				e.Value = item.Name;
+				e.FormattingApplied = true;
+				return;
+			}
+		}
+	}
+
+	private void OnCellParsing(object sender, DataGridViewCellParsingEventArgs e)
+	{
+		if (e.ColumnIndex != Index || !(e.Value is string))
+			return;
+		foreach (bralevoComboBoxItem item in Items)
+		{
+			if (item.Name == (string)e.Value)
+			{
+				e.Value = item.ID;
+				e.ParsingApplied = true;
+				return;
+			}
+		}
+		if (((string)e.Value).Length == 0)
+		{
+			e.Value = null;
+			e.ParsingApplied = true;
+		}
 	}
 }
 
