@@ -593,7 +593,8 @@ static class AppData
         if (!DirtyAccounts.Contains(account.ID) && !force)
             return;
 
-        if (account.IsFilenameNull()) account.Filename = Path.Combine(GetDataFolder(), account.ID + ".mn3"); string fileName = account.Filename + StringResolver.DecodeString(678237881);
+        if (account.IsFilenameNull()) account.Filename = Path.Combine(GetDataFolder(), account.ID + ".mn3");
+        string fileName = account.Filename + StringResolver.DecodeString(678237881);
 
         try
         {
@@ -1906,7 +1907,8 @@ static class AppData
     /// </summary>
     internal static void RaiseAccountChanged(bool value)
     {
-        if (accountChanged != null) accountChanged(null, new CacheLoadedEventArgs(value));
+        if (accountChanged != null)
+            accountChanged(null, new CacheLoadedEventArgs(value));
     }
 
     /// <summary>
