@@ -50,18 +50,21 @@ public sealed class LinkListViewItem : ListViewItem
 		LinkArea area = link.LinkArea;
 		int start = Math.Max(0, Math.Min(area.Start, text.Length));
 		int length = Math.Max(0, Math.Min(area.Length, text.Length - start));
-		TextFormatFlags flags = TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter;
 		Color textColor = Selected ? SystemColors.HighlightText : SystemColors.WindowText;
-		int x = TextLeft(list);
+		StringFormat format = (StringFormat)StringFormat.GenericTypographic.Clone();
+		format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.NoWrap;
+		format.LineAlignment = StringAlignment.Center;
+		float x = TextLeft(list);
 		string[] parts = { text.Substring(0, start), text.Substring(start, length), text.Substring(start + length) };
 		for (int i = 0; i < parts.Length; i++)
 		{
 			if (parts[i].Length == 0)
 				continue;
 			using (Font font = i == 1 ? new Font(list.Font, FontStyle.Underline) : (Font)list.Font.Clone())
+			using (Brush brush = new SolidBrush(i == 1 && !Selected ? link.LinkColor : textColor))
 			{
-				TextRenderer.DrawText(e.Graphics, parts[i], font, new Rectangle(x, bounds.Y, bounds.Right - x, bounds.Height), i == 1 && !Selected ? link.LinkColor : textColor, flags);
-				x += TextRenderer.MeasureText(parts[i], font, Size.Empty, flags).Width;
+				e.Graphics.DrawString(parts[i], font, brush, new RectangleF(x, bounds.Y, bounds.Right - x, bounds.Height), format);
+				x += e.Graphics.MeasureString(parts[i], font, PointF.Empty, format).Width;
 			}
 		}
 		if (Focused)
