@@ -36,7 +36,8 @@ namespace BinaryComponents.SuperList
         public readonly SelectedItemsCollection SelectedItems;
         public readonly ListSection ListSection;
 
-        internal readonly List<object> Rows = new List<object>();
+        private readonly List<object> rows = new List<object>();
+        private bool rowsChanged;
         internal readonly HashSet<object> SelectedObjects = new HashSet<object>();
         private readonly VScrollBar scrollBar = new VScrollBar();
         private BorderStyle borderStyle = BorderStyle.None;
@@ -51,7 +52,7 @@ namespace BinaryComponents.SuperList
             scrollBar.Dock = DockStyle.Right;
             scrollBar.ValueChanged += (s, e) => Invalidate();
             Controls.Add(scrollBar);
-            Items.DataChanged += (s, e) => RefreshRows();
+            Items.DataChanged += (s, e) => { rowsChanged = true; Invalidate(); };
             Items.Synchronise += (s, e) => RefreshRows();
             Columns.DataChanged += (s, e) => Invalidate();
             Columns.VisibleItems.DataChanged += (s, e) => Invalidate();
@@ -79,28 +80,39 @@ namespace BinaryComponents.SuperList
             get { return Math.Max(1, (ClientSize.Height - HeaderHeight) / RowHeight); }
         }
 
-        // The rows are the items, in the order of the sorting column
+        /// <summary>The items in the order of the sorting column (sorted again after the items changed).</summary>
+        internal List<object> Rows
+        {
+            get {
+                if (rowsChanged) {
+                    RefreshRows();
+                }
+                return rows;
+            }
+        }
+
         private void RefreshRows()
         {
-            Rows.Clear();
-            Rows.AddRange(Items);
+            rowsChanged = false;
+            rows.Clear();
+            rows.AddRange(Items);
             Column sort = Columns.SortColumn;
             if (sort != null && sort.ColumnItemAccessor != null) {
                 List<KeyValuePair<int, object>> keyed = new List<KeyValuePair<int, object>>();
-                for (int i = 0; i < Rows.Count; i++) {
-                    keyed.Add(new KeyValuePair<int, object>(i, Rows[i]));
+                for (int i = 0; i < rows.Count; i++) {
+                    keyed.Add(new KeyValuePair<int, object>(i, rows[i]));
                 }
                 int sign = sort.SortOrder == SortOrder.Descending ? -1 : 1;
                 keyed.Sort((a, b) => {
                     int c = ValueComparer.Compare(sort.ColumnItemAccessor(a.Value), sort.ColumnItemAccessor(b.Value));
                     return c != 0 ? sign * c : a.Key.CompareTo(b.Key);
                 });
-                Rows.Clear();
+                rows.Clear();
                 foreach (KeyValuePair<int, object> pair in keyed) {
-                    Rows.Add(pair.Value);
+                    rows.Add(pair.Value);
                 }
             }
-            SelectedObjects.IntersectWith(Rows);
+            SelectedObjects.IntersectWith(rows);
             UpdateScrollBar();
             Invalidate();
         }
