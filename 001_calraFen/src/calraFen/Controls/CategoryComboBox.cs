@@ -39,7 +39,7 @@ public sealed class CategoryComboBox : ComboBox
 		foreach (Data.CategoriesRow row in rows)
 		{
 			bool isChild = parent == null ? (row.IsParentIDNull() || rows.Find(p => p.ID == row.ParentID) == null) : (!row.IsParentIDNull() && row.ParentID == parent.ID);
-			if (!isChild || depth > rows.Count)
+			if (!isChild)
 				continue;
 			items.Add(new bralevoComboBoxItem(row.Income ? bralevoComboBoxItem.ItemStatus.Einnahme : bralevoComboBoxItem.ItemStatus.Ausgabe, row.ID, row.Name, depth > 0));
 			if (!mainOnly)
