@@ -81,12 +81,12 @@ namespace Galvira.FinTS
 
     protected override byte[] OnSelectCard(CardExpress aCard)
     {
-      CardCommandAPDU aCmdAPDU1 = new((byte) 0, (byte) 176, (byte) 144, (byte) 0, 0);
+      CardCommandAPDU aCmdAPDU1 = new CardCommandAPDU((byte) 0, (byte) 176, (byte) 144, (byte) 0, 0);
       CardResponseAPDU cardResponseApdu1 = ((CardPcScTerminalBase) aCard).SendCommand(aCmdAPDU1);
       if (cardResponseApdu1.IsError)
         return (byte[]) null;
       byte[] data3 = cardResponseApdu1.GetData();
-      CardCommandAPDU aCmdAPDU2 = new((byte) 0, (byte) 176, (byte) 145, (byte) 1, 16);
+      CardCommandAPDU aCmdAPDU2 = new CardCommandAPDU((byte) 0, (byte) 176, (byte) 145, (byte) 1, 16);
       CardResponseAPDU cardResponseApdu2 = ((CardPcScTerminalBase) aCard).SendCommand(aCmdAPDU2);
       if (cardResponseApdu2.IsError)
         return (byte[]) null;
@@ -119,7 +119,7 @@ namespace Galvira.FinTS
     protected override void OnVerifyPinOK()
     {
       byte[] vbCmdData = new byte[1]{ (byte) 1 };
-      CardCommandAPDU aCmdAPDU = new((byte) 128, (byte) 240, (byte) 156, (byte) 0, vbCmdData, 0);
+      CardCommandAPDU aCmdAPDU = new CardCommandAPDU((byte) 128, (byte) 240, (byte) 156, (byte) 0, vbCmdData, 0);
       CardResponseAPDU cardResponseApdu1 = SendCommand(aCmdAPDU);
       m_aUserAuthenticationKey = _CreateKey(cardResponseApdu1.GetData());
       m_aUserAuthenticationKey.KeyType = FinSecureKeyType.UserAuthenticationKey;
@@ -307,9 +307,9 @@ namespace Galvira.FinTS
       byte[] vbHash)
     {
       _SelectKID((byte) 1, (byte) 182);
-      CardCommandAPDU aCmdAPDU1 = new((byte) 0, (byte) 42, (byte) 144, (byte) 129, vbHash);
+      CardCommandAPDU aCmdAPDU1 = new CardCommandAPDU((byte) 0, (byte) 42, (byte) 144, (byte) 129, vbHash);
       SendCommand(aCmdAPDU1);
-      CardCommandAPDU aCmd = new((byte) 0, (byte) 42, (byte) 158, (byte) 154, 0);
+      CardCommandAPDU aCmd = new CardCommandAPDU((byte) 0, (byte) 42, (byte) 158, (byte) 154, 0);
       CardResponseAPDU cardResponseApdu = SendCommand(aCmd);
       ++aKey.SignatureID;
       _WriteSeq((int) aKey.SignatureID);
@@ -323,7 +323,7 @@ namespace Galvira.FinTS
       byte[] vbCrypt)
     {
       _SelectKID((byte) 6, (byte) 184);
-      CardCommandAPDU aCmdAPDU = new((byte) 0, (byte) 42, (byte) 128, (byte) 134, 0);
+      CardCommandAPDU aCmdAPDU = new CardCommandAPDU((byte) 0, (byte) 42, (byte) 128, (byte) 134, 0);
       CardCommandAPDU cardCommandApdu = aCmdAPDU;
       byte[] vbData = new byte[1];
       cardCommandApdu.AppendData(vbData);
@@ -334,7 +334,7 @@ namespace Galvira.FinTS
 
     private CardPinControl _GetPinControl()
     {
-      CardCommandAPDU base_cmd = new((byte) 0, (byte) 32, (byte) 0, (byte) 16, new byte[8]
+      CardCommandAPDU base_cmd = new CardCommandAPDU((byte) 0, (byte) 32, (byte) 0, (byte) 16, new byte[8]
       {
         (byte) 32,
         byte.MaxValue,
@@ -606,7 +606,7 @@ namespace Galvira.FinTS
       };
       vbData[2] = nKID;
       vbData[5] = nKID;
-      CardCommandAPDU aCmdAPDU = new((byte) 0, (byte) 34, (byte) 65, nP2, vbData);
+      CardCommandAPDU aCmdAPDU = new CardCommandAPDU((byte) 0, (byte) 34, (byte) 65, nP2, vbData);
       SendCommand(aCmdAPDU);
     }
 

@@ -144,7 +144,7 @@ namespace Galvira.FinTS.Admin
 			SCardResourceManager aResMgr = new SCardResourceManager();
 			try
 			{
-				if (!aResMgr.EstablishContext(SCardContextScope.SCARD_SCOPE_USER))
+				if (!aResMgr.EstablishContext(SCardContextScope.User))
 				{
 					aResMgr.Dispose();
 					aResMgr = null;
