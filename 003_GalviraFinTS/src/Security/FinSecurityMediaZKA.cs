@@ -54,6 +54,8 @@ namespace Galvira.FinTS
 
 		protected override byte[] OnSelectCard(CardExpress aCard)
 		{
+			// the card may still be in an application since the last connection (no reset on eject)
+			aCard.SelectRoot();
 			ZkaSigApi aZka = new ZkaSigApi();
 			if (!aZka.ZkaInitSignatureApplication(aCard))
 			{
@@ -167,6 +169,10 @@ namespace Galvira.FinTS
 		/// </summary>
 		protected override byte[] OnSignHash(FinContact aContact, FinSecureKey aKey, FinOperationMode nOpMode, FinHash nHash, byte[] vbHash)
 		{
+			if (nOpMode != FinOperationMode.PKCS1)
+			{
+				throw new NotSupportedException();
+			}
 			ZkaAlgRef nAlgRef;
 			switch (nHash)
 			{
