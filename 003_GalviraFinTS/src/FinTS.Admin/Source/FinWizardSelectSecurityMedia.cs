@@ -201,7 +201,7 @@ namespace Galvira.FinTS.Admin
 
 		// Activate creation of new (not-yet-inserted) contact
 		aWiz.Contact = new FinContact();
-		aWiz.NavigateTo(WizardNewContactPanel.SelectContact, true);
+		aWiz.NavigateTo((int)FinWizardState.SelectBankCode, true);
 		}
 		
 		/// <summary>
@@ -221,7 +221,7 @@ namespace Galvira.FinTS.Admin
 			aWiz = (FinWizardNewContactForm) Parent;
 
 		// Navigate to key file selection
-		aWiz.NavigateTo(WizardNewContactPanel.SelectKeyFile, true);
+		aWiz.NavigateTo((int)FinWizardState.SelectKeyFile, true);
 		}
 
 		/// <summary>
@@ -241,7 +241,7 @@ namespace Galvira.FinTS.Admin
 			aWiz = (FinWizardNewContactForm) Parent;
 
 		// Navigate to smart card selection
-		aWiz.NavigateTo(WizardNewContactPanel.SelectSmartCard, true);
+		aWiz.NavigateTo((int)FinWizardState.SelectSmartCard, true);
 		}
 
 		/// <summary>
@@ -261,7 +261,7 @@ namespace Galvira.FinTS.Admin
 			aWiz = (FinWizardNewContactForm) Parent;
 
 		// Navigate to Certgate card selection
-		aWiz.NavigateTo(WizardNewContactPanel.SelectCertgate, true);
+		aWiz.NavigateTo((int)FinWizardState.SelectCertgate, true);
 		}
 	}
 }

@@ -360,7 +360,7 @@ namespace Galvira.FinTS.Admin
       m_aOKButton.Font = FinUI.FormFont;
       m_aOKButton.ForeColor = FinUI.ControlForeColor;
       m_aOKButton.FlatStyle = FlatStyle.System;
-      m_aOKButton.DialogResult = DialogResult.OK;
+      m_aOKButton.DialogResult = DialogResult.None;
       m_aOKButton.Text = "OK";
       m_aOKButton.Bounds = new Rectangle( 200, 16, 88, 24 );
       m_aOKButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
