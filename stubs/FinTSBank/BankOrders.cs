@@ -1,0 +1,347 @@
+// Stands in for a FinTS bank server: the bank parameters (BPD), user parameters (UPD), customer system IDs,
+// and the orders it carries out on its data: balance (HKSAL) and statements (HKKAZ, MT940 with scrolling).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
+using System.Xml;
+
+namespace FinTSBank
+{
+	internal sealed partial class BankHost
+	{
+		/// <summary>
+		/// The order types the bank carries out: order type, parameter segment, version, TAN required,
+		/// parameters (DEG 5 of the parameter segment, FinTS 3.0).
+		/// </summary>
+		private static readonly object[][] s_vOrderTypes =
+		{
+			new object[] { "HKSAL", "HISALS", 6, "N", null },
+			new object[] { "HKKAZ", "HIKAZS", 6, "N", new[] { "90", "J", "N" } },
+			new object[] { "HKTAN", "HITANS", 4, "N", null },
+		};
+
+		/// <summary>Version of the bank parameters (changes when the order table changes).</summary>
+		private const int BpdVersion = 3;
+
+		private void _Dispatch(BankRequest aReq, BankSegment aOrder)
+		{
+			int nRef = aOrder.SegNo;
+			switch (aOrder.Type)
+			{
+			case "HKIDN":
+				aReq.Status(nRef, 20, "Information fehlerfrei entgegengenommen.");
+				return;
+			case "HKVVB":
+				_AnswerHKVVB(aReq, aOrder);
+				return;
+			case "HKSYN":
+				_AnswerHKSYN(aReq, aOrder);
+				return;
+			case "HKEND":
+				m_vDialogs.Remove(aReq.Dialog.ID);
+				aReq.Status(nRef, 100, "Dialog beendet.");
+				return;
+			}
+
+			object[] vType = Array.Find(s_vOrderTypes, v => (string)v[0] == aOrder.Type);
+			if (aReq.Customer == null || vType == null)
+			{
+				aReq.Status(nRef, 9010, "Geschäftsvorfall nicht zugelassen.");
+				return;
+			}
+			if (aReq.Customer.GetAttribute("abortOn") == aOrder.Type)
+			{
+				aReq.Status(nRef, 9800, "Dialog abgebrochen: Wartungsarbeiten.");
+				aReq.Status(0, 9800, "Dialog abgebrochen.");
+				return;
+			}
+			_Execute(aReq, aOrder, nRef);
+		}
+
+		/// <summary>
+		/// Carries out one order; its answers refer to nRef (the order, or the HKTAN that released it).
+		/// </summary>
+		private void _Execute(BankRequest aReq, BankSegment aOrder, int nRef)
+		{
+			switch (aOrder.Type)
+			{
+			case "HKSAL":
+				_AnswerHKSAL(aReq, aOrder, nRef);
+				break;
+			case "HKKAZ":
+				_AnswerHKKAZ(aReq, aOrder, nRef);
+				break;
+			default:
+				aReq.Status(nRef, 9010, "Geschäftsvorfall nicht zugelassen.");
+				break;
+			}
+		}
+
+		private void _AnswerHKVVB(BankRequest aReq, BankSegment aHKVVB)
+		{
+			int nRef = aHKVVB.SegNo;
+			if (aHKVVB.Version != 2 && aHKVVB.Version != 3)
+			{
+				aReq.Status(nRef, 9120, "Segmentversion nicht unterstützt.", "1,3");
+				return;
+			}
+			aReq.Status(nRef, 20, "Dialoginitialisierung erfolgreich.");
+			XmlElement aCust = aReq.Customer ?? aReq.Dialog.Customer;
+			if (aCust != null)
+				aReq.Status(nRef, 3920, "Zugelassene Zwei-Schritt-Verfahren für den Benutzer.", null,
+					BankData.Get(aCust, "tanProc", "999"));
+
+			if (aHKVVB.GetInt(2, 1) != BpdVersion)
+			{
+				string sBankCode = m_aData.BankCode;
+				aReq.Data.Add(new BankSegment("HIBPA", 3, nRef).Add(BpdVersion.ToString()).Add("280", sBankCode)
+					.Add(BankData.Get(m_aData.Bank, "name", "FinTS Stand-in Bank")).Add("0").Add("1").Add("300").Add("0"));
+				aReq.Data.Add(new BankSegment("HISHV", 3, nRef).Add("N").Add("PIN", "1"));
+
+				List<object> vPins = new List<object> { "5", "20", "6", "Benutzerkennung", "Kunden-ID" };
+				foreach (object[] vType in s_vOrderTypes)
+				{
+					vPins.Add(vType[0]);
+					vPins.Add(vType[3]);
+				}
+				aReq.Data.Add(new BankSegment("HIPINS", 1, nRef).Add("1").Add("1").Add("0").Add(vPins.ToArray()));
+
+				foreach (object[] vType in s_vOrderTypes)
+				{
+					BankSegment aParam = new BankSegment((string)vType[1], (int)vType[2], nRef).Add("1").Add("1").Add("0");
+					object[] vParams = (string)vType[0] == "HKTAN" ? _TanParameters() : (object[])vType[4];
+					if (vParams != null)
+						aParam.Add(vParams);
+					aReq.Data.Add(aParam);
+				}
+			}
+
+			if (aCust != null && aHKVVB.GetInt(3, 1) != BankData.GetInt(aCust, "upd", 1))
+			{
+				string sUser = aCust.GetAttribute("id");
+				aReq.Data.Add(new BankSegment("HIUPA", 4, nRef).Add(sUser).Add(BankData.GetInt(aCust, "upd", 1).ToString())
+					.Add("0").Add(BankData.Get(aCust, "name", sUser)));
+				foreach (XmlElement aAcct in m_aData.Accounts(aCust))
+				{
+					BankSegment aHIUPD = new BankSegment("HIUPD", 6, nRef)
+						.Add(aAcct.GetAttribute("number"), null, "280", m_aData.BankCode)
+						.Add(aAcct.GetAttribute("iban")).Add(sUser).Add(BankData.Get(aAcct, "type", "1"))
+						.Add(BankData.Get(aAcct, "currency", "EUR")).Add(BankData.Get(aAcct, "holder", BankData.Get(aCust, "name", sUser)))
+						.Add().Add(BankData.Get(aAcct, "name", "Girokonto")).Add();
+					foreach (object[] vType in s_vOrderTypes)
+						if ((string)vType[0] != "HKTAN")
+							aHIUPD.Add(vType[0], "1");
+					aReq.Data.Add(aHIUPD);
+				}
+			}
+		}
+
+		private object[] _TanParameters()
+		{
+			// one-step allowed, one TAN order at a time, no order hash; then the two-step procedure 942
+			return new object[]
+			{
+				"J", "N", "0",
+				"942", "2", "smsTAN", null, null, "SMS-TAN (Stand-in)", "6", "1", "TAN-Nummer", "99", "1", "N",
+				"1", "0", "N", "N", "N", "N", "N", "0", "0", "0",
+			};
+		}
+
+		private void _AnswerHKSYN(BankRequest aReq, BankSegment aHKSYN)
+		{
+			int nRef = aHKSYN.SegNo;
+			XmlElement aCust = aReq.Dialog.Customer;
+			if (aCust == null)
+			{
+				aReq.Status(nRef, 9010, "Synchronisierung nur mit Signatur.");
+				return;
+			}
+			BankSegment aHISYN = new BankSegment("HISYN", aHKSYN.Version, nRef);
+			switch (aHKSYN.GetInt(2, 1))
+			{
+			case 0:  // new customer system ID
+				string sSysID = "SYS" + m_aData.NextNumber("nextSystem", 1).ToString("000000") + m_aRandom.Next(100000, 999999);
+				m_aData.Add(aCust, "system", "id", sSysID, "issued", DateTime.Now.ToString("yyyy-MM-dd"));
+				m_aData.Save();
+				aHISYN.Add(sSysID);
+				break;
+			case 1:  // last message number
+				aHISYN.Add().Add((aReq.Dialog.NextMsgNo - 1).ToString());
+				break;
+			default:  // signature ID
+				aHISYN.Add().Add().Add(BankData.Get(aCust, "signatureId", "1"));
+				break;
+			}
+			aReq.Data.Add(aHISYN);
+			aReq.Status(nRef, 20, "Auftrag ausgeführt.");
+		}
+
+		private XmlElement _OrderAccount(BankRequest aReq, BankSegment aOrder, int nRef)
+		{
+			XmlElement aAcct = m_aData.FindAccount(aReq.Customer, aOrder.Get(2, 1));
+			if (aAcct == null)
+				aReq.Status(nRef, 9210, "Konto unbekannt oder nicht freigegeben.", "2");
+			return aAcct;
+		}
+
+		private void _AnswerHKSAL(BankRequest aReq, BankSegment aHKSAL, int nRef)
+		{
+			List<XmlElement> vAccts;
+			if (aHKSAL.Get(3, 1) == "J")
+				vAccts = m_aData.Accounts(aReq.Customer);
+			else
+			{
+				XmlElement aAcct = _OrderAccount(aReq, aHKSAL, nRef);
+				if (aAcct == null)
+					return;
+				vAccts = new List<XmlElement> { aAcct };
+			}
+
+			DateTime tNow = DateTime.Now;
+			foreach (XmlElement aAcct in vAccts)
+			{
+				string sCcy = BankData.Get(aAcct, "currency", "EUR");
+				decimal nBalance = m_aData.Balance(aAcct, tNow);
+				decimal nLimit = BankData.GetAmount(aAcct, "limit");
+				BankSegment aHISAL = new BankSegment("HISAL", Math.Max(5, aHKSAL.Version), nRef)
+					.Add(aAcct.GetAttribute("number"), null, "280", m_aData.BankCode)
+					.Add(BankData.Get(aAcct, "name", "Girokonto")).Add(sCcy)
+					.Add(nBalance < 0 ? "D" : "C", BankSegment.FormatAmount(nBalance), sCcy, tNow.ToString("yyyyMMdd"))
+					.Add();
+				aHISAL.Add(nLimit > 0 ? new object[] { BankSegment.FormatAmount(nLimit), sCcy } : new object[0]);
+				aHISAL.Add(BankSegment.FormatAmount(Math.Max(0, nBalance + nLimit)), sCcy).Add().Add();
+				if (aHISAL.Version >= 6)
+					aHISAL.Add().Add(tNow.ToString("yyyyMMdd"), tNow.ToString("HHmmss"));
+				else
+					aHISAL.Add(tNow.ToString("yyyyMMdd")).Add(tNow.ToString("HHmmss"));
+				aReq.Data.Add(aHISAL);
+			}
+			aReq.Status(nRef, 20, "Auftrag ausgeführt.");
+		}
+
+		private void _AnswerHKKAZ(BankRequest aReq, BankSegment aHKKAZ, int nRef)
+		{
+			XmlElement aAcct = _OrderAccount(aReq, aHKKAZ, nRef);
+			if (aAcct == null)
+				return;
+
+			DateTime tTo = aHKKAZ.GetDate(5, 1) ?? DateTime.Today;
+			DateTime tFrom = aHKKAZ.GetDate(4, 1) ?? DateTime.MinValue;
+			List<string> vRecords = _BuildMT940(aAcct, tFrom, tTo);
+			if (vRecords.Count == 0)
+			{
+				aReq.Status(nRef, 3010, "Keine Umsätze im Zeitraum vorhanden.");
+				return;
+			}
+
+			// continue where the scroll reference points; stop at the bank's size limit or the asked number of entries
+			int nStart = aHKKAZ.GetInt(7, 1);
+			if (nStart < 0 || nStart >= vRecords.Count)
+			{
+				aReq.Status(nRef, 9210, "Aufsetzpunkt ungültig.", "7");
+				return;
+			}
+			int nMaxBytes = BankData.GetInt(m_aData.Bank, "scroll", 100000);
+			int nMaxEntries = aHKKAZ.GetInt(6, 1);
+			StringBuilder sbChunk = new StringBuilder();
+			int nEntries = 0, nNext = nStart;
+			while (nNext < vRecords.Count)
+			{
+				int nRecordEntries = vRecords[nNext].Split(new[] { ":61:" }, StringSplitOptions.None).Length - 1;
+				if (nNext > nStart && (sbChunk.Length + vRecords[nNext].Length > nMaxBytes ||
+					(nMaxEntries > 0 && nEntries + nRecordEntries > nMaxEntries)))
+					break;
+				sbChunk.Append(vRecords[nNext++]);
+				nEntries += nRecordEntries;
+			}
+
+			aReq.Data.Add(new BankSegment("HIKAZ", aHKKAZ.Version, nRef).Add(BankSegment.Latin1.GetBytes(sbChunk.ToString())));
+			if (nNext < vRecords.Count)
+				aReq.Status(nRef, 3040, "Es liegen weitere Informationen vor.", null, nNext.ToString());
+			else
+				aReq.Status(nRef, 20, "Auftrag ausgeführt.");
+		}
+
+		/// <summary>
+		/// Builds the MT940 statements of an account, one record per booking day in the period.
+		/// </summary>
+		private List<string> _BuildMT940(XmlElement aAcct, DateTime tFrom, DateTime tTo)
+		{
+			List<string> vRecords = new List<string>();
+			string sCcy = BankData.Get(aAcct, "currency", "EUR");
+			List<XmlElement> vBookings = m_aData.Bookings(aAcct).FindAll(b =>
+				BankData.GetDate(b, "date") >= tFrom.Date && BankData.GetDate(b, "date") <= tTo.Date);
+			int i = 0;
+			while (i < vBookings.Count)
+			{
+				DateTime tDay = BankData.GetDate(vBookings[i], "date");
+				decimal nBalance = m_aData.Balance(aAcct, tDay.AddDays(-1));
+				StringBuilder sb = new StringBuilder();
+				sb.Append(":20:STARTUMS\r\n");
+				sb.Append(":25:" + m_aData.BankCode + "/" + aAcct.GetAttribute("number") + "\r\n");
+				sb.Append(":28C:" + tDay.DayOfYear.ToString("00000") + "/001\r\n");
+				sb.Append(":60F:" + _Mt940Balance(nBalance, tDay.AddDays(-1), sCcy) + "\r\n");
+				for (; i < vBookings.Count && BankData.GetDate(vBookings[i], "date") == tDay; i++)
+				{
+					XmlElement aBooking = vBookings[i];
+					decimal nAmount = BankData.GetAmount(aBooking, "amount");
+					DateTime tValuta = BankData.GetDate(aBooking, "valuta");
+					if (tValuta == DateTime.MinValue)
+						tValuta = tDay;
+					nBalance += nAmount;
+					sb.Append(":61:" + tValuta.ToString("yyMMdd") + tDay.ToString("MMdd") + (nAmount < 0 ? "D" : "C") +
+						_Mt940Amount(nAmount) + "NTRFNONREF\r\n");
+					sb.Append(_Mt940Details(aBooking, nAmount));
+				}
+				sb.Append(":62F:" + _Mt940Balance(nBalance, tDay, sCcy) + "\r\n");
+				sb.Append("-\r\n");
+				vRecords.Add(sb.ToString());
+			}
+			return vRecords;
+		}
+
+		private static string _Mt940Amount(decimal nAmount)
+		{
+			return Math.Abs(nAmount).ToString("0.00", CultureInfo.InvariantCulture).Replace('.', ',');
+		}
+
+		private static string _Mt940Balance(decimal nBalance, DateTime tDay, string sCcy)
+		{
+			return (nBalance < 0 ? "D" : "C") + tDay.ToString("yyMMdd") + sCcy + _Mt940Amount(nBalance);
+		}
+
+		private static string _Mt940Details(XmlElement aBooking, decimal nAmount)
+		{
+			// field 86 in the German structured form: ?00 text, ?10 prima nota, ?20.. purpose, ?30 bank, ?31 account, ?32/?33 name
+			StringBuilder sb = new StringBuilder(":86:");
+			sb.Append(BankData.Get(aBooking, "code", nAmount < 0 ? "020" : "051"));
+			sb.Append("?00" + _Mt940Text(BankData.Get(aBooking, "text", nAmount < 0 ? "UEBERWEISUNG" : "GUTSCHRIFT")));
+			sb.Append("?10" + _Mt940Text(BankData.Get(aBooking, "primaNota", "0")));
+			string sPurpose = _Mt940Text(aBooking.GetAttribute("purpose"));
+			for (int i = 0; i < 10 && i * 27 < sPurpose.Length; i++)
+				sb.Append("?2" + i + sPurpose.Substring(i * 27, Math.Min(27, sPurpose.Length - i * 27)));
+			if (aBooking.GetAttribute("bank").Length > 0)
+				sb.Append("?30" + _Mt940Text(aBooking.GetAttribute("bank")));
+			if (aBooking.GetAttribute("account").Length > 0)
+				sb.Append("?31" + _Mt940Text(aBooking.GetAttribute("account")));
+			string sName = _Mt940Text(aBooking.GetAttribute("name"));
+			if (sName.Length > 0)
+				sb.Append("?32" + sName.Substring(0, Math.Min(27, sName.Length)));
+			if (sName.Length > 27)
+				sb.Append("?33" + sName.Substring(27, Math.Min(27, sName.Length - 27)));
+
+			// lines of at most 65 characters
+			StringBuilder sbLines = new StringBuilder();
+			for (int i = 0; i < sb.Length; i += 65)
+				sbLines.Append(sb.ToString(i, Math.Min(65, sb.Length - i)) + "\r\n");
+			return sbLines.ToString();
+		}
+
+		private static string _Mt940Text(string s)
+		{
+			// the SWIFT character set has no '?' (field separator here), no '-' at a line start issue is avoided by prefixes
+			return s.Replace('?', '.').Replace("\r", "").Replace("\n", " ");
+		}
+	}
+}
