@@ -50,6 +50,8 @@ namespace FinTSBank
 		public List<BankSegment> Data = new List<BankSegment>();
 		/// <summary>Highest status code given.</summary>
 		public int MaxCode;
+		/// <summary>True when the bank ends the dialog (9800).</summary>
+		public bool Abort;
 
 		/// <summary>
 		/// Adds a status for an order (nRefSegNo &gt; 0) or the message (0).
@@ -71,6 +73,7 @@ namespace FinTSBank
 				OrderStatus[nRefSegNo].Add(vEntry);
 			}
 			MaxCode = Math.Max(MaxCode, nCode);
+			Abort |= nCode == 9800;
 		}
 	}
 
@@ -135,7 +138,7 @@ namespace FinTSBank
 					aReq.Status(0, 9010, "Verarbeitung nicht möglich.");
 					aReq.Status(0, 9800, "Dialog abgebrochen.");
 				}
-				if (aReq.MaxCode >= 9800 && m_vDialogs.ContainsKey(sDialogID))
+				if (aReq.Abort && m_vDialogs.ContainsKey(sDialogID))
 					m_vDialogs.Remove(sDialogID);
 				return _BuildReply(aReq, sDialogID, nMsgNo, aReq.FinTSVersion, fEncrypted);
 			}

@@ -19,6 +19,14 @@ namespace FinTSBank
 			new object[] { "HKSAL", "HISALS", 6, "N", null },
 			new object[] { "HKKAZ", "HIKAZS", 6, "N", new[] { "90", "J", "N" } },
 			new object[] { "HKTAN", "HITANS", 4, "N", null },
+			new object[] { "HKSPA", "HISPAS", 1, "N", new[] { "J", "J", "N", "urn:sepade:xsd:pain.001.001.02" } },
+			new object[] { "HKUEB", "HIUEBS", 5, "J", new[] { "14", "51", "53", "54", "67", "69" } },
+			new object[] { "HKCCS", "HICCSS", 1, "J", null },
+			new object[] { "HKDAE", "HIDAES", 5, "J", new[] { "14", "1", "360", "01020306", "0115", "01", "1234567", "52" } },
+			new object[] { "HKDAN", "HIDANS", 5, "J", new[] { "J", "1", "360", "J", "J", "J", "J", "J", "J", "J", "J", "J", "J",
+				"14", "01020306", "0115", "01", "1234567", "52" } },
+			new object[] { "HKDAL", "HIDALS", 4, "J", new[] { "1", "360", "J" } },
+			new object[] { "HKDAB", "HIDABS", 4, "N", new[] { "N" } },
 		};
 
 		/// <summary>Version of the bank parameters (changes when the order table changes).</summary>
@@ -38,6 +46,13 @@ namespace FinTSBank
 			case "HKSYN":
 				_AnswerHKSYN(aReq, aOrder);
 				return;
+			case "HKTAN":
+				if (aReq.Customer != null)
+				{
+					_AnswerHKTAN(aReq, aOrder);
+					return;
+				}
+				break;
 			case "HKEND":
 				m_vDialogs.Remove(aReq.Dialog.ID);
 				aReq.Status(nRef, 100, "Dialog beendet.");
@@ -56,6 +71,8 @@ namespace FinTSBank
 				aReq.Status(0, 9800, "Dialog abgebrochen.");
 				return;
 			}
+			if ((string)vType[3] == "J" && !_CheckTan(aReq, aOrder))
+				return;
 			_Execute(aReq, aOrder, nRef);
 		}
 
@@ -71,6 +88,21 @@ namespace FinTSBank
 				break;
 			case "HKKAZ":
 				_AnswerHKKAZ(aReq, aOrder, nRef);
+				break;
+			case "HKSPA":
+				_AnswerHKSPA(aReq, aOrder, nRef);
+				break;
+			case "HKUEB":
+				_AnswerHKUEB(aReq, aOrder, nRef);
+				break;
+			case "HKCCS":
+				_AnswerHKCCS(aReq, aOrder, nRef);
+				break;
+			case "HKDAE":
+			case "HKDAN":
+			case "HKDAL":
+			case "HKDAB":
+				_AnswerStandingOrder(aReq, aOrder, nRef);
 				break;
 			default:
 				aReq.Status(nRef, 9010, "Geschäftsvorfall nicht zugelassen.");
