@@ -27,6 +27,8 @@ namespace FinTSBank
 				"14", "01020306", "0115", "01", "1234567", "52" } },
 			new object[] { "HKDAL", "HIDALS", 4, "J", new[] { "1", "360", "J" } },
 			new object[] { "HKDAB", "HIDABS", 4, "N", new[] { "N" } },
+			new object[] { "HKTAB", "HITABS", 3, "N", null },
+			new object[] { "HKPAE", "HIPAES", 1, "N", null },
 		};
 
 		/// <summary>Version of the bank parameters (changes when the order table changes).</summary>
@@ -104,6 +106,12 @@ namespace FinTSBank
 			case "HKDAB":
 				_AnswerStandingOrder(aReq, aOrder, nRef);
 				break;
+			case "HKTAB":
+				_AnswerHKTAB(aReq, aOrder, nRef);
+				break;
+			case "HKPAE":
+				_AnswerHKPAE(aReq, aOrder, nRef);
+				break;
 			default:
 				aReq.Status(nRef, 9010, "Geschäftsvorfall nicht zugelassen.");
 				break;
@@ -120,6 +128,8 @@ namespace FinTSBank
 			}
 			aReq.Status(nRef, 20, "Dialoginitialisierung erfolgreich.");
 			XmlElement aCust = aReq.Customer ?? aReq.Dialog.Customer;
+			if (aCust != null && aCust.GetAttribute("mustChangePin") == "J")
+				aReq.Status(nRef, 3916, "Die PIN muss geändert werden.");
 			if (aCust != null)
 				aReq.Status(nRef, 3920, "Zugelassene Zwei-Schritt-Verfahren für den Benutzer.", null,
 					BankData.Get(aCust, "tanProc", "999"));
