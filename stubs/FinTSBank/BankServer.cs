@@ -105,13 +105,8 @@ namespace FinTSBank
 			byte[] vbMsg = new byte[nSize];
 			int nHave = (int)aHead.Length;
 			Buffer.BlockCopy(aHead.ToArray(), 0, vbMsg, 0, nHave);
-			while (nHave < nSize)
-			{
-				int nRead = aStream.Read(vbMsg, nHave, nSize - nHave);
-				if (nRead <= 0)
-					throw new IOException("Connection closed inside a message.");
-				nHave += nRead;
-			}
+			byte[] vbRest = _ReadBytes(aStream, nSize - nHave);
+			Buffer.BlockCopy(vbRest, 0, vbMsg, nHave, vbRest.Length);
 			return vbMsg;
 		}
 
@@ -121,7 +116,7 @@ namespace FinTSBank
 			sbLine.Append((char)bFirst);
 			string sRequestLine = _ReadLine(aStream, sbLine);
 			int nLength = -1;
-			bool fContinue = false;
+			bool fContinue = false, fChunked = false;
 			string sLine;
 			while ((sLine = _ReadLine(aStream, new StringBuilder())).Length > 0)
 			{
@@ -134,9 +129,11 @@ namespace FinTSBank
 					nLength = Int32.Parse(sValue, CultureInfo.InvariantCulture);
 				else if (sName == "expect" && sValue.ToLowerInvariant() == "100-continue")
 					fContinue = true;
+				else if (sName == "transfer-encoding" && sValue.ToLowerInvariant().Contains("chunked"))
+					fChunked = true;
 			}
 
-			if (!sRequestLine.StartsWith("POST ") || nLength < 0)
+			if (!sRequestLine.StartsWith("POST ") || (nLength < 0 && !fChunked))
 			{
 				_WriteHttp(aStream, "405 Method Not Allowed", new byte[0]);
 				return;
@@ -147,15 +144,24 @@ namespace FinTSBank
 				aStream.Write(vbContinue, 0, vbContinue.Length);
 			}
 
-			byte[] vbBody = new byte[nLength];
-			int nHave = 0;
-			while (nHave < nLength)
+			byte[] vbBody;
+			if (fChunked)
 			{
-				int nRead = aStream.Read(vbBody, nHave, nLength - nHave);
-				if (nRead <= 0)
-					throw new IOException("Connection closed inside the body.");
-				nHave += nRead;
+				// chunks: hex size line, data, CRLF; a size of 0 ends the body
+				MemoryStream aBody = new MemoryStream();
+				int nChunk;
+				while ((nChunk = Int32.Parse(_ReadLine(aStream, new StringBuilder()).Split(';')[0].Trim(), NumberStyles.HexNumber)) > 0)
+				{
+					aBody.Write(_ReadBytes(aStream, nChunk), 0, nChunk);
+					_ReadLine(aStream, new StringBuilder());
+				}
+				while (_ReadLine(aStream, new StringBuilder()).Length > 0)
+				{
+				}
+				vbBody = aBody.ToArray();
 			}
+			else
+				vbBody = _ReadBytes(aStream, nLength);
 
 			// the body is base64 (with line breaks); a raw FinTS body is taken as well
 			string sBody = Encoding.ASCII.GetString(vbBody).Trim();
@@ -163,6 +169,20 @@ namespace FinTSBank
 			byte[] vbReply = m_aHost.Process(vbMsg);
 			string sReply = Convert.ToBase64String(vbReply, Base64FormattingOptions.InsertLineBreaks) + "\r\n";
 			_WriteHttp(aStream, "200 OK", Encoding.ASCII.GetBytes(sReply));
+		}
+
+		private static byte[] _ReadBytes(Stream aStream, int nLength)
+		{
+			byte[] vb = new byte[nLength];
+			int nHave = 0;
+			while (nHave < nLength)
+			{
+				int nRead = aStream.Read(vb, nHave, nLength - nHave);
+				if (nRead <= 0)
+					throw new IOException("Connection closed inside the body.");
+				nHave += nRead;
+			}
+			return vb;
 		}
 
 		private static string _ReadLine(Stream aStream, StringBuilder sbLine)
