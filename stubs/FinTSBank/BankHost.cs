@@ -130,6 +130,7 @@ namespace FinTSBank
 						? BankSegment.ParseAll(vSegs[2].GetBinary(2, 1))
 						: vSegs.GetRange(1, vSegs.Count - 2);
 					_Log("<<", vBody);
+					_RunDue();
 					sDialogID = _Handle(aReq, sDialogID, vBody);
 				}
 				catch (Exception e)

@@ -27,6 +27,9 @@ namespace FinTSBank
 				"14", "01020306", "0115", "01", "1234567", "52" } },
 			new object[] { "HKDAL", "HIDALS", 4, "J", new[] { "1", "360", "J" } },
 			new object[] { "HKDAB", "HIDABS", 4, "N", new[] { "N" } },
+			new object[] { "HKTUE", "HITUES", 4, "J", new[] { "14", "1", "360", "51", "53" } },
+			new object[] { "HKTUB", "HITUBS", 3, "N", new[] { "N" } },
+			new object[] { "HKTUL", "HITULS", 3, "J", new[] { "1", "360" } },
 			new object[] { "HKTAB", "HITABS", 3, "N", null },
 			new object[] { "HKPAE", "HIPAES", 1, "N", null },
 		};
@@ -105,6 +108,11 @@ namespace FinTSBank
 			case "HKDAL":
 			case "HKDAB":
 				_AnswerStandingOrder(aReq, aOrder, nRef);
+				break;
+			case "HKTUE":
+			case "HKTUB":
+			case "HKTUL":
+				_AnswerPostdated(aReq, aOrder, nRef);
 				break;
 			case "HKTAB":
 				_AnswerHKTAB(aReq, aOrder, nRef);

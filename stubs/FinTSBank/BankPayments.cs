@@ -156,18 +156,26 @@ namespace FinTSBank
 				aReq.Status(nRef, 9210, "Kontodeckung nicht ausreichend.");
 				return;
 			}
-			m_aData.Book(aAcct, DateTime.Today, -nAmount, sName, sPayeeAcct, sPayeeBank, sPurpose, "020");
+			_BookTransfer(aAcct, DateTime.Today, nAmount, sName, sPayeeAcct, sPayeeBank, sPurpose);
+			m_aData.Save();
+			aReq.Status(nRef, 20, "Auftrag ausgeführt.");
+		}
+
+		/// <summary>
+		/// Books a transfer on a day: the debit, and the credit when the payee's account is kept here.
+		/// </summary>
+		private void _BookTransfer(XmlElement aAcct, DateTime tDay, decimal nAmount, string sName,
+			string sPayeeAcct, string sPayeeBank, string sPurpose)
+		{
+			m_aData.Book(aAcct, tDay, -nAmount, sName, sPayeeAcct, sPayeeBank, sPurpose, "020");
 			XmlElement aPayee = sPayeeBank == m_aData.BankCode || sPayeeBank == m_aData.Bank.GetAttribute("bic") ||
-				sPayeeAcct.StartsWith("DE")
-				? m_aData.FindAnyAccount(sPayeeAcct) : null;
+				sPayeeAcct.StartsWith("DE") ? m_aData.FindAnyAccount(sPayeeAcct) : null;
 			if (aPayee != null && aPayee != aAcct)
 			{
 				XmlElement aCust = m_aData.FindCustomer(aAcct.GetAttribute("customer"));
-				m_aData.Book(aPayee, DateTime.Today, nAmount, BankData.Get(aAcct, "holder", BankData.Get(aCust, "name", "")),
+				m_aData.Book(aPayee, tDay, nAmount, BankData.Get(aAcct, "holder", aCust != null ? aCust.GetAttribute("name") : ""),
 					aAcct.GetAttribute("number"), m_aData.BankCode, sPurpose, "051");
 			}
-			m_aData.Save();
-			aReq.Status(nRef, 20, "Auftrag ausgeführt.");
 		}
 
 		private static string _Purpose(BankSegment aSeg, int nDEG)
@@ -230,22 +238,10 @@ namespace FinTSBank
 				if (aSto == null)
 					aSto = m_aData.Add(aAcct, "standingOrder", "id", "DA" + m_aData.NextNumber("nextStandingOrder", 1).ToString("00000"));
 				int nDetails = sType == "HKDAE" && aOrder.Version >= 5 ? 10 : 12;
-				string[] vsValues =
-				{
-					"account", aOrder.Get(3, 1), "bank", aOrder.GDCount(3) >= 4 ? aOrder.Get(3, 4) : aOrder.Get(3, 3),
-					"name", aOrder.Get(4, 1), "name2", aOrder.Get(5, 1),
-					"amount", aOrder.GetAmount(6, 1).ToString("0.00", CultureInfo.InvariantCulture), "currency", aOrder.Get(6, 2),
-					"textKey", aOrder.Get(7, 1), "purpose", _Purpose(aOrder, 9),
-					"first", _IsoDate(aOrder.GetDate(nDetails, 1)), "unit", aOrder.Get(nDetails, 2),
-					"period", aOrder.Get(nDetails, 3), "day", aOrder.Get(nDetails, 4), "last", _IsoDate(aOrder.GetDate(nDetails, 5)),
-				};
-				for (int i = 0; i < vsValues.Length; i += 2)
-				{
-					if (vsValues[i + 1] != null)
-						aSto.SetAttribute(vsValues[i], vsValues[i + 1]);
-					else
-						aSto.RemoveAttribute(vsValues[i]);
-				}
+				_StoreRemitt(aSto, aOrder, "first", _IsoDate(aOrder.GetDate(nDetails, 1)), "unit", aOrder.Get(nDetails, 2),
+					"period", aOrder.Get(nDetails, 3), "day", aOrder.Get(nDetails, 4), "last", _IsoDate(aOrder.GetDate(nDetails, 5)));
+				if (BankData.GetDate(aSto, "next") < BankData.GetDate(aSto, "first"))
+					aSto.SetAttribute("next", aSto.GetAttribute("first"));
 				m_aData.Save();
 				string sID = aSto.GetAttribute("id");
 				aReq.Data.Add(sType == "HKDAE"
@@ -267,13 +263,7 @@ namespace FinTSBank
 						vList.Add(a);
 				foreach (XmlElement a in vList)
 				{
-					BankSegment aHIDAB = new BankSegment("HIDAB", aOrder.Version, nRef)
-						.Add(aAcct.GetAttribute("number"), null, "280", m_aData.BankCode)
-						.Add(a.GetAttribute("account"), null, "280", a.GetAttribute("bank"))
-						.Add(a.GetAttribute("name")).Add(BankData.Get(a, "name2", null))
-						.Add(BankSegment.FormatAmount(BankData.GetAmount(a, "amount")), BankData.Get(a, "currency", "EUR"))
-						.Add(BankData.Get(a, "textKey", "52")).Add().Add(_Lines(a.GetAttribute("purpose"))).Add()
-						.Add(a.GetAttribute("id"))
+					BankSegment aHIDAB = _RemittSegment("HIDAB", aOrder.Version, nRef, aAcct, a)
 						.Add(_FinDate(a, "first"), BankData.Get(a, "unit", "M"), BankData.Get(a, "period", "1"),
 							BankData.Get(a, "day", "1"), _FinDate(a, "last"));
 					aReq.Data.Add(aHIDAB);
