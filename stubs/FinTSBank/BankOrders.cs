@@ -22,6 +22,9 @@ namespace FinTSBank
 			new object[] { "HKSPA", "HISPAS", 1, "N", new[] { "J", "J", "N", "urn:sepade:xsd:pain.001.001.02" } },
 			new object[] { "HKUEB", "HIUEBS", 5, "J", new[] { "14", "51", "53", "54", "67", "69" } },
 			new object[] { "HKCCS", "HICCSS", 1, "J", null },
+			new object[] { "HKLAS", "HILASS", 4, "J", new[] { "14", "04", "05" } },
+			new object[] { "HKSUB", "HISUBS", 6, "J", new[] { "1000", "14", "51", "53", "54" } },
+			new object[] { "HKSLA", "HISLAS", 6, "J", new[] { "1000", "14", "04", "05" } },
 			new object[] { "HKDAE", "HIDAES", 5, "J", new[] { "14", "1", "360", "01020306", "0115", "01", "1234567", "52" } },
 			new object[] { "HKDAN", "HIDANS", 5, "J", new[] { "J", "1", "360", "J", "J", "J", "J", "J", "J", "J", "J", "J", "J",
 				"14", "01020306", "0115", "01", "1234567", "52" } },
@@ -108,6 +111,13 @@ namespace FinTSBank
 			case "HKDAL":
 			case "HKDAB":
 				_AnswerStandingOrder(aReq, aOrder, nRef);
+				break;
+			case "HKLAS":
+				_AnswerHKLAS(aReq, aOrder, nRef);
+				break;
+			case "HKSUB":
+			case "HKSLA":
+				_AnswerBatch(aReq, aOrder, nRef);
 				break;
 			case "HKTUE":
 			case "HKTUB":
