@@ -22,7 +22,12 @@ namespace FinTSBank
 			new object[] { "HKSPA", "HISPAS", 1, "N", new[] { "J", "J", "N", "urn:sepade:xsd:pain.001.001.02" } },
 			new object[] { "HKUEB", "HIUEBS", 5, "J", new[] { "14", "51", "53", "54", "67", "69" } },
 			new object[] { "HKCCS", "HICCSS", 1, "J", null },
+			new object[] { "HKESU", "HIESUS", 1, "J", null },
+			new object[] { "HKAOM", "HIAOMS", 2, "J", new[] { "J", "040;AT", "250;FR", "528;NL" } },
+			new object[] { "HKSTP", "HISTPS", 3, "J", new[] { "2006", "100", "0", "0", "DE", "AT", "FR", "NL" } },
+			new object[] { "HKAUB", "HIAUBS", 8, "J", new[] { "2006", "100" } },
 			new object[] { "HKLAS", "HILASS", 4, "J", new[] { "14", "04", "05" } },
+			new object[] { "HKLSW", "HILSWS", 2, "J", null },
 			new object[] { "HKSUB", "HISUBS", 6, "J", new[] { "1000", "14", "51", "53", "54" } },
 			new object[] { "HKSLA", "HISLAS", 6, "J", new[] { "1000", "14", "04", "05" } },
 			new object[] { "HKDAE", "HIDAES", 5, "J", new[] { "14", "1", "360", "01020306", "0115", "01", "1234567", "52" } },
@@ -67,7 +72,7 @@ namespace FinTSBank
 				return;
 			}
 
-			object[] vType = Array.Find(s_vOrderTypes, v => (string)v[0] == aOrder.Type);
+			object[] vType = _OrderTypes().Find(v => (string)v[0] == aOrder.Type);
 			if (aReq.Customer == null || vType == null)
 			{
 				aReq.Status(nRef, 9010, "Geschäftsvorfall nicht zugelassen.");
@@ -115,6 +120,19 @@ namespace FinTSBank
 			case "HKLAS":
 				_AnswerHKLAS(aReq, aOrder, nRef);
 				break;
+			case "HKESU":
+				_AnswerHKESU(aReq, aOrder, nRef);
+				break;
+			case "HKAOM":
+				_AnswerHKAOM(aReq, aOrder, nRef);
+				break;
+			case "HKSTP":
+			case "HKAUB":
+				_AnswerDtazv(aReq, aOrder, nRef);
+				break;
+			case "HKLSW":
+				_AnswerHKLSW(aReq, aOrder, nRef);
+				break;
 			case "HKSUB":
 			case "HKSLA":
 				_AnswerBatch(aReq, aOrder, nRef);
@@ -160,14 +178,14 @@ namespace FinTSBank
 				aReq.Data.Add(new BankSegment("HISHV", 3, nRef).Add("N").Add("PIN", "1"));
 
 				List<object> vPins = new List<object> { "5", "20", "6", "Benutzerkennung", "Kunden-ID" };
-				foreach (object[] vType in s_vOrderTypes)
+				foreach (object[] vType in _OrderTypes())
 				{
 					vPins.Add(vType[0]);
 					vPins.Add(vType[3]);
 				}
 				aReq.Data.Add(new BankSegment("HIPINS", 1, nRef).Add("1").Add("1").Add("0").Add(vPins.ToArray()));
 
-				foreach (object[] vType in s_vOrderTypes)
+				foreach (object[] vType in _OrderTypes())
 				{
 					BankSegment aParam = new BankSegment((string)vType[1], (int)vType[2], nRef).Add("1").Add("1").Add("0");
 					object[] vParams = (string)vType[0] == "HKTAN" ? _TanParameters() : (object[])vType[4];
@@ -189,12 +207,21 @@ namespace FinTSBank
 						.Add(aAcct.GetAttribute("iban")).Add(sUser).Add(BankData.Get(aAcct, "type", "1"))
 						.Add(BankData.Get(aAcct, "currency", "EUR")).Add(BankData.Get(aAcct, "holder", BankData.Get(aCust, "name", sUser)))
 						.Add().Add(BankData.Get(aAcct, "name", "Girokonto")).Add();
-					foreach (object[] vType in s_vOrderTypes)
+					foreach (object[] vType in _OrderTypes())
 						if ((string)vType[0] != "HKTAN")
 							aHIUPD.Add(vType[0], "1");
 					aReq.Data.Add(aHIUPD);
 				}
 			}
+		}
+
+		/// <summary>
+		/// The order types offered: the table less those the data file hides (bank attribute hide="HKSTP HKAOM").
+		/// </summary>
+		private List<object[]> _OrderTypes()
+		{
+			string sHide = " " + m_aData.Bank.GetAttribute("hide") + " ";
+			return new List<object[]>(s_vOrderTypes).FindAll(v => !sHide.Contains(" " + (string)v[0] + " "));
 		}
 
 		private object[] _TanParameters()
