@@ -28,13 +28,22 @@ namespace FinTSBank
 					vDEG.Add(BankData.Get(aMedium, "phone", null));
 				aHITAB.Add(vDEG.ToArray());
 			}
-			int nUnused = aReq.Customer.SelectNodes("tan[not(@ref) and not(@used='J')]").Count;
-			if (aReq.Customer.SelectNodes("tan[not(@ref)]").Count > 0)
+			string sList = BankData.Get(aReq.Customer, "tanList", "1");
+			int nUnused = 0, nAll = 0;
+			foreach (XmlElement aTan in aReq.Customer.SelectNodes("tan[not(@ref)]"))
+			{
+				if (BankData.Get(aTan, "list", "1") != sList)
+					continue;
+				nAll++;
+				if (aTan.GetAttribute("used") != "J")
+					nUnused++;
+			}
+			if (nAll > 0)
 			{
 				List<object> vDEG = new List<object> { "L", nUnused > 0 ? "1" : "3", null, null };
 				if (aHKTAB.Version >= 2)
 					vDEG.AddRange(new object[] { null, null, null, null, null, null, null });
-				vDEG.Add(BankData.Get(aReq.Customer, "tanList", "1"));
+				vDEG.Add(sList);
 				if (aHKTAB.Version >= 2)
 					vDEG.Add("TAN-Liste");
 				if (aHKTAB.Version >= 3)

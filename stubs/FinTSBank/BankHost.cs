@@ -249,7 +249,7 @@ namespace FinTSBank
 			int nDEG = aHNSHK.Version >= 4 ? 3 : 2;
 			aReq.SecurityFunction = aHNSHK.GetInt(nDEG, 1);
 			aReq.Tan = aHNSHA.Get(4, 2);
-			if (aCust.GetAttribute("blocked") == "J")
+			if (aHNSHA.Get(4, 1) != aCust.GetAttribute("pin") && aCust.GetAttribute("blocked") == "J")
 			{
 				aReq.Status(0, 9931, "Zugang gesperrt.");
 				return false;

@@ -38,6 +38,14 @@ namespace FinTSBank
 			new object[] { "HKTUE", "HITUES", 4, "J", new[] { "14", "1", "360", "51", "53" } },
 			new object[] { "HKTUB", "HITUBS", 3, "N", new[] { "N" } },
 			new object[] { "HKTUL", "HITULS", 3, "J", new[] { "1", "360" } },
+			new object[] { "HKWPD", "HIWPDS", 6, "N", new[] { "J", "J", "N" } },
+			new object[] { "HKFGB", "HIFGBS", 4, "N", null },
+			new object[] { "HKUMB", "HIUMBS", 2, "N", new[] { "14", "51", "53" } },
+			new object[] { "HKPPD", "HIPPDS", 1, "J", null },
+			new object[] { "HKKDM", "HIKDMS", 5, "N", new[] { "2048" } },
+			new object[] { "HKPSA", "HIPSAS", 1, "J", null },
+			new object[] { "HKTLF", "HITLFS", 1, "N", new[] { "3" } },
+			new object[] { "HKTSY", "HITSYS", 1, "N", new[] { "N", "N" } },
 			new object[] { "HKTAB", "HITABS", 3, "N", null },
 			new object[] { "HKPAE", "HIPAES", 1, "N", null },
 		};
@@ -82,6 +90,11 @@ namespace FinTSBank
 			{
 				aReq.Status(nRef, 9800, "Dialog abgebrochen: Wartungsarbeiten.");
 				aReq.Status(0, 9800, "Dialog abgebrochen.");
+				return;
+			}
+			if (aReq.Customer.GetAttribute("blocked") == "J" && aOrder.Type != "HKPSA")
+			{
+				aReq.Status(nRef, 9931, "Zugang gesperrt: erst die PIN-Sperre aufheben.");
 				return;
 			}
 			if ((string)vType[3] == "J" && !_CheckTan(aReq, aOrder))
@@ -142,6 +155,30 @@ namespace FinTSBank
 			case "HKTUL":
 				_AnswerPostdated(aReq, aOrder, nRef);
 				break;
+			case "HKWPD":
+				_AnswerHKWPD(aReq, aOrder, nRef);
+				break;
+			case "HKFGB":
+				_AnswerHKFGB(aReq, aOrder, nRef);
+				break;
+			case "HKUMB":
+				_AnswerHKUMB(aReq, aOrder, nRef);
+				break;
+			case "HKPPD":
+				_AnswerHKPPD(aReq, aOrder, nRef);
+				break;
+			case "HKKDM":
+				_AnswerHKKDM(aReq, aOrder, nRef);
+				break;
+			case "HKPSA":
+				_AnswerHKPSA(aReq, aOrder, nRef);
+				break;
+			case "HKTLF":
+				_AnswerHKTLF(aReq, aOrder, nRef);
+				break;
+			case "HKTSY":
+				_AnswerHKTSY(aReq, aOrder, nRef);
+				break;
 			case "HKTAB":
 				_AnswerHKTAB(aReq, aOrder, nRef);
 				break;
@@ -188,7 +225,8 @@ namespace FinTSBank
 				foreach (object[] vType in _OrderTypes())
 				{
 					BankSegment aParam = new BankSegment((string)vType[1], (int)vType[2], nRef).Add("1").Add("1").Add("0");
-					object[] vParams = (string)vType[0] == "HKTAN" ? _TanParameters() : (object[])vType[4];
+					object[] vParams = (string)vType[0] == "HKTAN" ? _TanParameters()
+						: (string)vType[0] == "HKPPD" ? _ProviderParameters() : (object[])vType[4];
 					if (vParams != null)
 						aParam.Add(vParams);
 					aReq.Data.Add(aParam);

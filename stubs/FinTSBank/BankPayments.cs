@@ -88,7 +88,8 @@ namespace FinTSBank
 			foreach (XmlElement aTan in aReq.Customer.SelectNodes("tan"))
 			{
 				if (aTan.GetAttribute("value") == aReq.Tan && aTan.GetAttribute("used") != "J" &&
-					(sRef == null || aTan.GetAttribute("ref") == sRef))
+					(sRef == null || aTan.GetAttribute("ref") == sRef) &&
+					(aTan.HasAttribute("ref") || BankData.Get(aTan, "list", "1") == BankData.Get(aReq.Customer, "tanList", "1")))
 				{
 					aTan.SetAttribute("used", "J");
 					m_aData.Save();
