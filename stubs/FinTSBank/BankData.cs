@@ -8,15 +8,27 @@ using System.Xml;
 namespace FinTSBank
 {
 	/// <summary>
-	/// The data file of the stand-in bank. Layout (amounts with a decimal point, dates yyyy-MM-dd):
+	/// The data file of the stand-in bank (XML; amounts with a decimal point, dates yyyy-MM-dd). The bank writes
+	/// it back after each change: bookings, issued TANs, system IDs, standing orders, counters (next...).
 	/// <code>
-	/// &lt;bank code="12345678" name="..." bic="..." scroll="4000"&gt;
-	///   &lt;customer id="user1" pin="12345" name="..." tanProc="942" abortOn="HKKAZ"&gt;
-	///     &lt;tan value="123456"/&gt;  (TAN list; used TANs get used="J")
+	/// &lt;bank code="12345678" name="..." bic="..." scroll="4000" hide="HKSTP HKAOM"&gt;
+	///   scroll: most bytes of MT940 per HIKAZ before 3040; hide: order types left out of the BPD
+	///   &lt;provider num="1" name="..." product="..." arbitrary="N" min="5" max="100" amounts="15;30"/&gt;  (HKPPD)
+	///   &lt;customer id="user1" pin="12345" name="..." tanProc="942" abortOn="HKKAZ" mustChangePin="J" blocked="J"
+	///             tanList="1" upd="1"&gt;
+	///     tanProc: 942 for the two-step SMS-TAN (else 999); abortOn: an order type answered with 9800;
+	///     failed/blocked: wrong PINs (3 block the login until HKPSA)
+	///     &lt;tan value="123456" list="1"/&gt;  (TAN list; issued two-step TANs carry ref/order/issued; used="J")
+	///     &lt;medium class="M" name="..." phone="..."/&gt; &lt;medium class="G" card="..." atc="10"/&gt;  (HKTAB, HKTSY)
+	///     &lt;system id="..."/&gt; &lt;message ...&gt;  (issued customer system IDs, HKKDM messages)
 	///   &lt;/customer&gt;
-	///   &lt;account number="1234567" customer="user1" iban="DE.." currency="EUR" name="Girokonto" opening="100.00"&gt;
-	///     &lt;booking date="2026-12-01" amount="-12.50" name="..." account="..." bank="..." purpose="..." primaNota="..."/&gt;
-	///     &lt;standingOrder id="..." .../&gt;
+	///   &lt;account number="1234567" customer="user1" iban="DE.." bic="..." currency="EUR" name="Girokonto" type="1"
+	///            holder="..." opening="100.00" limit="500"&gt;
+	///     &lt;booking date="2026-12-01" valuta="..." amount="-12.50" name="..." account="..." bank="..." purpose="..."
+	///              primaNota="..." code="020" text="..."/&gt;
+	///     &lt;standingOrder id="DA00001" .../&gt; &lt;postdated id="TU00001" date="..." .../&gt;  (payment in FinRemitt layout)
+	///     &lt;holding isin="..." wkn="..." name="..." quantity="100" price="15.23"/&gt;  (portfolio, type 30)
+	///     &lt;deposit ref="FG1" amount="2000" from="..." to="..." rate="2.5" terms="..." termsName="..."/&gt;
 	///   &lt;/account&gt;
 	/// &lt;/bank&gt;
 	/// </code>
