@@ -131,7 +131,7 @@ namespace FinTSBank
 						: vSegs.GetRange(1, vSegs.Count - 2);
 					_Log("<<", vBody);
 					_RunDue();
-					sDialogID = _Handle(aReq, sDialogID, vBody);
+					sDialogID = _Handle(aReq, sDialogID, nMsgNo, vBody);
 				}
 				catch (Exception e)
 				{
@@ -145,7 +145,7 @@ namespace FinTSBank
 			}
 		}
 
-		private string _Handle(BankRequest aReq, string sDialogID, List<BankSegment> vBody)
+		private string _Handle(BankRequest aReq, string sDialogID, int nMsgNo, List<BankSegment> vBody)
 		{
 			// split off the signature head and trailer
 			BankSegment aHNSHK = null, aHNSHA = null;
@@ -160,6 +160,12 @@ namespace FinTSBank
 			}
 
 			BankDialog aDialog;
+			if (sDialogID == "0" && nMsgNo != 1)
+			{
+				aReq.Status(0, 9010, "Nachrichtennummer ungültig.", "5");
+				aReq.Status(0, 9800, "Dialog abgebrochen.");
+				return sDialogID;
+			}
 			if (sDialogID == "0")
 			{
 				aDialog = new BankDialog();
@@ -174,6 +180,12 @@ namespace FinTSBank
 			else if (!m_vDialogs.TryGetValue(sDialogID, out aDialog))
 			{
 				aReq.Status(0, 9800, "Dialog unbekannt oder beendet.");
+				return sDialogID;
+			}
+			else if (nMsgNo != aDialog.NextMsgNo)
+			{
+				aReq.Status(0, 9010, "Nachrichtennummer ungültig.", "5");
+				aReq.Status(0, 9800, "Dialog abgebrochen.");
 				return sDialogID;
 			}
 			else if ((aReq.Customer = aDialog.Customer) != null &&

@@ -205,7 +205,7 @@ namespace FinTSBank
 				aReq.Status(nRef, 3916, "Die PIN muss geändert werden.");
 			if (aCust != null)
 				aReq.Status(nRef, 3920, "Zugelassene Zwei-Schritt-Verfahren für den Benutzer.", null,
-					BankData.Get(aCust, "tanProc", "999"));
+					aCust.GetAttribute("tanProc").Length > 0 ? new[] { aCust.GetAttribute("tanProc"), "999" } : new[] { "999" });
 
 			if (aHKVVB.GetInt(2, 1) != BpdVersion)
 			{
@@ -245,8 +245,9 @@ namespace FinTSBank
 						.Add(aAcct.GetAttribute("iban")).Add(sUser).Add(BankData.Get(aAcct, "type", "1"))
 						.Add(BankData.Get(aAcct, "currency", "EUR")).Add(BankData.Get(aAcct, "holder", BankData.Get(aCust, "name", sUser)))
 						.Add().Add(BankData.Get(aAcct, "name", "Girokonto")).Add();
+					// a portfolio (account type 30 to 39) takes the portfolio orders only
 					foreach (object[] vType in _OrderTypes())
-						if ((string)vType[0] != "HKTAN")
+						if ((string)vType[0] != "HKTAN" && ((string)vType[0] == "HKWPD") == _IsPortfolio(aAcct))
 							aHIUPD.Add(vType[0], "1");
 					aReq.Data.Add(aHIUPD);
 				}
@@ -302,6 +303,12 @@ namespace FinTSBank
 			aReq.Status(nRef, 20, "Auftrag ausgeführt.");
 		}
 
+		private static bool _IsPortfolio(XmlElement aAcct)
+		{
+			int nType = BankData.GetInt(aAcct, "type", 1);
+			return nType >= 30 && nType <= 39;
+		}
+
 		private XmlElement _OrderAccount(BankRequest aReq, BankSegment aOrder, int nRef)
 		{
 			XmlElement aAcct = m_aData.FindAccount(aReq.Customer, aOrder.Get(2, 1));
@@ -314,7 +321,7 @@ namespace FinTSBank
 		{
 			List<XmlElement> vAccts;
 			if (aHKSAL.Get(3, 1) == "J")
-				vAccts = m_aData.Accounts(aReq.Customer);
+				vAccts = m_aData.Accounts(aReq.Customer).FindAll(a => !_IsPortfolio(a));
 			else
 			{
 				XmlElement aAcct = _OrderAccount(aReq, aHKSAL, nRef);
