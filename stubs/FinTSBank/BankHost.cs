@@ -109,6 +109,8 @@ namespace FinTSBank
 				try
 				{
 					vSegs = BankSegment.ParseAll(vbRequest);
+					if (vSegs.Count < 3 || vSegs[0].Type != "HNHBK" || vSegs[vSegs.Count - 1].Type != "HNHBS")
+						throw new FormatException("No message between HNHBK and HNHBS.");
 				}
 				catch (Exception e)
 				{

@@ -50,8 +50,39 @@ namespace FinTSBank
 			new object[] { "HKPAE", "HIPAES", 1, "N", null },
 		};
 
-		/// <summary>Version of the bank parameters (changes when the order table changes).</summary>
-		private const int BpdVersion = 3;
+		/// <summary>
+		/// A version number that changes with the content it stands for: the data file's own number (bpd or upd
+		/// attribute) if it sets one, else one computed from the content (1 to 999).
+		/// </summary>
+		private static int _Version(XmlElement aElem, string sAttr, string sContent)
+		{
+			int nVersion = BankData.GetInt(aElem, sAttr, 0);
+			if (nVersion > 0)
+				return nVersion;
+			int nHash = 17;
+			foreach (char c in sContent)
+				nHash = (nHash * 31 + c) % 999983;
+			return nHash % 999 + 1;
+		}
+
+		private int _BpdVersion()
+		{
+			StringBuilder sb = new StringBuilder(m_aData.BankCode + m_aData.Bank.GetAttribute("name"));
+			foreach (object[] vType in _OrderTypes())
+				sb.Append((string)vType[0]);
+			foreach (XmlElement a in m_aData.Bank.SelectNodes("provider"))
+				sb.Append(a.OuterXml);
+			return _Version(m_aData.Bank, "bpd", sb.ToString());
+		}
+
+		private int _UpdVersion(XmlElement aCust)
+		{
+			StringBuilder sb = new StringBuilder(aCust.GetAttribute("name") + _BpdVersion());
+			foreach (XmlElement aAcct in m_aData.Accounts(aCust))
+				sb.Append(aAcct.GetAttribute("number") + aAcct.GetAttribute("iban") + aAcct.GetAttribute("type") +
+					aAcct.GetAttribute("name") + aAcct.GetAttribute("currency") + aAcct.GetAttribute("holder"));
+			return _Version(aCust, "upd", sb.ToString());
+		}
 
 		private void _Dispatch(BankRequest aReq, BankSegment aOrder)
 		{
@@ -207,10 +238,11 @@ namespace FinTSBank
 				aReq.Status(nRef, 3920, "Zugelassene Zwei-Schritt-Verfahren für den Benutzer.", null,
 					aCust.GetAttribute("tanProc").Length > 0 ? new[] { aCust.GetAttribute("tanProc"), "999" } : new[] { "999" });
 
-			if (aHKVVB.GetInt(2, 1) != BpdVersion)
+			int nBpdVersion = _BpdVersion();
+			if (aHKVVB.GetInt(2, 1) != nBpdVersion)
 			{
 				string sBankCode = m_aData.BankCode;
-				aReq.Data.Add(new BankSegment("HIBPA", 3, nRef).Add(BpdVersion.ToString()).Add("280", sBankCode)
+				aReq.Data.Add(new BankSegment("HIBPA", 3, nRef).Add(nBpdVersion.ToString()).Add("280", sBankCode)
 					.Add(BankData.Get(m_aData.Bank, "name", "FinTS Stand-in Bank")).Add("0").Add("1").Add("300").Add("0"));
 				aReq.Data.Add(new BankSegment("HISHV", 3, nRef).Add("N").Add("PIN", "1"));
 
@@ -233,10 +265,10 @@ namespace FinTSBank
 				}
 			}
 
-			if (aCust != null && aHKVVB.GetInt(3, 1) != BankData.GetInt(aCust, "upd", 1))
+			if (aCust != null && aHKVVB.GetInt(3, 1) != _UpdVersion(aCust))
 			{
 				string sUser = aCust.GetAttribute("id");
-				aReq.Data.Add(new BankSegment("HIUPA", 4, nRef).Add(sUser).Add(BankData.GetInt(aCust, "upd", 1).ToString())
+				aReq.Data.Add(new BankSegment("HIUPA", 4, nRef).Add(sUser).Add(_UpdVersion(aCust).ToString())
 					.Add("0").Add(BankData.Get(aCust, "name", sUser)));
 				foreach (XmlElement aAcct in m_aData.Accounts(aCust))
 				{
