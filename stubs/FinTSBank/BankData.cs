@@ -26,7 +26,7 @@ namespace FinTSBank
 	///   &lt;account number="1234567" customer="user1" iban="DE.." bic="..." currency="EUR" name="Girokonto" type="1"
 	///            holder="..." opening="100.00" limit="500"&gt;
 	///     &lt;booking date="2026-12-01" valuta="..." amount="-12.50" name="..." account="..." bank="..." purpose="..."
-	///              primaNota="..." code="020" text="..."/&gt;
+	///              primaNota="..." code="020" text="..." pending="J"/&gt;  (pending: not yet booked, MT942)
 	///     &lt;standingOrder id="DA00001" .../&gt; &lt;postdated id="TU00001" date="..." .../&gt;  (payment in FinRemitt layout)
 	///     &lt;holding isin="..." wkn="..." name="..." quantity="100" price="15.23"/&gt;  (portfolio, type 30)
 	///     &lt;deposit ref="FG1" amount="2000" from="..." to="..." rate="2.5" terms="..." termsName="..."/&gt;
@@ -117,13 +117,14 @@ namespace FinTSBank
 		}
 
 		/// <summary>
-		/// The account's bookings ordered by booking date (stable).
+		/// The account's booked (or, with fPending, its pending) bookings ordered by booking date (stable).
 		/// </summary>
-		public List<XmlElement> Bookings(XmlElement aAcct)
+		public List<XmlElement> Bookings(XmlElement aAcct, bool fPending = false)
 		{
 			List<XmlElement> vBookings = new List<XmlElement>();
 			foreach (XmlElement aBooking in aAcct.SelectNodes("booking"))
-				vBookings.Add(aBooking);
+				if ((aBooking.GetAttribute("pending") == "J") == fPending)
+					vBookings.Add(aBooking);
 			List<XmlElement> vSorted = new List<XmlElement>(vBookings);
 			vSorted.Sort((a, b) =>
 			{
@@ -140,7 +141,7 @@ namespace FinTSBank
 		{
 			decimal nBalance = GetAmount(aAcct, "opening");
 			foreach (XmlElement aBooking in aAcct.SelectNodes("booking"))
-				if (GetDate(aBooking, "date") <= tDay.Date)
+				if (GetDate(aBooking, "date") <= tDay.Date && aBooking.GetAttribute("pending") != "J")
 					nBalance += GetAmount(aBooking, "amount");
 			return nBalance;
 		}

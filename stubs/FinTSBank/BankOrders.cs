@@ -371,8 +371,14 @@ namespace FinTSBank
 				BankSegment aHISAL = new BankSegment("HISAL", Math.Max(5, aHKSAL.Version), nRef)
 					.Add(aAcct.GetAttribute("number"), null, "280", m_aData.BankCode)
 					.Add(BankData.Get(aAcct, "name", "Girokonto")).Add(sCcy)
-					.Add(nBalance < 0 ? "D" : "C", BankSegment.FormatAmount(nBalance), sCcy, tNow.ToString("yyyyMMdd"))
-					.Add();
+					.Add(nBalance < 0 ? "D" : "C", BankSegment.FormatAmount(nBalance), sCcy, tNow.ToString("yyyyMMdd"));
+				decimal nPending = nBalance;
+				foreach (XmlElement aBooking in m_aData.Bookings(aAcct, true))
+					nPending += BankData.GetAmount(aBooking, "amount");
+				if (nPending != nBalance)
+					aHISAL.Add(nPending < 0 ? "D" : "C", BankSegment.FormatAmount(nPending), sCcy, tNow.ToString("yyyyMMdd"));
+				else
+					aHISAL.Add();
 				aHISAL.Add(nLimit > 0 ? new object[] { BankSegment.FormatAmount(nLimit), sCcy } : new object[0]);
 				aHISAL.Add(BankSegment.FormatAmount(Math.Max(0, nBalance + nLimit)), sCcy).Add().Add();
 				if (aHISAL.Version >= 6)
@@ -393,7 +399,8 @@ namespace FinTSBank
 			DateTime tTo = aHKKAZ.GetDate(5, 1) ?? DateTime.Today;
 			DateTime tFrom = aHKKAZ.GetDate(4, 1) ?? DateTime.MinValue;
 			List<string> vRecords = _BuildMT940(aAcct, tFrom, tTo);
-			if (vRecords.Count == 0)
+			string sPending = _BuildMT942(aAcct);
+			if (vRecords.Count == 0 && sPending == null)
 			{
 				aReq.Status(nRef, 3010, "Keine Umsätze im Zeitraum vorhanden.");
 				return;
@@ -401,7 +408,7 @@ namespace FinTSBank
 
 			// continue where the scroll reference points; stop at the bank's size limit or the asked number of entries
 			int nStart = aHKKAZ.GetInt(7, 1);
-			if (nStart < 0 || nStart >= vRecords.Count)
+			if (nStart < 0 || (nStart > 0 && nStart >= vRecords.Count))
 			{
 				aReq.Status(nRef, 9210, "Aufsetzpunkt ungültig.", "7");
 				return;
@@ -420,7 +427,12 @@ namespace FinTSBank
 				nEntries += nRecordEntries;
 			}
 
-			aReq.Data.Add(new BankSegment("HIKAZ", aHKKAZ.Version, nRef).Add(BankSegment.Latin1.GetBytes(sbChunk.ToString())));
+			// the pending transactions (MT942) come with the last part of the booked ones
+			BankSegment aHIKAZ = new BankSegment("HIKAZ", aHKKAZ.Version, nRef)
+				.Add(sbChunk.Length > 0 ? BankSegment.Latin1.GetBytes(sbChunk.ToString()) : null);
+			if (nNext >= vRecords.Count && sPending != null)
+				aHIKAZ.Add(BankSegment.Latin1.GetBytes(sPending));
+			aReq.Data.Add(aHIKAZ);
 			if (nNext < vRecords.Count)
 				aReq.Status(nRef, 3040, "Es liegen weitere Informationen vor.", null, nNext.ToString());
 			else
@@ -448,21 +460,60 @@ namespace FinTSBank
 				sb.Append(":60F:" + _Mt940Balance(nBalance, tDay.AddDays(-1), sCcy) + "\r\n");
 				for (; i < vBookings.Count && BankData.GetDate(vBookings[i], "date") == tDay; i++)
 				{
-					XmlElement aBooking = vBookings[i];
-					decimal nAmount = BankData.GetAmount(aBooking, "amount");
-					DateTime tValuta = BankData.GetDate(aBooking, "valuta");
-					if (tValuta == DateTime.MinValue)
-						tValuta = tDay;
-					nBalance += nAmount;
-					sb.Append(":61:" + tValuta.ToString("yyMMdd") + tDay.ToString("MMdd") + (nAmount < 0 ? "D" : "C") +
-						_Mt940Amount(nAmount) + "NTRFNONREF\r\n");
-					sb.Append(_Mt940Details(aBooking, nAmount));
+					nBalance += BankData.GetAmount(vBookings[i], "amount");
+					sb.Append(_Mt940Line(vBookings[i]));
 				}
 				sb.Append(":62F:" + _Mt940Balance(nBalance, tDay, sCcy) + "\r\n");
 				sb.Append("-\r\n");
 				vRecords.Add(sb.ToString());
 			}
 			return vRecords;
+		}
+
+		/// <summary>
+		/// Builds the MT942 of the account's pending bookings (pending="J"), or null if it has none.
+		/// </summary>
+		private string _BuildMT942(XmlElement aAcct)
+		{
+			List<XmlElement> vPending = m_aData.Bookings(aAcct, true);
+			if (vPending.Count == 0)
+				return null;
+			string sCcy = BankData.Get(aAcct, "currency", "EUR");
+			StringBuilder sb = new StringBuilder(":20:STARTDISPE\r\n:25:" + m_aData.BankCode + "/" + aAcct.GetAttribute("number") +
+				"\r\n:28C:00001/001\r\n:34F:" + sCcy + "0,\r\n:13D:" + DateTime.Now.ToString("yyMMddHHmm") + "+0100\r\n");
+			int nDebits = 0, nCredits = 0;
+			decimal nDebitSum = 0m, nCreditSum = 0m;
+			foreach (XmlElement aBooking in vPending)
+			{
+				decimal nAmount = BankData.GetAmount(aBooking, "amount");
+				if (nAmount < 0)
+				{
+					nDebits++;
+					nDebitSum -= nAmount;
+				}
+				else
+				{
+					nCredits++;
+					nCreditSum += nAmount;
+				}
+				sb.Append(_Mt940Line(aBooking));
+			}
+			sb.Append(":90D:" + nDebits + sCcy + _Mt940Amount(nDebitSum) + "\r\n:90C:" + nCredits + sCcy + _Mt940Amount(nCreditSum) + "\r\n-\r\n");
+			return sb.ToString();
+		}
+
+		/// <summary>
+		/// One transaction: field 61 (value date, entry date, debit/credit mark, amount, type) and field 86.
+		/// </summary>
+		private static string _Mt940Line(XmlElement aBooking)
+		{
+			DateTime tDay = BankData.GetDate(aBooking, "date");
+			DateTime tValuta = BankData.GetDate(aBooking, "valuta");
+			if (tValuta == DateTime.MinValue)
+				tValuta = tDay;
+			decimal nAmount = BankData.GetAmount(aBooking, "amount");
+			return ":61:" + tValuta.ToString("yyMMdd") + tDay.ToString("MMdd") + (nAmount < 0 ? "D" : "C") +
+				_Mt940Amount(nAmount) + "NTRFNONREF\r\n" + _Mt940Details(aBooking, nAmount);
 		}
 
 		private static string _Mt940Amount(decimal nAmount)
