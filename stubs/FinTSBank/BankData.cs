@@ -166,6 +166,17 @@ namespace FinTSBank
 		}
 
 		/// <summary>
+		/// Finds the child element of a name whose attribute has the given value, or null.
+		/// </summary>
+		public static XmlElement Child(XmlElement aParent, string sName, string sAttr, string sValue)
+		{
+			foreach (XmlElement aChild in aParent.SelectNodes(sName))
+				if (sValue != null && aChild.GetAttribute(sAttr) == sValue)
+					return aChild;
+			return null;
+		}
+
+		/// <summary>
 		/// Creates a child element with the given attributes (pairs of name and value; null values left out).
 		/// </summary>
 		public XmlElement Add(XmlElement aParent, string sName, params string[] vsAttrs)

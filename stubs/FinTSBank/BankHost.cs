@@ -244,7 +244,7 @@ namespace FinTSBank
 			// a known customer system must name one of the IDs the bank has handed out
 			string sSysID = aHKIDN.Get(4, 1);
 			if (aHKIDN.GetInt(5, 1) == 1 && sSysID != null && sSysID != "0" &&
-				aCust.SelectSingleNode("system[@id='" + sSysID + "']") == null)
+				BankData.Child(aCust, "system", "id", sSysID) == null)
 			{
 				aReq.Status(aHKIDN.SegNo, 9210, "Kundensystem-ID unbekannt.", "4");
 				return false;

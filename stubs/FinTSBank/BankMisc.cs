@@ -161,9 +161,8 @@ namespace FinTSBank
 		{
 			// TANs of another list (<tan value list="2"/>) count only once that list is enabled with one of its TANs
 			string sList = aHKTLF.Get(3, 1);
-			XmlElement aTan = sList == null ? null :
-				(XmlElement)aReq.Customer.SelectSingleNode("tan[@list='" + sList + "' and @value='" + aHKTLF.Get(2, 1) + "' and not(@used)]");
-			if (aTan == null || sList == BankData.Get(aReq.Customer, "tanList", "1"))
+			XmlElement aTan = BankData.Child(aReq.Customer, "tan[not(@used)]", "value", aHKTLF.Get(2, 1));
+			if (aTan == null || sList == null || aTan.GetAttribute("list") != sList || sList == BankData.Get(aReq.Customer, "tanList", "1"))
 			{
 				aReq.Status(nRef, 9941, "TAN-Liste oder TAN ungültig.");
 				return;

@@ -219,7 +219,7 @@ namespace FinTSBank
 			if (sType != "HKDAE")
 			{
 				string sOrderID = sType == "HKDAB" ? aOrder.Get(3, 1) : aOrder.Get(11, 1);
-				aSto = sOrderID == null ? null : (XmlElement)aAcct.SelectSingleNode("standingOrder[@id='" + sOrderID + "']");
+				aSto = BankData.Child(aAcct, "standingOrder", "id", sOrderID);
 				if (aSto == null && (sType != "HKDAB" || sOrderID != null))
 				{
 					aReq.Status(nRef, 9210, "Dauerauftrag unbekannt.", sType == "HKDAB" ? "3" : "11");

@@ -89,7 +89,7 @@ namespace FinTSBank
 				break;
 
 			case "HKTUL":
-				XmlNode aOld = aOrder.Get(11, 1) == null ? null : aAcct.SelectSingleNode("postdated[@id='" + aOrder.Get(11, 1) + "']");
+				XmlElement aOld = BankData.Child(aAcct, "postdated", "id", aOrder.Get(11, 1));
 				if (aOld == null)
 				{
 					aReq.Status(nRef, 9210, "Terminüberweisung unbekannt.", "11");
