@@ -1,5 +1,5 @@
 // Stands in for a FinTS bank server: the remaining orders on the bank's data. Securities portfolio (HKWPD,
-// MT535 from the holdings), fixed-term deposits (HKFGB), reclassification between own accounts (HKUMB),
+// and the fund list DKFDA: MT535 from the holdings), fixed-term deposits (HKFGB), reclassification between own accounts (HKUMB),
 // prepaid top-up (HKPPD), customer message (HKKDM), lifting a PIN block (HKPSA), enabling a TAN list (HKTLF)
 // and TAN generator synchronisation (HKTSY).
 using System;
@@ -38,7 +38,10 @@ namespace FinTSBank
 				sb.Append(":19A::HOLD//" + (nValue < 0 ? "N" : "") + sPriceCcy + _Mt940Amount(nValue) + "\r\n:16S:FIN\r\n");
 			}
 			sb.Append(":16R:ADDINFO\r\n:19A::HOLP//" + (nTotal < 0 ? "N" : "") + sCcy + _Mt940Amount(nTotal) + "\r\n:16S:ADDINFO\r\n-\r\n");
-			aReq.Data.Add(new BankSegment("HIWPD", aHKWPD.Version, nRef).Add(BankSegment.Latin1.GetBytes(sb.ToString())));
+			// the fund list of the banking group (DKFDA) answers with the same MT535 in DIFDA version 1
+			aReq.Data.Add(aHKWPD.Type == "DKFDA"
+				? new BankSegment("DIFDA", 1, nRef).Add(BankSegment.Latin1.GetBytes(sb.ToString()))
+				: new BankSegment("HIWPD", aHKWPD.Version, nRef).Add(BankSegment.Latin1.GetBytes(sb.ToString())));
 			aReq.Status(nRef, 20, "Auftrag ausgeführt.");
 		}
 

@@ -39,6 +39,7 @@ namespace FinTSBank
 			new object[] { "HKTUB", "HITUBS", 3, "N", new[] { "N" } },
 			new object[] { "HKTUL", "HITULS", 3, "J", new[] { "1", "360" } },
 			new object[] { "HKWPD", "HIWPDS", 6, "N", new[] { "J", "J", "N" } },
+			new object[] { "DKFDA", "DIFDAS", 1, "N", new[] { "N" } },
 			new object[] { "HKFGB", "HIFGBS", 4, "N", null },
 			new object[] { "HKUMB", "HIUMBS", 2, "N", new[] { "14", "51", "53" } },
 			new object[] { "HKPPD", "HIPPDS", 1, "J", null },
@@ -187,6 +188,7 @@ namespace FinTSBank
 				_AnswerPostdated(aReq, aOrder, nRef);
 				break;
 			case "HKWPD":
+			case "DKFDA":
 				_AnswerHKWPD(aReq, aOrder, nRef);
 				break;
 			case "HKFGB":
@@ -256,7 +258,11 @@ namespace FinTSBank
 
 				foreach (object[] vType in _OrderTypes())
 				{
-					BankSegment aParam = new BankSegment((string)vType[1], (int)vType[2], nRef).Add("1").Add("1").Add("0");
+					// FinTS 3.0 parameter segments carry a security class (DEG 4, parameters in 5); the DK/DI
+					// segments of the banking group keep the 2.2 layout (parameters in 4)
+					BankSegment aParam = new BankSegment((string)vType[1], (int)vType[2], nRef).Add("1").Add("1");
+					if (!((string)vType[1]).StartsWith("DI"))
+						aParam.Add("0");
 					object[] vParams = (string)vType[0] == "HKTAN" ? _TanParameters()
 						: (string)vType[0] == "HKPPD" ? _ProviderParameters() : (object[])vType[4];
 					if (vParams != null)
@@ -279,7 +285,7 @@ namespace FinTSBank
 						.Add().Add(BankData.Get(aAcct, "name", "Girokonto")).Add();
 					// a portfolio (account type 30 to 39) takes the portfolio orders only
 					foreach (object[] vType in _OrderTypes())
-						if ((string)vType[0] != "HKTAN" && ((string)vType[0] == "HKWPD") == _IsPortfolio(aAcct))
+						if ((string)vType[0] != "HKTAN" && ((string)vType[0] == "HKWPD" || (string)vType[0] == "DKFDA") == _IsPortfolio(aAcct))
 							aHIUPD.Add(vType[0], "1");
 					aReq.Data.Add(aHIUPD);
 				}

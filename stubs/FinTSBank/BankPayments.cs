@@ -241,6 +241,15 @@ namespace FinTSBank
 				int nDetails = sType == "HKDAE" && aOrder.Version >= 5 ? 10 : 12;
 				_StoreRemitt(aSto, aOrder, "first", _IsoDate(aOrder.GetDate(nDetails, 1)), "unit", aOrder.Get(nDetails, 2),
 					"period", aOrder.Get(nDetails, 3), "day", aOrder.Get(nDetails, 4), "last", _IsoDate(aOrder.GetDate(nDetails, 5)));
+				if (sType == "HKDAN")
+				{
+					// an interruption (DEG 13): every year or once from/to, or a number of executions, each
+					// left out or paid with a differing amount
+					decimal nDiffering = aOrder.GetAmount(13, 5);
+					_StoreRemitt(aSto, aOrder, "interruptAnnual", aOrder.Get(13, 1), "interruptFrom", _IsoDate(aOrder.GetDate(13, 2)),
+						"interruptTo", _IsoDate(aOrder.GetDate(13, 3)), "interruptCount", aOrder.Get(13, 4),
+						"interruptAmount", nDiffering > 0 ? nDiffering.ToString("0.00", CultureInfo.InvariantCulture) : null);
+				}
 				if (BankData.GetDate(aSto, "next") < BankData.GetDate(aSto, "first"))
 					aSto.SetAttribute("next", aSto.GetAttribute("first"));
 				m_aData.Save();

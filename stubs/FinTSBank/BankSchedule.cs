@@ -116,7 +116,7 @@ namespace FinTSBank
 				{
 					if (BankData.GetDate(aDue, "date") > tToday)
 						continue;
-					if (_BookDue(aAcct, aDue, BankData.GetDate(aDue, "date")))
+					if (_BookDue(aAcct, aDue, BankData.GetDate(aDue, "date"), BankData.GetAmount(aDue, "amount")))
 						aAcct.RemoveChild(aDue);
 					fChanged = true;
 				}
@@ -125,7 +125,10 @@ namespace FinTSBank
 					DateTime tNext = BankData.GetDate(aSto, "next"), tLast = BankData.GetDate(aSto, "last");
 					while (tNext != DateTime.MinValue && tNext <= tToday && (tLast == DateTime.MinValue || tNext <= tLast))
 					{
-						_BookDue(aAcct, aSto, tNext);
+						if (!_Interrupted(aSto, tNext))
+							_BookDue(aAcct, aSto, tNext, BankData.GetAmount(aSto, "amount"));
+						else if (BankData.GetAmount(aSto, "interruptAmount") > 0)
+							_BookDue(aAcct, aSto, tNext, BankData.GetAmount(aSto, "interruptAmount"));
 						int nPeriod = Math.Max(1, BankData.GetInt(aSto, "period", 1));
 						if (aSto.GetAttribute("unit") == "W")
 							tNext = tNext.AddDays(7 * nPeriod);
@@ -144,9 +147,29 @@ namespace FinTSBank
 				m_aData.Save();
 		}
 
-		private bool _BookDue(XmlElement aAcct, XmlElement aDue, DateTime tDay)
+		/// <summary>
+		/// Whether a standing order's execution on a day falls into its interruption (a counted interruption
+		/// uses up one execution).
+		/// </summary>
+		private static bool _Interrupted(XmlElement aSto, DateTime tDay)
 		{
-			decimal nAmount = BankData.GetAmount(aDue, "amount");
+			int nCount = BankData.GetInt(aSto, "interruptCount", 0);
+			if (nCount > 0)
+			{
+				aSto.SetAttribute("interruptCount", (nCount - 1).ToString(CultureInfo.InvariantCulture));
+				return true;
+			}
+			DateTime tFrom = BankData.GetDate(aSto, "interruptFrom"), tTo = BankData.GetDate(aSto, "interruptTo");
+			if (tFrom == DateTime.MinValue || tTo == DateTime.MinValue)
+				return false;
+			if (aSto.GetAttribute("interruptAnnual") != "J")
+				return tDay >= tFrom && tDay <= tTo;
+			int nDay = tDay.Month * 100 + tDay.Day, nFrom = tFrom.Month * 100 + tFrom.Day, nTo = tTo.Month * 100 + tTo.Day;
+			return nFrom <= nTo ? nDay >= nFrom && nDay <= nTo : nDay >= nFrom || nDay <= nTo;
+		}
+
+		private bool _BookDue(XmlElement aAcct, XmlElement aDue, DateTime tDay, decimal nAmount)
+		{
 			if (nAmount > m_aData.Balance(aAcct, tDay) + BankData.GetAmount(aAcct, "limit"))
 			{
 				aDue.SetAttribute("rejected", tDay.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
