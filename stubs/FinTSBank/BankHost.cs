@@ -345,8 +345,13 @@ namespace FinTSBank
 			return aMsg.ToArray();
 		}
 
+		/// <summary>True when the environment variable FINTSBANK_TRACE is set: every segment is written to stdout.</summary>
+		private static readonly bool s_fTrace = Environment.GetEnvironmentVariable("FINTSBANK_TRACE") != null;
+
 		private static void _Log(string sDirection, List<BankSegment> vSegs)
 		{
+			if (!s_fTrace)
+				return;
 			foreach (BankSegment aSeg in vSegs)
 			{
 				string s = aSeg.Type == "HNSHA" ? "HNSHA:" + aSeg.SegNo + ":" + aSeg.Version + "+(PIN/TAN)'" : aSeg.ToString();
