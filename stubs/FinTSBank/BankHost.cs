@@ -128,6 +128,14 @@ namespace FinTSBank
 				aReq.FinTSVersion = aHNHBK.GetInt(3, 1, 300);
 				try
 				{
+					// the bank speaks PIN/TAN: its envelope only wraps the plain message (key-based
+					// procedures such as RDH would decrypt here)
+					if (fEncrypted && vSegs[1].Version >= 3 && vSegs[1].Get(2, 1) != "PIN")
+					{
+						aReq.Status(0, 9210, "Sicherheitsverfahren nicht unterstützt.", "2");
+						aReq.Status(0, 9800, "Dialog abgebrochen.");
+						return _BuildReply(aReq, sDialogID, nMsgNo, aReq.FinTSVersion, false);
+					}
 					List<BankSegment> vBody = fEncrypted
 						? BankSegment.ParseAll(vSegs[2].GetBinary(2, 1))
 						: vSegs.GetRange(1, vSegs.Count - 2);
