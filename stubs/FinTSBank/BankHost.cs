@@ -128,19 +128,17 @@ namespace FinTSBank
 				aReq.FinTSVersion = aHNHBK.GetInt(3, 1, 300);
 				try
 				{
-					// PIN/TAN: the envelope only wraps the plain message; RDH: decrypted with the bank's key
-					// (and answered without envelope)
-					string sProcedure = fEncrypted && vSegs[1].Version >= 3 ? vSegs[1].Get(2, 1) : "PIN";
-					if (sProcedure != "PIN" && sProcedure != "RDH")
+					// the bank speaks PIN/TAN: its envelope only wraps the plain message (key-based
+					// procedures such as RDH would decrypt here)
+					if (fEncrypted && vSegs[1].Version >= 3 && vSegs[1].Get(2, 1) != "PIN")
 					{
 						aReq.Status(0, 9210, "Sicherheitsverfahren nicht unterstützt.", "2");
 						aReq.Status(0, 9800, "Dialog abgebrochen.");
 						return _BuildReply(aReq, sDialogID, nMsgNo, aReq.FinTSVersion, false);
 					}
-					fEncrypted &= sProcedure == "PIN";
-					List<BankSegment> vBody = sProcedure == "RDH"
-						? BankSegment.ParseAll(_DecryptRdh(vSegs[1], vSegs[2]))
-						: fEncrypted ? BankSegment.ParseAll(vSegs[2].GetBinary(2, 1)) : vSegs.GetRange(1, vSegs.Count - 2);
+					List<BankSegment> vBody = fEncrypted
+						? BankSegment.ParseAll(vSegs[2].GetBinary(2, 1))
+						: vSegs.GetRange(1, vSegs.Count - 2);
 					_Log("<<", vBody);
 					_RunDue();
 					sDialogID = _Handle(aReq, sDialogID, nMsgNo, vBody);
@@ -272,8 +270,6 @@ namespace FinTSBank
 			}
 			int nDEG = aHNSHK.Version >= 4 ? 3 : 2;
 			aReq.SecurityFunction = aHNSHK.GetInt(nDEG, 1);
-			if (aHNSHK.Version >= 4 && aHNSHK.Get(2, 1) == "RDH")
-				return _CheckRdhSignature(aReq, aCust, aHNSHK, aHNSHA);
 			aReq.Tan = aHNSHA.Get(4, 2);
 			if (aHNSHA.Get(4, 1) != aCust.GetAttribute("pin") && aCust.GetAttribute("blocked") == "J")
 			{

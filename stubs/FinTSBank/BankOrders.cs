@@ -99,16 +99,6 @@ namespace FinTSBank
 			case "HKSYN":
 				_AnswerHKSYN(aReq, aOrder);
 				return;
-			case "HKISA":
-				_AnswerHKISA(aReq, aOrder);
-				return;
-			case "HKSAK":
-				if (aReq.Customer != null)
-				{
-					_AnswerHKSAK(aReq, aOrder);
-					return;
-				}
-				break;
 			case "HKTAN":
 				if (aReq.Customer != null)
 				{
@@ -246,7 +236,7 @@ namespace FinTSBank
 			XmlElement aCust = aReq.Customer ?? aReq.Dialog.Customer;
 			if (aCust != null && aCust.GetAttribute("mustChangePin") == "J")
 				aReq.Status(nRef, 3916, "Die PIN muss geändert werden.");
-			if (aCust != null && aReq.SecurityFunction >= 900)
+			if (aCust != null)
 				aReq.Status(nRef, 3920, "Zugelassene Zwei-Schritt-Verfahren für den Benutzer.", null,
 					aCust.GetAttribute("tanProc").Length > 0 ? new[] { aCust.GetAttribute("tanProc"), "999" } : new[] { "999" });
 
@@ -256,7 +246,7 @@ namespace FinTSBank
 				string sBankCode = m_aData.BankCode;
 				aReq.Data.Add(new BankSegment("HIBPA", 3, nRef).Add(nBpdVersion.ToString()).Add("280", sBankCode)
 					.Add(BankData.Get(m_aData.Bank, "name", "FinTS Stand-in Bank")).Add("0").Add("1").Add("300").Add("0"));
-				aReq.Data.Add(new BankSegment("HISHV", 3, nRef).Add("N").Add("PIN", "1").Add("RDH", "1", "2", "10"));
+				aReq.Data.Add(new BankSegment("HISHV", 3, nRef).Add("N").Add("PIN", "1"));
 
 				List<object> vPins = new List<object> { "5", "20", "6", "Benutzerkennung", "Kunden-ID" };
 				foreach (object[] vType in _OrderTypes())

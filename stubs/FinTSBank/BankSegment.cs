@@ -37,9 +37,6 @@ namespace FinTSBank
 				Set(1, 4, nRefSegNo.ToString());
 		}
 
-		/// <summary>The segment's bytes as received (set by ParseAll), for signatures.</summary>
-		public byte[] Raw;
-
 		/// <summary>Segment type, e.g. HKSAL.</summary>
 		public string Type { get { return Get(1, 1); } }
 
@@ -236,11 +233,7 @@ namespace FinTSBank
 					nPos++;
 					continue;
 				}
-				int nStart = nPos;
-				BankSegment aSeg = Parse(vb, ref nPos);
-				aSeg.Raw = new byte[nPos - nStart];
-				Buffer.BlockCopy(vb, nStart, aSeg.Raw, 0, aSeg.Raw.Length);
-				vSegs.Add(aSeg);
+				vSegs.Add(Parse(vb, ref nPos));
 			}
 			return vSegs;
 		}
