@@ -1,6 +1,6 @@
 // Stand-in smart cards for pcscd's vsmartcard vpcd reader driver: starts the card named on the
 // command line, keeping its state in the given file.
-//   mono cards.exe zka <state file> [port]     (port: 35963 = reader "Virtual PCD 00 00", 35964 = "00 01")
+//   mono cards.exe zka|ddv <state file> [port]     (port: 35963 = reader "Virtual PCD 00 00", 35964 = "00 01")
 using System;
 
 namespace Stubs.Cards
@@ -11,7 +11,7 @@ namespace Stubs.Cards
 		{
 			if (vsArgs.Length < 2)
 			{
-				Console.Error.WriteLine("usage: cards.exe zka <state file> [port]");
+				Console.Error.WriteLine("usage: cards.exe zka|ddv <state file> [port]");
 				return 2;
 			}
 			int nPort = vsArgs.Length > 2 ? Int32.Parse(vsArgs[2]) : 35963;
@@ -21,6 +21,9 @@ namespace Stubs.Cards
 			{
 				case "zka":
 					aCard = new ZkaCard(aState);
+					break;
+				case "ddv":
+					aCard = new DdvCard(aState);
 					break;
 				default:
 					Console.Error.WriteLine("unknown card: " + vsArgs[0]);

@@ -10,8 +10,8 @@ using Xunit;
 namespace SmartCard.Tests
 {
 	/// <summary>
-	/// Starts pcscd (if it is not running) and the stand-in ZKA card of stubs/cards in the vpcd reader
-	/// "Virtual PCD 00 01"; each test gets the card with fresh state.
+	/// Starts pcscd (if it is not running) and the stand-in cards of stubs/cards in the vpcd reader
+	/// "Virtual PCD 00 01"; each test gets the card it needs with fresh state.
 	/// </summary>
 	public class CardFixture : IDisposable
 	{
@@ -21,9 +21,8 @@ namespace SmartCard.Tests
 		private Process m_aPcscd;
 		private Process m_aCard;
 		private string m_sDir;
-		private string m_sPristine;
 		private string m_sCardsExe;
-		private string m_sState;
+		private string m_sKind;
 
 		public CardFixture()
 		{
@@ -47,24 +46,27 @@ namespace SmartCard.Tests
 		}
 
 		/// <summary>
-		/// Gives the ZKA signature card fresh state (PIN 123456, CSA password 12345678, counters 0):
-		/// the card reads its state file at power-up.
+		/// Puts the stand-in card of the kind ("zka", "ddv") with fresh state into the reader (ZKA: PIN 123456,
+		/// CSA password 12345678; DDV: PIN 12345, a bank record): the card reads its state file at power-up.
 		/// </summary>
-		public void FreshZkaCard()
+		public string FreshCard(string sKind)
 		{
-			if (m_aCard == null)
+			if (sKind != m_sKind)
 			{
-				m_sState = Path.Combine(m_sDir, "zka.state");
-				m_aCard = Process.Start(new ProcessStartInfo("mono", "\"" + m_sCardsExe + "\" zka \"" + m_sState + "\" " + PORT) { UseShellExecute = false });
+				_StopCard();
+				m_sKind = sKind;
+				string sState = _StatePath(sKind);
+				m_aCard = Process.Start(new ProcessStartInfo("mono", "\"" + m_sCardsExe + "\" " + sKind + " \"" + sState + "\" " + PORT) { UseShellExecute = false });
 				if (!_Wait(_PowerOff, 60))
 					throw new InvalidOperationException("stand-in card did not come up in " + READER);
-				// the card wrote its keys and PINs at start, before any command: keep that for the next tests
-				m_sPristine = Path.Combine(m_sDir, "zka.pristine");
-				File.Copy(m_sState, m_sPristine);
+				// the card wrote its keys and PINs at its first start, before any command: keep that for the next tests
+				if (!File.Exists(sState + ".pristine"))
+					File.Copy(sState, sState + ".pristine");
 			}
-			File.Copy(m_sPristine, m_sState, true);
+			File.Copy(_StatePath(sKind) + ".pristine", _StatePath(sKind), true);
 			if (!_Wait(_PowerOff, 10))
 				throw new InvalidOperationException("no card in " + READER);
+			return _StatePath(sKind);
 		}
 
 		/// <summary>
@@ -81,17 +83,29 @@ namespace SmartCard.Tests
 
 		public void Dispose()
 		{
-			if (m_aCard != null)
-			{
-				m_aCard.Kill();
-				m_aCard.WaitForExit();
-			}
+			_StopCard();
 			if (m_aPcscd != null)
 			{
 				m_aPcscd.Kill();
 				m_aPcscd.WaitForExit();
 			}
 			Directory.Delete(m_sDir, true);
+		}
+
+		private string _StatePath(string sKind)
+		{
+			return Path.Combine(m_sDir, sKind + ".state");
+		}
+
+		private void _StopCard()
+		{
+			if (m_aCard == null)
+				return;
+			m_aCard.Kill();
+			m_aCard.WaitForExit();
+			m_aCard = null;
+			if (!_Wait(() => !_PowerOff(), 10))
+				throw new InvalidOperationException("card still in " + READER);
 		}
 
 		private static bool _ReaderListed()

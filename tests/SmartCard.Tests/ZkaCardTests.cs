@@ -22,7 +22,7 @@ namespace SmartCard.Tests
 
 		public ZkaCardTests(CardFixture aFixture)
 		{
-			aFixture.FreshZkaCard();
+			aFixture.FreshCard("zka");
 			m_aCard = aFixture.Connect(out m_aResMgr);
 			Assert.True(m_aApi.ZkaInitSignatureApplication(m_aCard));
 		}

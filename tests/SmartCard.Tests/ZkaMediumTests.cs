@@ -17,7 +17,7 @@ namespace SmartCard.Tests
 
 		public ZkaMediumTests(CardFixture aFixture)
 		{
-			aFixture.FreshZkaCard();
+			aFixture.FreshCard("zka");
 			m_aMedia = FinSecurityMediaSmartCard.DetectSmartCard(out m_sMediaID);
 		}
 
