@@ -47,18 +47,18 @@ namespace Stubs.Cards
 			Reset();
 		}
 
-		protected override byte[] Atr
+		protected internal override byte[] Atr
 		{
 			get { return new byte[] { 0x3B, 0x80, 0x80, 0x01, 0x01 }; }
 		}
 
-		protected override void Reset()
+		protected internal override void Reset()
 		{
 			m_aState.Load();
 			m_fSelected = m_fPinOK = false;
 		}
 
-		protected override byte[] Process(byte[] vbAPDU)
+		protected internal override byte[] Process(byte[] vbAPDU)
 		{
 			int nLe;
 			byte[] vbData = Data(vbAPDU, out nLe);

@@ -18,13 +18,13 @@ namespace Stubs.Cards
 		protected const int SW_OK = 0x9000;
 
 		/// <summary>The answer to reset.</summary>
-		protected abstract byte[] Atr { get; }
+		protected internal abstract byte[] Atr { get; }
 
 		/// <summary>Power on or reset: forget the volatile state (selection, security status).</summary>
-		protected abstract void Reset();
+		protected internal abstract void Reset();
 
 		/// <summary>Answers a command APDU (the last two bytes are SW1 SW2).</summary>
-		protected abstract byte[] Process(byte[] vbAPDU);
+		protected internal abstract byte[] Process(byte[] vbAPDU);
 
 		/// <summary>
 		/// Connects to vpcd and serves until the process ends; reconnects when vpcd goes away.

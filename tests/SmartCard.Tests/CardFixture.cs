@@ -11,7 +11,7 @@ namespace SmartCard.Tests
 {
 	/// <summary>
 	/// Starts pcscd (if it is not running) and the stand-in cards of stubs/cards in the vpcd reader
-	/// "Virtual PCD 00 01"; each test gets the card it needs with fresh state.
+	/// "Virtual PCD 00 01" (a card changer); each test gets the card it needs with fresh state.
 	/// </summary>
 	public class CardFixture : IDisposable
 	{
@@ -22,7 +22,7 @@ namespace SmartCard.Tests
 		private Process m_aCard;
 		private string m_sDir;
 		private string m_sCardsExe;
-		private string m_sKind;
+		private string m_sSlot;
 
 		public CardFixture()
 		{
@@ -36,6 +36,7 @@ namespace SmartCard.Tests
 				throw new InvalidOperationException("stand-in cards not built: " + m_sCardsExe);
 			m_sDir = Path.Combine(Path.GetTempPath(), "SmartCardTests-" + Process.GetCurrentProcess().Id);
 			Directory.CreateDirectory(m_sDir);
+			m_sSlot = Path.Combine(m_sDir, "slot");
 
 			if (!_ReaderListed())
 			{
@@ -46,27 +47,28 @@ namespace SmartCard.Tests
 		}
 
 		/// <summary>
-		/// Puts the stand-in card of the kind ("zka", "ddv") with fresh state into the reader (ZKA: PIN 123456,
-		/// CSA password 12345678; DDV: PIN 12345, a bank record): the card reads its state file at power-up.
+		/// Puts the stand-in card of the kind ("zka", "ddv", "vrn") with fresh state into the reader (ZKA: PIN 123456,
+		/// CSA password 12345678; DDV: PIN 12345; VRN: PIN 123456; DDV and VRN with a bank record). The card program
+		/// is a card changer: at power-up it inserts the card its slot file names, reading the card's state file.
 		/// </summary>
 		public string FreshCard(string sKind)
 		{
-			if (sKind != m_sKind)
+			string sState = Path.Combine(m_sDir, sKind + ".state");
+			if (!File.Exists(sState + ".pristine"))
 			{
-				_StopCard();
-				m_sKind = sKind;
-				string sState = _StatePath(sKind);
-				m_aCard = Process.Start(new ProcessStartInfo("mono", "\"" + m_sCardsExe + "\" " + sKind + " \"" + sState + "\" " + PORT) { UseShellExecute = false });
-				if (!_Wait(_PowerOff, 60))
-					throw new InvalidOperationException("stand-in card did not come up in " + READER);
-				// the card wrote its keys and PINs at its first start, before any command: keep that for the next tests
-				if (!File.Exists(sState + ".pristine"))
-					File.Copy(sState, sState + ".pristine");
+				// personalise a new card once, keep its state for every test
+				Process aInit = Process.Start(new ProcessStartInfo("mono", "\"" + m_sCardsExe + "\" " + sKind + " \"" + sState + "\" init") { UseShellExecute = false });
+				aInit.WaitForExit();
+				File.Move(sState, sState + ".pristine");
 			}
-			File.Copy(_StatePath(sKind) + ".pristine", _StatePath(sKind), true);
-			if (!_Wait(_PowerOff, 10))
-				throw new InvalidOperationException("no card in " + READER);
-			return _StatePath(sKind);
+			File.Copy(sState + ".pristine", sState, true);
+			File.WriteAllText(m_sSlot, sKind + " " + sState);
+			if (m_aCard == null)
+				m_aCard = Process.Start(new ProcessStartInfo("mono", "\"" + m_sCardsExe + "\" changer \"" + m_sSlot + "\" " + PORT) { UseShellExecute = false });
+			// power cycle: the next connection powers the card up
+			if (!_Wait(_PowerOff, 60))
+				throw new InvalidOperationException("no stand-in card came up in " + READER);
+			return sState;
 		}
 
 		/// <summary>
@@ -83,29 +85,15 @@ namespace SmartCard.Tests
 
 		public void Dispose()
 		{
-			_StopCard();
-			if (m_aPcscd != null)
+			foreach (Process aProcess in new[] { m_aCard, m_aPcscd })
 			{
-				m_aPcscd.Kill();
-				m_aPcscd.WaitForExit();
+				if (aProcess != null)
+				{
+					aProcess.Kill();
+					aProcess.WaitForExit();
+				}
 			}
 			Directory.Delete(m_sDir, true);
-		}
-
-		private string _StatePath(string sKind)
-		{
-			return Path.Combine(m_sDir, sKind + ".state");
-		}
-
-		private void _StopCard()
-		{
-			if (m_aCard == null)
-				return;
-			m_aCard.Kill();
-			m_aCard.WaitForExit();
-			m_aCard = null;
-			if (!_Wait(() => !_PowerOff(), 10))
-				throw new InvalidOperationException("card still in " + READER);
 		}
 
 		private static bool _ReaderListed()

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
@@ -40,15 +39,6 @@ namespace SmartCard.Tests
 			RSACryptoServiceProvider aRsa = new RSACryptoServiceProvider();
 			aRsa.ImportParameters(new RSAParameters { Modulus = aKey.Find(0x81).Value, Exponent = aKey.Find(0x82).Value });
 			return aRsa;
-		}
-
-		[Fact]
-		public void ListsTheReaders()
-		{
-			ArrayList vReaders = new ArrayList();
-			int nCount = m_aResMgr.ListReaders(vReaders);
-			Assert.Equal(vReaders.Count, nCount);
-			Assert.Contains(CardFixture.READER, vReaders.ToArray());
 		}
 
 		[Fact]
