@@ -4,7 +4,8 @@
 // user ID), the MAC record (SFI 1B), the sequence counter (SFI 1C), key versions (GET DATA B0 EE 80 02/03),
 // the PIN (VERIFY 81, BCD digits, 3 tries). The card's two-key triple DES keys compute the MAC over the
 // 20-byte hash (ISO 9797-1 MAC algorithm 3, zero padding; READ RECORD with secure messaging returns
-// 81 0C <record> 8E 08 <MAC>) and encipher message keys (INTERNAL AUTHENTICATE 00 88 00 83). PIN, tries,
+// 81 0C <record> 8E 08 <MAC>) and encipher message keys (INTERNAL AUTHENTICATE 00 88 00 83). Like a T=0 card
+// it answers case 4 commands with 61xx and gives their data with GET RESPONSE. PIN, tries,
 // counter, bank records and keys are kept in the state file.
 using System;
 using System.Security.Cryptography;
@@ -22,6 +23,7 @@ namespace Stubs.Cards
 		private CardState m_aState;
 		private bool m_fSelected;
 		private bool m_fPinOK;
+		private byte[] m_vbPending;
 
 		public DdvCard(CardState aState)
 		{
@@ -56,12 +58,34 @@ namespace Stubs.Cards
 		{
 			m_aState.Load();
 			m_fSelected = m_fPinOK = false;
+			m_vbPending = null;
 		}
 
 		protected internal override byte[] Process(byte[] vbAPDU)
 		{
 			int nLe;
 			byte[] vbData = Data(vbAPDU, out nLe);
+			if (vbAPDU[1] == 0xC0)
+			{
+				// GET RESPONSE: the data of the last case 4 command
+				byte[] vbPending = m_vbPending;
+				m_vbPending = null;
+				return vbPending == null ? Sw(0x6985) : Sw(SW_OK, vbPending);
+			}
+			m_vbPending = null;
+			byte[] vbResponse = _Process(vbAPDU, vbData, nLe);
+			if (vbData.Length > 0 && nLe >= 0 && vbResponse.Length > 2 && vbResponse[vbResponse.Length - 2] == 0x90)
+			{
+				// T=0: a case 4 command answers 61xx, the data follow with GET RESPONSE
+				m_vbPending = new byte[vbResponse.Length - 2];
+				Buffer.BlockCopy(vbResponse, 0, m_vbPending, 0, m_vbPending.Length);
+				return Sw(0x6100 | m_vbPending.Length);
+			}
+			return vbResponse;
+		}
+
+		private byte[] _Process(byte[] vbAPDU, byte[] vbData, int nLe)
+		{
 			byte bCLA = vbAPDU[0], bINS = vbAPDU[1], bP1 = vbAPDU[2], bP2 = vbAPDU[3];
 			if (bINS == 0xA4)
 			{

@@ -58,30 +58,20 @@ namespace Stubs.Cards
 				byte[] vbLength = _Read(aStream, 2);
 				byte[] vbMessage = _Read(aStream, (vbLength[0] << 8) | vbLength[1]);
 				byte[] vbAnswer = null;
-				if (vbMessage.Length == 1)
+				try
 				{
-					switch (vbMessage[0])
-					{
-						case 1:
-						case 2:
-							Reset();
-							break;
-						case 4:
-							vbAnswer = Atr;
-							break;
-					}
-				}
-				else
-				{
-					try
-					{
+					if (vbMessage.Length != 1)
 						vbAnswer = Process(vbMessage);
-					}
-					catch (Exception ex)
-					{
-						Console.WriteLine("card error: " + ex);
+					else if (vbMessage[0] == 1 || vbMessage[0] == 2)
+						Reset();
+					else if (vbMessage[0] == 4)
+						vbAnswer = Atr;
+				}
+				catch (Exception ex)
+				{
+					Console.Error.WriteLine("card error: " + ex);
+					if (vbMessage.Length != 1)
 						vbAnswer = Sw(0x6F00);
-					}
 				}
 				if (vbAnswer != null)
 				{

@@ -5,7 +5,8 @@
 // usable once SE 1 is restored after reset (MSE RESTORE 00 22 F3 01);
 // DF_NOTEPAD (AID D2760000254E500100) with 10 records under SFI 1A. Signatures (PSO HASH + PSO COMPUTE
 // DIGITAL SIGNATURE, PKCS #1 v1.5 over SHA-1 or RIPEMD-160), INTERNAL AUTHENTICATE and PSO DECIPHER are
-// computed with the card's RSA keys. PINs, counters, keys and notepad are kept in the state file.
+// computed with the card's RSA keys. READ BINARY beyond the end answers 6Cxx (the exact Le). PINs, counters,
+// keys and notepad are kept in the state file.
 using System;
 using System.Security.Cryptography;
 using System.Text;
@@ -141,9 +142,11 @@ namespace Stubs.Cards
 			if (nOffset >= vbFile.Length)
 				return Sw(0x6B00);
 			int nLength = Math.Min(nLe < 0 ? 256 : nLe, vbFile.Length - nOffset);
+			if (nLength < nLe)
+				return Sw(0x6C00 | nLength);			// wrong Le: this many bytes are there
 			byte[] vbPart = new byte[nLength];
 			Buffer.BlockCopy(vbFile, nOffset, vbPart, 0, nLength);
-			return Sw(nLength < nLe ? 0x6282 : SW_OK, vbPart);
+			return Sw(SW_OK, vbPart);
 		}
 
 		private byte[] _ReadRecord(int nRecord, int nP2)

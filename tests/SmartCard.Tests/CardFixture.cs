@@ -61,8 +61,11 @@ namespace SmartCard.Tests
 				aInit.WaitForExit();
 				File.Move(sState, sState + ".pristine");
 			}
-			File.Copy(sState + ".pristine", sState, true);
-			File.WriteAllText(m_sSlot, sKind + " " + sState);
+			// the card reads these files at power-up: replace them whole
+			File.Copy(sState + ".pristine", sState + ".new", true);
+			_Replace(sState);
+			File.WriteAllText(m_sSlot + ".new", sKind + " " + sState);
+			_Replace(m_sSlot);
 			if (m_aCard == null)
 				m_aCard = Process.Start(new ProcessStartInfo("mono", "\"" + m_sCardsExe + "\" changer \"" + m_sSlot + "\" " + PORT) { UseShellExecute = false });
 			// power cycle: the next connection powers the card up
@@ -94,6 +97,14 @@ namespace SmartCard.Tests
 				}
 			}
 			Directory.Delete(m_sDir, true);
+		}
+
+		private static void _Replace(string sFile)
+		{
+			if (File.Exists(sFile))
+				File.Replace(sFile + ".new", sFile, null);
+			else
+				File.Move(sFile + ".new", sFile);
 		}
 
 		private static bool _ReaderListed()
