@@ -39,6 +39,10 @@ namespace FinTSBank
 		public string Tan;
 		/// <summary>FinTS version of the request (HNHBK).</summary>
 		public int FinTSVersion;
+		/// <summary>The bytes the segments were read from (the deciphered body, or the message).</summary>
+		public byte[] Body;
+		/// <summary>RDH version of a key-secured request, 0 for PIN/TAN.</summary>
+		public int RdhVersion;
 		/// <summary>The order segments of the request.</summary>
 		public List<BankSegment> Orders = new List<BankSegment>();
 
@@ -126,8 +130,9 @@ namespace FinTSBank
 				aReq.FinTSVersion = aHNHBK.GetInt(3, 1, 300);
 				try
 				{
+					aReq.Body = vbRequest;
 					List<BankSegment> vBody = fEncrypted
-						? BankSegment.ParseAll(vSegs[2].GetBinary(2, 1))
+						? BankSegment.ParseAll(aReq.Body = _Decipher(aReq, vSegs[1], vSegs[2].GetBinary(2, 1)))
 						: vSegs.GetRange(1, vSegs.Count - 2);
 					_Log("<<", vBody);
 					_RunDue();
@@ -141,7 +146,7 @@ namespace FinTSBank
 				}
 				if (aReq.Abort && m_vDialogs.ContainsKey(sDialogID))
 					m_vDialogs.Remove(sDialogID);
-				return _BuildReply(aReq, sDialogID, nMsgNo, aReq.FinTSVersion, fEncrypted);
+				return _BuildReply(aReq, sDialogID, nMsgNo, aReq.FinTSVersion, fEncrypted && aReq.RdhVersion == 0);
 			}
 		}
 
@@ -246,6 +251,8 @@ namespace FinTSBank
 				aReq.Status(0, 9110, "Signatur fehlt.");
 				return false;
 			}
+			if (aHNSHK.Version >= 4 && aHNSHK.Get(2, 1) == "RDH")
+				return _CheckRdhSignature(aReq, aCust, aHNSHK, aHNSHA);
 			int nDEG = aHNSHK.Version >= 4 ? 3 : 2;
 			aReq.SecurityFunction = aHNSHK.GetInt(nDEG, 1);
 			aReq.Tan = aHNSHA.Get(4, 2);

@@ -66,6 +66,16 @@ namespace FinTSBank
 					return;
 				}
 				break;
+			case "HKISA":
+				_AnswerHKISA(aReq, aOrder);
+				return;
+			case "HKSAK":
+				if (aReq.Customer != null)
+				{
+					_AnswerHKSAK(aReq, aOrder);
+					return;
+				}
+				break;
 			case "HKEND":
 				m_vDialogs.Remove(aReq.Dialog.ID);
 				aReq.Status(nRef, 100, "Dialog beendet.");
@@ -84,7 +94,7 @@ namespace FinTSBank
 				aReq.Status(0, 9800, "Dialog abgebrochen.");
 				return;
 			}
-			if ((string)vType[3] == "J" && !_CheckTan(aReq, aOrder))
+			if ((string)vType[3] == "J" && aReq.RdhVersion == 0 && !_CheckTan(aReq, aOrder))
 				return;
 			_Execute(aReq, aOrder, nRef);
 		}
@@ -175,7 +185,7 @@ namespace FinTSBank
 				string sBankCode = m_aData.BankCode;
 				aReq.Data.Add(new BankSegment("HIBPA", 3, nRef).Add(BpdVersion.ToString()).Add("280", sBankCode)
 					.Add(BankData.Get(m_aData.Bank, "name", "FinTS Stand-in Bank")).Add("0").Add("1").Add("300").Add("0"));
-				aReq.Data.Add(new BankSegment("HISHV", 3, nRef).Add("N").Add("PIN", "1"));
+				aReq.Data.Add(new BankSegment("HISHV", 3, nRef).Add("N").Add("PIN", "1").Add("RDH", s_vsRdhVersions[0], s_vsRdhVersions[1]));
 
 				List<object> vPins = new List<object> { "5", "20", "6", "Benutzerkennung", "Kunden-ID" };
 				foreach (object[] vType in _OrderTypes())

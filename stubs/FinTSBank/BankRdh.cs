@@ -1,0 +1,160 @@
+// Stands in for a FinTS bank server: the RDH procedures (RDH-2 and RDH-10). The bank has its own RSA key
+// pairs per profile (sent in HIISA), stores the customer's public keys (HKSAK, at first submission and at
+// key or profile change), checks HNSHK/HNSHA signatures with them and decrypts HNVSK/HNVSD messages.
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Xml;
+
+namespace FinTSBank
+{
+	internal sealed partial class BankHost
+	{
+		/// <summary>RDH versions the bank offers (HISHV).</summary>
+		private static readonly string[] s_vsRdhVersions = { "2", "10" };
+
+		/// <summary>
+		/// Unwraps an encrypted message body: RDH messages are deciphered with the bank's key,
+		/// PIN/TAN envelopes only carry the plain segments.
+		/// </summary>
+		private byte[] _Decipher(BankRequest aReq, BankSegment aHNVSK, byte[] vbData)
+		{
+			if (aHNVSK.Get(2, 1) != "RDH")
+				return vbData;
+			aReq.RdhVersion = aHNVSK.GetInt(2, 2);
+			BankRsa aKey = _BankKey(aReq.RdhVersion, "V");
+			if (aKey == null)
+				throw new CryptographicException("RDH-" + aReq.RdhVersion + " not offered.");
+			byte[] vbSessionKey = aKey.DecryptKey(aHNVSK.GetInt(7, 2), aHNVSK.GetBinary(7, 4));
+			return BankRsa.DecryptData(vbSessionKey, vbData);
+		}
+
+		/// <summary>
+		/// Checks an RDH signature (FinTS 3.0: HNSHK version 4) with the customer's stored key; at the first
+		/// submission of keys (no key stored yet) with the signature key sent in the same message.
+		/// </summary>
+		private bool _CheckRdhSignature(BankRequest aReq, XmlElement aCust, BankSegment aHNSHK, BankSegment aHNSHA)
+		{
+			aReq.RdhVersion = aHNSHK.GetInt(2, 2);
+			BankRsa aKey = _UserKey(aCust, "S");
+			if (aKey == null)
+			{
+				BankSegment aHKSAK = aReq.Orders.Find(s => s.Type == "HKSAK" && s.Get(5, 4) == "S");
+				if (aHKSAK != null)
+					aKey = new BankRsa { N = BankRsa.FromBytes(aHKSAK.GetBinary(6, 4)), E = BankRsa.FromBytes(aHKSAK.GetBinary(6, 6)) };
+			}
+			byte[] vbSignature = aHNSHA.GetBinary(3, 1);
+			byte[] vbSigned = _SignedBytes(aReq.Body);
+			if (aKey == null || vbSignature == null || vbSigned == null)
+			{
+				aReq.Status(0, 9340, "Signatur fehlt oder kein Schlüssel des Kunden vorhanden.");
+				return false;
+			}
+			int nHash = aHNSHK.GetInt(10, 2);
+			string sHash = nHash == 999 ? "RIPEMD160" : nHash == 1 ? "SHA1" : "SHA256";
+			if (!aKey.Verify(aHNSHK.GetInt(11, 3), sHash, BankRsa.Hash(nHash, vbSigned, 0, vbSigned.Length), vbSignature))
+			{
+				aReq.Status(0, 9340, "Signatur ungültig.");
+				return false;
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// The bytes a signature covers: from the signature head up to the segment before the signature end.
+		/// </summary>
+		private static byte[] _SignedBytes(byte[] vbBody)
+		{
+			int nPos = 0, nStart = -1;
+			while (nPos < vbBody.Length)
+			{
+				int nSegStart = nPos;
+				string sType = BankSegment.Parse(vbBody, ref nPos).Type;
+				if (sType == "HNSHK")
+					nStart = nSegStart;
+				else if (sType == "HNSHA" && nStart >= 0)
+				{
+					byte[] vb = new byte[nSegStart - nStart];
+					Buffer.BlockCopy(vbBody, nStart, vb, 0, vb.Length);
+					return vb;
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// HKISA: the bank's public signature (S) or encryption (V) key of the asked RDH profile.
+		/// </summary>
+		private void _AnswerHKISA(BankRequest aReq, BankSegment aHKISA)
+		{
+			int nRef = aHKISA.SegNo;
+			int nName = aHKISA.Version >= 3 ? 5 : 4;
+			int nVersion = aHKISA.Version >= 3 ? aHKISA.GetInt(4, 2) : 1;
+			string sType = aHKISA.Get(nName, 4);
+			BankRsa aKey = _BankKey(nVersion, sType);
+			if (aKey == null || (sType != "S" && sType != "V"))
+			{
+				aReq.Status(nRef, 9210, "Sicherheitsverfahren oder Schlüsselart nicht unterstützt.", aHKISA.Version >= 3 ? "4" : "3");
+				return;
+			}
+			string sOpMode = sType == "S" ? (nVersion >= 6 ? "19" : "16") : (nVersion >= 6 ? "18" : "2");
+			aReq.Data.Add(new BankSegment("HIISA", 3, nRef).Add("2").Add("124").Add("RDH", nVersion.ToString()).Add()
+				.Add("280", m_aData.BankCode, m_aData.BankCode, sType, nVersion.ToString(), "1")
+				.Add(sType == "S" ? "6" : "5", sOpMode, "10", BankRsa.ToBytes(aKey.N, 0), "12", BankRsa.ToBytes(aKey.E, 0), "13"));
+			aReq.Status(nRef, 20, "Schlüssel übermittelt.");
+		}
+
+		/// <summary>
+		/// HKSAK: stores the customer's new public key (first submission, key change or profile change).
+		/// </summary>
+		private void _AnswerHKSAK(BankRequest aReq, BankSegment aHKSAK)
+		{
+			int nRef = aHKSAK.SegNo;
+			string sType = aHKSAK.Get(5, 4);
+			byte[] vbModulus = aHKSAK.GetBinary(6, 4), vbExponent = aHKSAK.GetBinary(6, 6);
+			if (aHKSAK.Version < 3 || aHKSAK.Get(4, 1) != "RDH" || Array.IndexOf(s_vsRdhVersions, aHKSAK.Get(4, 2)) < 0 ||
+				(sType != "S" && sType != "V") || vbModulus == null || vbExponent == null)
+			{
+				aReq.Status(nRef, 9210, "Schlüssel nicht zulässig.", "4");
+				return;
+			}
+			foreach (XmlElement aOld in aReq.Customer.SelectNodes("userkey[@type='" + sType + "']"))
+				aReq.Customer.RemoveChild(aOld);
+			m_aData.Add(aReq.Customer, "userkey", "type", sType, "profile", aHKSAK.Get(4, 2), "number", aHKSAK.Get(5, 5),
+				"version", aHKSAK.Get(5, 6), "modulus", BankRsa.ToHex(BankRsa.FromBytes(vbModulus)),
+				"exponent", BankRsa.ToHex(BankRsa.FromBytes(vbExponent)));
+			m_aData.Save();
+			aReq.Status(nRef, 20, "Schlüssel gespeichert.");
+		}
+
+		/// <summary>
+		/// The bank's key pair of an RDH profile and type, made at its first use; null for profiles not offered.
+		/// </summary>
+		private BankRsa _BankKey(int nVersion, string sType)
+		{
+			if (Array.IndexOf(s_vsRdhVersions, nVersion.ToString()) < 0)
+				return null;
+			XmlElement aKey = (XmlElement)m_aData.Bank.SelectSingleNode("rdhkey[@profile='" + nVersion + "' and @type='" + sType + "']");
+			if (aKey == null)
+			{
+				BankRsa aNew = BankRsa.Generate(nVersion >= 6 ? 2048 : 1024);
+				aKey = m_aData.Add(m_aData.Bank, "rdhkey", "profile", nVersion.ToString(), "type", sType,
+					"modulus", BankRsa.ToHex(aNew.N), "exponent", BankRsa.ToHex(aNew.E), "private", BankRsa.ToHex(aNew.D));
+				m_aData.Save();
+			}
+			return new BankRsa { N = BankRsa.FromHex(aKey.GetAttribute("modulus")), E = BankRsa.FromHex(aKey.GetAttribute("exponent")),
+				D = BankRsa.FromHex(aKey.GetAttribute("private")) };
+		}
+
+		/// <summary>
+		/// The customer's stored public key of a type (S or V), or null.
+		/// </summary>
+		private static BankRsa _UserKey(XmlElement aCust, string sType)
+		{
+			XmlElement aKey = (XmlElement)aCust.SelectSingleNode("userkey[@type='" + sType + "']");
+			if (aKey == null)
+				return null;
+			return new BankRsa { N = BankRsa.FromHex(aKey.GetAttribute("modulus")), E = BankRsa.FromHex(aKey.GetAttribute("exponent")) };
+		}
+	}
+}

@@ -1,0 +1,129 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Xml;
+
+namespace Galvira.FinTS.Tests.Rdh
+{
+	/// <summary>
+	///     The stand-in bank (stubs/FinTSBank) started on a free port over a data file in a temporary folder,
+	///     with one RDH customer and its account; the bank's RDH-2 keys are given in the data file, so that
+	///     their fingerprints are known beforehand (as from the bank's letter).
+	/// </summary>
+	internal sealed class RdhBank : IDisposable
+	{
+		public const string BankCode = "12345678";
+		public const string UserID = "rdhuser";
+		public const string AcctNo = "1234567";
+
+		public RdhBank()
+		{
+			Folder = Path.Combine(Path.GetTempPath(), "rdhbank-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Folder);
+			DataFile = Path.Combine(Folder, "bank.xml");
+			XmlDocument aDoc = new XmlDocument();
+			aDoc.LoadXml("<bank code='" + BankCode + "' name='RDH Testbank'><customer id='" + UserID + "' name='R. Hacker'/>"
+				+ "<account number='" + AcctNo + "' customer='" + UserID + "' iban='DE02123456780001234567' currency='EUR' opening='1000.00'/>"
+				+ "<account number='7654321' customer='other' currency='EUR' opening='0.00'/></bank>");
+			foreach (string sType in new[] { "S", "V" })
+			{
+				using (RSACryptoServiceProvider aRsa = new RSACryptoServiceProvider(1024))
+				{
+					RSAParameters aKey = aRsa.ExportParameters(true);
+					XmlElement aElem = aDoc.CreateElement("rdhkey");
+					aElem.SetAttribute("profile", "2");
+					aElem.SetAttribute("type", sType);
+					aElem.SetAttribute("modulus", _Hex(aKey.Modulus));
+					aElem.SetAttribute("exponent", _Hex(aKey.Exponent));
+					aElem.SetAttribute("private", _Hex(aKey.D));
+					aDoc.DocumentElement.AppendChild(aElem);
+					if (sType == "S")
+						BankSignatureModulus = aKey.Modulus;
+				}
+			}
+			aDoc.Save(DataFile);
+
+			TcpListener aFree = new TcpListener(IPAddress.Loopback, 0);
+			aFree.Start();
+			Port = ((IPEndPoint)aFree.LocalEndpoint).Port;
+			aFree.Stop();
+
+			string sDir = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(sDir, "Enterprise.slnx")))
+				sDir = Path.GetDirectoryName(sDir.TrimEnd(Path.DirectorySeparatorChar));
+			ProcessStartInfo aStart = new ProcessStartInfo("mono",
+				"\"" + Path.Combine(sDir, "stubs/FinTSBank/bin/Debug/FinTSBank.exe") + "\" " + Port + " \"" + DataFile + "\"");
+			aStart.UseShellExecute = false;
+			aStart.RedirectStandardOutput = true;
+			m_aProcess = Process.Start(aStart);
+			if (!m_aProcess.StandardOutput.ReadLine().Contains("listening"))
+				throw new InvalidOperationException("FinTSBank did not start.");
+			System.Threading.Thread aDrain = new System.Threading.Thread(() =>
+			{
+				string sLine;
+				while ((sLine = m_aProcess.StandardOutput.ReadLine()) != null)
+					lock (m_aLog)
+						m_aLog.AppendLine(sLine);
+			});
+			aDrain.IsBackground = true;
+			aDrain.Start();
+		}
+
+		public string Folder { get; private set; }
+		public string DataFile { get; private set; }
+		public int Port { get; private set; }
+		public byte[] BankSignatureModulus { get; private set; }
+
+		/// <summary>
+		///     The bank's data file as it is now.
+		/// </summary>
+		public XmlElement Data()
+		{
+			XmlDocument aDoc = new XmlDocument();
+			aDoc.Load(DataFile);
+			return aDoc.DocumentElement;
+		}
+
+		/// <summary>
+		///     The modulus of the customer's key of a type (S or V) the bank has stored, or null.
+		/// </summary>
+		public byte[] UserKeyModulus(string sType)
+		{
+			XmlElement aKey = (XmlElement)Data().SelectSingleNode("customer/userkey[@type='" + sType + "']");
+			if (aKey == null)
+				return null;
+			string sHex = aKey.GetAttribute("modulus");
+			byte[] vb = new byte[sHex.Length / 2];
+			for (int i = 0; i < vb.Length; i++)
+				vb[i] = Convert.ToByte(sHex.Substring(2 * i, 2), 16);
+			return vb;
+		}
+
+		public void Dispose()
+		{
+			if (!m_aProcess.HasExited)
+				m_aProcess.Kill();
+			m_aProcess.WaitForExit();
+			Directory.Delete(Folder, true);
+		}
+
+		private static string _Hex(byte[] vb)
+		{
+			return BitConverter.ToString(vb).Replace("-", "");
+		}
+
+		/// <summary>
+		///     What the bank logged so far (the segments in and out).
+		/// </summary>
+		public string Log
+		{
+			get { lock (m_aLog) return m_aLog.ToString(); }
+		}
+
+		private readonly Process m_aProcess;
+		private readonly System.Text.StringBuilder m_aLog = new System.Text.StringBuilder();
+	}
+}
