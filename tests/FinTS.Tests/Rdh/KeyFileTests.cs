@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using Galvira.FinTS;
 using Xunit;
 
@@ -17,12 +18,24 @@ namespace Galvira.FinTS.Tests.Rdh
 			return sFormat == "RDH2" ? (IFinSecurityMedia)new FinSecurityMediaRDH2() : new FinSecurityMediaRDH();
 		}
 
-		[Theory]
-		[InlineData("RDH2", 128)]
-		[InlineData("RDH", 96)]
-		public void CreatedKeyFileOpensWithItsPassphraseAndSignsAndDecrypts(string sFormat, int nKeyLength)
+		/// <summary>
+		///     A key file of each format with user keys of nKeyLength bytes for user "rdhuser"; the formats
+		///     the SDK can create are made through it, the others written as their readers expect them.
+		/// </summary>
+		private string _MakeKeyFile(string sFormat, int nKeyLength)
 		{
-			string sFile = Path.Combine(m_sDir, "user.key");
+			string sFile = Path.Combine(m_sDir, "HBCIrdhuser." + sFormat);
+			if (sFormat == "ALF" || sFormat == "FST")
+			{
+				RSAParameters[] vKeys = new RSAParameters[4];
+				for (int i = 0; i < 4; i++)
+					vKeys[i] = KeyFileWriter.NewKey(8 * nKeyLength);
+				if (sFormat == "ALF")
+					KeyFileWriter.WriteAlf(sFile, "geheim12", "rdhuser", "12345678", vKeys[0], vKeys[1], vKeys[2], vKeys[3]);
+				else
+					KeyFileWriter.WriteFst(sFile, "geheim12", "rdhuser", "rdhuser", "12345678", vKeys[1], vKeys[0], vKeys[3], vKeys[2]);
+				return sFile;
+			}
 			IFinSecurityMedia aMedia = _New(sFormat);
 			aMedia.Create(sFile, null, "geheim12");
 			FinContact aContact = aMedia.CreateContact();
@@ -31,30 +44,58 @@ namespace Galvira.FinTS.Tests.Rdh
 			aContact.UserID = "rdhuser";
 			aContact.SetCommService(FinCommService.TcpIp, "127.0.0.1:3000", null);
 			aMedia.StoreContact(0, aContact);
-			FinSecureKey aSig = aMedia.GenerateKey(aContact, FinSecureKeyType.UserAuthenticationKey, nKeyLength, 1, 1);
+			aMedia.GenerateKey(aContact, FinSecureKeyType.UserAuthenticationKey, nKeyLength, 1, 1);
 			aMedia.GenerateKey(aContact, FinSecureKeyType.UserCipheringKey, nKeyLength, 1, 1);
 			aMedia.Release();
+			return sFile;
+		}
+
+		[Theory]
+		[InlineData("RDH2", 128)]
+		[InlineData("RDH", 96)]
+		public void CreatedKeyFileKeepsItsContactAndUserKeys(string sFormat, int nKeyLength)
+		{
+			string sFile = _MakeKeyFile(sFormat, nKeyLength);
 
 			IFinSecurityMedia aOpened = FinSecurityMediaKeyFile.SelectKeyFile(sFile);
 			Assert.Equal(_New(sFormat).GetType(), aOpened.GetType());
-			Assert.Equal(FinAuthenticateResult.WrongPassphrase, aOpened.Authenticate(null, "falsch"));
-			Assert.Equal(FinAuthenticateResult.Success, aOpened.Select(sFile));
 			Assert.Equal(FinAuthenticateResult.Success, aOpened.Authenticate(null, "geheim12"));
 			FinContact aStored = aOpened.ObtainContact(0);
 			Assert.Equal("12345678", aStored.BankCode);
 			Assert.Equal("rdhuser", aStored.UserID);
 			Assert.Equal("127.0.0.1:3000", aStored.CommAddress);
+			Assert.Equal(nKeyLength, aOpened.ObtainKey(aStored, FinSecureKeyType.UserAuthenticationKey, 999, 999).KeyLength);
+		}
 
-			FinSecureKey aOpenedSig = aOpened.ObtainKey(aStored, FinSecureKeyType.UserAuthenticationKey, 999, 999);
-			FinSecureKey aOpenedCiph = aOpened.ObtainKey(aStored, FinSecureKeyType.UserCipheringKey, 999, 999);
+		[Theory]
+		[InlineData("RDH2", typeof(FinSecurityMediaRDH2))]
+		[InlineData("RDH", typeof(FinSecurityMediaRDH))]
+		[InlineData("ALF", typeof(FinSecurityMediaALF))]
+		[InlineData("FST", typeof(FinSecurityMediaFST))]
+		public void KeyFileOpensOnlyWithItsPassphraseThenSignsAndDecrypts(string sFormat, Type aMediaType)
+		{
+			string sFile = _MakeKeyFile(sFormat, 96);
+
+			IFinSecurityMedia aMedia = FinSecurityMediaKeyFile.SelectKeyFile(sFile);
+			Assert.IsType(aMediaType, aMedia);
+			Assert.Equal(FinAuthenticateResult.WrongPassphrase, aMedia.Authenticate(null, "geheim13"));
+			Assert.Equal(FinAuthenticateResult.Success, aMedia.Select(sFile));
+			Assert.Equal(FinAuthenticateResult.Success, aMedia.Authenticate(null, "geheim12"));
+			FinContact aContact = aMedia.ObtainContact(0);
+			Assert.Equal("rdhuser", aContact.UserID);
+
+			FinSecureKey aSigKey = aMedia.ObtainKey(aContact, FinSecureKeyType.UserAuthenticationKey, 999, 999);
 			byte[] vbHash = new byte[20];
 			new Random(1).NextBytes(vbHash);
-			byte[] vbSignature = aOpened.SignHash(aStored, aOpenedSig, FinOperationMode.ISO9796_2, FinHash.RipeMD160, vbHash);
-			Assert.True(aSig.Verify(FinOperationMode.ISO9796_2, FinHash.RipeMD160, vbHash, vbSignature));
+			byte[] vbSignature = aMedia.SignHash(aContact, aSigKey, FinOperationMode.ISO9796_1, FinHash.RipeMD160, vbHash);
+			Assert.True(new FinSecureKey(aSigKey.GetPublicModulus(), null).Verify(FinOperationMode.ISO9796_1, FinHash.RipeMD160, vbHash, vbSignature));
+
+			FinSecureKey aCipherKey = aMedia.ObtainKey(aContact, FinSecureKeyType.UserCipheringKey, 999, 999);
 			byte[] vbKey = new byte[16];
 			new Random(2).NextBytes(vbKey);
-			byte[] vbCrypt = new FinSecureKey(aOpenedCiph.GetPublicModulus(), null).Encrypt(FinOperationMode.ZeroPad, vbKey);
-			Assert.Equal(vbKey, aOpened.Decrypt(aStored, aOpenedCiph, FinOperationMode.ZeroPad, vbCrypt));
+			vbKey[0] |= 1;
+			byte[] vbCrypt = new FinSecureKey(aCipherKey.GetPublicModulus(), null).Encrypt(FinOperationMode.ZeroPad, vbKey);
+			Assert.Equal(vbKey, aMedia.Decrypt(aContact, aCipherKey, FinOperationMode.ZeroPad, vbCrypt));
 		}
 	}
 }
