@@ -43,6 +43,8 @@ namespace FinTSBank
 		public byte[] Body;
 		/// <summary>RDH version of a key-secured request, 0 for PIN/TAN.</summary>
 		public int RdhVersion;
+		/// <summary>True when the RDH signature was checked with the customer's key.</summary>
+		public bool RdhSigned;
 		/// <summary>The order segments of the request.</summary>
 		public List<BankSegment> Orders = new List<BankSegment>();
 
@@ -146,7 +148,7 @@ namespace FinTSBank
 				}
 				if (aReq.Abort && m_vDialogs.ContainsKey(sDialogID))
 					m_vDialogs.Remove(sDialogID);
-				return _BuildReply(aReq, sDialogID, nMsgNo, aReq.FinTSVersion, fEncrypted && aReq.RdhVersion == 0);
+				return _BuildReply(aReq, sDialogID, nMsgNo, aReq.FinTSVersion, fEncrypted);
 			}
 		}
 
@@ -302,7 +304,9 @@ namespace FinTSBank
 			MemoryStream aBody = new MemoryStream();
 			foreach (BankSegment aSeg in vBody)
 				aSeg.Write(aBody);
-			if (fEncrypt)
+			if (fEncrypt && aReq.RdhVersion != 0)
+				aBody = _EncipherRdh(aReq, aBody);
+			else if (fEncrypt)
 			{
 				XmlElement aCust = aReq.Customer;
 				string sUser = aCust != null ? aCust.GetAttribute("id") : "9999999999";

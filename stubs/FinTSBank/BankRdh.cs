@@ -1,8 +1,10 @@
 // Stands in for a FinTS bank server: the RDH procedures (RDH-2 and RDH-10). The bank has its own RSA key
 // pairs per profile (sent in HIISA), stores the customer's public keys (HKSAK, at first submission and at
-// key or profile change), checks HNSHK/HNSHA signatures with them and decrypts HNVSK/HNVSD messages.
+// key or profile change), checks HNSHK/HNSHA signatures with them, decrypts HNVSK/HNVSD messages and
+// enciphers its replies for the customer's encryption key.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Security.Cryptography;
 using System.Xml;
 
@@ -27,6 +29,35 @@ namespace FinTSBank
 				throw new CryptographicException("RDH-" + aReq.RdhVersion + " not offered.");
 			byte[] vbSessionKey = aKey.DecryptKey(aHNVSK.GetInt(7, 2), aHNVSK.GetBinary(7, 4));
 			return BankRsa.DecryptData(vbSessionKey, vbData);
+		}
+
+		/// <summary>
+		/// The reply body of an RDH request, enciphered for the customer's encryption key (HNVSK/HNVSD);
+		/// plain if the bank holds no such key or the request's signature did not check out.
+		/// </summary>
+		private MemoryStream _EncipherRdh(BankRequest aReq, MemoryStream aBody)
+		{
+			XmlElement aKeyElem = aReq.Customer == null ? null : (XmlElement)aReq.Customer.SelectSingleNode("userkey[@type='V']");
+			if (aKeyElem == null || !aReq.RdhSigned)
+				return aBody;
+			BankRsa aKey = _UserKey(aReq.Customer, "V");
+			string sOpMode = aReq.RdhVersion >= 6 ? "18" : "2";
+			byte[] vbSessionKey;
+			byte[] vbCrypt = BankRsa.EncryptData(aBody.ToArray(), out vbSessionKey);
+			DateTime tNow = DateTime.Now;
+			BankSegment aHNVSK = new BankSegment("HNVSK", 3, 0).Add("RDH", aReq.RdhVersion.ToString()).Add("4").Add("1")
+				.Add("1").Add("1", tNow.ToString("yyyyMMdd"), tNow.ToString("HHmmss"))
+				.Add("2", sOpMode, "13", aKey.EncryptKey(Int32.Parse(sOpMode), vbSessionKey), "6", "1")
+				.Add("280", m_aData.BankCode, aReq.Customer.GetAttribute("id"), "V", aKeyElem.GetAttribute("number"),
+					aKeyElem.GetAttribute("version"))
+				.Add("0");
+			aHNVSK.SegNo = 998;
+			BankSegment aHNVSD = new BankSegment("HNVSD", 1, 0).Add(vbCrypt);
+			aHNVSD.SegNo = 999;
+			MemoryStream aEnciphered = new MemoryStream();
+			aHNVSK.Write(aEnciphered);
+			aHNVSD.Write(aEnciphered);
+			return aEnciphered;
 		}
 
 		/// <summary>
@@ -57,7 +88,7 @@ namespace FinTSBank
 				aReq.Status(0, 9340, "Signatur ungültig.");
 				return false;
 			}
-			return true;
+			return aReq.RdhSigned = true;
 		}
 
 		/// <summary>

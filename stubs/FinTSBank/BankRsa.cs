@@ -112,6 +112,52 @@ namespace FinTSBank
 		}
 
 		/// <summary>
+		/// Sends a message key to this (public) key: 2 zero padding, 18 PKCS #1 type 2.
+		/// </summary>
+		public byte[] EncryptKey(int nOpMode, byte[] vbKey)
+		{
+			byte[] vbBlock = new byte[Length];
+			Buffer.BlockCopy(vbKey, 0, vbBlock, vbBlock.Length - vbKey.Length, vbKey.Length);
+			if (nOpMode == 18)
+			{
+				vbBlock[1] = 2;
+				byte[] vbRandom = new byte[1];
+				using (RandomNumberGenerator aRandom = RandomNumberGenerator.Create())
+					for (int i = 2; i < vbBlock.Length - vbKey.Length - 1; i++)
+					{
+						do
+							aRandom.GetBytes(vbRandom);
+						while (vbRandom[0] == 0);
+						vbBlock[i] = vbRandom[0];
+					}
+			}
+			return ToBytes(BigInteger.ModPow(FromBytes(vbBlock), E, N), Length);
+		}
+
+		/// <summary>
+		/// Encrypts with a new 2-key Triple DES message key (CBC, zero IV) after the FinTS padding;
+		/// returns the key and the encrypted data.
+		/// </summary>
+		public static byte[] EncryptData(byte[] vbData, out byte[] vbKey)
+		{
+			byte[] vbPadded = new byte[(vbData.Length + 8) & ~7];
+			Buffer.BlockCopy(vbData, 0, vbPadded, 0, vbData.Length);
+			vbPadded[vbPadded.Length - 1] = (byte)(vbPadded.Length - vbData.Length);
+			vbKey = new byte[16];
+			using (RandomNumberGenerator aRandom = RandomNumberGenerator.Create())
+				do
+					aRandom.GetBytes(vbKey);
+				while (TripleDES.IsWeakKey(vbKey));
+			using (TripleDES aDes = TripleDES.Create())
+			{
+				aDes.Mode = CipherMode.CBC;
+				aDes.Padding = PaddingMode.None;
+				using (ICryptoTransform aEncryptor = aDes.CreateEncryptor(vbKey, new byte[8]))
+					return aEncryptor.TransformFinalBlock(vbPadded, 0, vbPadded.Length);
+			}
+		}
+
+		/// <summary>
 		/// Decrypts 2-key Triple DES (CBC, zero IV), then removes the FinTS padding
 		/// (zero bytes, the last byte giving their count); returns the plain data.
 		/// </summary>
