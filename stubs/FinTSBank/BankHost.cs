@@ -39,12 +39,6 @@ namespace FinTSBank
 		public string Tan;
 		/// <summary>FinTS version of the request (HNHBK).</summary>
 		public int FinTSVersion;
-		/// <summary>The bytes the segments were read from (the deciphered body, or the message).</summary>
-		public byte[] Body;
-		/// <summary>RDH version of a key-secured request, 0 for PIN/TAN.</summary>
-		public int RdhVersion;
-		/// <summary>True when the RDH signature was checked with the customer's key.</summary>
-		public bool RdhSigned;
 		/// <summary>The order segments of the request.</summary>
 		public List<BankSegment> Orders = new List<BankSegment>();
 
@@ -115,6 +109,8 @@ namespace FinTSBank
 				try
 				{
 					vSegs = BankSegment.ParseAll(vbRequest);
+					if (vSegs.Count < 3 || vSegs[0].Type != "HNHBK" || vSegs[vSegs.Count - 1].Type != "HNHBS")
+						throw new FormatException("No message between HNHBK and HNHBS.");
 				}
 				catch (Exception e)
 				{
@@ -132,13 +128,22 @@ namespace FinTSBank
 				aReq.FinTSVersion = aHNHBK.GetInt(3, 1, 300);
 				try
 				{
-					aReq.Body = vbRequest;
-					List<BankSegment> vBody = fEncrypted
-						? BankSegment.ParseAll(aReq.Body = _Decipher(aReq, vSegs[1], vSegs[2].GetBinary(2, 1)))
-						: vSegs.GetRange(1, vSegs.Count - 2);
+					// PIN/TAN: the envelope only wraps the plain message; RDH: decrypted with the bank's key
+					// (and answered without envelope)
+					string sProcedure = fEncrypted && vSegs[1].Version >= 3 ? vSegs[1].Get(2, 1) : "PIN";
+					if (sProcedure != "PIN" && sProcedure != "RDH")
+					{
+						aReq.Status(0, 9210, "Sicherheitsverfahren nicht unterstützt.", "2");
+						aReq.Status(0, 9800, "Dialog abgebrochen.");
+						return _BuildReply(aReq, sDialogID, nMsgNo, aReq.FinTSVersion, false);
+					}
+					fEncrypted &= sProcedure == "PIN";
+					List<BankSegment> vBody = sProcedure == "RDH"
+						? BankSegment.ParseAll(_DecryptRdh(vSegs[1], vSegs[2]))
+						: fEncrypted ? BankSegment.ParseAll(vSegs[2].GetBinary(2, 1)) : vSegs.GetRange(1, vSegs.Count - 2);
 					_Log("<<", vBody);
 					_RunDue();
-					sDialogID = _Handle(aReq, sDialogID, vBody);
+					sDialogID = _Handle(aReq, sDialogID, nMsgNo, vBody);
 				}
 				catch (Exception e)
 				{
@@ -152,7 +157,7 @@ namespace FinTSBank
 			}
 		}
 
-		private string _Handle(BankRequest aReq, string sDialogID, List<BankSegment> vBody)
+		private string _Handle(BankRequest aReq, string sDialogID, int nMsgNo, List<BankSegment> vBody)
 		{
 			// split off the signature head and trailer
 			BankSegment aHNSHK = null, aHNSHA = null;
@@ -167,6 +172,12 @@ namespace FinTSBank
 			}
 
 			BankDialog aDialog;
+			if (sDialogID == "0" && nMsgNo != 1)
+			{
+				aReq.Status(0, 9010, "Nachrichtennummer ungültig.", "5");
+				aReq.Status(0, 9800, "Dialog abgebrochen.");
+				return sDialogID;
+			}
 			if (sDialogID == "0")
 			{
 				aDialog = new BankDialog();
@@ -181,6 +192,12 @@ namespace FinTSBank
 			else if (!m_vDialogs.TryGetValue(sDialogID, out aDialog))
 			{
 				aReq.Status(0, 9800, "Dialog unbekannt oder beendet.");
+				return sDialogID;
+			}
+			else if (nMsgNo != aDialog.NextMsgNo)
+			{
+				aReq.Status(0, 9010, "Nachrichtennummer ungültig.", "5");
+				aReq.Status(0, 9800, "Dialog abgebrochen.");
 				return sDialogID;
 			}
 			else if ((aReq.Customer = aDialog.Customer) != null &&
@@ -237,7 +254,7 @@ namespace FinTSBank
 			// a known customer system must name one of the IDs the bank has handed out
 			string sSysID = aHKIDN.Get(4, 1);
 			if (aHKIDN.GetInt(5, 1) == 1 && sSysID != null && sSysID != "0" &&
-				aCust.SelectSingleNode("system[@id='" + sSysID + "']") == null)
+				BankData.Child(aCust, "system", "id", sSysID) == null)
 			{
 				aReq.Status(aHKIDN.SegNo, 9210, "Kundensystem-ID unbekannt.", "4");
 				return false;
@@ -253,12 +270,12 @@ namespace FinTSBank
 				aReq.Status(0, 9110, "Signatur fehlt.");
 				return false;
 			}
-			if (aHNSHK.Version >= 4 && aHNSHK.Get(2, 1) == "RDH")
-				return _CheckRdhSignature(aReq, aCust, aHNSHK, aHNSHA);
 			int nDEG = aHNSHK.Version >= 4 ? 3 : 2;
 			aReq.SecurityFunction = aHNSHK.GetInt(nDEG, 1);
+			if (aHNSHK.Version >= 4 && aHNSHK.Get(2, 1) == "RDH")
+				return _CheckRdhSignature(aReq, aCust, aHNSHK, aHNSHA);
 			aReq.Tan = aHNSHA.Get(4, 2);
-			if (aCust.GetAttribute("blocked") == "J")
+			if (aHNSHA.Get(4, 1) != aCust.GetAttribute("pin") && aCust.GetAttribute("blocked") == "J")
 			{
 				aReq.Status(0, 9931, "Zugang gesperrt.");
 				return false;
@@ -304,9 +321,7 @@ namespace FinTSBank
 			MemoryStream aBody = new MemoryStream();
 			foreach (BankSegment aSeg in vBody)
 				aSeg.Write(aBody);
-			if (fEncrypt && aReq.RdhVersion != 0)
-				aBody = _EncipherRdh(aReq, aBody);
-			else if (fEncrypt)
+			if (fEncrypt)
 			{
 				XmlElement aCust = aReq.Customer;
 				string sUser = aCust != null ? aCust.GetAttribute("id") : "9999999999";
@@ -342,8 +357,13 @@ namespace FinTSBank
 			return aMsg.ToArray();
 		}
 
+		/// <summary>True when the environment variable FINTSBANK_TRACE is set: every segment is written to stdout.</summary>
+		private static readonly bool s_fTrace = Environment.GetEnvironmentVariable("FINTSBANK_TRACE") != null;
+
 		private static void _Log(string sDirection, List<BankSegment> vSegs)
 		{
+			if (!s_fTrace)
+				return;
 			foreach (BankSegment aSeg in vSegs)
 			{
 				string s = aSeg.Type == "HNSHA" ? "HNSHA:" + aSeg.SegNo + ":" + aSeg.Version + "+(PIN/TAN)'" : aSeg.ToString();

@@ -38,12 +38,52 @@ namespace FinTSBank
 			new object[] { "HKTUE", "HITUES", 4, "J", new[] { "14", "1", "360", "51", "53" } },
 			new object[] { "HKTUB", "HITUBS", 3, "N", new[] { "N" } },
 			new object[] { "HKTUL", "HITULS", 3, "J", new[] { "1", "360" } },
+			new object[] { "HKWPD", "HIWPDS", 6, "N", new[] { "J", "J", "N" } },
+			new object[] { "DKFDA", "DIFDAS", 1, "N", new[] { "N" } },
+			new object[] { "HKFGB", "HIFGBS", 4, "N", null },
+			new object[] { "HKUMB", "HIUMBS", 2, "N", new[] { "14", "51", "53" } },
+			new object[] { "HKPPD", "HIPPDS", 1, "J", null },
+			new object[] { "HKKDM", "HIKDMS", 5, "N", new[] { "2048" } },
+			new object[] { "HKPSA", "HIPSAS", 1, "J", null },
+			new object[] { "HKTLF", "HITLFS", 1, "N", new[] { "3" } },
+			new object[] { "HKTSY", "HITSYS", 1, "N", new[] { "N", "N" } },
 			new object[] { "HKTAB", "HITABS", 3, "N", null },
 			new object[] { "HKPAE", "HIPAES", 1, "N", null },
 		};
 
-		/// <summary>Version of the bank parameters (changes when the order table changes).</summary>
-		private const int BpdVersion = 3;
+		/// <summary>
+		/// A version number that changes with the content it stands for: the data file's own number (bpd or upd
+		/// attribute) if it sets one, else one computed from the content (1 to 999).
+		/// </summary>
+		private static int _Version(XmlElement aElem, string sAttr, string sContent)
+		{
+			int nVersion = BankData.GetInt(aElem, sAttr, 0);
+			if (nVersion > 0)
+				return nVersion;
+			int nHash = 17;
+			foreach (char c in sContent)
+				nHash = (nHash * 31 + c) % 999983;
+			return nHash % 999 + 1;
+		}
+
+		private int _BpdVersion()
+		{
+			StringBuilder sb = new StringBuilder(m_aData.BankCode + m_aData.Bank.GetAttribute("name"));
+			foreach (object[] vType in _OrderTypes())
+				sb.Append((string)vType[0]);
+			foreach (XmlElement a in m_aData.Bank.SelectNodes("provider"))
+				sb.Append(a.OuterXml);
+			return _Version(m_aData.Bank, "bpd", sb.ToString());
+		}
+
+		private int _UpdVersion(XmlElement aCust)
+		{
+			StringBuilder sb = new StringBuilder(aCust.GetAttribute("name") + _BpdVersion());
+			foreach (XmlElement aAcct in m_aData.Accounts(aCust))
+				sb.Append(aAcct.GetAttribute("number") + aAcct.GetAttribute("iban") + aAcct.GetAttribute("type") +
+					aAcct.GetAttribute("name") + aAcct.GetAttribute("currency") + aAcct.GetAttribute("holder"));
+			return _Version(aCust, "upd", sb.ToString());
+		}
 
 		private void _Dispatch(BankRequest aReq, BankSegment aOrder)
 		{
@@ -59,13 +99,6 @@ namespace FinTSBank
 			case "HKSYN":
 				_AnswerHKSYN(aReq, aOrder);
 				return;
-			case "HKTAN":
-				if (aReq.Customer != null)
-				{
-					_AnswerHKTAN(aReq, aOrder);
-					return;
-				}
-				break;
 			case "HKISA":
 				_AnswerHKISA(aReq, aOrder);
 				return;
@@ -73,6 +106,13 @@ namespace FinTSBank
 				if (aReq.Customer != null)
 				{
 					_AnswerHKSAK(aReq, aOrder);
+					return;
+				}
+				break;
+			case "HKTAN":
+				if (aReq.Customer != null)
+				{
+					_AnswerHKTAN(aReq, aOrder);
 					return;
 				}
 				break;
@@ -94,7 +134,12 @@ namespace FinTSBank
 				aReq.Status(0, 9800, "Dialog abgebrochen.");
 				return;
 			}
-			if ((string)vType[3] == "J" && aReq.RdhVersion == 0 && !_CheckTan(aReq, aOrder))
+			if (aReq.Customer.GetAttribute("blocked") == "J" && aOrder.Type != "HKPSA")
+			{
+				aReq.Status(nRef, 9931, "Zugang gesperrt: erst die PIN-Sperre aufheben.");
+				return;
+			}
+			if ((string)vType[3] == "J" && aReq.SecurityFunction >= 900 && !_CheckTan(aReq, aOrder))  // RDH: the signature authorises
 				return;
 			_Execute(aReq, aOrder, nRef);
 		}
@@ -152,6 +197,31 @@ namespace FinTSBank
 			case "HKTUL":
 				_AnswerPostdated(aReq, aOrder, nRef);
 				break;
+			case "HKWPD":
+			case "DKFDA":
+				_AnswerHKWPD(aReq, aOrder, nRef);
+				break;
+			case "HKFGB":
+				_AnswerHKFGB(aReq, aOrder, nRef);
+				break;
+			case "HKUMB":
+				_AnswerHKUMB(aReq, aOrder, nRef);
+				break;
+			case "HKPPD":
+				_AnswerHKPPD(aReq, aOrder, nRef);
+				break;
+			case "HKKDM":
+				_AnswerHKKDM(aReq, aOrder, nRef);
+				break;
+			case "HKPSA":
+				_AnswerHKPSA(aReq, aOrder, nRef);
+				break;
+			case "HKTLF":
+				_AnswerHKTLF(aReq, aOrder, nRef);
+				break;
+			case "HKTSY":
+				_AnswerHKTSY(aReq, aOrder, nRef);
+				break;
 			case "HKTAB":
 				_AnswerHKTAB(aReq, aOrder, nRef);
 				break;
@@ -176,16 +246,17 @@ namespace FinTSBank
 			XmlElement aCust = aReq.Customer ?? aReq.Dialog.Customer;
 			if (aCust != null && aCust.GetAttribute("mustChangePin") == "J")
 				aReq.Status(nRef, 3916, "Die PIN muss geändert werden.");
-			if (aCust != null)
+			if (aCust != null && aReq.SecurityFunction >= 900)
 				aReq.Status(nRef, 3920, "Zugelassene Zwei-Schritt-Verfahren für den Benutzer.", null,
-					BankData.Get(aCust, "tanProc", "999"));
+					aCust.GetAttribute("tanProc").Length > 0 ? new[] { aCust.GetAttribute("tanProc"), "999" } : new[] { "999" });
 
-			if (aHKVVB.GetInt(2, 1) != BpdVersion)
+			int nBpdVersion = _BpdVersion();
+			if (aHKVVB.GetInt(2, 1) != nBpdVersion)
 			{
 				string sBankCode = m_aData.BankCode;
-				aReq.Data.Add(new BankSegment("HIBPA", 3, nRef).Add(BpdVersion.ToString()).Add("280", sBankCode)
+				aReq.Data.Add(new BankSegment("HIBPA", 3, nRef).Add(nBpdVersion.ToString()).Add("280", sBankCode)
 					.Add(BankData.Get(m_aData.Bank, "name", "FinTS Stand-in Bank")).Add("0").Add("1").Add("300").Add("0"));
-				aReq.Data.Add(new BankSegment("HISHV", 3, nRef).Add("N").Add("PIN", "1").Add("RDH", s_vsRdhVersions[0], s_vsRdhVersions[1]));
+				aReq.Data.Add(new BankSegment("HISHV", 3, nRef).Add("N").Add("PIN", "1").Add("RDH", "1", "2", "10"));
 
 				List<object> vPins = new List<object> { "5", "20", "6", "Benutzerkennung", "Kunden-ID" };
 				foreach (object[] vType in _OrderTypes())
@@ -197,18 +268,23 @@ namespace FinTSBank
 
 				foreach (object[] vType in _OrderTypes())
 				{
-					BankSegment aParam = new BankSegment((string)vType[1], (int)vType[2], nRef).Add("1").Add("1").Add("0");
-					object[] vParams = (string)vType[0] == "HKTAN" ? _TanParameters() : (object[])vType[4];
+					// FinTS 3.0 parameter segments carry a security class (DEG 4, parameters in 5); the DK/DI
+					// segments of the banking group keep the 2.2 layout (parameters in 4)
+					BankSegment aParam = new BankSegment((string)vType[1], (int)vType[2], nRef).Add("1").Add("1");
+					if (!((string)vType[1]).StartsWith("DI"))
+						aParam.Add("0");
+					object[] vParams = (string)vType[0] == "HKTAN" ? _TanParameters()
+						: (string)vType[0] == "HKPPD" ? _ProviderParameters() : (object[])vType[4];
 					if (vParams != null)
 						aParam.Add(vParams);
 					aReq.Data.Add(aParam);
 				}
 			}
 
-			if (aCust != null && aHKVVB.GetInt(3, 1) != BankData.GetInt(aCust, "upd", 1))
+			if (aCust != null && aHKVVB.GetInt(3, 1) != _UpdVersion(aCust))
 			{
 				string sUser = aCust.GetAttribute("id");
-				aReq.Data.Add(new BankSegment("HIUPA", 4, nRef).Add(sUser).Add(BankData.GetInt(aCust, "upd", 1).ToString())
+				aReq.Data.Add(new BankSegment("HIUPA", 4, nRef).Add(sUser).Add(_UpdVersion(aCust).ToString())
 					.Add("0").Add(BankData.Get(aCust, "name", sUser)));
 				foreach (XmlElement aAcct in m_aData.Accounts(aCust))
 				{
@@ -217,8 +293,9 @@ namespace FinTSBank
 						.Add(aAcct.GetAttribute("iban")).Add(sUser).Add(BankData.Get(aAcct, "type", "1"))
 						.Add(BankData.Get(aAcct, "currency", "EUR")).Add(BankData.Get(aAcct, "holder", BankData.Get(aCust, "name", sUser)))
 						.Add().Add(BankData.Get(aAcct, "name", "Girokonto")).Add();
+					// a portfolio (account type 30 to 39) takes the portfolio orders only
 					foreach (object[] vType in _OrderTypes())
-						if ((string)vType[0] != "HKTAN")
+						if ((string)vType[0] != "HKTAN" && ((string)vType[0] == "HKWPD" || (string)vType[0] == "DKFDA") == _IsPortfolio(aAcct))
 							aHIUPD.Add(vType[0], "1");
 					aReq.Data.Add(aHIUPD);
 				}
@@ -274,6 +351,12 @@ namespace FinTSBank
 			aReq.Status(nRef, 20, "Auftrag ausgeführt.");
 		}
 
+		private static bool _IsPortfolio(XmlElement aAcct)
+		{
+			int nType = BankData.GetInt(aAcct, "type", 1);
+			return nType >= 30 && nType <= 39;
+		}
+
 		private XmlElement _OrderAccount(BankRequest aReq, BankSegment aOrder, int nRef)
 		{
 			XmlElement aAcct = m_aData.FindAccount(aReq.Customer, aOrder.Get(2, 1));
@@ -286,7 +369,7 @@ namespace FinTSBank
 		{
 			List<XmlElement> vAccts;
 			if (aHKSAL.Get(3, 1) == "J")
-				vAccts = m_aData.Accounts(aReq.Customer);
+				vAccts = m_aData.Accounts(aReq.Customer).FindAll(a => !_IsPortfolio(a));
 			else
 			{
 				XmlElement aAcct = _OrderAccount(aReq, aHKSAL, nRef);
@@ -304,8 +387,14 @@ namespace FinTSBank
 				BankSegment aHISAL = new BankSegment("HISAL", Math.Max(5, aHKSAL.Version), nRef)
 					.Add(aAcct.GetAttribute("number"), null, "280", m_aData.BankCode)
 					.Add(BankData.Get(aAcct, "name", "Girokonto")).Add(sCcy)
-					.Add(nBalance < 0 ? "D" : "C", BankSegment.FormatAmount(nBalance), sCcy, tNow.ToString("yyyyMMdd"))
-					.Add();
+					.Add(nBalance < 0 ? "D" : "C", BankSegment.FormatAmount(nBalance), sCcy, tNow.ToString("yyyyMMdd"));
+				decimal nPending = nBalance;
+				foreach (XmlElement aBooking in m_aData.Bookings(aAcct, true))
+					nPending += BankData.GetAmount(aBooking, "amount");
+				if (nPending != nBalance)
+					aHISAL.Add(nPending < 0 ? "D" : "C", BankSegment.FormatAmount(nPending), sCcy, tNow.ToString("yyyyMMdd"));
+				else
+					aHISAL.Add();
 				aHISAL.Add(nLimit > 0 ? new object[] { BankSegment.FormatAmount(nLimit), sCcy } : new object[0]);
 				aHISAL.Add(BankSegment.FormatAmount(Math.Max(0, nBalance + nLimit)), sCcy).Add().Add();
 				if (aHISAL.Version >= 6)
@@ -326,7 +415,8 @@ namespace FinTSBank
 			DateTime tTo = aHKKAZ.GetDate(5, 1) ?? DateTime.Today;
 			DateTime tFrom = aHKKAZ.GetDate(4, 1) ?? DateTime.MinValue;
 			List<string> vRecords = _BuildMT940(aAcct, tFrom, tTo);
-			if (vRecords.Count == 0)
+			string sPending = _BuildMT942(aAcct);
+			if (vRecords.Count == 0 && sPending == null)
 			{
 				aReq.Status(nRef, 3010, "Keine Umsätze im Zeitraum vorhanden.");
 				return;
@@ -334,7 +424,7 @@ namespace FinTSBank
 
 			// continue where the scroll reference points; stop at the bank's size limit or the asked number of entries
 			int nStart = aHKKAZ.GetInt(7, 1);
-			if (nStart < 0 || nStart >= vRecords.Count)
+			if (nStart < 0 || (nStart > 0 && nStart >= vRecords.Count))
 			{
 				aReq.Status(nRef, 9210, "Aufsetzpunkt ungültig.", "7");
 				return;
@@ -353,7 +443,12 @@ namespace FinTSBank
 				nEntries += nRecordEntries;
 			}
 
-			aReq.Data.Add(new BankSegment("HIKAZ", aHKKAZ.Version, nRef).Add(BankSegment.Latin1.GetBytes(sbChunk.ToString())));
+			// the pending transactions (MT942) come with the last part of the booked ones
+			BankSegment aHIKAZ = new BankSegment("HIKAZ", aHKKAZ.Version, nRef)
+				.Add(sbChunk.Length > 0 ? BankSegment.Latin1.GetBytes(sbChunk.ToString()) : null);
+			if (nNext >= vRecords.Count && sPending != null)
+				aHIKAZ.Add(BankSegment.Latin1.GetBytes(sPending));
+			aReq.Data.Add(aHIKAZ);
 			if (nNext < vRecords.Count)
 				aReq.Status(nRef, 3040, "Es liegen weitere Informationen vor.", null, nNext.ToString());
 			else
@@ -381,21 +476,60 @@ namespace FinTSBank
 				sb.Append(":60F:" + _Mt940Balance(nBalance, tDay.AddDays(-1), sCcy) + "\r\n");
 				for (; i < vBookings.Count && BankData.GetDate(vBookings[i], "date") == tDay; i++)
 				{
-					XmlElement aBooking = vBookings[i];
-					decimal nAmount = BankData.GetAmount(aBooking, "amount");
-					DateTime tValuta = BankData.GetDate(aBooking, "valuta");
-					if (tValuta == DateTime.MinValue)
-						tValuta = tDay;
-					nBalance += nAmount;
-					sb.Append(":61:" + tValuta.ToString("yyMMdd") + tDay.ToString("MMdd") + (nAmount < 0 ? "D" : "C") +
-						_Mt940Amount(nAmount) + "NTRFNONREF\r\n");
-					sb.Append(_Mt940Details(aBooking, nAmount));
+					nBalance += BankData.GetAmount(vBookings[i], "amount");
+					sb.Append(_Mt940Line(vBookings[i]));
 				}
 				sb.Append(":62F:" + _Mt940Balance(nBalance, tDay, sCcy) + "\r\n");
 				sb.Append("-\r\n");
 				vRecords.Add(sb.ToString());
 			}
 			return vRecords;
+		}
+
+		/// <summary>
+		/// Builds the MT942 of the account's pending bookings (pending="J"), or null if it has none.
+		/// </summary>
+		private string _BuildMT942(XmlElement aAcct)
+		{
+			List<XmlElement> vPending = m_aData.Bookings(aAcct, true);
+			if (vPending.Count == 0)
+				return null;
+			string sCcy = BankData.Get(aAcct, "currency", "EUR");
+			StringBuilder sb = new StringBuilder(":20:STARTDISPE\r\n:25:" + m_aData.BankCode + "/" + aAcct.GetAttribute("number") +
+				"\r\n:28C:00001/001\r\n:34F:" + sCcy + "0,\r\n:13D:" + DateTime.Now.ToString("yyMMddHHmm") + "+0100\r\n");
+			int nDebits = 0, nCredits = 0;
+			decimal nDebitSum = 0m, nCreditSum = 0m;
+			foreach (XmlElement aBooking in vPending)
+			{
+				decimal nAmount = BankData.GetAmount(aBooking, "amount");
+				if (nAmount < 0)
+				{
+					nDebits++;
+					nDebitSum -= nAmount;
+				}
+				else
+				{
+					nCredits++;
+					nCreditSum += nAmount;
+				}
+				sb.Append(_Mt940Line(aBooking));
+			}
+			sb.Append(":90D:" + nDebits + sCcy + _Mt940Amount(nDebitSum) + "\r\n:90C:" + nCredits + sCcy + _Mt940Amount(nCreditSum) + "\r\n-\r\n");
+			return sb.ToString();
+		}
+
+		/// <summary>
+		/// One transaction: field 61 (value date, entry date, debit/credit mark, amount, type) and field 86.
+		/// </summary>
+		private static string _Mt940Line(XmlElement aBooking)
+		{
+			DateTime tDay = BankData.GetDate(aBooking, "date");
+			DateTime tValuta = BankData.GetDate(aBooking, "valuta");
+			if (tValuta == DateTime.MinValue)
+				tValuta = tDay;
+			decimal nAmount = BankData.GetAmount(aBooking, "amount");
+			return ":61:" + tValuta.ToString("yyMMdd") + tDay.ToString("MMdd") + (nAmount < 0 ? "D" : "C") +
+				_Mt940Amount(nAmount) + "NTRFNONREF\r\n" + _Mt940Details(aBooking, nAmount);
 		}
 
 		private static string _Mt940Amount(decimal nAmount)

@@ -11,7 +11,8 @@ namespace Galvira.FinTS.Tests.Rdh
 	/// <summary>
 	///     The stand-in bank (stubs/FinTSBank) started on a free port over a data file in a temporary folder,
 	///     with one RDH customer and its account; the bank's RDH-2 keys are given in the data file, so that
-	///     their fingerprints are known beforehand (as from the bank's letter).
+	///     their fingerprints are known beforehand (as from the bank's letter). Replies come back unsigned and
+	///     unencrypted.
 	/// </summary>
 	internal sealed class RdhBank : IDisposable
 	{
@@ -33,12 +34,14 @@ namespace Galvira.FinTS.Tests.Rdh
 				using (RSACryptoServiceProvider aRsa = new RSACryptoServiceProvider(1024))
 				{
 					RSAParameters aKey = aRsa.ExportParameters(true);
-					XmlElement aElem = aDoc.CreateElement("rdhkey");
+					XmlElement aElem = aDoc.CreateElement("bankKey");
 					aElem.SetAttribute("profile", "2");
 					aElem.SetAttribute("type", sType);
-					aElem.SetAttribute("modulus", _Hex(aKey.Modulus));
-					aElem.SetAttribute("exponent", _Hex(aKey.Exponent));
-					aElem.SetAttribute("private", _Hex(aKey.D));
+					aElem.SetAttribute("number", "1");
+					aElem.SetAttribute("version", "1");
+					aElem.SetAttribute("modulus", Convert.ToBase64String(aKey.Modulus));
+					aElem.SetAttribute("exponent", Convert.ToBase64String(aKey.Exponent));
+					aElem.SetAttribute("d", Convert.ToBase64String(aKey.D));
 					aDoc.DocumentElement.AppendChild(aElem);
 					if (sType == "S")
 						BankSignatureModulus = aKey.Modulus;
@@ -63,10 +66,9 @@ namespace Galvira.FinTS.Tests.Rdh
 				throw new InvalidOperationException("FinTSBank did not start.");
 			System.Threading.Thread aDrain = new System.Threading.Thread(() =>
 			{
-				string sLine;
-				while ((sLine = m_aProcess.StandardOutput.ReadLine()) != null)
-					lock (m_aLog)
-						m_aLog.AppendLine(sLine);
+				while (m_aProcess.StandardOutput.ReadLine() != null)
+				{
+				}
 			});
 			aDrain.IsBackground = true;
 			aDrain.Start();
@@ -92,14 +94,8 @@ namespace Galvira.FinTS.Tests.Rdh
 		/// </summary>
 		public byte[] UserKeyModulus(string sType)
 		{
-			XmlElement aKey = (XmlElement)Data().SelectSingleNode("customer/userkey[@type='" + sType + "']");
-			if (aKey == null)
-				return null;
-			string sHex = aKey.GetAttribute("modulus");
-			byte[] vb = new byte[sHex.Length / 2];
-			for (int i = 0; i < vb.Length; i++)
-				vb[i] = Convert.ToByte(sHex.Substring(2 * i, 2), 16);
-			return vb;
+			XmlElement aKey = (XmlElement)Data().SelectSingleNode("customer/userKey[@type='" + sType + "']");
+			return aKey == null ? null : Convert.FromBase64String(aKey.GetAttribute("modulus"));
 		}
 
 		public void Dispose()
@@ -110,20 +106,6 @@ namespace Galvira.FinTS.Tests.Rdh
 			Directory.Delete(Folder, true);
 		}
 
-		private static string _Hex(byte[] vb)
-		{
-			return BitConverter.ToString(vb).Replace("-", "");
-		}
-
-		/// <summary>
-		///     What the bank logged so far (the segments in and out).
-		/// </summary>
-		public string Log
-		{
-			get { lock (m_aLog) return m_aLog.ToString(); }
-		}
-
 		private readonly Process m_aProcess;
-		private readonly System.Text.StringBuilder m_aLog = new System.Text.StringBuilder();
 	}
 }
