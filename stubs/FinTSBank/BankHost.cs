@@ -39,6 +39,12 @@ namespace FinTSBank
 		public string Tan;
 		/// <summary>FinTS version of the request (HNHBK).</summary>
 		public int FinTSVersion;
+		/// <summary>The bytes the segments were read from (the deciphered body, or the message).</summary>
+		public byte[] Body;
+		/// <summary>RDH version of a key-secured request, 0 for PIN/TAN.</summary>
+		public int RdhVersion;
+		/// <summary>True when the RDH signature was checked with the customer's key.</summary>
+		public bool RdhSigned;
 		/// <summary>The order segments of the request.</summary>
 		public List<BankSegment> Orders = new List<BankSegment>();
 
@@ -128,16 +134,16 @@ namespace FinTSBank
 				aReq.FinTSVersion = aHNHBK.GetInt(3, 1, 300);
 				try
 				{
-					// the bank speaks PIN/TAN: its envelope only wraps the plain message (key-based
-					// procedures such as RDH would decrypt here)
-					if (fEncrypted && vSegs[1].Version >= 3 && vSegs[1].Get(2, 1) != "PIN")
+					// PIN/TAN: the envelope only wraps the plain message; RDH: deciphered with the bank's key
+					if (fEncrypted && vSegs[1].Version >= 3 && vSegs[1].Get(2, 1) != "PIN" && vSegs[1].Get(2, 1) != "RDH")
 					{
 						aReq.Status(0, 9210, "Sicherheitsverfahren nicht unterstützt.", "2");
 						aReq.Status(0, 9800, "Dialog abgebrochen.");
 						return _BuildReply(aReq, sDialogID, nMsgNo, aReq.FinTSVersion, false);
 					}
+					aReq.Body = vbRequest;
 					List<BankSegment> vBody = fEncrypted
-						? BankSegment.ParseAll(vSegs[2].GetBinary(2, 1))
+						? BankSegment.ParseAll(aReq.Body = _Decipher(aReq, vSegs[1], vSegs[2].GetBinary(2, 1)))
 						: vSegs.GetRange(1, vSegs.Count - 2);
 					_Log("<<", vBody);
 					_RunDue();
@@ -270,6 +276,8 @@ namespace FinTSBank
 			}
 			int nDEG = aHNSHK.Version >= 4 ? 3 : 2;
 			aReq.SecurityFunction = aHNSHK.GetInt(nDEG, 1);
+			if (aHNSHK.Version >= 4 && aHNSHK.Get(2, 1) == "RDH")
+				return _CheckRdhSignature(aReq, aCust, aHNSHK, aHNSHA);
 			aReq.Tan = aHNSHA.Get(4, 2);
 			if (aHNSHA.Get(4, 1) != aCust.GetAttribute("pin") && aCust.GetAttribute("blocked") == "J")
 			{
@@ -317,7 +325,9 @@ namespace FinTSBank
 			MemoryStream aBody = new MemoryStream();
 			foreach (BankSegment aSeg in vBody)
 				aSeg.Write(aBody);
-			if (fEncrypt)
+			if (fEncrypt && aReq.RdhVersion != 0)
+				aBody = _EncipherRdh(aReq, aBody);
+			else if (fEncrypt)
 			{
 				XmlElement aCust = aReq.Customer;
 				string sUser = aCust != null ? aCust.GetAttribute("id") : "9999999999";
