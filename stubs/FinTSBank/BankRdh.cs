@@ -171,7 +171,7 @@ namespace FinTSBank
 				if (aKey.GetAttribute("profile") == nVersion.ToString() && aKey.GetAttribute("type") == sType)
 					return aKey;
 			BankRsa aNew = BankRsa.Generate(nVersion >= 6 ? 2048 : 1024);
-			XmlElement aElem = m_aData.Add(m_aData.Bank, "bankKey", "profile", nVersion.ToString(), "type", sType, "number", "1",
+			XmlElement aElem = m_aData.Add(m_aData.Bank, "bankKey", "profile", nVersion.ToString(), "type", sType, "number", nVersion.ToString(),
 				"version", "1", "modulus", Convert.ToBase64String(BankRsa.ToBytes(aNew.N, 0)),
 				"exponent", Convert.ToBase64String(BankRsa.ToBytes(aNew.E, 0)), "d", Convert.ToBase64String(BankRsa.ToBytes(aNew.D, 0)));
 			m_aData.Save();

@@ -37,7 +37,7 @@ namespace Galvira.FinTS.Tests.Rdh
 					XmlElement aElem = aDoc.CreateElement("bankKey");
 					aElem.SetAttribute("profile", "2");
 					aElem.SetAttribute("type", sType);
-					aElem.SetAttribute("number", "1");
+					aElem.SetAttribute("number", "2");
 					aElem.SetAttribute("version", "1");
 					aElem.SetAttribute("modulus", Convert.ToBase64String(aKey.Modulus));
 					aElem.SetAttribute("exponent", Convert.ToBase64String(aKey.Exponent));

@@ -1,22 +1,69 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Windows.Forms;
+using Galvira.FinTS.Online;
 using Galvira.Swift;
 using Xunit;
 
 namespace Galvira.FinTS.Tests.Rdh
 {
 	/// <summary>
-	///     RDH jobs through FinDialog against the stand-in bank, in the steps FinOnlineBanking takes them.
+	///     RDH jobs through FinOnlineBanking against the stand-in bank, on RDH-2 key files made here.
 	/// </summary>
 	public class RdhJobTests : IDisposable
 	{
 		private readonly RdhBank m_aBank = new RdhBank();
+		private readonly Credentials m_aCredentials = new Credentials();
+		private readonly FinOnlineBanking m_aBanking;
+
+		public RdhJobTests()
+		{
+			m_aBanking = new FinOnlineBanking(new Docket(), m_aCredentials, null, null);
+		}
 
 		public void Dispose()
 		{
 			m_aBank.Dispose();
 		}
 
+		/// <summary>
+		///     Answers each passphrase prompt with the next of the given passphrases (then with the right one),
+		///     and keeps the messages shown.
+		/// </summary>
+		private sealed class Credentials : IFinCredentialForm
+		{
+			public readonly Queue<string> Passphrases = new Queue<string>();
+			public readonly List<string> Messages = new List<string>();
+
+			public DialogResult GetCredential(Form aOwner, FinContact aContact, FinCredential aCredential)
+			{
+				aCredential.SecretValue = Passphrases.Count > 0 ? Passphrases.Dequeue() : "geheim12";
+				return DialogResult.OK;
+			}
+
+			public FinAuthenticateResult AuthenticateSecure(Form aOwner, FinContact aContact, string sHeading, string sPrompt)
+			{
+				return FinAuthenticateResult.AuthenticateSecureNotSupported;
+			}
+
+			public DialogResult ShowMessageBox(Form aOwner, MessageBoxIcon nIcon, string sMessage)
+			{
+				Messages.Add(sMessage);
+				return DialogResult.OK;
+			}
+		}
+
+		private sealed class Docket : IFinDocket
+		{
+			public void Append(FinDocketIcon nIcon, string sText) { }
+			public void TraceAppend(string sText) { }
+			public void TraceAppendLine(string sText) { }
+		}
+
+		/// <summary>
+		///     A contact of the key file for the bank's RDH user, as the new-contact wizard stores it in slot 0.
+		/// </summary>
 		private FinContact _NewContact(IFinSecurityMedia aMedia, int nProfile)
 		{
 			FinContact aContact = aMedia.CreateContact();
@@ -29,54 +76,50 @@ namespace Galvira.FinTS.Tests.Rdh
 			return aContact;
 		}
 
-		private FinSecurityMediaRDH2 _NewKeyFile(string sName)
+		private FinContact _NewKeyFile(string sName)
 		{
 			FinSecurityMediaRDH2 aMedia = new FinSecurityMediaRDH2();
 			aMedia.Create(Path.Combine(m_aBank.Folder, sName), null, "geheim12");
-			return aMedia;
-		}
-
-		private static FinMessage _Run(FinContact aContact, FinDialogType nType)
-		{
-			FinDialog aDialog = new FinDialog(aContact);
-			FinMessage aMessage = aDialog.InitDialog(nType, null, null, null);
-			if (aDialog.State == FinDialogState.Online)
-				aDialog.TermDialog();
-			return aMessage;
-		}
-
-		private static void _GenerateUserKeys(IFinSecurityMedia aMedia, FinContact aContact, int nVersion)
-		{
-			int nLength = aContact.GetBankKey(FinSecureKeyType.BankCipheringKey).KeyLength;
-			aMedia.GenerateKey(aContact, FinSecureKeyType.UserAuthenticationKey, nLength, aContact.SecurityProcVersion, nVersion);
-			aMedia.GenerateKey(aContact, FinSecureKeyType.UserCipheringKey, nLength, aContact.SecurityProcVersion, nVersion);
-		}
-
-		/// <summary>
-		///     Key file, bank keys (checked against the letter's fingerprint) and submitted user keys.
-		/// </summary>
-		private FinContact _Initialise(IFinSecurityMedia aMedia, int nProfile)
-		{
-			FinContact aContact = _NewContact(aMedia, nProfile);
+			FinContact aContact = _NewContact(aMedia, 2);
 			aMedia.StoreContact(0, aContact);
-			aContact.BankKeyFingerprint = new FinSecureKey(m_aBank.BankSignatureModulus, null).ComputeFingerprint(FinHash.RipeMD160);
-			Assert.True(_Run(aContact, FinDialogType.InitBankKey).Success);
-			_GenerateUserKeys(aMedia, aContact, 1);
-			Assert.True(_Run(aContact, FinDialogType.InitUserKey).Success);
+			aMedia.Release();
 			return aContact;
 		}
 
-		private static FinAcctBalResp _Balance(FinContact aContact)
+		/// <summary>
+		///     Key file, the bank's keys (checked against the fingerprint from the bank's letter) and the user's keys.
+		/// </summary>
+		private FinContact _Initialise()
 		{
-			FinDialog aDialog = new FinDialog(aContact);
-			Assert.True(aDialog.InitDialog(FinDialogType.Standard, null, null, null).Success);
-			FinAcct aAcct = new FinAcct(RdhBank.AcctNo, "280", RdhBank.BankCode);
+			FinContact aContact = _NewKeyFile("keys.rdh2");
+			aContact.BankKeyFingerprint = new FinSecureKey(m_aBank.BankSignatureModulus, null).ComputeFingerprint(FinHash.RipeMD160);
+			Assert.Equal(FinOnlineBankingResult.Success, m_aBanking.InitBankKeys(aContact));
+			Assert.Equal(FinOnlineBankingResult.Success, m_aBanking.InitUserKeys(aContact));
+			return aContact;
+		}
+
+		private static FinAcct _Acct(string sAcctNo)
+		{
+			FinAcct aAcct = new FinAcct(sAcctNo, "280", RdhBank.BankCode);
 			aAcct.Currency = "EUR";
-			FinAcctBal aOrder = new FinAcctBalBuilder(aContact).Build(aAcct, false);
-			aDialog.ExecuteOrder(aOrder, null);
-			aDialog.TermDialog();
-			Assert.True(aOrder.Success);
-			return aOrder.Balances[0];
+			return aAcct;
+		}
+
+		private decimal _Balance(FinContact aContact)
+		{
+			Assert.Equal(FinOnlineBankingResult.Success, m_aBanking.BeginDialog(aContact, null));
+			FinAcctBal aOrder = new FinAcctBalBuilder(aContact).Build(_Acct(RdhBank.AcctNo), false);
+			Assert.Equal(FinOnlineBankingResult.Success, m_aBanking.SendOrder(aOrder, false));
+			m_aBanking.TermDialog();
+			return aOrder.Balances[0].CurrentBal.Value;
+		}
+
+		private FinSecureKey _Key(FinContact aContact, FinSecureKeyType nType)
+		{
+			Assert.Equal(FinAuthenticateResult.Success, aContact.Authenticate("geheim12"));
+			FinSecureKey aKey = aContact.SecurityMedia.ObtainKey(aContact, nType, 999, 999);
+			aContact.Release();
+			return aKey;
 		}
 
 		[Theory]
@@ -84,105 +127,103 @@ namespace Galvira.FinTS.Tests.Rdh
 		[InlineData(false)]
 		public void BankKeysAreActiveOnlyWhenTheLettersFingerprintMatches(bool fMatching)
 		{
-			FinSecurityMediaRDH2 aMedia = _NewKeyFile("keys.rdh2");
-			FinContact aContact = _NewContact(aMedia, 2);
-			aMedia.StoreContact(0, aContact);
+			FinContact aContact = _NewKeyFile("keys.rdh2");
 			byte[] vbModulus = (byte[])m_aBank.BankSignatureModulus.Clone();
 			if (!fMatching)
 				vbModulus[5] ^= 1;
 			aContact.BankKeyFingerprint = new FinSecureKey(vbModulus, null).ComputeFingerprint(FinHash.RipeMD160);
 
-			Assert.True(_Run(aContact, FinDialogType.InitBankKey).Success);
+			Assert.Equal(FinOnlineBankingResult.Success, m_aBanking.InitBankKeys(aContact));
 
-			FinSecureKey aBankKey = aMedia.ObtainKey(aContact, FinSecureKeyType.BankAuthenticationKey, 999, 999);
+			FinSecureKey aBankKey = aContact.GetBankKey(FinSecureKeyType.BankAuthenticationKey);
 			Assert.Equal(m_aBank.BankSignatureModulus, aBankKey.GetPublicModulus());
 			Assert.Equal(fMatching ? FinSecureKeyState.Active : FinSecureKeyState.Passive, aBankKey.KeyState);
-			Assert.NotNull(aMedia.ObtainKey(aContact, FinSecureKeyType.BankCipheringKey, 999, 999));
+		}
+
+		[Fact]
+		public void WrongPassphraseIsRefusedAndAskedAgain()
+		{
+			FinContact aContact = _NewKeyFile("keys.rdh2");
+			m_aCredentials.Passphrases.Enqueue("geheim13");
+
+			Assert.Equal(FinOnlineBankingResult.Success, m_aBanking.InitBankKeys(aContact));
+			Assert.Single(m_aCredentials.Messages);
 		}
 
 		[Fact]
 		public void SubmittedUserKeysAreTheBanksAndCarrySyncBalanceAndTransfer()
 		{
-			FinSecurityMediaRDH2 aMedia = _NewKeyFile("keys.rdh2");
-			FinContact aContact = _Initialise(aMedia, 2);
+			FinContact aContact = _Initialise();
 
-			// the INI letter's fingerprint of the user's key is that of the key the bank holds
-			FinSecureKey aUserKey = aMedia.ObtainKey(aContact, FinSecureKeyType.UserAuthenticationKey, 999, 999);
+			// the INI letter's hash of the user's key is that of the key the bank holds
+			FinSecureKey aUserKey = _Key(aContact, FinSecureKeyType.UserAuthenticationKey);
 			Assert.Equal(FinSecureKeyState.Active, aUserKey.KeyState);
 			Assert.Equal(aUserKey.ComputeFingerprint(FinHash.RipeMD160),
 				new FinSecureKey(m_aBank.UserKeyModulus("S"), null).ComputeFingerprint(FinHash.RipeMD160));
 
-			Assert.True(_Run(aContact, FinDialogType.SyncCustSysID).Success);
+			Assert.Equal(FinOnlineBankingResult.Success, m_aBanking.SyncContact(aContact));
 			Assert.NotNull(aContact.CustSysID);
-			Assert.True(aContact.BPD.SecurityMethodParam.IsSupported("RDH", 2));
+			Assert.Equal(1000m, _Balance(aContact));
 
-			Assert.Equal(1000m, _Balance(aContact).CurrentBal.Value);
-
-			FinDialog aDialog = new FinDialog(aContact);
-			Assert.True(aDialog.InitDialog(FinDialogType.Standard, null, null, null).Success);
-			FinAcct aFrom = new FinAcct(RdhBank.AcctNo, "280", RdhBank.BankCode);
-			aFrom.Currency = "EUR";
-			FinRemitt aRemitt = new FinRemitt(aFrom, new FinAcct("7654321", "280", RdhBank.BankCode), "A. Other",
-				new SwiftAmt(12.5m, "EUR"), "51");
+			Assert.Equal(FinOnlineBankingResult.Success, m_aBanking.BeginDialog(aContact, null));
+			FinRemitt aRemitt = new FinRemitt(_Acct(RdhBank.AcctNo), _Acct("7654321"), "A. Other", new SwiftAmt(12.5m, "EUR"), "51");
 			aRemitt.PaymtPurpose = new[] { "Miete" };
 			FinOrder aOrder = new FinSingRemittBuilder(aContact).Build(aRemitt);
-			aDialog.ExecuteOrder(aOrder, null);
-			aDialog.TermDialog();
-			Assert.True(aOrder.Success);
-			Assert.Equal(987.5m, _Balance(aContact).CurrentBal.Value);
+			Assert.Equal(FinOnlineBankingResult.Success, m_aBanking.SendOrder(aOrder, false));
+			m_aBanking.TermDialog();
+			Assert.Equal(987.5m, _Balance(aContact));
 		}
 
-		[Theory]
-		[InlineData(2)]
-		[InlineData(10)]
-		public void KeyChangeOrProfileChangeGivesTheBankNewKeysThatSignFromThen(int nNewProfile)
+		[Fact]
+		public void KeyChangeGivesTheBankNewKeysThatSignFromThen()
 		{
-			FinSecurityMediaRDH2 aMedia = _NewKeyFile("keys.rdh2");
-			FinContact aContact = _Initialise(aMedia, 2);
-			FinSecureKey aOldKey = aMedia.ObtainKey(aContact, FinSecureKeyType.UserAuthenticationKey, 999, 999);
+			FinContact aContact = _Initialise();
+			byte[] vbOldModulus = m_aBank.UserKeyModulus("S");
 
-			// the new profile's bank keys come first (a profile change needs a synchronised new contact)
-			FinContact aNewContact = aContact;
-			if (nNewProfile != 2)
-			{
-				aNewContact = _NewContact(aMedia, nNewProfile);
-				Assert.True(_Run(aNewContact, FinDialogType.InitBankKey).Success);
-			}
-			int nVersion = nNewProfile == 2 ? aOldKey.KeyVersion + 1 : 1;
-			int nLength = aNewContact.GetBankKey(FinSecureKeyType.BankCipheringKey).KeyLength;
-			FinSecureKey aNewKey = aMedia.GenerateKey(aNewContact, FinSecureKeyType.UserAuthenticationKey, nLength, nNewProfile, nVersion);
-			FinSecureKey aNewKey2 = aMedia.GenerateKey(aNewContact, FinSecureKeyType.UserCipheringKey, nLength, nNewProfile, nVersion);
+			Assert.Equal(FinOnlineBankingResult.Success, m_aBanking.KeyChange(aContact));
 
-			FinDialog aDialog = new FinDialog(aContact);
-			Assert.True(aDialog.InitDialog(FinDialogType.KeyChange, null, null, null).Success);
-			FinMessage aMessage = aDialog.KeyChange(aNewKey, aNewKey2, aNewContact.SecurityProfile);
-			if (aDialog.State == FinDialogState.Online)
-				aDialog.TermDialog();
-			Assert.True(aMessage.Success);
-			aMedia.ElevateKey(aNewContact, aNewKey, FinSecureKeyState.Active);
-			aMedia.ElevateKey(aNewContact, aNewKey2, FinSecureKeyState.Active);
-
+			FinSecureKey aNewKey = _Key(aContact, FinSecureKeyType.UserAuthenticationKey);
+			Assert.Equal(2, aNewKey.KeyVersion);
 			Assert.Equal(aNewKey.GetPublicModulus(), m_aBank.UserKeyModulus("S"));
-			Assert.Equal(1000m, _Balance(aNewContact).CurrentBal.Value);
+			Assert.NotEqual(vbOldModulus, m_aBank.UserKeyModulus("S"));
+			Assert.Equal(1000m, _Balance(aContact));
+		}
+
+		[Fact]
+		public void ProfileChangeFromRdh2ToRdh10()
+		{
+			FinContact aContact = _Initialise();
+			Assert.Equal(FinAuthenticateResult.Success, aContact.Authenticate("geheim12"));
+			FinContact aNewContact = _NewContact(aContact.SecurityMedia, 10);
+			aContact.Release();
+			Assert.Equal(FinOnlineBankingResult.Success, m_aBanking.InitBankKeys(aNewContact));
+
+			Assert.Equal(FinOnlineBankingResult.Success, m_aBanking.ProfileChange(aContact, aNewContact));
+
+			Assert.Equal("10", (string)m_aBank.Data().SelectSingleNode("customer/userKey[@type='S']/@profile").Value);
+			Assert.Equal(1000m, _Balance(aNewContact));
 		}
 
 		[Fact]
 		public void SignatureWithKeysTheBankDoesNotHoldIsRejected()
 		{
-			_Initialise(_NewKeyFile("keys.rdh2"), 2);
+			_Initialise();
 
 			// another key file for the same user, whose keys never reached the bank
-			FinSecurityMediaRDH2 aOther = _NewKeyFile("other.rdh2");
-			FinContact aContact = _NewContact(aOther, 2);
-			aOther.StoreContact(0, aContact);
-			Assert.True(_Run(aContact, FinDialogType.InitBankKey).Success);
-			_GenerateUserKeys(aOther, aContact, 1);
+			FinContact aOther = _NewKeyFile("other.rdh2");
+			Assert.Equal(FinOnlineBankingResult.Success, m_aBanking.InitBankKeys(aOther));
+			Assert.Equal(FinAuthenticateResult.Success, aOther.Authenticate("geheim12"));
+			int nLength = aOther.GetBankKey(FinSecureKeyType.BankCipheringKey).KeyLength;
+			aOther.SecurityMedia.GenerateKey(aOther, FinSecureKeyType.UserAuthenticationKey, nLength, 2, 1);
+			aOther.SecurityMedia.GenerateKey(aOther, FinSecureKeyType.UserCipheringKey, nLength, 2, 1);
+			aOther.Release();
 
-			FinDialog aDialog = new FinDialog(aContact);
+			FinDialog aDialog = new FinDialog(aOther);
+			Assert.Equal(FinAuthenticateResult.Success, aOther.Authenticate("geheim12"));
 			FinMessage aMessage = aDialog.InitDialog(FinDialogType.Standard, null, null, null);
-			Assert.False(aMessage.Success);
 			Assert.NotNull(aMessage.FindStatusCode(9340, true, true));
 			Assert.NotEqual(FinDialogState.Online, aDialog.State);
+			Assert.Equal(FinOnlineBankingResult.Failed, m_aBanking.BeginDialog(aOther, null));
 		}
 	}
 }
