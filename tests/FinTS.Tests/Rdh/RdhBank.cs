@@ -1,15 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Xml;
 
 namespace Galvira.FinTS.Tests.Rdh
 {
 	/// <summary>
-	///     The stand-in bank (stubs/FinTSBank) started on a free port over a data file in a temporary folder,
+	///     The stand-in bank (stubs/FinTSBank) started on a free port (it picks it) over a data file in a temporary folder,
 	///     with one RDH customer and its account; the bank's RDH-2 keys are given in the data file, so that
 	///     their fingerprints are known beforehand (as from the bank's letter). Replies come back unsigned and
 	///     unencrypted.
@@ -49,21 +47,20 @@ namespace Galvira.FinTS.Tests.Rdh
 			}
 			aDoc.Save(DataFile);
 
-			TcpListener aFree = new TcpListener(IPAddress.Loopback, 0);
-			aFree.Start();
-			Port = ((IPEndPoint)aFree.LocalEndpoint).Port;
-			aFree.Stop();
-
 			string sDir = AppDomain.CurrentDomain.BaseDirectory;
 			while (!File.Exists(Path.Combine(sDir, "Enterprise.slnx")))
 				sDir = Path.GetDirectoryName(sDir.TrimEnd(Path.DirectorySeparatorChar));
 			ProcessStartInfo aStart = new ProcessStartInfo("mono",
-				"\"" + Path.Combine(sDir, "stubs/FinTSBank/bin/Debug/FinTSBank.exe") + "\" " + Port + " \"" + DataFile + "\"");
+				"\"" + Path.Combine(sDir, "stubs/FinTSBank/bin/Debug/FinTSBank.exe") + "\" 0 \"" + DataFile + "\"");
 			aStart.UseShellExecute = false;
 			aStart.RedirectStandardOutput = true;
 			m_aProcess = Process.Start(aStart);
-			if (!m_aProcess.StandardOutput.ReadLine().Contains("listening"))
+			// "FinTSBank <code> listening on 127.0.0.1:<port> ..."
+			string sFirst = m_aProcess.StandardOutput.ReadLine() ?? "";
+			int nAt = sFirst.IndexOf("127.0.0.1:");
+			if (nAt < 0)
 				throw new InvalidOperationException("FinTSBank did not start.");
+			Port = Int32.Parse(sFirst.Substring(nAt + 10).Split(' ')[0]);
 			System.Threading.Thread aDrain = new System.Threading.Thread(() =>
 			{
 				while (m_aProcess.StandardOutput.ReadLine() != null)
