@@ -9,8 +9,8 @@ namespace Galvira.FinTS.Tests.Rdh
 	/// <summary>
 	///     The stand-in bank (stubs/FinTSBank) started on a free port (it picks it) over a data file in a temporary folder,
 	///     with one RDH customer and its account; the bank's RDH-2 keys are given in the data file, so that
-	///     their fingerprints are known beforehand (as from the bank's letter). Replies come back unsigned and
-	///     unencrypted.
+	///     their fingerprints are known beforehand (as from the bank's letter). Replies to signed requests come
+	///     back enciphered for the user's key, unsigned.
 	/// </summary>
 	internal sealed class RdhBank : IDisposable
 	{
