@@ -85,7 +85,7 @@ namespace FinTSBank
 					fOk = false;
 				if (!fOk)
 				{
-					vsBad.Add((i + 1).ToString());
+					vsBad.Add(i.ToString());  // 0-based, as FinMultOrder.BadRecordIndices reads them
 					continue;
 				}
 				if (fDebits)

@@ -313,11 +313,13 @@ namespace FinTSBank
 
 		private object[] _TanParameters()
 		{
-			// one-step allowed, one TAN order at a time, no order hash; then the two-step procedure 942
+			// one-step allowed, one TAN order at a time, no order hash; then the two-step procedures 942 (process 2) and 941 (process 1)
 			return new object[]
 			{
 				"J", "N", "0",
 				"942", "2", "smsTAN", null, null, "SMS-TAN (Stand-in)", "6", "1", "TAN-Nummer", "99", "1", "N",
+				"1", "0", "N", "N", "N", "N", "N", "0", "0", "0",
+				"941", "1", "iTAN", null, null, "iTAN (Stand-in)", "6", "1", "TAN-Nummer", "99", "1", "N",
 				"1", "0", "N", "N", "N", "N", "N", "0", "0", "0",
 			};
 		}
