@@ -76,7 +76,7 @@ namespace Galvira.FinTS
 			}
 			set
 			{
-				if (m_nPaymtSkippedNo < 0 || m_nPaymtSkippedNo > 99)
+				if (value < 0 || value > 99)
 					throw new ArgumentOutOfRangeException();
 				m_nPaymtSkippedNo = value;
 			}
