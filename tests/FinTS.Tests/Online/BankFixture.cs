@@ -75,12 +75,16 @@ namespace FinTS.Tests.Online
 				m_aProcess.Dispose();
 				m_aProcess = null;
 			}
-			try
+			for (int i = 0; i < 3 && Directory.Exists(m_sFolder); i++)
 			{
-				Directory.Delete(m_sFolder, true);
-			}
-			catch (IOException)
-			{
+				try
+				{
+					Directory.Delete(m_sFolder, true);
+				}
+				catch (IOException)
+				{
+					System.Threading.Thread.Sleep(200);  // the killed bank may still be writing its file
+				}
 			}
 		}
 

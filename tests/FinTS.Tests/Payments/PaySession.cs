@@ -41,7 +41,12 @@ namespace FinTS.Tests.Payments
 			string sTanProcedure = sTanProc == "942" ? "smsTAN" : sTanProc == "941" ? "iTAN" : null;
 			Contact = new FinContact(Bank.Address, 300, sTanProcedure, BankCode, "user1");
 			Service = new FinService(Contact, null, AcctNo, "EUR");
-			Assert.True(Service.Synchronize("12345") && Service.LogOn("12345"), Service.Docket);
+			if (!Service.Synchronize("12345") || !Service.LogOn("12345"))
+			{
+				string sDocket = Service.Docket;
+				Dispose();
+				Assert.True(false, sDocket);
+			}
 		}
 
 		public BankFixture Bank { get; private set; }
