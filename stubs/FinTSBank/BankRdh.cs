@@ -82,7 +82,7 @@ namespace FinTSBank
 				return false;
 			}
 			int nHash = aHNSHK.GetInt(10, 2);
-			string sHash = nHash == 999 ? "RIPEMD160" : nHash == 1 ? "SHA1" : "SHA256";
+			string sHash = nHash == 999 ? "RIPEMD160" : "SHA256";
 			if (!aKey.Verify(aHNSHK.GetInt(11, 3), sHash, BankRsa.Hash(nHash, vbSigned, 0, vbSigned.Length), vbSignature))
 			{
 				aReq.Status(0, 9340, "Signatur ungültig.");

@@ -1,5 +1,5 @@
 // Stands in for a FinTS bank server: the bank's RSA side of the RDH procedures, written apart from the SDK
-// over System.Numerics.BigInteger: key pairs, signature check (ISO 9796-1, PKCS #1 v1.5, PSS), the message
+// over System.Numerics.BigInteger: key pairs, signature check (ISO 9796-1, PSS), the message
 // key transport (zero padding, PKCS #1 type 2) and 2-key Triple DES in CBC mode with a zero IV.
 using System;
 using System.Numerics;
@@ -60,7 +60,7 @@ namespace FinTSBank
 
 		/// <summary>
 		/// Checks a signature over a hash value for an operation mode of FinTS
-		/// (16 ISO 9796-1, 18 PKCS #1 v1.5, 19 PSS); sHash names the digest of the hash value.
+		/// (16 ISO 9796-1 for RDH-2, 19 PSS for RDH-10); sHash names the digest of the hash value.
 		/// </summary>
 		public bool Verify(int nOpMode, string sHash, byte[] vbHash, byte[] vbSignature)
 		{
@@ -73,8 +73,6 @@ namespace FinTSBank
 			case 16:
 				byte[] vbExpected = _EncodeIso9796(vbHash);
 				return _Equal(ToBytes(aJ, Length), vbExpected) || _Equal(ToBytes(N - aJ, Length), vbExpected);
-			case 18:
-				return _Equal(ToBytes(aJ, Length), _EncodePkcs1(sHash, vbHash));
 			case 19:
 				return _CheckPss(sHash, vbHash, ToBytes(aJ, Length));
 			}
@@ -167,7 +165,7 @@ namespace FinTSBank
 		}
 
 		/// <summary>
-		/// Computes a hash named by its FinTS code (999 RIPEMD-160, 1 SHA-1, 3 SHA-256, 6 SHA-256 twice).
+		/// Computes a hash named by its FinTS code (999 RIPEMD-160, 6 SHA-256 twice).
 		/// </summary>
 		public static byte[] Hash(int nFinHash, byte[] vbData, int nOffset, int nLength)
 		{
@@ -176,16 +174,9 @@ namespace FinTSBank
 			case 999:
 				using (RIPEMD160 aHash = new RIPEMD160Managed())
 					return aHash.ComputeHash(vbData, nOffset, nLength);
-			case 1:
-				using (SHA1 aHash = SHA1.Create())
-					return aHash.ComputeHash(vbData, nOffset, nLength);
-			case 3:
 			case 6:
 				using (SHA256 aHash = SHA256.Create())
-				{
-					byte[] vb = aHash.ComputeHash(vbData, nOffset, nLength);
-					return nFinHash == 6 ? aHash.ComputeHash(vb) : vb;
-				}
+					return aHash.ComputeHash(aHash.ComputeHash(vbData, nOffset, nLength));
 			}
 			throw new CryptographicException("Hash algorithm " + nFinHash + " not supported.");
 		}
@@ -219,33 +210,6 @@ namespace FinTSBank
 				vb[0] = 0;
 				vb[1] |= 0x80;
 			}
-			return vb;
-		}
-
-		private byte[] _EncodePkcs1(string sHash, byte[] vbHash)
-		{
-			byte[] vbInfo = CryptoConfig.EncodeOID(CryptoConfig.MapNameToOID(sHash));
-			// DigestInfo ::= SEQUENCE { SEQUENCE { oid, NULL }, OCTET STRING hash }
-			int nAlg = vbInfo.Length + 2;
-			byte[] vbDigestInfo = new byte[4 + nAlg + 2 + vbHash.Length];
-			int n = 0;
-			vbDigestInfo[n++] = 0x30;
-			vbDigestInfo[n++] = (byte)(vbDigestInfo.Length - 2);
-			vbDigestInfo[n++] = 0x30;
-			vbDigestInfo[n++] = (byte)nAlg;
-			Buffer.BlockCopy(vbInfo, 0, vbDigestInfo, n, vbInfo.Length);
-			n += vbInfo.Length;
-			vbDigestInfo[n++] = 0x05;
-			vbDigestInfo[n++] = 0x00;
-			vbDigestInfo[n++] = 0x04;
-			vbDigestInfo[n++] = (byte)vbHash.Length;
-			Buffer.BlockCopy(vbHash, 0, vbDigestInfo, n, vbHash.Length);
-
-			byte[] vb = new byte[Length];
-			vb[1] = 0x01;
-			for (int i = 2; i < vb.Length - vbDigestInfo.Length - 1; i++)
-				vb[i] = 0xFF;
-			Buffer.BlockCopy(vbDigestInfo, 0, vb, vb.Length - vbDigestInfo.Length, vbDigestInfo.Length);
 			return vb;
 		}
 
