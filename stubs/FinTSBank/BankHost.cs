@@ -45,6 +45,8 @@ namespace FinTSBank
 		public int RdhVersion;
 		/// <summary>True when the RDH signature was checked with the customer's key.</summary>
 		public bool RdhSigned;
+		/// <summary>The customer's encryption key (userKey V) in force when the request came, null before the first.</summary>
+		public XmlElement RdhCipherKey;
 		/// <summary>The order segments of the request.</summary>
 		public List<BankSegment> Orders = new List<BankSegment>();
 

@@ -32,15 +32,16 @@ namespace FinTSBank
 		}
 
 		/// <summary>
-		/// The reply body of an RDH request, enciphered for the customer's encryption key (HNVSK/HNVSD);
-		/// plain if the bank holds no such key or the request's signature did not check out.
+		/// The reply body of an RDH request, enciphered for the customer's encryption key (HNVSK/HNVSD) in force
+		/// when the request came (a key or profile change takes effect with the next dialog; at the first
+		/// submission the key just stored); plain if the bank holds no such key or the signature did not check out.
 		/// </summary>
 		private MemoryStream _EncipherRdh(BankRequest aReq, MemoryStream aBody)
 		{
-			XmlElement aKeyElem = aReq.Customer == null ? null : BankData.Child(aReq.Customer, "userKey", "type", "V");
+			XmlElement aKeyElem = aReq.RdhCipherKey ?? (aReq.Customer == null ? null : BankData.Child(aReq.Customer, "userKey", "type", "V"));
 			if (aKeyElem == null || !aReq.RdhSigned)
 				return aBody;
-			BankRsa aKey = _UserKey(aReq.Customer, "V");
+			BankRsa aKey = new BankRsa { N = _Base64(aKeyElem, "modulus"), E = _Base64(aKeyElem, "exponent") };
 			string sOpMode = aReq.RdhVersion >= 6 ? "18" : "2";
 			byte[] vbSessionKey;
 			byte[] vbCrypt = BankRsa.EncryptData(aBody.ToArray(), out vbSessionKey);
@@ -67,6 +68,8 @@ namespace FinTSBank
 		private bool _CheckRdhSignature(BankRequest aReq, XmlElement aCust, BankSegment aHNSHK, BankSegment aHNSHA)
 		{
 			aReq.RdhVersion = aHNSHK.GetInt(2, 2);
+			XmlElement aCipherKey = BankData.Child(aCust, "userKey", "type", "V");
+			aReq.RdhCipherKey = aCipherKey == null ? null : (XmlElement)aCipherKey.CloneNode(false);
 			BankRsa aKey = _UserKey(aCust, "S");
 			if (aKey == null)
 			{
