@@ -22,9 +22,10 @@ namespace Galvira.FinTS.Admin
 
 			IFinContactFolder aContactFolder = vsArgs.Length > 0 ?
 				new FinContactFolder(vsArgs[0], null) : FinContactFolder.Default;
-			string sBanksFile = vsArgs.Length > 1 ? vsArgs[1] : ConfigurationManager.AppSettings["BanksFile"];
+			string sBanksFile = vsArgs.Length > 1 ? Path.GetFullPath(vsArgs[1]) :
+				Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["BanksFile"]);
 			FinBanksFile aBanksFile = new FinBanksFile();
-			aBanksFile.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sBanksFile));
+			aBanksFile.Load(sBanksFile);
 
 			Application.Run(new FinAdminMainForm(new FinAdmin(aContactFolder, aBanksFile)));
 		}

@@ -17,7 +17,7 @@ namespace FinTSBank
 	///   &lt;provider num="1" name="..." product="..." arbitrary="N" min="5" max="100" amounts="15;30"/&gt;  (HKPPD)
 	///   &lt;customer id="user1" pin="12345" name="..." tanProc="942" abortOn="HKKAZ" mustChangePin="J" blocked="J"
 	///             tanList="1"&gt;
-	///     tanProc: 942 for the two-step SMS-TAN (else 999); abortOn: an order type answered with 9800;
+	///     tanProc: 942 for the two-step SMS-TAN (else 999); hhduc="J": its challenges carry HHD-UC data; abortOn: an order type answered with 9800;
 	///     failed/blocked: wrong PINs (3 block the login until HKPSA)
 	///     &lt;tan value="123456" list="1"/&gt;  (TAN list; issued two-step TANs carry ref/order/issued; used="J")
 	///     &lt;medium class="M" name="..." phone="..."/&gt; &lt;medium class="G" card="..." atc="10"/&gt;  (HKTAB, HKTSY)

@@ -76,7 +76,11 @@ namespace FinTSBank
 			m_aData.Add(aReq.Customer, "tan", "value", sTan, "ref", sRef, "order", sOrderType,
 				"issued", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 			m_aData.Save();
-			aReq.Data.Add(new BankSegment("HITAN", aHKTAN.Version, aHKTAN.SegNo).Add(nProcess.ToString()).Add().Add(sRef).Add(sChallenge));
+			BankSegment aHITAN = new BankSegment("HITAN", aHKTAN.Version, aHKTAN.SegNo).Add(nProcess.ToString()).Add().Add(sRef).Add(sChallenge);
+			// hhduc="J": the challenge also for an optical TAN generator (HHD-UC, version 4 on): start code "87" + the reference's number
+			if (aReq.Customer.GetAttribute("hhduc") == "J" && aHKTAN.Version >= 4)
+				aHITAN.Add(BankSegment.Latin1.GetBytes("1008" + "87" + sRef.Substring(3)));
+			aReq.Data.Add(aHITAN);
 			aReq.Status(aHKTAN.SegNo, 30, "Auftrag empfangen - Sicherheitsfreigabe erforderlich.");
 			return sRef;
 		}
