@@ -1,10 +1,13 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows.Forms;
 using Galvira.FinTS;
 using Galvira.FinTS.Online;
 using Galvira.FinTS.Banks;
+
+[assembly: InternalsVisibleTo("FinTS.Tests")]
 
 namespace Galvira.FinTS.Admin
 {
