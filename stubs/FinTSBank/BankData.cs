@@ -13,13 +13,14 @@ namespace FinTSBank
 	/// <code>
 	/// &lt;bank code="12345678" name="..." bic="..." scroll="4000" hide="HKSTP HKAOM"&gt;
 	///   scroll: most bytes of MT940 per HIKAZ before 3040; hide: order types left out of the BPD;
+	///   mediumReqd="J": the SMS-TAN procedure asks for the name of a TAN medium (HITANS);
 	///   bpd (and upd of a customer): fixed parameter versions, else computed from the content
 	///   &lt;provider num="1" name="..." product="..." arbitrary="N" min="5" max="100" amounts="15;30"/&gt;  (HKPPD)
 	///   &lt;customer id="user1" pin="12345" name="..." tanProc="942" abortOn="HKKAZ" mustChangePin="J" blocked="J"
 	///             tanList="1"&gt;
 	///     tanProc: 942 for the two-step SMS-TAN (else 999); hhduc="J": its challenges carry HHD-UC data; abortOn: an order type answered with 9800;
 	///     failed/blocked: wrong PINs (3 block the login until HKPSA)
-	///     &lt;tan value="123456" list="1"/&gt;  (TAN list; issued two-step TANs carry ref/order/issued; used="J")
+	///     &lt;tan value="123456" list="1"/&gt;  (TAN list; issued two-step TANs carry ref/order/issued/medium; used="J")
 	///     &lt;medium class="M" name="..." phone="..."/&gt; &lt;medium class="G" card="..." atc="10"/&gt;  (HKTAB, HKTSY)
 	///     &lt;system id="..."/&gt; &lt;message ...&gt;  (issued customer system IDs, HKKDM messages)
 	///   &lt;/customer&gt;

@@ -303,12 +303,17 @@ namespace FinTSBank
 
 		private object[] _TanParameters()
 		{
-			// one-step allowed, one TAN order at a time, no order hash; then the two-step procedure 942
+			// one-step allowed, one TAN order at a time, no order hash; then the two-step procedure 942;
+			// bank attribute mediumReqd="J": 942 wants the name of a TAN medium, active media as many as a customer has
+			int nMedia = 0;
+			if (m_aData.Bank.GetAttribute("mediumReqd") == "J")
+				foreach (XmlElement aCust in m_aData.Bank.SelectNodes("customer"))
+					nMedia = Math.Max(nMedia, aCust.SelectNodes("medium").Count);
 			return new object[]
 			{
 				"J", "N", "0",
 				"942", "2", "smsTAN", null, null, "SMS-TAN (Stand-in)", "6", "1", "TAN-Nummer", "99", "1", "N",
-				"1", "0", "N", "N", "N", "N", "N", "0", "0", "0",
+				"1", "0", "N", "N", "N", "N", "N", "0", nMedia > 0 ? "2" : "0", nMedia.ToString(),
 			};
 		}
 

@@ -74,7 +74,7 @@ namespace FinTSBank
 				? "Bitte TAN für den Auftrag " + sOrderType + " eingeben (" + sRef + ")."
 				: "Bitte TAN für den folgenden Auftrag eingeben (" + sRef + ").";
 			m_aData.Add(aReq.Customer, "tan", "value", sTan, "ref", sRef, "order", sOrderType,
-				"issued", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+				"issued", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), "medium", aHKTAN.Get(aHKTAN.Version >= 4 ? 11 : 10, 1));
 			m_aData.Save();
 			BankSegment aHITAN = new BankSegment("HITAN", aHKTAN.Version, aHKTAN.SegNo).Add(nProcess.ToString()).Add().Add(sRef).Add(sChallenge);
 			// hhduc="J": the challenge also for an optical TAN generator (HHD-UC, version 4 on): start code "87" + the reference's number

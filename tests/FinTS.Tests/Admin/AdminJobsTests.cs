@@ -20,8 +20,9 @@ namespace FinTS.Tests.Admin
 	public class AdminJobsTests : IDisposable
 	{
 		private const string Data =
-			"<bank code='12345678' name='Testbank' bic='TESTDEFFXXX'>" +
-			"<customer id='user1' pin='12345' name='Erika Muster' {0}><tan value='111111' list='1'/><tan value='222222' list='2'/></customer>" +
+			"<bank code='12345678' name='Testbank' bic='TESTDEFFXXX' {1}>" +
+			"<customer id='user1' pin='12345' name='Erika Muster' {0}><tan value='111111' list='1'/><tan value='222222' list='2'/>" +
+			"<medium class='M' name='Handy' phone='0171 1234567'/><medium class='M' name='Tablet' phone='0172 7654321'/></customer>" +
 			"<account number='1234567' customer='user1' iban='DE02123456780001234567' currency='EUR' name='Girokonto' type='1' opening='100.00'/>" +
 			"</bank>";
 
@@ -73,7 +74,7 @@ namespace FinTS.Tests.Admin
 		[Fact]
 		public void SyncFetchesParametersAndShowsTheStepsInTheDocket()
 		{
-			using (BankFixture aBank = new BankFixture(String.Format(Data, "")))
+			using (BankFixture aBank = new BankFixture(String.Format(Data, "", "")))
 			using (FormDriver aDriver = new FormDriver().Credential(() => "12345"))
 			{
 				FinContact aContact = _Contact(aBank.Address);
@@ -90,7 +91,7 @@ namespace FinTS.Tests.Admin
 		[Fact]
 		public void WrongPinIsReportedInTheDocket()
 		{
-			using (BankFixture aBank = new BankFixture(String.Format(Data, "")))
+			using (BankFixture aBank = new BankFixture(String.Format(Data, "", "")))
 			using (FormDriver aDriver = new FormDriver().Credential(() => "99999"))
 			{
 				FinContact aContact = _Contact(aBank.Address);
@@ -105,7 +106,7 @@ namespace FinTS.Tests.Admin
 		[Fact]
 		public void ChangePinSetsTheNewPinAtTheBank()
 		{
-			using (BankFixture aBank = new BankFixture(String.Format(Data, "")))
+			using (BankFixture aBank = new BankFixture(String.Format(Data, "", "")))
 			using (FormDriver aDriver = new FormDriver().Credential(() => "12345"))
 			{
 				FinContact aContact = _Contact(aBank.Address);
@@ -121,7 +122,7 @@ namespace FinTS.Tests.Admin
 		[Fact]
 		public void TanListEnableSwitchesTheBankToTheNewList()
 		{
-			using (BankFixture aBank = new BankFixture(String.Format(Data, "tanList='1'")))
+			using (BankFixture aBank = new BankFixture(String.Format(Data, "tanList='1'", "")))
 			using (FormDriver aDriver = new FormDriver().Credential(() => "12345"))
 			{
 				FinContact aContact = _Contact(aBank.Address);
@@ -137,7 +138,7 @@ namespace FinTS.Tests.Admin
 		[Fact]
 		public void RevokePinBlockLiftsTheBlock()
 		{
-			using (BankFixture aBank = new BankFixture(String.Format(Data, "")))
+			using (BankFixture aBank = new BankFixture(String.Format(Data, "", "")))
 			using (FormDriver aDriver = new FormDriver().Credential(() => "12345"))
 			{
 				FinContact aContact = _Contact(aBank.Address);
@@ -156,7 +157,7 @@ namespace FinTS.Tests.Admin
 		[Fact]
 		public void OrderWithTanAsksProcedureAndTanAndShowsTheFlickerCode()
 		{
-			using (BankFixture aBank = new BankFixture(String.Format(Data, "tanProc='942' hhduc='J'")))
+			using (BankFixture aBank = new BankFixture(String.Format(Data, "tanProc='942' hhduc='J'", "")))
 			using (FormDriver aDriver = new FormDriver().Credential(() => "12345"))
 			{
 				FinContact aContact = _Contact(aBank.Address);
@@ -174,19 +175,50 @@ namespace FinTS.Tests.Admin
 					.Then<FinTanBeamerForm>(f => aFlicker = f.ChallengeHHDUC)
 					.Credential(() => _IssuedTan(aBank));
 
-				FinRemitt aRemitt = new FinRemitt();
-				aRemitt.OrderingCustAcct = new FinAcct("1234567", "12345678");
-				aRemitt.PayeePayerAcct = new FinAcct("9876543", "10020030");
-				aRemitt.PayeePayerName1 = "MAX MUSTER";
-				aRemitt.Amount = new SwiftAmt(25.00m, "EUR");
-				aRemitt.TextKey = "51";
-				aRemitt.PaymtPurpose = new string[] { "MIETE" };
-				FinScriptSendOrder.Execute(null, aContact, new FinSingRemittBuilder(aContact).Build(aRemitt), null);
+				FinScriptSendOrder.Execute(null, aContact, _Transfer(aContact), null);
 
 				Assert.True(aDriver.Left == null, aDriver.Left);
 				Assert.Equal("smsTAN", aContact.TanProcedure);
 				Assert.NotNull(aFlicker);
 				Assert.StartsWith("87", aFlicker.StartCode);
+				Assert.Equal(1, aBank.Load().SelectNodes("//account[@number='1234567']/booking[@amount='-25.00']").Count);
+			}
+		}
+
+		private static FinOrder _Transfer(FinContact aContact)
+		{
+			FinRemitt aRemitt = new FinRemitt();
+			aRemitt.OrderingCustAcct = new FinAcct("1234567", "12345678");
+			aRemitt.PayeePayerAcct = new FinAcct("9876543", "10020030");
+			aRemitt.PayeePayerName1 = "MAX MUSTER";
+			aRemitt.Amount = new SwiftAmt(25.00m, "EUR");
+			aRemitt.TextKey = "51";
+			aRemitt.PaymtPurpose = new string[] { "MIETE" };
+			return new FinSingRemittBuilder(aContact).Build(aRemitt);
+		}
+
+		[Fact]
+		public void OrderWithTanAsksTheTanMediumWhereTheBankWantsOne()
+		{
+			using (BankFixture aBank = new BankFixture(String.Format(Data, "tanProc='942'", "mediumReqd='J'")))
+			using (FormDriver aDriver = new FormDriver().Credential(() => "12345"))
+			{
+				FinContact aContact = _Contact(aBank.Address);
+				m_aAdmin.SyncContact(null, aContact);
+				aContact.TanProcedure = "smsTAN";
+
+				aDriver.Credential(() => "12345")
+					.Then<FinTanProcForm>(f =>
+					{
+						ListBox aList = FormDriver.Find<ListBox>(f);
+						aList.SelectedIndex = aList.FindString("Tablet");
+						f.AcceptButton.PerformClick();
+					})
+					.Credential(() => _IssuedTan(aBank));
+				FinScriptSendOrder.Execute(null, aContact, _Transfer(aContact), null);
+
+				Assert.True(aDriver.Left == null, aDriver.Left);
+				Assert.Equal("Tablet", ((XmlElement)_Customer(aBank).SelectSingleNode("tan[@ref]")).GetAttribute("medium"));
 				Assert.Equal(1, aBank.Load().SelectNodes("//account[@number='1234567']/booking[@amount='-25.00']").Count);
 			}
 		}

@@ -115,6 +115,15 @@ namespace Galvira.FinTS
 			set { m_tActivationDate = value; }
 		}
 
+		/// <summary>
+		/// The medium as the selection list shows it: its name (or card or list number) and the masked phone number.
+		/// </summary>
+		public override string ToString()
+		{
+			string sName = m_sTanMediaName ?? m_sCardNumber ?? m_sTanListNumber ?? m_sTanMediaClass;
+			return m_sMobilePhoneNumberMasked != null ? sName + " (" + m_sMobilePhoneNumberMasked + ")" : sName;
+		}
+
 		private string m_sTanMediaClass;
 		private FinTanMediaStatus m_nTanMediaStatus;
 		private string m_sCardNumber;
