@@ -227,7 +227,8 @@ namespace Galvira.FinTS.Admin
 		}
 
 		/// <summary>
-		/// Moves an RDH contact to the best RDH profile the bank offers, with a new key file.
+		/// Moves an RDH contact to the best RDH profile the bank offers, with a new key file;
+		/// the new contact takes the old one's place in the folder.
 		/// </summary>
 		/// <returns>The new contact, null if the wizard was cancelled.</returns>
 		public FinContact ProfileChange(Form aOwner, FinContact aContact)
@@ -238,7 +239,13 @@ namespace Galvira.FinTS.Admin
 			{
 				if (aWiz.ShowDialog(aContact, new FinSecurityProfile("RDH", nVersion)) != DialogResult.OK)
 					return null;
-				return aWiz.Contact;
+				FinContact aNewContact = aWiz.Contact;
+				if (aContact.ContactFolder != null)
+				{
+					m_aContactFolder.Remove(aContact);
+					m_aContactFolder.Add(aNewContact);
+				}
+				return aNewContact;
 			}
 		}
 
