@@ -101,8 +101,8 @@ namespace FinTS.Tests.Admin
 			});
 		}
 
-		/// <summary>A key-file contact in the folder as the wizard stores it before the bank keys (RDH-2, TCP).</summary>
-		private FinContact _KeyFileContact()
+		/// <summary>A key-file contact (in the folder) as the wizard stores it before the bank keys (RDH-2, TCP).</summary>
+		private FinContact _KeyFileContact(bool fListed = true)
 		{
 			FinSecurityMediaRDH2 aMedia = new FinSecurityMediaRDH2();
 			aMedia.Create(_File("keys.rdh2"), null, Passphrase);
@@ -115,7 +115,8 @@ namespace FinTS.Tests.Admin
 			aContact.SetCommService(FinCommService.TcpIp, "127.0.0.1:" + m_aBank.Port, null);
 			aMedia.StoreContact(0, aContact);
 			aMedia.Release();
-			m_aContacts.Add(aContact);
+			if (fListed)
+				m_aContacts.Add(aContact);
 			return aContact;
 		}
 
@@ -187,6 +188,33 @@ namespace FinTS.Tests.Admin
 			string sLetter = _Plain(File.ReadAllText(_File("ini.txt")));
 			Assert.Contains(_Hash(m_aBank.UserKeyModulus("S"), 2), sLetter);
 			Assert.Contains(_Hash(m_aBank.UserKeyModulus("V"), 2), sLetter);
+		}
+
+		[Fact]
+		public void NewContactWizardRefusesAWrongPassphraseForAnExistingKeyFile()
+		{
+			_KeyFileContact(false);
+			FormDriver aDriver = new FormDriver().Then<FinWizardNewContactForm>(w => w.State == (int)FinWizardState.SelectSecurityMedia,
+				w => FormDriver.Click(_Link(w, "Schlüsseldatei")));
+			_At<FinWizardNewContactForm>(aDriver, w => w.State == (int)FinWizardState.SelectKeyFile, null, _File("keys.rdh2"));
+			_At<FinWizardNewContactForm>(aDriver, w => w.State == (int)FinWizardState.Passphrase, null, "falsch12");
+			aDriver.Answer(DialogResult.OK);
+			_At<FinWizardNewContactForm>(aDriver, w => w.State == (int)FinWizardState.Passphrase, w =>
+				FormDriver.Find<TextBox>(w, t => t.Visible).Text = Passphrase);
+			string sUser = null;
+			aDriver.Then<FinWizardNewContactForm>(w => w.State == (int)FinWizardState.SelectBankCode, w =>
+			{
+				sUser = w.Contact.UserID;   // the contact stored in the file's only slot
+				w.CancelButton.PerformClick();
+			});
+
+			using (aDriver)
+			{
+				Assert.Null(m_aAdmin.NewContact(null, "Neu"));
+				Assert.True(aDriver.Left == null, aDriver.Left);
+			}
+			Assert.Equal(RdhBank.UserID, sUser);
+			Assert.Equal(0, m_aAdmin.ContactCount);
 		}
 
 		[Fact]
