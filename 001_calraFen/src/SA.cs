@@ -470,7 +470,7 @@ public sealed class EntryListPanel : UserControl
 	{
 		base.Controls.Clear();
 		int num = 5;
-		foreach (DataRow row in AppData.Database.GetTransactionsTable().Select(string.Format("{0} DESC", AppData.Database.GetTransactionsTable().FavoritColumn.ColumnName), string.Empty))
+		foreach (DataRow row in AppData.Database.GetTransactionsTable().Select(string.Format("{0} = true", AppData.Database.GetTransactionsTable().FavoritColumn.ColumnName), string.Empty))
 		{
 			Data.EntriesRow entriesRow = (Data.EntriesRow)row;
 			LinkPanel panel = new LinkPanel();

@@ -32,10 +32,10 @@ internal sealed class TrendChartItem : ChartBase
 
         if (this.objectRow != null)
         {
-            var hardwareSelectionTerm = String.Format("ObjectID={0}", AppData.Database.GetTransactionsTable().GetObjectIDColumn().ColumnName, this.objectRow.ID.ToString());
+            var hardwareSelectionTerm = String.Format("{0}='{1}'", AppData.Database.GetTransactionsTable().GetObjectIDColumn().ColumnName, this.objectRow.ID.ToString());
 
             if (base.filterExpression != null)
-                hardwareSelectionTerm += " AND ID" + base.filterExpression + ")";    // only use a portion of the hardwares
+                hardwareSelectionTerm += " AND (" + base.filterExpression + ")";    // only use a portion of the hardwares
 
             var dateSelectionTerm = String.Empty;
 
@@ -49,11 +49,11 @@ internal sealed class TrendChartItem : ChartBase
             while (monthIndex <= base.endDate)
             {
                 intervalCount++;
-                dateSelectionTerm = String.Format("Date >= " + monthIndex.ToString("yyyy-MM-dd") + " AND Date < " + monthIndex.AddMonths(base.monthStep).ToString("yyyy-MM-dd") + " AND {0} IS NOT NULL AND (",
+                dateSelectionTerm = String.Format("Date >= #" + monthIndex.ToString("yyyy-MM-dd") + "# AND Date < #" + monthIndex.AddMonths(base.monthStep).ToString("yyyy-MM-dd") + "# AND {0} IS NOT NULL AND (",
                     AppData.Database.GetTransactionsTable().GetCategoryIDColumn().ColumnName);
 
-                var head1s = (EntriesRow[])AppData.Database.GetTransactionsTable().Select(String.Format("Date >= " + monthIndex.ToString("yyyy-MM-dd") + " AND {0} IS NOT NULL AND (" + hardwareSelectionTerm + ")", AppData.Database.GetTransactionsTable().GetCategoryIDColumn().ColumnName, AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName), String.Format("{0}", AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName));
-                var head2s = (EntriesRow[])AppData.Database.GetTransactionsTable().Select(String.Format("Date >= " + monthIndex.AddMonths(base.monthStep).ToString("yyyy-MM-dd") + " AND {0} IS NOT NULL AND (" + hardwareSelectionTerm + ")", AppData.Database.GetTransactionsTable().GetCategoryIDColumn().ColumnName, AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName), String.Format("{0} DESC", AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName));
+                var head1s = (EntriesRow[])AppData.Database.GetTransactionsTable().Select(String.Format("Date >= #" + monthIndex.ToString("yyyy-MM-dd") + "# AND {0} IS NOT NULL AND (" + hardwareSelectionTerm + ")", AppData.Database.GetTransactionsTable().GetCategoryIDColumn().ColumnName, AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName), String.Format("{0}", AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName));
+                var head2s = (EntriesRow[])AppData.Database.GetTransactionsTable().Select(String.Format("Date >= #" + monthIndex.AddMonths(base.monthStep).ToString("yyyy-MM-dd") + "# AND {0} IS NOT NULL AND (" + hardwareSelectionTerm + ")", AppData.Database.GetTransactionsTable().GetCategoryIDColumn().ColumnName, AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName), String.Format("{0} DESC", AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName));
 
                 if (head1s.Length == 0)
                     head1s = (EntriesRow[])AppData.Database.GetTransactionsTable().Select(dateSelectionTerm + hardwareSelectionTerm + String.Format(") AND {0} IS NOT NULL", AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName), String.Format("{0}", AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName));
@@ -62,8 +62,8 @@ internal sealed class TrendChartItem : ChartBase
 
                 if (head1s.Length > 0 && head2s.Length > 0)
                 {
-                    sumValue = ChartBase.ToDecimalOrZero(AppData.Database.GetTransactionsTable().Compute(String.Format("{0}", AppData.Database.GetTransactionsTable().GetValueColumn().ColumnName),
-                                String.Format("Date >= " + head1s[0].Date.ToString("yyyy-MM-dd") + " AND Date < " + head2s[0].Date.ToString("yyyy-MM-dd") + " AND {0} IS NOT NULL AND (" + hardwareSelectionTerm + ")", AppData.Database.GetTransactionsTable().GetCategoryIDColumn().ColumnName, AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName)));
+                    sumValue = ChartBase.ToDecimalOrZero(AppData.Database.GetTransactionsTable().Compute(String.Format("Sum({0})", AppData.Database.GetTransactionsTable().GetValueColumn().ColumnName),
+                                String.Format("Date >= #" + head1s[0].Date.ToString("yyyy-MM-dd") + "# AND Date < #" + head2s[0].Date.ToString("yyyy-MM-dd") + "# AND {0} IS NOT NULL AND (" + hardwareSelectionTerm + ")", AppData.Database.GetTransactionsTable().GetCategoryIDColumn().ColumnName, AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName)));
 
                     var diff = head2s[0].Date.Subtract(head1s[0].Date);
                     if (diff.Days > 0)

@@ -69,7 +69,7 @@ public class TabWizardForm : Form {
         resources.ApplyResources(this.finishButton, "NextButton");
         this.finishButton.Name = "NextButton";
 		this.finishButton.Click += new System.EventHandler((object _1, System.EventArgs _2) => {
-            for (int i = GetCurrentIndex(); i <= tabPages.TabCount; i++) {
+            for (int i = GetCurrentIndex(); i < tabPages.TabCount; i++) {
                 if (CanLeavePage (i) == false)
                     return;
             }

@@ -95,7 +95,7 @@ internal sealed class AccountSeriesChart : ReportChartBase
             entry = (EntriesRow)row;
             PostingsDataTable postings = AppData.Database.GetPostingsTable();
             string sumExpression = string.Format("Sum({0})", AppData.Database.GetTransactionsTable().AmountColumn.ColumnName);
-            string postingWhere = "(EntryID=" + entry.ID.ToString() + " AND {0}='" + p_Account + "')";
+            string postingWhere = "(EntryID='" + entry.ID.ToString() + "' AND {0}='" + p_Account + "')";
             sum = sum + ChartBase.ToDecimalOrZero(postings.Compute(sumExpression,
                 string.Format(postingWhere, AppData.Database.GetPostingsTable().AccountColumn.ColumnName)));
         }

@@ -327,7 +327,7 @@ public sealed class EntryEditor : UserControl
 		{
 			try
 			{
-				d = AppData.ParseAmountForDate(this.amountBox.Text, this.dtMvnt.Value);
+				d = AppData.ParseAmountForDate(this.amountBox.Text, this.dtpEntryDate.Value);
 			}
 			catch (Exception)
 			{

@@ -862,6 +862,7 @@ public sealed class OrderScheduleForm : Form
 		this.lastInsertedLinkLabel.LinkColor = Color.FromArgb(((int)(((byte)(21)))), ((int)(((byte)(66)))), ((int)(((byte)(146)))));
 		this.lastInsertedLinkLabel.Name = StringResolver.DecodeString(678260749);
 		this.lastInsertedLinkLabel.SetLinkValues(StringResolver.DecodeString(678260996));
+		this.lastInsertedLinkLabel.SetLinkTexts(ResourceStrings2.LocalizedText051().Split('{')[0].Trim());
 		this.lastInsertedLinkLabel.LinkClicked += this.LastInsertedLinkClicked;
 		// 
 		// settingsPanel
