@@ -23,6 +23,7 @@ namespace calraFen
         {
             this.Text = "calraFen";
             this.Size = new Size(1180, 720);
+            this.StartPosition = FormStartPosition.CenterScreen;
             this.Icon = ResourceStrings2.LocalizedIcon009();
 
             entryGrid = new DataGridView();
@@ -40,7 +41,7 @@ namespace calraFen
             editor = new EntryEditor();
             editor.Dock = DockStyle.Bottom;
             editor.Height = 180;
-            editor.AddEntrySaved(delegate { ShowAccount(); });
+            editor.AddEntrySaved(delegate { AppData.RaiseAccountChanged(true); });
 
             favourites = new EntryListPanel();
             favourites.Dock = DockStyle.Right;
@@ -72,6 +73,15 @@ namespace calraFen
             AppData.AddIdAdded(OnAccountChanged);
             SetUpColumns();
             editor.ReloadData();
+        }
+
+        /// <summary>
+        /// Lists of the entry editor (accounts, categories, objects) and the entries, after master data changed
+        /// </summary>
+        private void Reload()
+        {
+            editor.Refresh();
+            ShowAccount();
         }
 
         private void OnAccountChanged(object sender, EventArgs e)
@@ -148,6 +158,11 @@ namespace calraFen
                 entry.Tags().CopyTo(tags, 0);
                 e.Value = string.Join(", ", tags);
             }
+            else if (entryGrid.Columns[e.ColumnIndex].Name == AppData.Database.GetTransactionsTable().GetColorColumn().ColumnName && e.Value is int)
+            {
+                e.CellStyle.BackColor = (int)e.Value == 0 ? e.CellStyle.BackColor : Color.FromArgb((int)e.Value);
+                e.Value = string.Empty;
+            }
         }
 
         private List<Data.EntriesRow> SelectedEntries()
@@ -184,14 +199,14 @@ namespace calraFen
                 if (dialog.SavedId != Guid.Empty)
                     AppData.SetCurrentAccount(AppData.Database.GetAccountsTable().FindByID(dialog.SavedId));
             }
-            editor.ReloadData();
+            Reload();
         }
 
         internal void EditAccount()
         {
             using (AccountEditForm dialog = new AccountEditForm(AppData.GetCurrentAccount().ID))
                 dialog.ShowDialog(this);
-            editor.ReloadData();
+            Reload();
         }
 
         internal void SwitchAccount()
@@ -235,7 +250,7 @@ namespace calraFen
             AppData.MarkDirty(id);
             AppData.SetCurrentAccount(AppData.Database.GetAccountsTable().FindByID(id));
             AppData.EnsureTags();
-            editor.ReloadData();
+            Reload();
         }
 
         internal void EditOrders()
@@ -382,7 +397,7 @@ namespace calraFen
                     AppData.RejectAllChanges();
             }
             SetUpColumns();
-            editor.ReloadData();
+            Reload();
         }
 
         /// <summary>

@@ -536,6 +536,7 @@ public sealed class EntryEditor : UserControl
 				entriesRow.Type = string.Empty;
 			}
 		}
+		if (entriesRow.RowState == DataRowState.Detached) AppData.Database.GetTransactionsTable().AddEntriesRow(entriesRow);
 		this.ApplyObject(entriesRow);
 		foreach (Data.TagsRow current2 in entriesRow.GetTagsRows())
 		{
@@ -606,10 +607,10 @@ public sealed class EntryEditor : UserControl
 				}
 				else
 				{
+					AppData.Database.GetTransactionsTable().Rows.Remove(entriesRow);
 					return false;
 				}
 			}
-			AppData.Database.GetTransactionsTable().AddEntriesRow(entriesRow);
 		}
 		foreach (Data.SplitEntriesRow row in list)
 		{
@@ -654,6 +655,7 @@ public sealed class EntryEditor : UserControl
 				int sorter = placebo.Sorter;
 				DateTime createdAt = placebo.CreatedAt;
 				DateTime date = placebo.Date;
+				placebo.BeginEdit();
 				foreach (DataColumn dataColumn in checkEntry.Table.Columns)
 				{
 					if (!dataColumn.ReadOnly)
@@ -666,6 +668,7 @@ public sealed class EntryEditor : UserControl
 				placebo.Sorter = sorter;
 				placebo.CreatedAt = createdAt;
 				placebo.Date = date;
+				placebo.EndEdit();
 			}
 			placebo.Type = StringResolver.DecodeString(678247473);
 			checkEntry.ContraEntryID = placebo.ID;
@@ -693,8 +696,8 @@ public sealed class EntryEditor : UserControl
 			if (frmBookingDate.ShowDialog() == DialogResult.OK)
 			{
 				entriesRow.Date = frmBookingDate.GetSelectedDate();
-				this.UpdateContraEntry(newEntry, entriesRow, false);
 				AppData.Database.GetTransactionsTable().AddEntriesRow(entriesRow);
+				this.UpdateContraEntry(newEntry, entriesRow, false);
 				return;
 			}
 			this.ShowInfo(ResourceStrings2.LocalizedText122(), ResourceStrings2.LocalizedText121());
