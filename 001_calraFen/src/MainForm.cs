@@ -36,7 +36,6 @@ namespace calraFen
             entryGrid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             entryGrid.CellDoubleClick += delegate { EditEntry(); };
             entryGrid.CellFormatting += OnCellFormatting;
-            entryGrid.KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Delete) DeleteEntries(); };
 
             editor = new EntryEditor();
             editor.Dock = DockStyle.Bottom;
