@@ -85,7 +85,7 @@ namespace calraFen
                             categoryFilter = categoryFilter + StringResolver.DecodeString(678256110) + filterExpression + StringResolver.DecodeString(678247355);
                         }
                         spent = new decimal(0);
-                        dateFilter = string.Format(StringResolver.DecodeString(678255904) + startDate.ToString(StringResolver.DecodeString(678255872)) + StringResolver.DecodeString(678255927) + periodEnd.ToString(StringResolver.DecodeString(678255872)) + StringResolver.DecodeString(678233727), AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName);
+                        dateFilter = string.Format(StringResolver.DecodeString(678255904) + startDate.ToString(StringResolver.DecodeString(678255872)) + StringResolver.DecodeString(678255927) + periodEnd.ToString(StringResolver.DecodeString(678255872)) + StringResolver.DecodeString(678233727) + " AND ", AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName);
                         sum = ChartBase.ToDecimalOrZero(AppData.Database.GetTransactionsTable().Compute(string.Format(StringResolver.DecodeString(678255889), AppData.Database.GetTransactionsTable().GetAmountColumn().ColumnName), dateFilter + categoryFilter));
                         sum = sum + AccountSeriesChart.SumEntryAmounts(dateFilter, pair.Value, filterExpression);
                         if (sum < new decimal(0)) {
