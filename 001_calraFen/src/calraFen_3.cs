@@ -87,7 +87,7 @@ namespace calraFen
                         spent = new decimal(0);
                         dateFilter = string.Format(StringResolver.DecodeString(678255904) + startDate.ToString(StringResolver.DecodeString(678255872)) + StringResolver.DecodeString(678255927) + periodEnd.ToString(StringResolver.DecodeString(678255872)) + StringResolver.DecodeString(678233727), AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName);
                         sum = ChartBase.ToDecimalOrZero(AppData.Database.GetTransactionsTable().Compute(string.Format(StringResolver.DecodeString(678255889), AppData.Database.GetTransactionsTable().GetAmountColumn().ColumnName), dateFilter + categoryFilter));
-                        sum = sum + AccountSeriesChart.SumEntryAmounts(dateFilter, pair.Value, filterExpression);
+                        sum = sum + AccountSeriesChart.SumEntryAmounts(dateFilter + " AND ", pair.Value, filterExpression);
                         if (sum < new decimal(0)) {
                             spent = spent + sum * new decimal(-1);
                         }
