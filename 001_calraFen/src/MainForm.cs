@@ -461,6 +461,8 @@ namespace calraFen
                 dialog.Controls.Add(graph);
                 dialog.Controls.Add(choice);
                 dialog.Shown += delegate { choice.SelectedIndex = 0; };
+                dialog.KeyPreview = true;
+                dialog.KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Escape) dialog.Close(); };
                 dialog.ShowDialog(this);
             }
         }
