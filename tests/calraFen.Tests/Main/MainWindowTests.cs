@@ -273,6 +273,8 @@ namespace calraFen.Tests.Main
 			window.DeleteEntries();
 			Assert.Equal(new[] { "Bäcker" }, Listed().Select(e => e.Recipient));
 			Assert.Contains(AppData.GetCurrentAccount().ID, AppData.DirtyAccounts);
+			window.SaveAccounts();
+			Assert.DoesNotContain("Kiosk", File.ReadAllText(AppData.GetCurrentAccount().Filename));
 			Assert.Empty(Dialogs.Unexpected);
 		}
 
