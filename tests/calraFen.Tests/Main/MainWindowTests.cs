@@ -23,7 +23,10 @@ namespace calraFen.Tests.Main
 		private string root;
 		private string folder;
 
-		static MainWindowTests()
+		/// <summary>
+		/// The answers stand only while a test of this class runs (the other tests count the windows they see)
+		/// </summary>
+		public MainWindowTests()
 		{
 			Application.AddMessageFilter(Dialogs);
 		}
@@ -113,8 +116,12 @@ namespace calraFen.Tests.Main
 		{
 			Dialogs.Pending.Clear();
 			AppData.DirtyAccounts.Clear();
-			window.Close();
-			window.Dispose();
+			if (window != null)
+			{
+				window.Close();
+				window.Dispose();
+			}
+			Application.RemoveMessageFilter(Dialogs);
 		}
 
 		private EntryEditor Editor
