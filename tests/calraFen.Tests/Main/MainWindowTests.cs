@@ -121,6 +121,7 @@ namespace calraFen.Tests.Main
 				window.Close();
 				window.Dispose();
 			}
+			AppData.RemoveStatusChanged(Program.OnStatus);
 			Application.RemoveMessageFilter(Dialogs);
 		}
 
