@@ -72,6 +72,7 @@ namespace calraFen
             AppData.AddIdAdded(OnAccountChanged);
             SetUpColumns();
             editor.ReloadData();
+            editor.CancelEdit();
         }
 
         /// <summary>
