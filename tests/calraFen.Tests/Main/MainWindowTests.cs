@@ -269,9 +269,10 @@ namespace calraFen.Tests.Main
 		{
 			Start(true);
 			Enter("-10", "Kiosk");
-			Enter("-20", "Bäcker");
+			Enter("-20", "Bäcker", "brot, lohn");
 			Select(Listed()[1]);
 			window.EditEntry();
+			Assert.Equal("brot, lohn", Field<TagTextBox>(Editor, "textboxTags").Text);
 			Answer(Result(DialogResult.Yes));
 			Enter("-25", "Bäcker", "", e => Field<CheckBox>(e, "checkboxFavorite").Checked = true);
 
