@@ -16,7 +16,7 @@ namespace FinTS.Tests.Orders
 	{
 		public const string BankCode = "12345678";
 		public const string User = "user1";
-		public const string Pin = "12345";
+		public const string Pin = "97531";
 		public const string Giro = "1234567";
 		public const string Savings = "7654321";
 		public const string Depot = "5555555";
@@ -25,7 +25,7 @@ namespace FinTS.Tests.Orders
 		public const string Data =
 			"<bank code='12345678' name='Testbank' bic='TESTDEFFXXX'>" +
 			"<provider num='1' name='Prepaid Mobil' product='Guthaben' arbitrary='N' amounts='15;30' account='9900001' bank='12345678'/>" +
-			"<customer id='user1' pin='12345' name='Erika Muster' tanList='1' {0}>" +
+			"<customer id='user1' pin='97531' name='Erika Muster' tanList='1' {0}>" +
 			"<tan value='111111' list='1'/><tan value='222222' list='1'/><tan value='333333' list='2'/>" +
 			"<medium class='M' name='Handy Erika' phone='+49 170 ***123'/>" +
 			"<medium class='G' card='5109972001' atc='10' name='Generator'/>{1}</customer>" +

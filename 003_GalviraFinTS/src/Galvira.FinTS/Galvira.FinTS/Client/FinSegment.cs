@@ -190,6 +190,7 @@ namespace Galvira.FinTS
             switch (SegmentType) {
             case "HNSHA":
                 _MaskElement(vchSeg, 4, 1);
+                _MaskElement(vchSeg, 4, 2);
                 break;
 
             case "DKPAE":
