@@ -18,6 +18,7 @@ namespace FinTSBank
 	///   &lt;customer id="user1" pin="12345" name="..." tanProc="942" abortOn="HKKAZ" mustChangePin="J" blocked="J"
 	///             tanList="1"&gt;
 	///     tanProc: 942 for the two-step SMS-TAN (else 999); abortOn: an order type answered with 9800;
+	///     mustChangePin: J (answered with 3916) or the code to answer with (3932, 9932);
 	///     failed/blocked: wrong PINs (3 block the login until HKPSA)
 	///     &lt;tan value="123456" list="1"/&gt;  (TAN list; issued two-step TANs carry ref/order/issued; used="J")
 	///     &lt;medium class="M" name="..." phone="..."/&gt; &lt;medium class="G" card="..." atc="10"/&gt;  (HKTAB, HKTSY)

@@ -234,8 +234,9 @@ namespace FinTSBank
 			}
 			aReq.Status(nRef, 20, "Dialoginitialisierung erfolgreich.");
 			XmlElement aCust = aReq.Customer ?? aReq.Dialog.Customer;
-			if (aCust != null && aCust.GetAttribute("mustChangePin") == "J")
-				aReq.Status(nRef, 3916, "Die PIN muss geändert werden.");
+			string sMustChange = aCust != null ? aCust.GetAttribute("mustChangePin") : "";
+			if (sMustChange.Length > 0)
+				aReq.Status(nRef, sMustChange == "J" ? 3916 : Int32.Parse(sMustChange), "Die PIN muss geändert werden.");
 			if (aCust != null)
 				aReq.Status(nRef, 3920, "Zugelassene Zwei-Schritt-Verfahren für den Benutzer.", null,
 					aCust.GetAttribute("tanProc").Length > 0 ? new[] { aCust.GetAttribute("tanProc"), "999" } : new[] { "999" });

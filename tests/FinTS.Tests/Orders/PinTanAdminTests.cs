@@ -87,15 +87,17 @@ namespace FinTS.Tests.Orders
 			}
 		}
 
-		[Fact]
-		public void MustChangePinReachesTheCallerAndChangePinSetsTheNewPin()
+		[Theory]
+		[InlineData("J", "3916")]
+		[InlineData("9932", "9932")]
+		public void MustChangePinReachesTheCallerAndChangePinSetsTheNewPin(string sMustChange, string sCode)
 		{
-			using (OrdersBank aBank = new OrdersBank("mustChangePin='J'"))
+			using (OrdersBank aBank = new OrdersBank("mustChangePin='" + sMustChange + "'"))
 			{
 				using (FinService aService = aBank.LogOn())
 				{
 					Assert.Equal(FinMessageResult.MustChangePin, aService.LastMessage.EvaluateMessageResult());
-					Assert.Contains("HKVVB;3916;\"Die PIN muss geändert werden.\"", aService.Docket);
+					Assert.Contains("HKVVB;" + sCode + ";\"Die PIN muss geändert werden.\"", aService.Docket);
 
 					Assert.Equal(FinServiceResult.Success, aService.SendOrder(new FinChangePinBuilder(aService.Contact).Build("54321")));
 					aService.LogOff();
