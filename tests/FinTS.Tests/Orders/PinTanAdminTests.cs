@@ -99,17 +99,19 @@ namespace FinTS.Tests.Orders
 					Assert.Equal(FinMessageResult.MustChangePin, aService.LastMessage.EvaluateMessageResult());
 					Assert.Contains("HKVVB;" + sCode + ";\"Die PIN muss geändert werden.\"", aService.Docket);
 
-					Assert.Equal(FinServiceResult.Success, aService.SendOrder(new FinChangePinBuilder(aService.Contact).Build("54321")));
+					Assert.Equal(FinServiceResult.Success, aService.SendOrder(new FinChangePinBuilder(aService.Contact).Build("86420")));
+					Assert.Contains("HKPAE:", aService.Trace);
+					Assert.DoesNotContain("86420", aService.Trace);
 					aService.LogOff();
 				}
 				XmlElement aCust = aBank.Customer;
-				Assert.Equal("54321", aCust.GetAttribute("pin"));
+				Assert.Equal("86420", aCust.GetAttribute("pin"));
 				Assert.Equal("", aCust.GetAttribute("mustChangePin"));
 
 				FinContact aContact = new FinContact(aBank.Address, 300, null, OrdersBank.BankCode, OrdersBank.User);
 				using (FinService aService = new FinService(aContact, null, null, null))
 				{
-					Assert.True(aService.LogOn("54321"), aService.Docket);
+					Assert.True(aService.LogOn("86420"), aService.Docket);
 					Assert.Equal(FinMessageResult.Success, aService.LastMessage.EvaluateMessageResult());
 				}
 			}
