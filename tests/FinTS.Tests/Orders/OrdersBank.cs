@@ -1,16 +1,24 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Xml;
 
+using FinTS.Tests.Online;
 using Galvira.FinTS;
 using Xunit;
 
 namespace FinTS.Tests.Orders
 {
 	/// <summary>
-	/// The stand-in bank stubs/FinTSBank as a test starts it: its own process on a free port of
-	/// 127.0.0.1, with a data file written into a temp folder.
+	/// Tests that read FinService.Trace: FinMonitor hands every dialog's trace to every FinService, so they
+	/// run while no other test runs a dialog.
+	/// </summary>
+	[CollectionDefinition("Trace", DisableParallelization = true)]
+	public class TraceCollection
+	{
+	}
+
+	/// <summary>
+	/// The stand-in bank (<see cref="BankFixture"/>) over the orders' data: one customer with a giro,
+	/// a savings and a portfolio account.
 	/// </summary>
 	sealed class OrdersBank : IDisposable
 	{
@@ -21,14 +29,14 @@ namespace FinTS.Tests.Orders
 		public const string Savings = "7654321";
 		public const string Depot = "5555555";
 
-		/// <summary>One customer with a giro, a savings and a portfolio account; sCustomer adds to the customer element.</summary>
+		/// <summary>One customer with a giro, a savings and a portfolio account; {0}: more attributes of the customer.</summary>
 		public const string Data =
 			"<bank code='12345678' name='Testbank' bic='TESTDEFFXXX'>" +
 			"<provider num='1' name='Prepaid Mobil' product='Guthaben' arbitrary='N' amounts='15;30' account='9900001' bank='12345678'/>" +
 			"<customer id='user1' pin='97531' name='Erika Muster' tanList='1' {0}>" +
 			"<tan value='111111' list='1'/><tan value='222222' list='1'/><tan value='333333' list='2'/>" +
 			"<medium class='M' name='Handy Erika' phone='+49 170 ***123'/>" +
-			"<medium class='G' card='5109972001' atc='10' name='Generator'/>{1}</customer>" +
+			"<medium class='G' card='5109972001' atc='10' name='Generator'/></customer>" +
 			"<account number='1234567' customer='user1' iban='DE02123456780001234567' currency='EUR' name='Girokonto' type='1' opening='1000.00'>" +
 			"<deposit ref='FG1' amount='2000.00' from='2026-11-01' to='2027-02-01' rate='2.5' min='1000' max='50000' terms='T3M' termsName='Festgeld 3 Monate'/>" +
 			"</account>" +
@@ -38,32 +46,17 @@ namespace FinTS.Tests.Orders
 			"<holding isin='DE0007164600' wkn='716460' name='SAP SE' quantity='12.5' price='180.40'/>" +
 			"</account></bank>";
 
-		Process m_aProcess;
-		string m_sFolder;
-
-		/// <summary>The data file the bank keeps its state in.</summary>
-		public string DataFile;
+		BankFixture m_aFixture;
 
 		/// <summary>The comm address of the bank (HTTP).</summary>
-		public string Address;
+		public string Address { get { return m_aFixture.Address; } }
 
 		/// <summary>
-		/// Writes the data file (customer attributes and extra elements inserted into <see cref="Data"/>) and starts the bank.
+		/// Starts the bank over <see cref="Data"/> with more attributes of the customer.
 		/// </summary>
-		public OrdersBank(string sCustAttrs = "", string sCustElems = "")
+		public OrdersBank(string sCustAttrs = "")
 		{
-			m_sFolder = Path.Combine(Path.GetTempPath(), "orders-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(m_sFolder);
-			DataFile = Path.Combine(m_sFolder, "bank.xml");
-			File.WriteAllText(DataFile, String.Format(Data, sCustAttrs, sCustElems));
-
-			ProcessStartInfo aInfo = new ProcessStartInfo("mono",
-				"\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FinTSBank.exe") + "\" 0 \"" + DataFile + "\"");
-			aInfo.UseShellExecute = false;
-			aInfo.RedirectStandardOutput = true;
-			m_aProcess = Process.Start(aInfo);
-			string sLine = m_aProcess.StandardOutput.ReadLine();
-			Address = "http://" + sLine.Substring(sLine.IndexOf("127.0.0.1:")).Split(' ')[0] + "/";
+			m_aFixture = new BankFixture(String.Format(Data, sCustAttrs));
 		}
 
 		/// <summary>
@@ -73,9 +66,7 @@ namespace FinTS.Tests.Orders
 		{
 			get
 			{
-				XmlDocument aDoc = new XmlDocument();
-				aDoc.Load(DataFile);
-				return (XmlElement)aDoc.SelectSingleNode("/bank/customer[@id='user1']");
+				return (XmlElement)m_aFixture.Load().SelectSingleNode("/bank/customer[@id='user1']");
 			}
 		}
 
@@ -101,10 +92,7 @@ namespace FinTS.Tests.Orders
 
 		public void Dispose()
 		{
-			if (!m_aProcess.HasExited)
-				m_aProcess.Kill();
-			m_aProcess.Dispose();
-			Directory.Delete(m_sFolder, true);
+			m_aFixture.Dispose();
 		}
 	}
 }

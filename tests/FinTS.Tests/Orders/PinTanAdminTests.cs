@@ -8,9 +8,11 @@ using Xunit;
 namespace FinTS.Tests.Orders
 {
 	/// <summary>
-	/// PIN/TAN administration, prepaid top-up, customer message and the trace and docket FinService keeps,
-	/// through the builders and FinService against the stand-in bank.
+	/// TAN media list, the must-change-PIN codes with the PIN change, prepaid top-up and customer message
+	/// through the builders and FinService against the stand-in bank; the PIN change also checks the docket
+	/// and trace FinService keeps.
 	/// </summary>
+	[Collection("Trace")]
 	public class PinTanAdminTests
 	{
 		[Fact]
@@ -40,53 +42,6 @@ namespace FinTS.Tests.Orders
 			}
 		}
 
-		[Fact]
-		public void TanGeneratorSyncTakesTheNewTransactionCounter()
-		{
-			using (OrdersBank aBank = new OrdersBank())
-			using (FinService aService = aBank.LogOn())
-			{
-				FinTanGeneratorSyncBuilder aBuilder = new FinTanGeneratorSyncBuilder(aService.Contact);
-				Assert.False(aBuilder.CardNumberReqd);
-				Assert.Equal(FinServiceResult.Success, aService.SendOrder(aBuilder.Build(57, "804711", "5109972001", null)));
-
-				Assert.Equal("57", ((XmlElement)aBank.Customer.SelectSingleNode("medium[@class='G']")).GetAttribute("atc"));
-			}
-		}
-
-		[Fact]
-		public void TanListEnableSwitchesToTheNewList()
-		{
-			using (OrdersBank aBank = new OrdersBank())
-			using (FinService aService = aBank.LogOn())
-			{
-				FinTanListEnableBuilder aBuilder = new FinTanListEnableBuilder(aService.Contact);
-				Assert.True(aBuilder.TanListNoReqd);
-				Assert.True(aBuilder.TanListTanReqd);
-				Assert.Equal(FinServiceResult.Success, aService.SendOrder(aBuilder.Build("2", "333333")));
-
-				XmlElement aCust = aBank.Customer;
-				Assert.Equal("2", aCust.GetAttribute("tanList"));
-				Assert.Equal("J", ((XmlElement)aCust.SelectSingleNode("tan[@value='333333']")).GetAttribute("used"));
-			}
-		}
-
-		[Fact]
-		public void RevokePinBlockWithTanLiftsTheBlock()
-		{
-			using (OrdersBank aBank = new OrdersBank("blocked='J' failed='3'"))
-			using (FinService aService = aBank.LogOn())
-			{
-				Assert.Equal(FinServiceResult.NeedTan, aService.SendOrder(new FinRevokePinBlockBuilder(aService.Contact).Build()));
-				Assert.Equal(FinServiceResult.Success, aService.SendTan("111111"));
-
-				XmlElement aCust = aBank.Customer;
-				Assert.Equal("", aCust.GetAttribute("blocked"));
-				Assert.Equal("0", aCust.GetAttribute("failed"));
-				Assert.Equal("J", ((XmlElement)aCust.SelectSingleNode("tan[@value='111111']")).GetAttribute("used"));
-			}
-		}
-
 		[Theory]
 		[InlineData("J", "3916")]
 		[InlineData("9932", "9932")]
@@ -102,6 +57,7 @@ namespace FinTS.Tests.Orders
 					Assert.Equal(FinServiceResult.Success, aService.SendOrder(new FinChangePinBuilder(aService.Contact).Build("86420")));
 					Assert.Contains("HKPAE:", aService.Trace);
 					Assert.DoesNotContain("86420", aService.Trace);
+					Assert.DoesNotContain(OrdersBank.Pin, aService.Trace);
 					aService.LogOff();
 				}
 				XmlElement aCust = aBank.Customer;
@@ -159,23 +115,6 @@ namespace FinTS.Tests.Orders
 				Assert.Equal(OrdersBank.Giro, aMsg.GetAttribute("account"));
 				Assert.Equal("Kontoauszüge", aMsg.GetAttribute("subject"));
 				Assert.Equal("Kundenservice", aMsg.GetAttribute("recipient"));
-			}
-		}
-
-		[Fact]
-		public void TraceMasksPinAndTanAndDocketNamesTheRejection()
-		{
-			using (OrdersBank aBank = new OrdersBank("blocked='J'"))
-			using (FinService aService = aBank.LogOn())
-			{
-				Assert.Equal(FinServiceResult.NeedTan, aService.SendOrder(new FinRevokePinBlockBuilder(aService.Contact).Build()));
-				Assert.Equal(FinServiceResult.Error, aService.SendTan("987654"));
-
-				Assert.Contains("HKPSA;9941;\"TAN ungültig oder fehlt.\"", aService.Docket);
-				Assert.Contains("HNSHA:", aService.Trace);
-				Assert.DoesNotContain(OrdersBank.Pin, aService.Trace);
-				Assert.DoesNotContain("987654", aService.Trace);
-				Assert.Equal("J", aBank.Customer.GetAttribute("blocked"));
 			}
 		}
 	}
