@@ -10,6 +10,7 @@ namespace FinTS.Tests.Online
 	/// The first online jobs as a caller runs them: a PIN/TAN contact (FinTS 3.0) and FinService against
 	/// the stand-in bank, whose answers are computed from the data file the test writes.
 	/// </summary>
+	[Collection("Trace")]
 	public class ServiceJobsTests
 	{
 		private const string Data =

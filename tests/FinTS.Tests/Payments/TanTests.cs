@@ -9,6 +9,7 @@ namespace FinTS.Tests.Payments
 	/// two-step process 2 (order with HKTAN process 4, then HKTAN process 2), two-step process 1
 	/// (HKTAN process 1 first, the order with the TAN after it), and one-step with a TAN of the list.
 	/// </summary>
+	[Collection("Trace")]
 	public class TanTests
 	{
 		private static FinOrder _Remitt(PaySession aSession)
