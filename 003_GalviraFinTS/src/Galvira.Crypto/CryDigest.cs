@@ -4,10 +4,10 @@ using System.Security.Cryptography;
 namespace Galvira.Crypto
 {
 	/// <summary>
-	///     Incremental hashing over a framework <see cref="HashAlgorithm"/>; the common body of
-	///     the public digest classes, and the digest factory of this library.
+	///     Incremental hashing over a framework <see cref="HashAlgorithm"/>; the base of the
+	///     public digest classes, and the digest factory of this library.
 	/// </summary>
-	internal sealed class CryDigest
+	public class CryDigest
 	{
 		internal CryDigest(HashAlgorithm aHash)
 		{
@@ -46,13 +46,32 @@ namespace Galvira.Crypto
 		}
 
 
-		internal void Initialize()
+		/// <summary>
+		///     Start a new digest computation.
+		/// </summary>
+		public void Initialize()
 		{
 			m_aHash.Initialize();
 		}
 
 
-		internal void HashCore(byte[] vbData, int nOffset, int nLength)
+		/// <summary>
+		///     Add a byte array to the digest.
+		/// </summary>
+		/// <param name="vbData">The data.</param>
+		public void HashCore(byte[] vbData)
+		{
+			HashCore(vbData, 0, vbData == null ? 0 : vbData.Length);
+		}
+
+
+		/// <summary>
+		///     Add a part of a byte array to the digest.
+		/// </summary>
+		/// <param name="vbData">The byte array.</param>
+		/// <param name="nOffset">The offset of the first byte.</param>
+		/// <param name="nLength">The number of bytes.</param>
+		public void HashCore(byte[] vbData, int nOffset, int nLength)
 		{
 			if (vbData == null)
 				throw new ArgumentNullException();
@@ -62,7 +81,11 @@ namespace Galvira.Crypto
 		}
 
 
-		internal byte[] HashFinal()
+		/// <summary>
+		///     Finish the computation and get the digest; the object is ready for new data.
+		/// </summary>
+		/// <returns>The digest value.</returns>
+		public byte[] HashFinal()
 		{
 			m_aHash.TransformFinalBlock(new byte[0], 0, 0);
 			byte[] vbResult = m_aHash.Hash;

@@ -5,47 +5,14 @@ namespace Galvira.Crypto
 	/// <summary>
 	///     The SHA-1 (FIPS 180-4) message digest, fed incrementally.
 	/// </summary>
-	public sealed class CrySHA1
+	public sealed class CrySHA1 : CryDigest
 	{
 		/// <summary>
 		///     Create a SHA-1 (FIPS 180-4) digest, ready for data.
 		/// </summary>
 		public CrySHA1()
+			: base(new SHA1Managed())
 		{
-			m_aDigest = new CryDigest(new SHA1Managed());
 		}
-
-
-		/// <summary>
-		///     Start a new digest computation.
-		/// </summary>
-		public void Initialize()
-		{
-			m_aDigest.Initialize();
-		}
-
-		/// <summary>
-		///     Add a part of a byte array to the digest.
-		/// </summary>
-		/// <param name="vbData">The byte array.</param>
-		/// <param name="nOffset">The offset of the first byte.</param>
-		/// <param name="nLength">The number of bytes.</param>
-		public void HashCore(byte[] vbData, int nOffset, int nLength)
-		{
-			m_aDigest.HashCore(vbData, nOffset, nLength);
-		}
-
-
-		/// <summary>
-		///     Finish the computation and get the digest; the object is ready for new data.
-		/// </summary>
-		/// <returns>The digest value.</returns>
-		public byte[] HashFinal()
-		{
-			return m_aDigest.HashFinal();
-		}
-
-
-		private readonly CryDigest m_aDigest;
 	}
 }
