@@ -12,7 +12,7 @@ namespace Galvira.FinTS.Admin
 	internal static class FinAdminProgram
 	{
 		/// <summary>
-		/// Opens <see cref="FinAdminMainForm"/> on the contact folder (the default one if none is
+		/// Opens <see cref="FinAdminMainForm"/> on the contact folder (created if missing; the default one if none is
 		/// named) and the banks file named by the argument or the setting <c>BanksFile</c>.
 		/// </summary>
 		[STAThread]
@@ -20,6 +20,8 @@ namespace Galvira.FinTS.Admin
 		{
 			Application.EnableVisualStyles();
 
+			if (vsArgs.Length > 0)
+				Directory.CreateDirectory(vsArgs[0]);
 			IFinContactFolder aContactFolder = vsArgs.Length > 0 ?
 				new FinContactFolder(vsArgs[0], null) : FinContactFolder.Default;
 			string sBanksFile = vsArgs.Length > 1 ? Path.GetFullPath(vsArgs[1]) :

@@ -72,6 +72,34 @@ namespace FinTS.Tests.Admin
 		}
 
 		[Fact]
+		public void WindowOnAnEmptyFolderListsTheImportedContactStore()
+		{
+			string sConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", m_sFolder);
+			try
+			{
+				string sStore = FinAdminImporter.DDBACContactsPath;
+				Directory.CreateDirectory(sStore);
+				FinContact aContact = new FinContact("http://127.0.0.1:1/", 300, null, "12345678", "user1");
+				aContact.ContactName = "Alte Bank";
+				aContact.SaveAs(Path.Combine(sStore, "alt.xml"));
+
+				using (FinAdminMainForm aForm = new FinAdminMainForm(m_aAdmin))
+				{
+					aForm.Show();
+					ListView aList = FormDriver.Find<ListView>(aForm);
+					Assert.Equal(1, aList.Items.Count);
+					Assert.Equal("Alte Bank", aList.Items[0].Text);
+					Assert.Equal(m_aAdmin.DefaultCaption, aForm.Text);
+				}
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", sConfig);
+			}
+		}
+
+		[Fact]
 		public void SyncFetchesParametersAndShowsTheStepsInTheDocket()
 		{
 			using (BankFixture aBank = new BankFixture(String.Format(Data, "", "")))
