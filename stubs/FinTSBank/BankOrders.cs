@@ -96,6 +96,16 @@ namespace FinTSBank
 			case "HKVVB":
 				_AnswerHKVVB(aReq, aOrder);
 				return;
+			case "HKISA":
+				_AnswerHKISA(aReq, aOrder);
+				return;
+			case "HKSAK":
+				if (aReq.Customer != null)
+				{
+					_AnswerHKSAK(aReq, aOrder);
+					return;
+				}
+				break;
 			case "HKSYN":
 				_AnswerHKSYN(aReq, aOrder);
 				return;
@@ -129,7 +139,7 @@ namespace FinTSBank
 				aReq.Status(nRef, 9931, "Zugang gesperrt: erst die PIN-Sperre aufheben.");
 				return;
 			}
-			if ((string)vType[3] == "J" && !_CheckTan(aReq, aOrder))
+			if ((string)vType[3] == "J" && aReq.SecurityFunction >= 900 && !_CheckTan(aReq, aOrder))  // RDH: the signature authorises
 				return;
 			_Execute(aReq, aOrder, nRef);
 		}
@@ -234,8 +244,9 @@ namespace FinTSBank
 			}
 			aReq.Status(nRef, 20, "Dialoginitialisierung erfolgreich.");
 			XmlElement aCust = aReq.Customer ?? aReq.Dialog.Customer;
-			if (aCust != null && aCust.GetAttribute("mustChangePin") == "J")
-				aReq.Status(nRef, 3916, "Die PIN muss geändert werden.");
+			string sMustChange = aCust != null ? aCust.GetAttribute("mustChangePin") : "";
+			if (sMustChange.Length > 0)
+				aReq.Status(nRef, sMustChange == "J" ? 3916 : Int32.Parse(sMustChange), "Die PIN muss geändert werden.");
 			if (aCust != null)
 				aReq.Status(nRef, 3920, "Zugelassene Zwei-Schritt-Verfahren für den Benutzer.", null,
 					aCust.GetAttribute("tanProc").Length > 0 ? new[] { aCust.GetAttribute("tanProc"), "999" } : new[] { "999" });
@@ -246,7 +257,7 @@ namespace FinTSBank
 				string sBankCode = m_aData.BankCode;
 				aReq.Data.Add(new BankSegment("HIBPA", 3, nRef).Add(nBpdVersion.ToString()).Add("280", sBankCode)
 					.Add(BankData.Get(m_aData.Bank, "name", "FinTS Stand-in Bank")).Add("0").Add("1").Add("300").Add("0"));
-				aReq.Data.Add(new BankSegment("HISHV", 3, nRef).Add("N").Add("PIN", "1"));
+				aReq.Data.Add(new BankSegment("HISHV", 3, nRef).Add("N").Add("PIN", "1").Add("RDH", s_vsRdhVersions[0], s_vsRdhVersions[1]));
 
 				List<object> vPins = new List<object> { "5", "20", "6", "Benutzerkennung", "Kunden-ID" };
 				foreach (object[] vType in _OrderTypes())
@@ -303,7 +314,7 @@ namespace FinTSBank
 
 		private object[] _TanParameters()
 		{
-			// one-step allowed, one TAN order at a time, no order hash; then the two-step procedure 942;
+			// one-step allowed, one TAN order at a time, no order hash; then the two-step procedures 942 (process 2) and 941 (process 1);
 			// bank attribute mediumReqd="J": 942 wants the name of a TAN medium, active media as many as a customer has
 			int nMedia = 0;
 			if (m_aData.Bank.GetAttribute("mediumReqd") == "J")
@@ -314,6 +325,8 @@ namespace FinTSBank
 				"J", "N", "0",
 				"942", "2", "smsTAN", null, null, "SMS-TAN (Stand-in)", "6", "1", "TAN-Nummer", "99", "1", "N",
 				"1", "0", "N", "N", "N", "N", "N", "0", nMedia > 0 ? "2" : "0", nMedia.ToString(),
+				"941", "1", "iTAN", null, null, "iTAN (Stand-in)", "6", "1", "TAN-Nummer", "99", "1", "N",
+				"1", "0", "N", "N", "N", "N", "N", "0", "0", "0",
 			};
 		}
 
