@@ -132,6 +132,21 @@ namespace FinTS.Tests.Admin
 		}
 
 		[Fact]
+		public void CancelledPinEntryEndsTheJob()
+		{
+			using (BankFixture aBank = new BankFixture(String.Format(Data, "", "")))
+			using (FormDriver aDriver = new FormDriver().Then<FinCredentialForm>(f => f.CancelButton.PerformClick()))
+			{
+				FinContact aContact = _Contact(aBank.Address);
+				m_aAdmin.SyncContact(null, aContact);
+
+				Assert.True(aDriver.Left == null, aDriver.Left);
+				Assert.False(aContact.IsSynchronised);
+				Assert.Equal(0, _Customer(aBank).SelectNodes("system").Count);
+			}
+		}
+
+		[Fact]
 		public void ChangePinSetsTheNewPinAtTheBank()
 		{
 			using (BankFixture aBank = new BankFixture(String.Format(Data, "", "")))
