@@ -184,6 +184,12 @@ namespace FinTS.Tests.Admin
 				Assert.Equal(FinCommService.TcpIp, aContact.CommService);
 				Assert.Equal(1, m_aAdmin.ContactCount);
 			}
+			// the contact as the folder keeps it works with the bank
+			foreach (FinContact aListed in m_aContacts)
+			{
+				_Run(() => m_aAdmin.SyncContact(null, aListed));
+				Assert.True(aListed.IsSynchronised);
+			}
 			Assert.Contains(_Hash(m_aBank.BankSignatureModulus, 2), sBankHash);
 			string sLetter = _Plain(File.ReadAllText(_File("ini.txt")));
 			Assert.Contains(_Hash(m_aBank.UserKeyModulus("S"), 2), sLetter);
@@ -253,6 +259,20 @@ namespace FinTS.Tests.Admin
 			string sLetter = _Plain(File.ReadAllText(_File("ini.txt")));
 			Assert.Contains(_Hash(m_aBank.UserKeyModulus("S"), 2), sLetter);
 			Assert.Contains(_Hash(m_aBank.UserKeyModulus("V"), 2), sLetter);
+		}
+
+		[Fact]
+		public void IniLetterWithAWrongPassphraseWritesNothing()
+		{
+			FinContact aContact = _Initialised(false);
+			FormDriver aDriver = new FormDriver().Credential(() => "falsch12").Answer(DialogResult.OK);
+
+			using (aDriver)
+			{
+				m_aAdmin.GenerateIniLetter(aContact, new FinCredentialForm(), "Ini-Brief erstellen");
+				Assert.True(aDriver.Left == null, aDriver.Left);
+			}
+			Assert.False(File.Exists(_File("ini.txt")));
 		}
 
 		[Fact]
