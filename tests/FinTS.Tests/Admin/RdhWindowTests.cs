@@ -276,6 +276,31 @@ namespace FinTS.Tests.Admin
 		}
 
 		[Fact]
+		public void KeyFilePassphraseChangeFromTheMenu()
+		{
+			FinContact aContact = _KeyFileContact();
+			FormDriver aDriver = new FormDriver().Then<FinChangePasswordForm>(f =>
+			{
+				string[] vsFields = { "m_aOldPasswordTextBox", "m_aNewPasswordTextBox", "m_aRepeatTextBox" };
+				string[] vsValues = { Passphrase, "anders34", "anders34" };
+				for (int i = 0; i < 3; i++)
+					((TextBox)typeof(FinChangePasswordForm).GetField(vsFields[i],
+						System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(f)).Text = vsValues[i];
+				f.AcceptButton.PerformClick();
+			}).Answer(DialogResult.OK);
+
+			using (aDriver)
+			{
+				m_aAdmin.ChangeMediaPin(aContact, "PIN/Passwort ändern...");
+				Assert.True(aDriver.Left == null, aDriver.Left);
+			}
+			Assert.Equal(FinAuthenticateResult.WrongPassphrase, aContact.Authenticate(Passphrase));
+			aContact.Release();
+			Assert.Equal(FinAuthenticateResult.Success, aContact.Authenticate("anders34"));
+			aContact.Release();
+		}
+
+		[Fact]
 		public void KeyChangeFromTheMenu()
 		{
 			FinContact aContact = _Initialised(true);
