@@ -90,6 +90,30 @@ namespace calraFen.Tests.UI
 		}
 
 		[Fact]
+		public void SplitEntriesDialogTakesTheCategoryChosenInTheGrid()
+		{
+			AppData.Database.Clear();
+			Data.CategoriesRow food = AddCategory("Lebensmittel", false, null);
+			using (SplitEntriesDialog dialog = new SplitEntriesDialog(new SplitEntryList()))
+			{
+				dialog.Show();
+				DataGridView view = (DataGridView)dialog.Controls.OfType<EntryGridControl>().Single().Controls[0];
+				Assert.Equal("Kategorie", view.Columns[0].HeaderText);
+
+				// the category cell of the first row: choose in the combo, then leave the cell
+				view.CurrentCell = view.Rows[0].Cells[0];
+				view.BeginEdit(true);
+				((ComboBox)view.EditingControl).SelectedIndex = 0;
+				Assert.True(view.EndEdit());
+				view.CurrentCell = view.Rows[0].Cells[2];
+				Application.DoEvents();
+
+				SplitEntry entry = dialog.Entries.Single();
+				Assert.Equal(food.ID, entry.CategoryID);
+			}
+		}
+
+		[Fact]
 		public void ChartPaneHandsItsBarsAndLabelsToTheDrawing()
 		{
 			AppData.Database.Clear();

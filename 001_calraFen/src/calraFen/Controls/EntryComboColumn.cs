@@ -52,7 +52,7 @@ public sealed class EntryComboColumn : DataGridViewComboBoxColumn
 			return;
 		foreach (bralevoComboBoxItem item in Items)
 		{
-			if (item.Name == (string)e.Value)
+			if (item.Name == (string)e.Value || item.ID.ToString() == (string)e.Value)
 			{
 				e.Value = item.ID;
 				e.ParsingApplied = true;
@@ -77,6 +77,15 @@ namespace calraFen
 		public DataGridViewCategoryComboEditingControl()
 		{
 			DrawMode = DrawMode.OwnerDrawFixed;
+		}
+
+		/// <summary>
+		/// Übergibt die ID der gewählten Kategorie: Monos Zelle liest den Wert nur über den Typkonverter zurück
+		/// </summary>
+		public override object GetEditingControlFormattedValue(DataGridViewDataErrorContexts context)
+		{
+			bralevoComboBoxItem item = SelectedItem as bralevoComboBoxItem;
+			return item != null ? item.ID.ToString() : base.GetEditingControlFormattedValue(context);
 		}
 
 		protected override void OnDrawItem(DrawItemEventArgs e)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using calraFen;
 
@@ -129,7 +130,15 @@ public sealed class SplitEntriesDialog : Form
 		grid.Size = new Size(556, 180);
 		grid.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 		grid.ClearCategories();
+		// Monos gebundene Neuzeile legt beim Betreten leere Einträge an: stattdessen steht am Ende immer eine leere Teilbuchung
+		entries.Add(new SplitEntry());
 		grid.SetBoundEntries(entries);
+		DataGridView view = (DataGridView)grid.Controls[0];
+		view.AllowUserToAddRows = false;
+		view.Columns[0].HeaderText = ResourceStrings2.LocalizedText025();
+		view.Columns[1].HeaderText = ResourceStrings2.LocalizedText146();
+		view.Columns[2].HeaderText = ResourceStrings2.LocalizedText014();
+		view.CellValueChanged += OnCellValueChanged;
 		sumLabel.AutoSize = true;
 		sumLabel.Location = new Point(12, 205);
 		sumLabel.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
@@ -160,6 +169,13 @@ public sealed class SplitEntriesDialog : Form
 		UpdateSum();
 	}
 
+	private void OnCellValueChanged(object sender, DataGridViewCellEventArgs e)
+	{
+		if (e.RowIndex == entries.Count - 1)
+			entries.Add(new SplitEntry());
+		UpdateSum();
+	}
+
 	private void UpdateSum()
 	{
 		sumLabel.Text = "Summe: " + entries.SumValues().ToString("N2");
@@ -170,6 +186,6 @@ public sealed class SplitEntriesDialog : Form
 	/// </summary>
 	public IEnumerable<SplitEntry> Entries
 	{
-		get { return entries; }
+		get { return entries.Where(entry => entry.CategoryID.HasValue || !string.IsNullOrEmpty(entry.Purpose) || entry.Value != 0); }
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 
 /// <summary>
@@ -94,7 +95,13 @@ public sealed class SuggestionPopup : ToolStripDropDown
 		if (focusOnOpen)
 			content.Focus();
 		else
+		{
+			// Mono leitet nach Show alle Tasten an das Popup (und verwirft sie): ohne Fokus bekommt es keine
+			PropertyInfo keyboardActive = typeof(ToolStrip).GetProperty("KeyboardActive", BindingFlags.Instance | BindingFlags.NonPublic);
+			if (keyboardActive != null)
+				keyboardActive.SetValue(this, false);
 			control.Focus();
+		}
 	}
 
 	/// <summary>
