@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using FinTS.Tests.Online;
 using Galvira.FinTS;
@@ -13,7 +14,7 @@ namespace Certgate.Tests
 	/// The SDK over a Certgate card against the stand-in bank (RDH-2): a contact set up along the new-contact
 	/// wizard's Certgate path, then sync and balance with the keys on the card; wrong and blocked PINs.
 	/// </summary>
-	public class CertgateBankingTests : CardFileTest
+	public class CertgateBankingTests : CardFileTest, IDisposable
 	{
 		const string Data = "<bank code='12345678' name='Testbank'><customer id='cguser' name='C. Gate'/>"
 			+ "<account number='1234567' customer='cguser' iban='DE02123456780001234567' currency='EUR' opening='250.00'/></bank>";
@@ -91,6 +92,17 @@ namespace Certgate.Tests
 			return new FinContactFolder(sFolder, null).FindContact("Certgate");
 		}
 
+		readonly BankFixture m_aBank = new BankFixture(Data);
+		readonly string m_sFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cgcontacts-" + Guid.NewGuid().ToString("N"))).FullName;
+		readonly Credentials m_aCredentials = new Credentials();
+
+		public new void Dispose()
+		{
+			m_aBank.Dispose();
+			Directory.Delete(m_sFolder, true);
+			base.Dispose();
+		}
+
 		static decimal _Balance(FinOnlineBanking aBanking, FinContact aContact)
 		{
 			Assert.Equal(FinOnlineBankingResult.Success, aBanking.BeginDialog(aContact, null));
@@ -105,26 +117,33 @@ namespace Certgate.Tests
 		[Fact]
 		public void NewContactOnTheCardSyncsAndFetchesTheBalanceOverRdh()
 		{
-			string sFolder = Path.Combine(Path.GetTempPath(), "cgcontacts-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(sFolder);
-			try
-			{
-				using (BankFixture aBank = new BankFixture(Data))
-				{
-					FinContact aContact = _NewContact(aBank, sFolder);
-					Credentials aCredentials = new Credentials();
-					aCredentials.Pins.Enqueue("123456");
-					FinOnlineBanking aBanking = new FinOnlineBanking(aCredentials, aCredentials, null, null);
-					Assert.Equal(FinOnlineBankingResult.Success, aBanking.SyncContact(aContact));
-					Assert.NotNull(aContact.CustSysID);
-					aCredentials.Pins.Enqueue("123456");
-					Assert.Equal(250m, _Balance(aBanking, aContact));
-				}
-			}
-			finally
-			{
-				Directory.Delete(sFolder, true);
-			}
+			FinContact aContact = _NewContact(m_aBank, m_sFolder);
+			FinOnlineBanking aBanking = new FinOnlineBanking(m_aCredentials, m_aCredentials, null, null);
+			m_aCredentials.Pins.Enqueue("123456");
+			Assert.Equal(FinOnlineBankingResult.Success, aBanking.SyncContact(aContact));
+			Assert.NotNull(aContact.CustSysID);
+			m_aCredentials.Pins.Enqueue("123456");
+			Assert.Equal(250m, _Balance(aBanking, aContact));
+		}
+
+		[Theory]
+		[InlineData(1, FinOnlineBankingResult.Success)]
+		[InlineData(3, FinOnlineBankingResult.Failed)]
+		public void WrongPinsAreAskedAgainWithTheTriesLeftUntilTheCardIsBlocked(int nWrong, FinOnlineBankingResult nResult)
+		{
+			FinContact aContact = _NewContact(m_aBank, m_sFolder);
+			FinAuthenticateResult[] vnShown = { FinAuthenticateResult.WrongPassphraseTwoTriesLeft,
+				FinAuthenticateResult.WrongPassphraseOneTryLeft, FinAuthenticateResult.MediaBlocked };
+			for (int i = 0; i < nWrong; i++)
+				m_aCredentials.Pins.Enqueue("654321");
+			m_aCredentials.Pins.Enqueue("123456");
+
+			Assert.Equal(nResult, new FinOnlineBanking(m_aCredentials, m_aCredentials, null, null).SyncContact(aContact));
+
+			Assert.Equal(Array.ConvertAll(vnShown, n => FinOnlineBanking.GetAuthenticateResultMessage(n, FinSecurityMediaType.Certgate)).Take(nWrong),
+				m_aCredentials.Messages);
+			if (nWrong == 3)
+				Assert.Equal(FinAuthenticateResult.MediaBlocked, aContact.Authenticate("123456"));
 		}
 	}
 }
