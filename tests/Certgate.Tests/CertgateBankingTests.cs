@@ -19,6 +19,17 @@ namespace Certgate.Tests
 		const string Data = "<bank code='12345678' name='Testbank'><customer id='cguser' name='C. Gate'/>"
 			+ "<account number='1234567' customer='cguser' iban='DE02123456780001234567' currency='EUR' opening='250.00'/></bank>";
 
+		readonly BankFixture m_aBank = new BankFixture(Data);
+		readonly string m_sFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cgcontacts-" + Guid.NewGuid().ToString("N"))).FullName;
+		readonly Credentials m_aCredentials = new Credentials();
+
+		public new void Dispose()
+		{
+			m_aBank.Dispose();
+			Directory.Delete(m_sFolder, true);
+			base.Dispose();
+		}
+
 		/// <summary>
 		/// Answers each PIN prompt with the next of the given PINs, and keeps the messages shown.
 		/// </summary>
@@ -53,10 +64,10 @@ namespace Certgate.Tests
 
 		/// <summary>
 		/// The wizard's Certgate path: user and admin PIN, contact slot 3, bank code, user, address, FinTS 3.0 with
-		/// RDH-2, bank keys (their hash checked against the bank's key, then activated), user keys (activated with the
-		/// INI letter); the finished contact goes into a contact folder, from which it is loaded again.
+		/// RDH-2, bank keys (their hash checked against the bank's key, then activated), user keys (active, as the bank
+		/// confirmed them: the INI letter needs no activation); the finished contact goes into a contact folder, from which it is loaded again.
 		/// </summary>
-		static FinContact _NewContact(BankFixture aBank, string sFolder)
+		FinContact _NewContact()
 		{
 			FinSecurityMediaCertgate aMedia = new FinSecurityMediaCertgate();
 			Assert.Equal(FinAuthenticateResult.Success, aMedia.Select(aMedia.Detect()[0]));
@@ -65,7 +76,7 @@ namespace Certgate.Tests
 			FinContact aContact = aMedia.ObtainContact(2);
 			aContact.BankCode = "12345678";
 			aContact.UserID = "cguser";
-			aContact.SetCommService(FinCommService.TcpIp, aBank.Address.Substring(7).TrimEnd('/'), null);
+			aContact.SetCommService(FinCommService.TcpIp, m_aBank.Address.Substring(7).TrimEnd('/'), null);
 			aContact.FinTSVersion = 300;
 			aContact.SecurityProcVersion = 2;
 			aMedia.StoreContact(2, aContact);
@@ -74,33 +85,22 @@ namespace Certgate.Tests
 			FinOnlineBanking aBanking = new FinOnlineBanking(aCredentials, aCredentials, null, null);
 			Assert.Equal(FinOnlineBankingResult.Success, aBanking.InitBankKeys(aContact));
 			FinSecureKey aBankKey = aContact.GetBankKey(FinSecureKeyType.BankAuthenticationKey);
-			string sBankModulus = aBank.Load().SelectSingleNode("/bank/bankKey[@profile='2' and @type='S']/@modulus").Value;
+			string sBankModulus = m_aBank.Load().SelectSingleNode("/bank/bankKey[@profile='2' and @type='S']/@modulus").Value;
 			Assert.Equal(Convert.FromBase64String(sBankModulus), aBankKey.GetPublicModulus());
 			aContact.ActivateBankKeys();
 
 			Assert.Equal(FinOnlineBankingResult.Success, aBanking.InitUserKeys(aContact));
 			FinSecureKey aUserKey = aMedia.ObtainKey(aContact, FinSecureKeyType.UserAuthenticationKey, 999, 999);
-			string sUserModulus = aBank.Load().SelectSingleNode("/bank/customer/userKey[@type='S']/@modulus").Value;
+			string sUserModulus = m_aBank.Load().SelectSingleNode("/bank/customer/userKey[@type='S']/@modulus").Value;
 			Assert.Equal(Convert.FromBase64String(sUserModulus), aUserKey.GetPublicModulus());
-			aMedia.ElevateKey(aContact, aUserKey, FinSecureKeyState.Active);
-			aMedia.ElevateKey(aContact, aMedia.ObtainKey(aContact, FinSecureKeyType.UserCipheringKey, 999, 999), FinSecureKeyState.Active);
+			Assert.Equal(FinSecureKeyState.Active, aUserKey.KeyState);
+			Assert.Equal(FinSecureKeyState.Active, aMedia.ObtainKey(aContact, FinSecureKeyType.UserCipheringKey, 999, 999).KeyState);
 			Assert.Empty(aCredentials.Messages);
 
 			aContact.ContactName = "Certgate";
-			new FinContactFolder(sFolder, null).Add(aContact);
+			new FinContactFolder(m_sFolder, null).Add(aContact);
 			aMedia.Release();
-			return new FinContactFolder(sFolder, null).FindContact("Certgate");
-		}
-
-		readonly BankFixture m_aBank = new BankFixture(Data);
-		readonly string m_sFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cgcontacts-" + Guid.NewGuid().ToString("N"))).FullName;
-		readonly Credentials m_aCredentials = new Credentials();
-
-		public new void Dispose()
-		{
-			m_aBank.Dispose();
-			Directory.Delete(m_sFolder, true);
-			base.Dispose();
+			return new FinContactFolder(m_sFolder, null).FindContact("Certgate");
 		}
 
 		static decimal _Balance(FinOnlineBanking aBanking, FinContact aContact)
@@ -117,7 +117,7 @@ namespace Certgate.Tests
 		[Fact]
 		public void NewContactOnTheCardSyncsAndFetchesTheBalanceOverRdh()
 		{
-			FinContact aContact = _NewContact(m_aBank, m_sFolder);
+			FinContact aContact = _NewContact();
 			FinOnlineBanking aBanking = new FinOnlineBanking(m_aCredentials, m_aCredentials, null, null);
 			m_aCredentials.Pins.Enqueue("123456");
 			Assert.Equal(FinOnlineBankingResult.Success, aBanking.SyncContact(aContact));
@@ -131,7 +131,7 @@ namespace Certgate.Tests
 		[InlineData(3, FinOnlineBankingResult.Failed)]
 		public void WrongPinsAreAskedAgainWithTheTriesLeftUntilTheCardIsBlocked(int nWrong, FinOnlineBankingResult nResult)
 		{
-			FinContact aContact = _NewContact(m_aBank, m_sFolder);
+			FinContact aContact = _NewContact();
 			FinAuthenticateResult[] vnShown = { FinAuthenticateResult.WrongPassphraseTwoTriesLeft,
 				FinAuthenticateResult.WrongPassphraseOneTryLeft, FinAuthenticateResult.MediaBlocked };
 			for (int i = 0; i < nWrong; i++)
