@@ -11,8 +11,8 @@ using Xunit;
 namespace Certgate.Tests
 {
 	/// <summary>
-	/// The SDK over a Certgate card against the stand-in bank (RDH-2): a contact set up along the new-contact
-	/// wizard's Certgate path, then sync and balance with the keys on the card; wrong and blocked PINs.
+	/// The SDK over a Certgate card against the stand-in bank (RDH-2): wrong and blocked user PINs as the online
+	/// jobs meet them (the wizard path itself: tests/FinTS.Tests/Certgate).
 	/// </summary>
 	public class CertgateBankingTests : CardFileTest, IDisposable
 	{
@@ -63,9 +63,8 @@ namespace Certgate.Tests
 		}
 
 		/// <summary>
-		/// The wizard's Certgate path: user and admin PIN, contact slot 3, bank code, user, address, FinTS 3.0 with
-		/// RDH-2, bank keys (their hash checked against the bank's key, then activated), user keys (active, as the bank
-		/// confirmed them: the INI letter needs no activation); the finished contact goes into a contact folder, from which it is loaded again.
+		/// A contact on the card as the new-contact wizard leaves it (slot 3, RDH-2, bank keys activated, user keys
+		/// submitted), saved in a contact folder and loaded again.
 		/// </summary>
 		FinContact _NewContact()
 		{
@@ -84,46 +83,13 @@ namespace Certgate.Tests
 			Credentials aCredentials = new Credentials();
 			FinOnlineBanking aBanking = new FinOnlineBanking(aCredentials, aCredentials, null, null);
 			Assert.Equal(FinOnlineBankingResult.Success, aBanking.InitBankKeys(aContact));
-			FinSecureKey aBankKey = aContact.GetBankKey(FinSecureKeyType.BankAuthenticationKey);
-			string sBankModulus = m_aBank.Load().SelectSingleNode("/bank/bankKey[@profile='2' and @type='S']/@modulus").Value;
-			Assert.Equal(Convert.FromBase64String(sBankModulus), aBankKey.GetPublicModulus());
 			aContact.ActivateBankKeys();
-
 			Assert.Equal(FinOnlineBankingResult.Success, aBanking.InitUserKeys(aContact));
-			FinSecureKey aUserKey = aMedia.ObtainKey(aContact, FinSecureKeyType.UserAuthenticationKey, 999, 999);
-			string sUserModulus = m_aBank.Load().SelectSingleNode("/bank/customer/userKey[@type='S']/@modulus").Value;
-			Assert.Equal(Convert.FromBase64String(sUserModulus), aUserKey.GetPublicModulus());
-			Assert.Equal(FinSecureKeyState.Active, aUserKey.KeyState);
-			Assert.Equal(FinSecureKeyState.Active, aMedia.ObtainKey(aContact, FinSecureKeyType.UserCipheringKey, 999, 999).KeyState);
-			Assert.Empty(aCredentials.Messages);
 
 			aContact.ContactName = "Certgate";
 			new FinContactFolder(m_sFolder, null).Add(aContact);
 			aMedia.Release();
 			return new FinContactFolder(m_sFolder, null).FindContact("Certgate");
-		}
-
-		static decimal _Balance(FinOnlineBanking aBanking, FinContact aContact)
-		{
-			Assert.Equal(FinOnlineBankingResult.Success, aBanking.BeginDialog(aContact, null));
-			FinAcct aAcct = new FinAcct("1234567", "280", "12345678");
-			aAcct.Currency = "EUR";
-			FinAcctBal aOrder = new FinAcctBalBuilder(aContact).Build(aAcct, false);
-			Assert.Equal(FinOnlineBankingResult.Success, aBanking.SendOrder(aOrder, false));
-			aBanking.TermDialog();
-			return aOrder.Balances[0].CurrentBal.Value;
-		}
-
-		[Fact]
-		public void NewContactOnTheCardSyncsAndFetchesTheBalanceOverRdh()
-		{
-			FinContact aContact = _NewContact();
-			FinOnlineBanking aBanking = new FinOnlineBanking(m_aCredentials, m_aCredentials, null, null);
-			m_aCredentials.Pins.Enqueue("123456");
-			Assert.Equal(FinOnlineBankingResult.Success, aBanking.SyncContact(aContact));
-			Assert.NotNull(aContact.CustSysID);
-			m_aCredentials.Pins.Enqueue("123456");
-			Assert.Equal(250m, _Balance(aBanking, aContact));
 		}
 
 		[Theory]
