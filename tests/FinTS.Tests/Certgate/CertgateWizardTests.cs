@@ -47,6 +47,13 @@ namespace FinTS.Tests.Certgate
 			});
 		}
 
+		/// <summary>The hash of a key in the bank's data file, as the wizard and the INI letter show it.</summary>
+		private static string _Hash(BankFixture aBank, string sKey)
+		{
+			byte[] vbModulus = Convert.FromBase64String(aBank.Load().SelectSingleNode(sKey + "/@modulus").Value);
+			return BitConverter.ToString(new FinSecureKey(vbModulus, null).ComputeFingerprint(FinHash.RipeMD160)).Replace('-', ' ');
+		}
+
 		[Fact]
 		public void NewContactOnTheCardThenSyncAndBalanceOverRdh()
 		{
@@ -84,13 +91,11 @@ namespace FinTS.Tests.Certgate
 					aAdmin.SyncContact(null, aContact);
 					Assert.True(aDriver.Left == null, aDriver.Left);
 
-					// the hash shown is that of the bank's signature key, the keys on the card are the ones the bank holds
-					FinSecureKey aBankKey = new FinSecureKey(Convert.FromBase64String(aBank.Load().SelectSingleNode(
-						"/bank/bankKey[@profile='2' and @type='S']/@modulus").Value), null);
-					Assert.Contains(BitConverter.ToString(aBankKey.ComputeFingerprint(FinHash.RipeMD160)).Replace('-', ' '), sHashes.Replace("\r\n", " "));
+					// the hash shown is that of the bank's signature key; the INI letter of the card's keys names the hash
+					// of the signature key the bank holds
+					Assert.Contains(_Hash(aBank, "/bank/bankKey[@profile='2' and @type='S']"), sHashes.Replace("\r\n", " "));
 					Assert.Equal(FinAuthenticateResult.Success, aContact.Authenticate("123456"));
-					Assert.Equal(Convert.FromBase64String(aBank.Load().SelectSingleNode("/bank/customer/userKey[@type='S']/@modulus").Value),
-						aContact.SecurityMedia.ObtainKey(aContact, FinSecureKeyType.UserAuthenticationKey, 999, 999).GetPublicModulus());
+					Assert.Contains(_Hash(aBank, "/bank/customer/userKey[@type='S']"), FinAdmin.IniLetterText(aContact, aContact.SecurityMedia).Replace("\r\n", " "));
 					aContact.Release();
 					Assert.True(aAdmin.FindContactName("Certgate").IsSynchronised);
 				}
