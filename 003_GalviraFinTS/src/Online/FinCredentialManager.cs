@@ -27,7 +27,8 @@ namespace Galvira.FinTS.Online
 		public FinAuthenticateResult AuthenticateContact(Form aOwner)
 		{
 			string sHeading = "Anmeldung";
-			string sMediaName = m_aContact.SecurityMediaType == FinSecurityMediaType.SmartCard ? "Chipkarten-PIN" : "Passwort";
+			string sMediaName = m_aContact.SecurityMediaType == FinSecurityMediaType.SmartCard ? "Chipkarten-PIN" :
+				m_aContact.SecurityMediaType == FinSecurityMediaType.Certgate ? "PIN" : "Passwort";
 			if (m_aContact.EnableSecurePinEntry)
 			{
 				FinAuthenticateResult nRes = m_aCredentialForm.AuthenticateSecure(aOwner, m_aContact, sHeading,
@@ -38,7 +39,7 @@ namespace Galvira.FinTS.Online
 
 			FinCredential aCredential = new FinCredential();
 			aCredential.Heading = sHeading;
-			aCredential.Prompt = "Bitte geben Sie das " + sMediaName + " für den Bankkontakt \"" + m_aContact.ContactName + "\" ein.";
+			aCredential.Prompt = "Bitte geben Sie " + (sMediaName == "Passwort" ? "das " : "die ") + sMediaName + " für den Bankkontakt \"" + m_aContact.ContactName + "\" ein.";
 			aCredential.SecretLabel = sMediaName + ":";
 			aCredential.SecretMinLength = m_aContact.PassphraseMinLength;
 			aCredential.SecretMaxLength = m_aContact.PassphraseMaxLength;
