@@ -298,7 +298,7 @@ namespace Galvira.FinTS.Admin
       // Old password label.
       m_aOldPasswordLabel.Font = FinUI.FormFont;
       m_aOldPasswordLabel.ForeColor = FinUI.LabelColor;
-      m_aOldPasswordLabel.Text = "Altes Passwort::";
+      m_aOldPasswordLabel.Text = "Altes Passwort:";
       m_aOldPasswordLabel.TextAlign = ContentAlignment.MiddleRight;
       m_aOldPasswordLabel.Bounds = new Rectangle( 16, y, 128, 21 );
 
