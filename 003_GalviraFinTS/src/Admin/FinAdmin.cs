@@ -1,10 +1,13 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows.Forms;
 using Galvira.FinTS;
 using Galvira.FinTS.Online;
 using Galvira.FinTS.Banks;
+
+[assembly: InternalsVisibleTo("FinTS.Tests")]
 
 namespace Galvira.FinTS.Admin
 {
@@ -224,7 +227,8 @@ namespace Galvira.FinTS.Admin
 		}
 
 		/// <summary>
-		/// Moves an RDH contact to the best RDH profile the bank offers, with a new key file.
+		/// Moves an RDH contact to the best RDH profile the bank offers, with a new key file;
+		/// the new contact takes the old one's place in the folder.
 		/// </summary>
 		/// <returns>The new contact, null if the wizard was cancelled.</returns>
 		public FinContact ProfileChange(Form aOwner, FinContact aContact)
@@ -235,7 +239,13 @@ namespace Galvira.FinTS.Admin
 			{
 				if (aWiz.ShowDialog(aContact, new FinSecurityProfile("RDH", nVersion)) != DialogResult.OK)
 					return null;
-				return aWiz.Contact;
+				FinContact aNewContact = aWiz.Contact;
+				if (aContact.ContactFolder != null)
+				{
+					m_aContactFolder.Remove(aContact);
+					m_aContactFolder.Add(aNewContact);
+				}
+				return aNewContact;
 			}
 		}
 
