@@ -87,11 +87,11 @@ namespace Galvira.SmartCard
 		}
 
 		/// <summary>
-		/// Ends the connection, leaving the card as it is.
+		/// Ends the connection and resets the card, so that no selection or PIN status outlives it.
 		/// </summary>
 		public void Dispose()
 		{
-			_Disconnect(SCardNative.SCARD_LEAVE_CARD);
+			_Disconnect((int)SCardDisposition.Reset);
 			GC.SuppressFinalize(this);
 		}
 

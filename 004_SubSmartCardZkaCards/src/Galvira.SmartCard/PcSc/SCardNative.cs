@@ -18,7 +18,6 @@ namespace Galvira.SmartCard.PcSc
 		internal const int SCARD_E_INSUFFICIENT_BUFFER = unchecked((int)0x80100008);
 		internal const int SCARD_E_NO_READERS_AVAILABLE = unchecked((int)0x8010002E);
 
-		internal const int SCARD_LEAVE_CARD = 0;
 		internal const int SCARD_PROTOCOL_T0 = 1;
 		internal const int SCARD_PROTOCOL_T1 = 2;
 
