@@ -77,7 +77,6 @@ namespace Galvira.SmartCard
 		internal int Le
 		{
 			get { return m_nLe; }
-			set { m_nLe = value; }
 		}
 
 		/// <summary>
