@@ -1,4 +1,4 @@
-// Stands in for a FinTS bank server: the RDH procedures (RDH-2 and RDH-10). The bank has its own RSA key
+// Stands in for a FinTS bank server: the RDH procedures (RDH-1, RDH-2 and RDH-10). The bank has its own RSA key
 // pairs per profile (sent in HIISA), stores the customer's public keys (HKSAK, at first submission and at
 // key or profile change), checks HNSHK/HNSHA signatures with them, decrypts HNVSK/HNVSD messages and
 // enciphers its replies for the customer's encryption key.
@@ -13,7 +13,7 @@ namespace FinTSBank
 	internal sealed partial class BankHost
 	{
 		/// <summary>RDH versions the bank offers (HISHV).</summary>
-		private static readonly string[] s_vsRdhVersions = { "2", "10" };
+		private static readonly string[] s_vsRdhVersions = { "1", "2", "10" };
 
 		/// <summary>
 		/// Unwraps an encrypted message body: RDH messages are deciphered with the bank's key,
@@ -173,7 +173,7 @@ namespace FinTSBank
 			foreach (XmlElement aKey in m_aData.Bank.SelectNodes("bankKey"))
 				if (aKey.GetAttribute("profile") == nVersion.ToString() && aKey.GetAttribute("type") == sType)
 					return aKey;
-			BankRsa aNew = BankRsa.Generate(nVersion >= 6 ? 2048 : 1024);
+			BankRsa aNew = BankRsa.Generate(nVersion >= 6 ? 2048 : nVersion == 1 ? 768 : 1024);
 			XmlElement aElem = m_aData.Add(m_aData.Bank, "bankKey", "profile", nVersion.ToString(), "type", sType, "number", nVersion.ToString(),
 				"version", "1", "modulus", Convert.ToBase64String(BankRsa.ToBytes(aNew.N, 0)),
 				"exponent", Convert.ToBase64String(BankRsa.ToBytes(aNew.E, 0)), "d", Convert.ToBase64String(BankRsa.ToBytes(aNew.D, 0)));

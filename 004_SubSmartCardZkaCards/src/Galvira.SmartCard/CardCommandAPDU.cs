@@ -108,11 +108,12 @@ namespace Galvira.SmartCard
 		}
 
 		/// <summary>
-		/// Replaces the data field.
+		/// Replaces the data field; the command keeps the array, so later changes to it are sent
+		/// (FinSecurityMediaVRN reads both keys with one command, changing its key ID byte in between).
 		/// </summary>
 		public void SetData(byte[] vbData)
 		{
-			m_vbData = vbData == null || vbData.Length == 0 ? null : (byte[])vbData.Clone();
+			m_vbData = vbData == null || vbData.Length == 0 ? null : vbData;
 		}
 
 		/// <summary>
