@@ -8,6 +8,7 @@ using Galvira.FinTS.Online;
 using Galvira.FinTS.Banks;
 
 [assembly: InternalsVisibleTo("FinTS.Tests")]
+[assembly: InternalsVisibleTo("SmartCard.Tests")]
 
 namespace Galvira.FinTS.Admin
 {
