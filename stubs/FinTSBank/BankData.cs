@@ -15,7 +15,7 @@ namespace FinTSBank
 	///   scroll: most bytes of MT940 per HIKAZ before 3040; hide: order types left out of the BPD;
 	///   mediumReqd="J": the SMS-TAN procedure asks for the name of a TAN medium (HITANS);
 	///   bpd (and upd of a customer): fixed parameter versions, else computed from the content
-	///   &lt;bankKey profile="2" type="S|V" number version modulus exponent d/&gt;  (RDH, made at first use; base64)
+	///   &lt;bankKey profile="1|2|10" type="S|V" number version modulus exponent d/&gt;  (RDH, made at first use; base64)
 	///   &lt;provider num="1" name="..." product="..." arbitrary="N" min="5" max="100" amounts="15;30"/&gt;  (HKPPD)
 	///   &lt;customer id="user1" pin="12345" name="..." tanProc="942" abortOn="HKKAZ" mustChangePin="J" blocked="J"
 	///             tanList="1"&gt;
@@ -26,6 +26,7 @@ namespace FinTSBank
 	///     &lt;medium class="M" name="..." phone="..."/&gt; &lt;medium class="G" card="..." atc="10"/&gt;  (HKTAB, HKTSY)
 	///     &lt;system id="..."/&gt; &lt;message ...&gt;  (issued customer system IDs, HKKDM messages)
 	///     &lt;userKey type="S|V" number version profile modulus exponent/&gt;  (RDH keys from HKSAK; base64)
+	///     ddvSig, ddvEnc (attributes): the two-key triple DES keys of the customer's DDV card (base64)
 	///   &lt;/customer&gt;
 	///   &lt;account number="1234567" customer="user1" iban="DE.." bic="..." currency="EUR" name="Girokonto" type="1"
 	///            holder="..." opening="100.00" limit="500"&gt;

@@ -47,6 +47,8 @@ namespace FinTSBank
 		public bool RdhSigned;
 		/// <summary>The customer's encryption key (userKey V) in force when the request came, null before the first.</summary>
 		public XmlElement RdhCipherKey;
+		/// <summary>The cipher key of the customer's DDV card, for a DDV request.</summary>
+		public byte[] DdvKey;
 		/// <summary>The order segments of the request.</summary>
 		public List<BankSegment> Orders = new List<BankSegment>();
 
@@ -137,7 +139,7 @@ namespace FinTSBank
 				try
 				{
 					// PIN/TAN: the envelope only wraps the plain message; RDH: deciphered with the bank's key
-					if (fEncrypted && vSegs[1].Version >= 3 && vSegs[1].Get(2, 1) != "PIN" && vSegs[1].Get(2, 1) != "RDH")
+					if (fEncrypted && vSegs[1].Version >= 3 && vSegs[1].Get(2, 1) != "PIN" && vSegs[1].Get(2, 1) != "RDH" && vSegs[1].Get(2, 1) != "DDV")
 					{
 						aReq.Status(0, 9210, "Sicherheitsverfahren nicht unterstützt.", "2");
 						aReq.Status(0, 9800, "Dialog abgebrochen.");
@@ -280,6 +282,8 @@ namespace FinTSBank
 			aReq.SecurityFunction = aHNSHK.GetInt(nDEG, 1);
 			if (aHNSHK.Version >= 4 && aHNSHK.Get(2, 1) == "RDH")
 				return _CheckRdhSignature(aReq, aCust, aHNSHK, aHNSHA);
+			if (aHNSHK.Version >= 4 && aHNSHK.Get(2, 1) == "DDV")
+				return _CheckDdvSignature(aReq, aCust, aHNSHA);
 			aReq.Tan = aHNSHA.Get(4, 2);
 			if (aHNSHA.Get(4, 1) != aCust.GetAttribute("pin") && aCust.GetAttribute("blocked") == "J")
 			{
@@ -329,6 +333,8 @@ namespace FinTSBank
 				aSeg.Write(aBody);
 			if (fEncrypt && aReq.RdhVersion != 0)
 				aBody = _EncipherRdh(aReq, aBody);
+			else if (fEncrypt && aReq.DdvKey != null)
+				aBody = _EncipherDdv(aReq, aBody);
 			else if (fEncrypt)
 			{
 				XmlElement aCust = aReq.Customer;

@@ -21,6 +21,8 @@ namespace FinTSBank
 		/// </summary>
 		private byte[] _Decipher(BankRequest aReq, BankSegment aHNVSK, byte[] vbData)
 		{
+			if (aHNVSK.Get(2, 1) == "DDV")
+				return _DecipherDdv(aReq, aHNVSK, vbData);
 			if (aHNVSK.Get(2, 1) != "RDH")
 				return vbData;
 			aReq.RdhVersion = aHNVSK.GetInt(2, 2);
