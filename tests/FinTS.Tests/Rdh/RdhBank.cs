@@ -1,15 +1,14 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Xml;
+using FinTS.Tests.Online;
 
 namespace Galvira.FinTS.Tests.Rdh
 {
 	/// <summary>
-	///     The stand-in bank (stubs/FinTSBank) started on a free port (it picks it) over a data file in a temporary folder,
-	///     with one RDH customer and its account; the bank's RDH-2 keys are given in the data file, so that
-	///     their fingerprints are known beforehand (as from the bank's letter). Replies to signed requests come
+	///     The stand-in bank (stubs/FinTSBank, started by <see cref="BankFixture"/>) with one RDH customer and
+	///     its account; the bank's RDH-2 keys are given in the data file, so that their fingerprints are known beforehand (as from the bank's letter). Replies to signed requests come
 	///     back enciphered for the user's key, unsigned.
 	/// </summary>
 	internal sealed class RdhBank : IDisposable
@@ -20,9 +19,6 @@ namespace Galvira.FinTS.Tests.Rdh
 
 		public RdhBank()
 		{
-			Folder = Path.Combine(Path.GetTempPath(), "rdhbank-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(Folder);
-			DataFile = Path.Combine(Folder, "bank.xml");
 			XmlDocument aDoc = new XmlDocument();
 			aDoc.LoadXml("<bank code='" + BankCode + "' name='RDH Testbank'><customer id='" + UserID + "' name='R. Hacker'/>"
 				+ "<account number='" + AcctNo + "' customer='" + UserID + "' iban='DE02123456780001234567' currency='EUR' opening='1000.00'/>"
@@ -45,34 +41,12 @@ namespace Galvira.FinTS.Tests.Rdh
 						BankSignatureModulus = aKey.Modulus;
 				}
 			}
-			aDoc.Save(DataFile);
-
-			string sDir = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(sDir, "Enterprise.slnx")))
-				sDir = Path.GetDirectoryName(sDir.TrimEnd(Path.DirectorySeparatorChar));
-			ProcessStartInfo aStart = new ProcessStartInfo("mono",
-				"\"" + Path.Combine(sDir, "stubs/FinTSBank/bin/Debug/FinTSBank.exe") + "\" 0 \"" + DataFile + "\"");
-			aStart.UseShellExecute = false;
-			aStart.RedirectStandardOutput = true;
-			m_aProcess = Process.Start(aStart);
-			// "FinTSBank <code> listening on 127.0.0.1:<port> ..."
-			string sFirst = m_aProcess.StandardOutput.ReadLine() ?? "";
-			int nAt = sFirst.IndexOf("127.0.0.1:");
-			if (nAt < 0)
-				throw new InvalidOperationException("FinTSBank did not start.");
-			Port = Int32.Parse(sFirst.Substring(nAt + 10).Split(' ')[0]);
-			System.Threading.Thread aDrain = new System.Threading.Thread(() =>
-			{
-				while (m_aProcess.StandardOutput.ReadLine() != null)
-				{
-				}
-			});
-			aDrain.IsBackground = true;
-			aDrain.Start();
+			m_aBank = new BankFixture(aDoc.OuterXml);
+			Port = new Uri(m_aBank.Address).Port;
 		}
 
-		public string Folder { get; private set; }
-		public string DataFile { get; private set; }
+		public string Folder { get { return Path.GetDirectoryName(m_aBank.DataFile); } }
+		public string DataFile { get { return m_aBank.DataFile; } }
 		public int Port { get; private set; }
 		public byte[] BankSignatureModulus { get; private set; }
 
@@ -97,12 +71,9 @@ namespace Galvira.FinTS.Tests.Rdh
 
 		public void Dispose()
 		{
-			if (!m_aProcess.HasExited)
-				m_aProcess.Kill();
-			m_aProcess.WaitForExit();
-			Directory.Delete(Folder, true);
+			m_aBank.Dispose();
 		}
 
-		private readonly Process m_aProcess;
+		private readonly BankFixture m_aBank;
 	}
 }
