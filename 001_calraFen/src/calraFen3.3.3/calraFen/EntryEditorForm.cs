@@ -689,7 +689,7 @@ namespace calraFen
             listHeader.Name = ("listHeader");
             listHeader.Size = new System.Drawing.Size(615, 13);
             listHeader.TabIndex = 2;
-            listHeader.Text = ("box_EintrageGroupBox");
+            listHeader.Text = ("Gewählte Buchungen ändern");
             // 
             // accountHeader
             // 
