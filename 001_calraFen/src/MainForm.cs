@@ -436,8 +436,8 @@ namespace calraFen
             foreach (Data.ObjectsRow item in AppData.Database.GetTagsTable())
             {
                 Data.ObjectsRow current = item;
-                add("Verbrauch: " + item.Name, rect => new ObjectUsageChart(rect, filter, start, end, month, current));
-                add("Zählerstand: " + item.Name, rect => new UsageCurveSeries(rect, filter, start, end, month, current));
+                add("Kosten je Nutzeinheit: " + item.Name, rect => new ObjectUsageChart(rect, filter, start, end, month, current));
+                add("Verbrauch: " + item.Name, rect => new UsageCurveSeries(rect, filter, start, end, month, current));
                 add("Kosten: " + item.Name, rect => new TrendChartItem(rect, filter, start, end, month, current, true));
             }
             return charts;
