@@ -22,7 +22,7 @@ namespace FinTSBank
 	///     tanProc: 942 for the two-step SMS-TAN (else 999); hhduc="J": its challenges carry HHD-UC data; abortOn: an order type answered with 9800;
 	///     mustChangePin: J (answered with 3916) or the code to answer with (3932, 9932);
 	///     failed/blocked: wrong PINs (3 block the login until HKPSA)
-	///     &lt;tan value="123456" list="1"/&gt;  (TAN list; issued two-step TANs carry ref/order/issued/medium; used="J")
+	///     &lt;tan value="123456" list="1"/&gt;  (TAN list; issued two-step TANs carry ref/order/issued/medium, a TAN of a new list that HKTLF asks for its ref; used="J")
 	///     &lt;medium class="M" name="..." phone="..."/&gt; &lt;medium class="G" card="..." atc="10"/&gt;  (HKTAB, HKTSY)
 	///     &lt;system id="..."/&gt; &lt;message ...&gt;  (issued customer system IDs, HKKDM messages)
 	///     &lt;userKey type="S|V" number version profile modulus exponent/&gt;  (RDH keys from HKSAK; base64)

@@ -165,6 +165,29 @@ namespace FinTSBank
 			// TANs of another list (<tan value list="2"/>) count only once that list is enabled with one of its TANs
 			string sList = aHKTLF.Get(3, 1);
 			XmlElement aTan = BankData.Child(aReq.Customer, "tan[not(@used)]", "value", aHKTLF.Get(2, 1));
+			if (aTan == null && !aReq.Orders.Contains(aHKTLF))
+			{
+				// two-step, the order of an earlier message released by the HKTAN process 2 at nRef: the TAN of the new
+				// list that this HKTAN brought, else the bank names an unused TAN of the new list by its number there
+				// and keeps the order for a further HKTAN process 2 with that TAN
+				aTan = BankData.Child(aReq.Customer, "tan[@list]", "value", aReq.Tan);
+				List<XmlElement> vTans = new List<XmlElement>();
+				foreach (XmlElement a in aReq.Customer.SelectNodes("tan"))
+					if (a.GetAttribute("list") == sList)
+						vTans.Add(a);
+				int i = vTans.FindIndex(a => a.GetAttribute("used") != "J");
+				if (aTan == null && i >= 0 && sList != BankData.Get(aReq.Customer, "tanList", "1"))
+				{
+					BankSegment aHITAN = aReq.Data.Find(s => s.Type == "HITAN" && s.GetInt(1, 4) == nRef);
+					aReq.Dialog.PendingOrder = aHKTLF;
+					aReq.Dialog.PendingRef = aHITAN.Get(4, 1);
+					vTans[i].SetAttribute("ref", aReq.Dialog.PendingRef);
+					m_aData.Save();
+					aHITAN.Add((i + 1).ToString());
+					aReq.Status(nRef, 30, "TAN " + (i + 1) + " der neuen TAN-Liste erforderlich.");
+					return;
+				}
+			}
 			if (aTan == null || sList == null || aTan.GetAttribute("list") != sList || sList == BankData.Get(aReq.Customer, "tanList", "1"))
 			{
 				aReq.Status(nRef, 9941, "TAN-Liste oder TAN ungültig.");

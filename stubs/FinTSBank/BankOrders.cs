@@ -45,7 +45,7 @@ namespace FinTSBank
 			new object[] { "HKPPD", "HIPPDS", 1, "J", null },
 			new object[] { "HKKDM", "HIKDMS", 5, "N", new[] { "2048" } },
 			new object[] { "HKPSA", "HIPSAS", 1, "J", null },
-			new object[] { "HKTLF", "HITLFS", 1, "N", new[] { "3" } },
+			new object[] { "HKTLF", "HITLFS", 1, "J", new[] { "3" } },
 			new object[] { "HKTSY", "HITSYS", 1, "N", new[] { "N", "N" } },
 			new object[] { "HKTAB", "HITABS", 3, "N", null },
 			new object[] { "HKPAE", "HIPAES", 1, "N", null },

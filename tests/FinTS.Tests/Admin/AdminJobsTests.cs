@@ -170,7 +170,7 @@ namespace FinTS.Tests.Admin
 			{
 				FinContact aContact = _Contact(aBank.Address);
 				m_aAdmin.SyncContact(null, aContact);
-				aDriver.Credential(() => "12345").Credential(() => "222222", "2");
+				aDriver.Credential(() => "12345").Credential(() => "222222", "2").Credential(() => "111111");
 				m_aAdmin.TanListEnable(null, aContact);
 
 				Assert.True(aDriver.Left == null, aDriver.Left);

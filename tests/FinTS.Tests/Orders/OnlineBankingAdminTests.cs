@@ -31,6 +31,8 @@ namespace FinTS.Tests.Orders
 		{
 			Queue<string[]> m_vAnswers = new Queue<string[]>();
 			public List<string> Headings = new List<string>();
+			/// <summary>Gives the secret of an answer "?" when it is asked for (the TAN the bank has just issued).</summary>
+			public Func<string> Issued;
 
 			public Credentials(params string[] vsPairs)
 			{
@@ -45,7 +47,7 @@ namespace FinTS.Tests.Orders
 					return DialogResult.Cancel;
 				string[] vsAnswer = m_vAnswers.Dequeue();
 				aCredential.InputValue = vsAnswer[0];
-				aCredential.SecretValue = vsAnswer[1];
+				aCredential.SecretValue = vsAnswer[1] == "?" ? Issued() : vsAnswer[1];
 				return DialogResult.OK;
 			}
 
@@ -112,13 +114,33 @@ namespace FinTS.Tests.Orders
 		{
 			using (OrdersBank aBank = new OrdersBank())
 			{
-				Credentials aCredentials = new Credentials(null, OrdersBank.Pin, "2", "333333");
+				Credentials aCredentials = new Credentials(null, OrdersBank.Pin, "2", "333333", null, "111111");
 				Assert.Equal(FinOnlineBankingResult.Success, Run(aBank, (b, c) => b.TanListEnable(c), aCredentials, new Docket()));
 
-				Assert.Equal(new[] { "PIN-Eingabe", "TAN-Liste aktivieren" }, aCredentials.Headings);
+				Assert.Equal(new[] { "PIN-Eingabe", "TAN-Liste aktivieren", "TAN-Eingabe" }, aCredentials.Headings);
 				XmlElement aCust = aBank.Customer;
 				Assert.Equal("2", aCust.GetAttribute("tanList"));
 				Assert.Equal("J", ((XmlElement)aCust.SelectSingleNode("tan[@value='333333']")).GetAttribute("used"));
+			}
+		}
+
+		[Fact]
+		public void TanListEnableWithATwoStepProcedureSendsTheTanOfTheNewListInAFurtherStep()
+		{
+			using (OrdersBank aBank = new OrdersBank("tanProc='942'"))
+			{
+				// a TAN of the old list is refused, the TAN of the new list the bank asks for enables it
+				foreach (string sNewTan in new[] { "222222", "333333" })
+				{
+					Credentials aCredentials = new Credentials(null, OrdersBank.Pin, "2", null, null, "?", null, sNewTan);
+					aCredentials.Issued = () => ((XmlElement)aBank.Customer.SelectSingleNode("tan[@ref][last()]")).GetAttribute("value");
+					FinOnlineBankingResult nRes = Run(aBank, (b, c) => { c.TanProcedure = "smsTAN"; return b.TanListEnable(c); },
+						aCredentials, new Docket());
+
+					Assert.Equal(new[] { "PIN-Eingabe", "TAN-Liste aktivieren", "SMS-TAN (Stand-in)", "SMS-TAN (Stand-in)" }, aCredentials.Headings);
+					Assert.Equal(sNewTan == "333333" ? FinOnlineBankingResult.Success : FinOnlineBankingResult.Failed, nRes);
+					Assert.Equal(sNewTan == "333333" ? "2" : "1", aBank.Customer.GetAttribute("tanList"));
+				}
 			}
 		}
 

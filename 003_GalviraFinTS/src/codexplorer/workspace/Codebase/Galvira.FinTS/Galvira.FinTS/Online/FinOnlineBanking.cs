@@ -1275,7 +1275,7 @@ namespace Galvira.FinTS.Online
 						_AppendMessageResponse(aMessage);
 					}
 
-					nRes = FinOnlineBankingResult.Success;
+					nRes = aOrder.Success ? FinOnlineBankingResult.Success : FinOnlineBankingResult.Failed;
 				}
 			}
 
