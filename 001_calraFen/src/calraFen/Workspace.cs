@@ -33,7 +33,7 @@ internal sealed class Workspace : List<ColorItem>
 }
 
 /// <summary>
-/// A named colour
+/// A named colour (kept by its ARGB value, so that it equals Color.FromArgb of a stored colour)
 /// </summary>
 internal sealed class ColorItem
 {
@@ -41,7 +41,7 @@ internal sealed class ColorItem
 
     internal ColorItem(Color color, string name)
     {
-        this.color = color;
+        this.color = Color.FromArgb(color.ToArgb());
         Name = name;
     }
 

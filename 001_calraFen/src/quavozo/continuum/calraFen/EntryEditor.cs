@@ -366,7 +366,7 @@ public sealed class EntryEditor : UserControl
 		AppData.RaiseAccountChanged(false);
 	}
 
-	public override void Refresh()
+	public new void Refresh()
 	{
 		base.Refresh();
 		this.LoadObjects();
