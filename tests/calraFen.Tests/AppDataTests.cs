@@ -131,17 +131,26 @@ namespace calraFen.Tests
 			root = null;
 		}
 
-		[Fact]
-		public void FirstStart_CreatesFolderSettingsAndDefaultCategories()
+		/// <summary>
+		/// The program's first start in a process of its own (FirstStartProgram) on the application data folder root;
+		/// file: an old-format account file it imports (with the objects and categories beside it)
+		/// </summary>
+		private static void FirstStart(string file)
 		{
-			root = Path.Combine(Path.GetTempPath(), "calraFen-test-" + Guid.NewGuid().ToString("N"));
-			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calraFen.Tests.exe") + "\" \"" + root + "\"");
+			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calraFen.Tests.exe") + "\" \"" + root + "\" \"" + file + "\"");
 			start.UseShellExecute = false;
 			using (Process process = Process.Start(start))
 			{
 				Assert.True(process.WaitForExit(60000));
 				Assert.Equal(0, process.ExitCode);
 			}
+		}
+
+		[Fact]
+		public void FirstStart_CreatesFolderSettingsAndDefaultCategories()
+		{
+			root = Path.Combine(Path.GetTempPath(), "calraFen-test-" + Guid.NewGuid().ToString("N"));
+			FirstStart(string.Empty);
 			string folder = Path.Combine(root, "calraFen");
 			Assert.True(File.Exists(Path.Combine(folder, "Categories.xml")));
 			Assert.True(File.Exists(Path.Combine(folder, "Settings.xml")));
@@ -306,6 +315,24 @@ namespace calraFen.Tests
 			Assert.Contains(id, AppData.DirtyAccounts);
 			Assert.Contains("Essen", File.ReadAllText(Path.Combine(folder, "Categories.xml")));
 			Assert.Empty(Windows);
+		}
+
+		[Fact]
+		public void FirstStart_OldFormatFileImported()
+		{
+			root = Path.Combine(Path.GetTempPath(), "calraFen-test-" + Guid.NewGuid().ToString("N"));
+			string old = Path.Combine(root, "alt");
+			Directory.CreateDirectory(old);
+			File.WriteAllText(Path.Combine(old, "kategorien.xml"), "<Kategorien />");
+			File.WriteAllText(Path.Combine(old, "konto.xml"), "<Konto kontoname=\"Altkonto\"><Buchung><empfaenger>Bäcker</empfaenger><Splitbuchung><betrag>-3</betrag></Splitbuchung></Buchung></Konto>");
+			FirstStart(Path.Combine(old, "konto.xml"));
+
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
+			AppData.Database.Clear();
+			AppData.LoadDataFolder();
+			Load();
+			Data.AccountsRow account = AppData.Database.GetAccountsTable().Single(a => a.Accountname == "Altkonto");
+			Assert.Equal(new[] { "Bäcker" }, account.GetEntriesRowsByAccount().Select(e => e.Recipient));
 		}
 
 		[Theory]

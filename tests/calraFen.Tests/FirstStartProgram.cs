@@ -1,10 +1,12 @@
 using System;
+using System.IO;
 
 namespace calraFen.Tests
 {
 	/// <summary>
 	/// The program's first start in a process of its own (program folder = this folder, with the default categories
-	/// beside the exe): data folder under the application data folder given as argument
+	/// beside the exe): data folder under the application data folder given as first argument; the second, if not
+	/// empty: an old-format account file to import (objects and categories from its folder) and save
 	/// </summary>
 	public static class FirstStartProgram
 	{
@@ -18,6 +20,11 @@ namespace calraFen.Tests
 			AppData.LoadColumns();
 			AppData.LoadRules();
 			AppData.LoadData();
+			if (args[1].Length > 0)
+			{
+				AppData.AddStatusChanged((sender, e) => e.Message = Path.GetDirectoryName(args[1]));
+				AppData.SaveAccount(AppData.Database.GetAccountsTable().FindByID(AppData.ImportFile(args[1])), false);
+			}
 			AppData.SaveAll();
 			AppData.SaveSettings();
 			return 0;

@@ -72,6 +72,7 @@ internal static class AccountImporter
                     else if (rdr.Name == StringResolver.DecodeString(678247676))
                     {
                         entryRow = AppData.Database.GetTransactionsTable().NewEntriesRow();
+                        entryRow.ID = Guid.NewGuid();
                         entryRow.AccountID = accRow.ID;
                         entryRow.Sorter = ++sorter;
                         entryRow.CreatedAt = DateTime.Now;
