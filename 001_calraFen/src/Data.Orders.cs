@@ -80,7 +80,8 @@ namespace calraFen
 			}
 
 			/// <summary>
-			/// Adds the entry due at NextInsertAt to the order's account and notes it as last inserted
+			/// Adds the entry due at NextInsertAt to the order's account and notes it as last inserted; a formula that
+			/// is no amount gives the value 0
 			/// </summary>
 			public EntriesRow CreateEntry()
 			{
@@ -94,7 +95,14 @@ namespace calraFen
 				entry.Recipient = AppData.ReplaceWorkdayCount(Recipient, NextInsertAt);
 				entry.Purpose = AppData.ReplaceWorkdayCount(Purpose, NextInsertAt);
 				entry.Formula = ValueFormula;
-				entry.Value = AppData.ParseAmountForDate(ValueFormula, NextInsertAt);
+				try
+				{
+					entry.Value = AppData.ParseAmountForDate(ValueFormula, NextInsertAt);
+				}
+				catch (Exception)
+				{
+					// no number: the value stays 0, as the entry editor reads such an amount (GetAmount)
+				}
 				entry.Color = Color;
 				entry.Type = string.Empty;
 				if (!IsCategoryIDNull())
