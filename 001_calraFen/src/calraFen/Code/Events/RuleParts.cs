@@ -29,9 +29,17 @@ public abstract class ActionBase : FormattedValue
 {
     public abstract void ApplyToEntry(object item);
 
+    /// <summary>
+    /// Asks for the action's value (the link of the rule editor calls MatchesValue); false: unchanged
+    /// </summary>
     public virtual bool Edit(object owner)
     {
-        return MatchesValue(owner);
+        return false;
+    }
+
+    public override bool MatchesValue(object owner)
+    {
+        return Edit(owner);
     }
 
     public bool IsString()
