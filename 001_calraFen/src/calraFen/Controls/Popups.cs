@@ -163,6 +163,8 @@ public sealed class EntryPopup : ToolStripDropDown
 {
 	public EntryPopup(EntryListPanel entryList)
 	{
+		// the list's own font: the drop-down's larger one would scale the hosted list past the drop-down
+		Font = entryList.Font;
 		AutoSize = false;
 		Padding = Padding.Empty;
 		ToolStripControlHost host = new ToolStripControlHost(entryList);
