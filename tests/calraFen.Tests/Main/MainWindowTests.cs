@@ -288,6 +288,42 @@ namespace calraFen.Tests.Main
 		}
 
 		[Fact]
+		public void Entries_EditedAndSavedAfterItsPrompt_KeepCategoryAndColour()
+		{
+			Start(true);
+			Guid car = AppData.Database.GetEntriesTable().Single(c => c.Name == "Mobilität").ID;
+			Enter("-60", "Tankstelle", "", e =>
+			{
+				e.SelectCategory(car);
+				Field<ComboBox>(e, "cmboEntryColor").SelectedIndex = 1;
+			});
+			Select(Listed()[0]);
+			window.EditEntry();
+			Answer(Result(DialogResult.Yes));
+			Enter("-65", "Tankstelle");
+
+			Assert.Equal(new[] { -65m }, Listed().Select(e => e.Value));
+			Assert.Equal("Mobilität", Listed()[0].GetCategoryName());
+			Assert.Equal(System.Drawing.Color.Red.ToArgb(), Listed()[0].Color);
+			Assert.Empty(Dialogs.Unexpected);
+		}
+
+		[Fact]
+		public void FindCategory_PopupShowsTheFavouritesWithinIt()
+		{
+			Start(true);
+			Enter("-20", "Bäcker", "", e => Field<CheckBox>(e, "checkboxFavorite").Checked = true);
+			LinkLabel link = Field<LinkLabel>(Editor, "linklblFindCategory");
+			typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+			Application.DoEvents();
+
+			ToolStripDropDown popup = Field<ToolStripDropDown>(Editor, "entryPopup");
+			Assert.True(popup.Visible);
+			Assert.True(popup.ClientRectangle.Contains(((ToolStripControlHost)popup.Items[0]).Control.Bounds));
+			popup.Close();
+		}
+
+		[Fact]
 		public void Entries_EmptyAmount_RefusedWithANotice()
 		{
 			Start(true);
@@ -392,6 +428,51 @@ namespace calraFen.Tests.Main
 
 			Assert.Contains("Tanken", File.ReadAllText(Path.Combine(folder, "Rules.xml")));
 			Assert.Equal(new[] { "Mobilität", "" }, Listed().Select(e => e.GetCategoryName()));
+			Assert.Empty(Dialogs.Unexpected);
+		}
+
+		[Fact]
+		public void Rule_TagActionLink_AsksForTheTag()
+		{
+			Start(true);
+			Answer(form =>
+			{
+				Field<Button>(form, "bt_next").PerformClick();
+				Field<ListView>(form, "li_options").Items.Cast<ListViewItem>().Single(i => i.Tag is TagFilterAction).Checked = true;
+				Answer(tag =>
+				{
+					Field<TagTextBox>(tag, "tagBox").Text = "urlaub";
+					tag.DialogResult = DialogResult.OK;
+				});
+				LinkLabel link = Field<Panel>(form, "pn_editbox").Controls.OfType<LinkLabel>().Single();
+				typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(link, new object[] { EventArgs.Empty });
+				Field<Button>(form, "bt_apply").PerformClick();
+			});
+			Assert.True(window.EditRule(null));
+
+			Assert.Contains("Value=\"urlaub\"", File.ReadAllText(Path.Combine(folder, "Rules.xml")));
+			Assert.Empty(Dialogs.Unexpected);
+		}
+
+		[Fact]
+		public void StandingOrder_FormulaNoNumber_EntriesOfZeroAlsoAfterRestart()
+		{
+			Start(true);
+			Answer(form =>
+			{
+				Field<Button>(form, "newButton").PerformClick();
+				Field<TextBox>(form, "valueFormulaTextBox").Text = "abc";
+				Field<CheckBox>(form, "autoAddCheckBox").Checked = true;
+				Field<DateTimePicker>(form, "startsAtPicker").Value = DateTime.Today.AddMonths(-1);
+				Field<Button>(form, "okButton").PerformClick();
+			});
+			window.EditOrders();
+			int count = Listed().Count;
+
+			Restart(Result(DialogResult.Yes));
+
+			Assert.True(count > 27);
+			Assert.Equal(count, Listed().Count(e => e.Value == 0m));
 			Assert.Empty(Dialogs.Unexpected);
 		}
 
