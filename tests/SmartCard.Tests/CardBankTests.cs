@@ -5,9 +5,11 @@ using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Xml;
+using FinTS.Tests.Admin;
 using FinTS.Tests.Online;
 using Galvira.FinTS;
 using Galvira.FinTS.Online;
+using Galvira.SmartCard.PcSc;
 using Xunit;
 
 namespace SmartCard.Tests
@@ -61,7 +63,7 @@ namespace SmartCard.Tests
 			return aContact;
 		}
 
-		private static decimal _SyncAndBalance(FinOnlineBanking aBanking, FinContact aContact)
+		internal static decimal _SyncAndBalance(FinOnlineBanking aBanking, FinContact aContact)
 		{
 			Assert.Equal(FinOnlineBankingResult.Success, aBanking.SyncContact(aContact));
 			Assert.Equal(FinOnlineBankingResult.Success, aBanking.BeginDialog(aContact, null));
@@ -76,7 +78,7 @@ namespace SmartCard.Tests
 		/// <summary>
 		/// Answers each PIN prompt with the card's PIN.
 		/// </summary>
-		private sealed class Credentials : IFinCredentialForm
+		internal sealed class Credentials : IFinCredentialForm
 		{
 			public string Pin;
 
@@ -97,7 +99,7 @@ namespace SmartCard.Tests
 			}
 		}
 
-		private sealed class Docket : IFinDocket
+		internal sealed class Docket : IFinDocket
 		{
 			public void Append(FinDocketIcon nIcon, string sText) { }
 			public void TraceAppend(string sText) { }
@@ -129,6 +131,24 @@ namespace SmartCard.Tests
 			Assert.Equal(FinOnlineBankingResult.Success, aBanking.InitBankKeys(aContact));
 			Assert.Equal(FinOnlineBankingResult.Success, aBanking.InitUserKeys(aContact));
 			Assert.Equal(1000m, _SyncAndBalance(aBanking, aContact));
+		}
+
+		[Fact]
+		public void CancelledPinPromptReleasesTheCard()
+		{
+			m_aFixture.FreshCard("ddv");
+			_StartBank("", "");
+			FinContact aContact = _CardContact("12345", 1);
+			using (FormDriver aDriver = new FormDriver().Then<FinCredentialForm>(f => f.CancelButton.PerformClick()))
+			{
+				FinOnlineBanking aBanking = new FinOnlineBanking(new Docket(), new FinCredentialForm(), null, null);
+				Assert.Equal(FinOnlineBankingResult.Cancelled, aBanking.SyncContact(aContact));
+				Assert.True(aDriver.Left == null, aDriver.Left);
+			}
+			// another program gets the card in exclusive mode
+			SCardResourceManager aResMgr;
+			m_aFixture.Connect(out aResMgr).Dispose();
+			aResMgr.Dispose();
 		}
 
 		[Fact]

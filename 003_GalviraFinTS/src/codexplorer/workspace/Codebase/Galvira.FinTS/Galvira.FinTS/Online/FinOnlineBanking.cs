@@ -400,7 +400,10 @@ namespace Galvira.FinTS.Online
 							}
 
 							if (nAuthRes == FinAuthenticateResult.Cancelled)
+							{
+								aContact.Release(); // we didn't want to go online
 								return FinOnlineBankingResult.Cancelled;
+							}
 							
 							string sMessage = GetAuthenticateResultMessage(nAuthRes, aContact.SecurityMediaType);
 							m_aCredentialManager.ShowMessageBox(m_aDocket as Form,
@@ -413,7 +416,10 @@ namespace Galvira.FinTS.Online
 							nAuthRes == FinAuthenticateResult.WrongPassphraseThreeTriesLeft);
 
 						if (nAuthRes != FinAuthenticateResult.Success)
+						{
+							aContact.Release(); // we didn't want to go online
 							return FinOnlineBankingResult.Failed;
+						}
 					}
 				}
 	
