@@ -257,7 +257,7 @@ namespace FinTSBank
 				string sBankCode = m_aData.BankCode;
 				aReq.Data.Add(new BankSegment("HIBPA", 3, nRef).Add(nBpdVersion.ToString()).Add("280", sBankCode)
 					.Add(BankData.Get(m_aData.Bank, "name", "FinTS Stand-in Bank")).Add("0").Add("1").Add("300").Add("0"));
-				aReq.Data.Add(new BankSegment("HISHV", 3, nRef).Add("N").Add("PIN", "1").Add("RDH", s_vsRdhVersions[0], s_vsRdhVersions[1], s_vsRdhVersions[2]).Add("DDV", "1"));
+				aReq.Data.Add(new BankSegment("HISHV", 3, nRef).Add("N").Add("PIN", "1").Add("RDH", s_vsRdhVersions[0], s_vsRdhVersions[1], s_vsRdhVersions[2], s_vsRdhVersions[3]).Add("DDV", "1"));
 
 				List<object> vPins = new List<object> { "5", "20", "6", "Benutzerkennung", "Kunden-ID" };
 				foreach (object[] vType in _OrderTypes())

@@ -1,4 +1,4 @@
-// Stands in for a FinTS bank server: the RDH procedures (RDH-1, RDH-2 and RDH-10). The bank has its own RSA key
+// Stands in for a FinTS bank server: the RDH procedures (RDH-1, RDH-2, RDH-8 and RDH-10). The bank has its own RSA key
 // pairs per profile (sent in HIISA), stores the customer's public keys (HKSAK, at first submission and at
 // key or profile change), checks HNSHK/HNSHA signatures with them, decrypts HNVSK/HNVSD messages and
 // enciphers its replies for the customer's encryption key.
@@ -13,7 +13,7 @@ namespace FinTSBank
 	internal sealed partial class BankHost
 	{
 		/// <summary>RDH versions the bank offers (HISHV).</summary>
-		private static readonly string[] s_vsRdhVersions = { "1", "2", "10" };
+		private static readonly string[] s_vsRdhVersions = { "1", "2", "8", "10" };
 
 		/// <summary>
 		/// Unwraps an encrypted message body: RDH messages are deciphered with the bank's key,
@@ -133,7 +133,7 @@ namespace FinTSBank
 				aReq.Status(nRef, 9210, "Sicherheitsverfahren oder Schlüsselart nicht unterstützt.", aHKISA.Version >= 3 ? "4" : "3");
 				return;
 			}
-			string sOpMode = sType == "S" ? (nVersion >= 6 ? "19" : "16") : (nVersion >= 6 ? "18" : "2");
+			string sOpMode = sType == "S" ? (nVersion == 8 ? "18" : nVersion >= 6 ? "19" : "16") : (nVersion >= 6 ? "18" : "2");
 			aReq.Data.Add(new BankSegment("HIISA", 3, nRef).Add("2").Add("124").Add("RDH", nVersion.ToString()).Add()
 				.Add("280", m_aData.BankCode, m_aData.BankCode, sType, aKeyElem.GetAttribute("number"), aKeyElem.GetAttribute("version"))
 				.Add(sType == "S" ? "6" : "5", sOpMode, "10", Convert.FromBase64String(aKeyElem.GetAttribute("modulus")), "12",

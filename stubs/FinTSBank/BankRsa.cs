@@ -1,5 +1,5 @@
 // Stands in for a FinTS bank server: the bank's RSA side of the RDH procedures, written apart from the SDK
-// over System.Numerics.BigInteger: key pairs, signature check (ISO 9796-1, PSS), the message
+// over System.Numerics.BigInteger: key pairs, signature check (ISO 9796-1, PKCS #1 v1.5, PSS), the message
 // key transport (zero padding, PKCS #1 type 2) and 2-key Triple DES in CBC mode with a zero IV.
 using System;
 using System.Numerics;
@@ -60,7 +60,7 @@ namespace FinTSBank
 
 		/// <summary>
 		/// Checks a signature over a hash value for an operation mode of FinTS
-		/// (16 ISO 9796-1 for RDH-2, 19 PSS for RDH-10); sHash names the digest of the hash value.
+		/// (16 ISO 9796-1 for RDH-2, 18 PKCS #1 v1.5 over SHA-256 for RDH-8, 19 PSS for RDH-10); sHash names the digest of the hash value.
 		/// </summary>
 		public bool Verify(int nOpMode, string sHash, byte[] vbHash, byte[] vbSignature)
 		{
@@ -73,6 +73,8 @@ namespace FinTSBank
 			case 16:
 				byte[] vbExpected = _EncodeIso9796(vbHash);
 				return _Equal(ToBytes(aJ, Length), vbExpected) || _Equal(ToBytes(N - aJ, Length), vbExpected);
+			case 18:
+				return _Equal(ToBytes(aJ, Length), _EncodePkcs1(vbHash));
 			case 19:
 				return _CheckPss(sHash, vbHash, ToBytes(aJ, Length));
 			}
@@ -165,7 +167,7 @@ namespace FinTSBank
 		}
 
 		/// <summary>
-		/// Computes a hash named by its FinTS code (999 RIPEMD-160, 6 SHA-256 twice).
+		/// Computes a hash named by its FinTS code (999 RIPEMD-160, 3 SHA-256, 6 SHA-256 twice).
 		/// </summary>
 		public static byte[] Hash(int nFinHash, byte[] vbData, int nOffset, int nLength)
 		{
@@ -173,6 +175,9 @@ namespace FinTSBank
 			{
 			case 999:
 				using (RIPEMD160 aHash = new RIPEMD160Managed())
+					return aHash.ComputeHash(vbData, nOffset, nLength);
+			case 3:
+				using (SHA256 aHash = SHA256.Create())
 					return aHash.ComputeHash(vbData, nOffset, nLength);
 			case 6:
 				using (SHA256 aHash = SHA256.Create())
@@ -210,6 +215,19 @@ namespace FinTSBank
 				vb[0] = 0;
 				vb[1] |= 0x80;
 			}
+			return vb;
+		}
+
+		// PKCS #1 v1.5: 00 01 FF..FF 00, then the DigestInfo of the SHA-256 hash value
+		private byte[] _EncodePkcs1(byte[] vbHash)
+		{
+			byte[] vbInfo = { 0x30, 0x31, 0x30, 0x0D, 0x06, 0x09, 0x60, 0x86, 0x48, 0x01, 0x65, 0x03, 0x04, 0x02, 0x01, 0x05, 0x00, 0x04, 0x20 };
+			byte[] vb = new byte[Length];
+			vb[1] = 1;
+			for (int i = 2; i < vb.Length - vbInfo.Length - vbHash.Length - 1; i++)
+				vb[i] = 0xFF;
+			Buffer.BlockCopy(vbInfo, 0, vb, vb.Length - vbInfo.Length - vbHash.Length, vbInfo.Length);
+			Buffer.BlockCopy(vbHash, 0, vb, vb.Length - vbHash.Length, vbHash.Length);
 			return vb;
 		}
 

@@ -12,6 +12,7 @@ namespace Galvira.FinTS
 	public class FinSecurityMediaZKA : FinSecurityMediaSmartCard
 	{
 		private const int CONTACT_RECORD_LENGTH = 88;
+		private static readonly byte[] DIGESTINFO_SHA256 = { 0x30, 0x31, 0x30, 0x0D, 0x06, 0x09, 0x60, 0x86, 0x48, 0x01, 0x65, 0x03, 0x04, 0x02, 0x01, 0x05, 0x00, 0x04, 0x20 };
 
 		private ZkaSigApi m_aZka;
 
@@ -29,7 +30,15 @@ namespace Galvira.FinTS
 
 		protected override FinSecurityMediaCaps OnGetCapabilities()
 		{
-			return FinSecurityMediaCaps.CanStoreContact;
+			return FinSecurityMediaCaps.CanStoreContact | FinSecurityMediaCaps.CanUpdateUserKeys;
+		}
+
+		/// <summary>
+		/// RDH-8: the card signs with PKCS #1 v1.5 padding.
+		/// </summary>
+		protected override int OnGetSecurityProcVersionSet(FinContact aContact)
+		{
+			return RDH8;
 		}
 
 		protected override int OnGetPassphraseMinLength()
@@ -159,19 +168,36 @@ namespace Galvira.FinTS
 			aKey.CountryCode = aContact.CountryCode;
 			aKey.BankCode = aContact.BankCode;
 			aKey.UserID = aContact.UserID;
-			aKey.SignatureID = m_aZka.ZkaReadKeyUsageCounter(ZkaKeyID.PK_CH_DS);
+			aKey.KeyState = FinSecureKeyState.New;
+			aKey.SignatureID = m_aZka.ZkaReadKeyUsageCounter(nKeyID);
 			aKey.CID = m_aZka.EFID;
 			return aKey;
 		}
 
 		/// <summary>
-		/// Signs the hash with the digital signature key (PKCS #1 v1.5 over SHA-1 or RIPEMD-160).
+		/// The card keeps no key state: the state of a key holds while the card stays selected.
+		/// </summary>
+		protected override void OnUpdateKeyState(FinContact aContact, FinSecureKey aKey)
+		{
+		}
+
+		/// <summary>
+		/// Signs the hash with the digital signature key (PKCS #1 v1.5 over SHA-1 or RIPEMD-160), or with
+		/// the authentication key (INTERNAL AUTHENTICATE over the DigestInfo of a SHA-256 hash).
 		/// </summary>
 		protected override byte[] OnSignHash(FinContact aContact, FinSecureKey aKey, FinOperationMode nOpMode, FinHash nHash, byte[] vbHash)
 		{
 			if (nOpMode != FinOperationMode.PKCS1)
 			{
 				throw new NotSupportedException();
+			}
+			if (aKey.KeyType == FinSecureKeyType.UserAuthenticationKey && nHash == FinHash.Sha256)
+			{
+				byte[] vbDigestInfo = new byte[DIGESTINFO_SHA256.Length + vbHash.Length];
+				Buffer.BlockCopy(DIGESTINFO_SHA256, 0, vbDigestInfo, 0, DIGESTINFO_SHA256.Length);
+				Buffer.BlockCopy(vbHash, 0, vbDigestInfo, DIGESTINFO_SHA256.Length, vbHash.Length);
+				aKey.SignatureID += 1;
+				return m_aZka.ZkaCsAuthentication(ZkaAlgRef.PKCS1, vbDigestInfo);
 			}
 			ZkaAlgRef nAlgRef;
 			switch (nHash)

@@ -24,7 +24,9 @@ namespace Galvira.SmartCard.Zka
 		/// <summary>SHA-1, RSA with PKCS #1 v1.5 padding.</summary>
 		SHA1_PKCS1 = 0x12,
 		/// <summary>RIPEMD-160, RSA with PKCS #1 v1.5 padding.</summary>
-		RIPEMD160_PKCS1 = 0x22
+		RIPEMD160_PKCS1 = 0x22,
+		/// <summary>RSA with PKCS #1 v1.5 padding of the caller's DigestInfo (INTERNAL AUTHENTICATE).</summary>
+		PKCS1 = 0x02
 	}
 
 	/// <summary>
