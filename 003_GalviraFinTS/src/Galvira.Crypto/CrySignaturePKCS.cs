@@ -35,7 +35,7 @@ namespace Galvira.Crypto
 		public override byte[] EncodeHash(byte[] vbHash, CryDigestAlgorithm nAlgorithm)
 		{
 			_CheckHash(vbHash, nAlgorithm);
-			byte[] vbPrefix = _DigestInfoPrefix(nAlgorithm);
+			byte[] vbPrefix = DigestInfoPrefix(nAlgorithm);
 			int nLength = RSA.ModulusBytes;
 			int nInfo = vbPrefix.Length + vbHash.Length;
 			if (nLength < nInfo + 11)
@@ -60,7 +60,7 @@ namespace Galvira.Crypto
 		/// <summary>
 		///     The DER prefix of the DigestInfo (algorithm identifier and octet string header).
 		/// </summary>
-		private static byte[] _DigestInfoPrefix(CryDigestAlgorithm nAlgorithm)
+		internal static byte[] DigestInfoPrefix(CryDigestAlgorithm nAlgorithm)
 		{
 			switch (nAlgorithm)
 			{

@@ -1,4 +1,5 @@
 using System;
+using Galvira.Crypto;
 using Galvira.SmartCard;
 using Galvira.SmartCard.Zka;
 
@@ -12,7 +13,6 @@ namespace Galvira.FinTS
 	public class FinSecurityMediaZKA : FinSecurityMediaSmartCard
 	{
 		private const int CONTACT_RECORD_LENGTH = 88;
-		private static readonly byte[] DIGESTINFO_SHA256 = { 0x30, 0x31, 0x30, 0x0D, 0x06, 0x09, 0x60, 0x86, 0x48, 0x01, 0x65, 0x03, 0x04, 0x02, 0x01, 0x05, 0x00, 0x04, 0x20 };
 
 		private ZkaSigApi m_aZka;
 
@@ -193,9 +193,10 @@ namespace Galvira.FinTS
 			}
 			if (aKey.KeyType == FinSecureKeyType.UserAuthenticationKey && nHash == FinHash.Sha256)
 			{
-				byte[] vbDigestInfo = new byte[DIGESTINFO_SHA256.Length + vbHash.Length];
-				Buffer.BlockCopy(DIGESTINFO_SHA256, 0, vbDigestInfo, 0, DIGESTINFO_SHA256.Length);
-				Buffer.BlockCopy(vbHash, 0, vbDigestInfo, DIGESTINFO_SHA256.Length, vbHash.Length);
+				byte[] vbPrefix = CrySignaturePKCS.DigestInfoPrefix(CryDigestAlgorithm.SHA256);
+				byte[] vbDigestInfo = new byte[vbPrefix.Length + vbHash.Length];
+				Buffer.BlockCopy(vbPrefix, 0, vbDigestInfo, 0, vbPrefix.Length);
+				Buffer.BlockCopy(vbHash, 0, vbDigestInfo, vbPrefix.Length, vbHash.Length);
 				aKey.SignatureID += 1;
 				return m_aZka.ZkaCsAuthentication(ZkaAlgRef.PKCS1, vbDigestInfo);
 			}
