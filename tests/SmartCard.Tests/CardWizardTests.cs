@@ -112,11 +112,12 @@ namespace SmartCard.Tests
 					FormDriver.Find<ComboBox>(w, c => c.Visible).SelectedIndex = 3;   // FinTS 3.0
 					Assert.Equal("RDH-8", FormDriver.Find<ComboBox>(w, c => c.Visible && c.SelectedIndex != 3).Text);
 				});
-				// the bank's keys fetched and confirmed, the card's keys submitted: by the links of the pages
+				// the bank's keys fetched and confirmed, the card's keys submitted: by the links of the pages (the wizard is
+				// disabled until the fetch script has returned and reset the confirmation, so a click before that is lost)
 				aDriver.Then<FinWizardNewContactForm>(w => w.State == (int)FinWizardState.InitBankKeys,
 					w => FormDriver.Click(FormDriver.Find<LinkLabel>(w, l => l.Visible && l.Text.StartsWith("Bankschlüssel abrufen"))));
 				_At(aDriver, FinWizardState.InitBankKeys, w => FormDriver.Find<CheckBox>(w).Checked = true,
-					w => w.Contact.GetBankKey(FinSecureKeyType.BankCipheringKey) != null && !Application.OpenForms.OfType<FinDocketForm>().Any(f => f.Visible));
+					w => w.Enabled && w.Contact.GetBankKey(FinSecureKeyType.BankCipheringKey) != null && !Application.OpenForms.OfType<FinDocketForm>().Any(f => f.Visible));
 				aDriver.Then<FinWizardNewContactForm>(w => w.State == (int)FinWizardState.InitUserKeys,
 					w => FormDriver.Click(FormDriver.Find<LinkLabel>(w, l => l.Visible && l.Text.StartsWith("Kundenschlüssel einreichen"))));
 				_At(aDriver, FinWizardState.InitUserKeys, null, w => w.NextEnabled);

@@ -77,13 +77,13 @@ namespace FinTS.Tests.Admin
 			});
 		}
 
-		/// <summary>True when the bank keys are there and the docket window of the job is closed.</summary>
+		/// <summary>True when the bank keys are there, the docket window of the job is closed and the job has returned.</summary>
 		private static bool _Fetched(FinWizardForm aWiz)
 		{
 			foreach (Form aForm in Application.OpenForms)
 				if (aForm is FinDocketForm && aForm.Visible)
 					return false;
-			return aWiz.Contact.GetBankKey(FinSecureKeyType.BankCipheringKey) != null;
+			return aWiz.Enabled && aWiz.Contact.GetBankKey(FinSecureKeyType.BankCipheringKey) != null;
 		}
 
 		private static LinkLabel _Link(Control aParent, string sStart)
