@@ -31,11 +31,11 @@ namespace FinTS.Tests.Admin
 			m_aTimer.Start();
 		}
 
-		/// <summary>Queues a step for the next open form of type T that fits and takes input (not disabled by a running job or dialog).</summary>
+		/// <summary>Queues a step for the next open form of type T that fits.</summary>
 		public FormDriver Then<T>(Func<T, bool> fFits, Action<T> aAct) where T : Form
 		{
 			m_vSteps.Enqueue(new KeyValuePair<Func<Form, bool>, Action<Form>>(
-				f => f is T && f.Visible && f.Enabled && (fFits == null || fFits((T)f)), f => aAct((T)f)));
+				f => f is T && f.Visible && (fFits == null || fFits((T)f)), f => aAct((T)f)));
 			return this;
 		}
 
