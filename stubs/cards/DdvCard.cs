@@ -8,6 +8,7 @@
 // it answers case 4 commands with 61xx and gives their data with GET RESPONSE. PIN, tries,
 // counter, bank records and keys are kept in the state file.
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -49,11 +50,6 @@ namespace Stubs.Cards
 			Reset();
 		}
 
-		protected internal override byte[] Atr
-		{
-			get { return new byte[] { 0x3B, 0x80, 0x80, 0x01, 0x01 }; }
-		}
-
 		protected internal override void Reset()
 		{
 			m_aState.Load();
@@ -91,7 +87,7 @@ namespace Stubs.Cards
 			{
 				if (bP1 != 0x04)
 					return Sw(0x6A86);
-				m_fSelected = _Equal(vbData, AID_DDV1);
+				m_fSelected = vbData.SequenceEqual(AID_DDV1);
 				return Sw(m_fSelected ? SW_OK : 0x6A82);
 			}
 			if (!m_fSelected)
@@ -200,7 +196,7 @@ namespace Stubs.Cards
 				return Sw(0x6982);
 			if (nKey != 0x83 || vbData.Length != 8)
 				return Sw(0x6A80);
-			using (ICryptoTransform aDes = _TripleDes(m_aState.GetBytes("KEY_ENC")).CreateEncryptor())
+			using (ICryptoTransform aDes = _Ecb(new TripleDESCryptoServiceProvider(), m_aState.GetBytes("KEY_ENC")).CreateEncryptor())
 				return Sw(SW_OK, aDes.TransformFinalBlock(vbData, 0, 8));
 		}
 
@@ -214,7 +210,7 @@ namespace Stubs.Cards
 			Buffer.BlockCopy(vbKey, 0, vbK1, 0, 8);
 			Buffer.BlockCopy(vbKey, 8, vbK2, 0, 8);
 			byte[] vbBlock = new byte[8];
-			using (ICryptoTransform aDes = _Des(vbK1).CreateEncryptor())
+			using (ICryptoTransform aDes = _Ecb(new DESCryptoServiceProvider(), vbK1).CreateEncryptor())
 			{
 				for (int n = 0; n < vbData.Length; n += 8)
 				{
@@ -223,24 +219,15 @@ namespace Stubs.Cards
 					vbBlock = aDes.TransformFinalBlock(vbBlock, 0, 8);
 				}
 			}
-			using (ICryptoTransform aDes = _Des(vbK2).CreateDecryptor())
+			using (ICryptoTransform aDes = _Ecb(new DESCryptoServiceProvider(), vbK2).CreateDecryptor())
 				vbBlock = aDes.TransformFinalBlock(vbBlock, 0, 8);
-			using (ICryptoTransform aDes = _Des(vbK1).CreateEncryptor())
+			using (ICryptoTransform aDes = _Ecb(new DESCryptoServiceProvider(), vbK1).CreateEncryptor())
 				return aDes.TransformFinalBlock(vbBlock, 0, 8);
 		}
 
-		private static DES _Des(byte[] vbKey)
+		/// <summary>DES or triple DES in ECB mode without padding, with the key given.</summary>
+		private static SymmetricAlgorithm _Ecb(SymmetricAlgorithm aDes, byte[] vbKey)
 		{
-			DES aDes = new DESCryptoServiceProvider();
-			aDes.Mode = CipherMode.ECB;
-			aDes.Padding = PaddingMode.None;
-			aDes.Key = vbKey;
-			return aDes;
-		}
-
-		private static TripleDES _TripleDes(byte[] vbKey)
-		{
-			TripleDES aDes = new TripleDESCryptoServiceProvider();
 			aDes.Mode = CipherMode.ECB;
 			aDes.Padding = PaddingMode.None;
 			aDes.Key = vbKey;
@@ -264,18 +251,6 @@ namespace Stubs.Cards
 		{
 			for (int n = 0; n < nLength; n++)
 				vbRecord[nOffset + n] = n < sValue.Length ? (byte)sValue[n] : (byte)0x20;
-		}
-
-		private static bool _Equal(byte[] vbA, byte[] vbB)
-		{
-			if (vbA.Length != vbB.Length)
-				return false;
-			for (int n = 0; n < vbA.Length; n++)
-			{
-				if (vbA[n] != vbB[n])
-					return false;
-			}
-			return true;
 		}
 	}
 }

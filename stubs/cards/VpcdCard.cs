@@ -17,8 +17,11 @@ namespace Stubs.Cards
 	{
 		protected const int SW_OK = 0x9000;
 
-		/// <summary>The answer to reset.</summary>
-		protected internal abstract byte[] Atr { get; }
+		/// <summary>The answer to reset (the same for every stand-in card).</summary>
+		protected internal virtual byte[] Atr
+		{
+			get { return new byte[] { 0x3B, 0x80, 0x80, 0x01, 0x01 }; }
+		}
 
 		/// <summary>Power on or reset: forget the volatile state (selection, security status).</summary>
 		protected internal abstract void Reset();

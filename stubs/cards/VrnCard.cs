@@ -6,6 +6,7 @@
 // DIGITAL SIGNATURE signs the hash given by PSO HASH with ISO 9796-1 (signature = min(s, n - s));
 // PSO DECIPHER is the raw private-key operation. All of it is kept in the state file.
 using System;
+using System.Linq;
 using System.Numerics;
 using System.Text;
 
@@ -51,11 +52,6 @@ namespace Stubs.Cards
 			Reset();
 		}
 
-		protected internal override byte[] Atr
-		{
-			get { return new byte[] { 0x3B, 0x80, 0x80, 0x01, 0x01 }; }
-		}
-
 		protected internal override void Reset()
 		{
 			m_aState.Load();
@@ -99,7 +95,7 @@ namespace Stubs.Cards
 		{
 			if (bP1 == 0x04)
 			{
-				m_fApplication = _Equal(vbData, AID_VRN);
+				m_fApplication = vbData.SequenceEqual(AID_VRN);
 				m_nEF = -1;
 				return Sw(m_fApplication ? SW_OK : 0x6A82);
 			}
@@ -331,18 +327,6 @@ namespace Stubs.Cards
 			vbRecord[154] = vbRecord[162] = 0x10;			// user keys active
 			vbRecord[155] = vbRecord[163] = 0xFF;			// no bank keys yet
 			return vbRecord;
-		}
-
-		private static bool _Equal(byte[] vbA, byte[] vbB)
-		{
-			if (vbA.Length != vbB.Length)
-				return false;
-			for (int n = 0; n < vbA.Length; n++)
-			{
-				if (vbA[n] != vbB[n])
-					return false;
-			}
-			return true;
 		}
 	}
 }

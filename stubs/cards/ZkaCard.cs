@@ -8,6 +8,7 @@
 // computed with the card's RSA keys. READ BINARY beyond the end answers 6Cxx (the exact Le). PINs, counters,
 // keys and notepad are kept in the state file.
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -64,11 +65,6 @@ namespace Stubs.Cards
 			Reset();
 		}
 
-		protected internal override byte[] Atr
-		{
-			get { return new byte[] { 0x3B, 0x80, 0x80, 0x01, 0x01 }; }
-		}
-
 		protected internal override void Reset()
 		{
 			m_aState.Load();
@@ -110,7 +106,7 @@ namespace Stubs.Cards
 			}
 			if (bP1 == 0x04)
 			{
-				string sDF = _Equal(vbData, AID_SIG) ? "SIG" : _Equal(vbData, AID_NOTEPAD) ? "NP" : null;
+				string sDF = vbData.SequenceEqual(AID_SIG) ? "SIG" : vbData.SequenceEqual(AID_NOTEPAD) ? "NP" : null;
 				if (sDF == null)
 					return Sw(0x6A82);
 				m_sDF = sDF;
@@ -404,18 +400,6 @@ namespace Stubs.Cards
 					aPin.Append((char)('0' + nNibble));
 			}
 			return aPin.ToString();
-		}
-
-		private static bool _Equal(byte[] vbA, byte[] vbB)
-		{
-			if (vbA.Length != vbB.Length)
-				return false;
-			for (int n = 0; n < vbA.Length; n++)
-			{
-				if (vbA[n] != vbB[n])
-					return false;
-			}
-			return true;
 		}
 	}
 }
