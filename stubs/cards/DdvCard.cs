@@ -123,15 +123,9 @@ namespace Stubs.Cards
 			int nLength = vbData[0] & 0x0F;
 			for (int n = 0; n < nLength && n < 14; n++)
 				aPin.Append((char)('0' + ((vbData[1 + n / 2] >> ((n & 1) == 0 ? 4 : 0)) & 0x0F)));
-			if (aPin.ToString() != m_aState.Get("PIN"))
-			{
-				m_aState.Set("PIN_TRIES", --nTries);
-				m_fPinOK = false;
-				return Sw(0x63C0 | nTries);
-			}
-			m_aState.Set("PIN_TRIES", MAX_TRIES);
-			m_fPinOK = true;
-			return Sw(SW_OK);
+			int nSW = Compare(m_aState, "PIN", aPin.ToString(), MAX_TRIES);
+			m_fPinOK = nSW == SW_OK;
+			return Sw(nSW);
 		}
 
 		private byte[] _ReadRecord(int nRecord, int nSFI)

@@ -97,6 +97,22 @@ namespace Stubs.Cards
 			return vb;
 		}
 
+		/// <summary>
+		/// Compares a secret with the one the state keeps under <paramref name="sName"/> and counts its retry
+		/// counter (<c>sName_TRIES</c>) down, or back to the maximum: 9000, or 63Cx with the tries left.
+		/// </summary>
+		protected static int Compare(CardState aState, string sName, string sGiven, int nMaxTries)
+		{
+			int nTries = aState.GetInt(sName + "_TRIES");
+			if (sGiven != aState.Get(sName))
+			{
+				aState.Set(sName + "_TRIES", --nTries);
+				return 0x63C0 | nTries;
+			}
+			aState.Set(sName + "_TRIES", nMaxTries);
+			return SW_OK;
+		}
+
 		/// <summary>A response of data and status word.</summary>
 		protected static byte[] Sw(int nSW, byte[] vbData = null)
 		{

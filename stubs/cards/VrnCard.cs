@@ -193,15 +193,9 @@ namespace Stubs.Cards
 			StringBuilder aPin = new StringBuilder();
 			for (int n = 0; n < nLength; n++)
 				aPin.Append((char)('0' + ((vbData[1 + n / 2] >> ((n & 1) == 0 ? 4 : 0)) & 0x0F)));
-			if (aPin.ToString() != m_aState.Get("PIN"))
-			{
-				m_aState.Set("PIN_TRIES", --nTries);
-				m_fPinOK = false;
-				return Sw(0x63C0 | nTries);
-			}
-			m_aState.Set("PIN_TRIES", MAX_TRIES);
-			m_fPinOK = true;
-			return Sw(SW_OK);
+			int nSW = Compare(m_aState, "PIN", aPin.ToString(), MAX_TRIES);
+			m_fPinOK = nSW == SW_OK;
+			return Sw(nSW);
 		}
 
 		// 80 F0 9C 00 01 kid: the user's public key as IPF key block (modulus length at 14, modulus from 20)

@@ -219,17 +219,11 @@ namespace Stubs.Cards
 				}
 			}
 
-			if (sOld != sStored)
-			{
-				m_aState.Set(sName + "_TRIES", --nTries);
-				_SetVerified(nRef, false);
-				return Sw(0x63C0 | nTries);
-			}
-			m_aState.Set(sName + "_TRIES", MAX_TRIES);
-			if (sNew != null)
+			int nSW = Compare(m_aState, sName, sOld, MAX_TRIES);
+			if (nSW == SW_OK && sNew != null)
 				m_aState.Set(sName, sNew);
-			_SetVerified(nRef, true);
-			return Sw(SW_OK);
+			_SetVerified(nRef, nSW == SW_OK);
+			return Sw(nSW);
 		}
 
 		private byte[] _Mse(int nP1, int nP2, byte[] vbData)
