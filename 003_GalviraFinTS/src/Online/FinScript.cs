@@ -37,7 +37,10 @@ namespace Galvira.FinTS.Online
 				aDocket.StartPosition = FormStartPosition.CenterParent;
 				aDocket.ShowDocket();
 				if (aParentForm != null)
+				{
 					aParentForm.Enabled = false;
+					_ReleaseCapture(aParentForm);
+				}
 				try
 				{
 					FinOnlineBanking aBanking = new FinOnlineBanking(aDocket);
@@ -71,6 +74,19 @@ namespace Galvira.FinTS.Online
 						aParentForm.Enabled = true;
 				}
 			}
+		}
+
+		/// <summary>
+		/// Releases the mouse capture that the control which started the script may still hold
+		/// (Mono raises Click before it releases the capture), so that the clicks of the user go
+		/// to the docket window and not again to that control.
+		/// </summary>
+		/// <param name="aControl">Control whose capture, and its children's, is released.</param>
+		private static void _ReleaseCapture(Control aControl)
+		{
+			aControl.Capture = false;
+			foreach (Control aChild in aControl.Controls)
+				_ReleaseCapture(aChild);
 		}
 	}
 }

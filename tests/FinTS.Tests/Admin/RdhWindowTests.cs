@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Galvira.FinTS;
 using Galvira.FinTS.Admin;
@@ -329,7 +330,15 @@ namespace FinTS.Tests.Admin
 				sBankHash = _Plain(FormDriver.Find<TextBox>(w, t => t.Multiline).Text);
 				FormDriver.Find<CheckBox>(w).Checked = true;
 			});
-			aDriver.Then<FinWizardProfileChangeForm>(w => w.State == 4, w => FormDriver.Click(_Link(w, "Sicherheitsprofilwechsel")));
+			bool fCaptured = true;
+			aDriver.Then<FinWizardProfileChangeForm>(w => w.State == 4, w =>
+			{
+				// a mouse click on the bullet as Mono raises it: the bullet holds the mouse capture while its Click runs the job
+				PictureBox aBullet = FormDriver.Find<PictureBox>(w, p => p.Visible && p.Cursor == Cursors.Hand);
+				aBullet.Capture = true;
+				typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(aBullet, new object[] { EventArgs.Empty });
+				fCaptured = aBullet.Capture;
+			});
 			_At<FinWizardProfileChangeForm>(aDriver, w => w.State == 4 && w.NextEnabled, null);
 			_At<FinWizardProfileChangeForm>(aDriver, w => w.State == 5, null);
 
@@ -339,6 +348,7 @@ namespace FinTS.Tests.Admin
 				Assert.True(aDriver.Left == null, aDriver.Left);
 				Assert.Equal(10, aNewContact.SecurityProcVersion);
 			}
+			Assert.False(fCaptured);   // released while the job ran, so a click on [Schließen] reaches the docket window
 			Assert.Contains(_Hash(_BankKey(10, "S"), 10), sBankHash);
 			Assert.Equal("10", m_aBank.Data().SelectSingleNode("customer/userKey[@type='S']/@profile").Value);
 			// the folder holds the new contact in the old one's place, and it works
