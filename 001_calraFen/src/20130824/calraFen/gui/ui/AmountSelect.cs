@@ -23,7 +23,7 @@ internal struct EntryEdgeBounds {
         Rectangle rect = GetBounds();
         rect.Y = rect.Bottom - 12 + 1;
         rect.Height = 12;
-        rect.X = rect.Width - 12 + 1;
+        rect.X = rect.Right - 12 + 1;
         rect.Width = 12;
         return rect;
     }
@@ -37,7 +37,7 @@ internal struct EntryEdgeBounds {
     public Rectangle TopRightCorner() {
         Rectangle rect = GetBounds();
         rect.Height = 12;
-        rect.X = rect.Width - 12 + 1;
+        rect.X = rect.Right - 12 + 1;
         rect.Width = 12;
         return rect;
     }
@@ -51,7 +51,7 @@ internal struct EntryEdgeBounds {
     public Rectangle BottomLeftCorner() {
         Rectangle rect = GetBounds();
         rect.Width = 12;
-        rect.Y = rect.Height - 12 + 1;
+        rect.Y = rect.Bottom - 12 + 1;
         rect.Height = 12;
         return rect;
     }
