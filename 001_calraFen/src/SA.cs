@@ -212,6 +212,7 @@ public sealed class CategoryEditor : UserControl
 			categoriesRow.Delete();
 			this.hasChanges = true;
 			this.listBox1.Items.Remove(this.listBox1.SelectedItem);
+			CategoryComboBox.FillCategoryItems(this.comboBox.Items, true, false);
 		}
 		this.UpdateButtons();
 	}
