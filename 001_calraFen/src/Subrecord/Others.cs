@@ -776,7 +776,7 @@ public sealed class TagTextBox : TextBox
 
 		// Create array of tokens, trim them and remove empties
 		foreach (string strItem in this.Text.Split(new[] {','}))
-			if (!String.IsNullOrEmpty(strItem) && !fillSource.Contains(strItem.Trim()))
+			if (!String.IsNullOrEmpty(strItem.Trim()) && !fillSource.Contains(strItem.Trim()))
 				fillSource.Add(strItem.Trim());
 		return fillSource;
 	}
