@@ -103,8 +103,9 @@ public sealed class AmountRule : ComparisonFilter
             if (Decimal.TryParse(_dialog.EnteredText, out value_))
             {
                 value = value_;
+                return true;
             }
-            return true;
+            return false;
         }
         else
         {
