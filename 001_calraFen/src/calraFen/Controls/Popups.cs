@@ -82,9 +82,10 @@ public sealed class SuggestionPopup : ToolStripDropDown
 	{
 		if (Visible && !closing)
 			return;
+		if (!closing)
+			targetHeight = Height;
 		closing = false;
 		timer.Stop();
-		targetHeight = Height;
 		Show(control, new Point(0, control.Height));
 		if ((showing & PopupAnimation.Slide) == PopupAnimation.Slide)
 		{
@@ -92,6 +93,8 @@ public sealed class SuggestionPopup : ToolStripDropDown
 			Height = Math.Max(1, targetHeight / Steps);
 			timer.Start();
 		}
+		else
+			Height = targetHeight;
 		if (focusOnOpen)
 			content.Focus();
 		else
