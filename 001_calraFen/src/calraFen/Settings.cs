@@ -1482,6 +1482,7 @@ static class AppData
             {
                 Database.GetAccountsTable().EndLoadData();
                 Database.GetTransactionsTable().EndLoadData();
+                Database.GetPostingsTable().EndLoadData();
             }
             catch (Exception)
             {
