@@ -361,6 +361,26 @@ namespace calraFen.Tests.Main
 		}
 
 		[Fact]
+		public void BulkEdit_CancelKeepsTheTagsOfTheEntries()
+		{
+			Start(true);
+			Enter("-10", "Kiosk", "zeitung");
+			Answer(form =>
+			{
+				object list = Field<object>(form, "entriesList");
+				Field<HashSet<object>>(list, "SelectedObjects").Add(AppData.Database.GetTransactionsTable().Rows[0]);
+				Field<CheckBox>(form, "noteCheck").Checked = true;
+				Field<TagTextBox>(form, "noteEdit").Text = "kino";
+				Field<Button>(form, "applyButton").PerformClick();
+				form.DialogResult = DialogResult.Cancel;
+			});
+			window.BulkEdit();
+
+			Assert.Equal(new[] { "zeitung" }, Listed()[0].Tags().Cast<string>());
+			Assert.Empty(Dialogs.Unexpected);
+		}
+
+		[Fact]
 		public void Settings_ColumnsFlagsBudgetAndObject_AppliedOnOk()
 		{
 			Start(true);

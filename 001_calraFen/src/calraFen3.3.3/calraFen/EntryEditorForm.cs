@@ -186,8 +186,8 @@ namespace calraFen
                     }
                     else if(name == AppData.Database.GetTransactionsTable().GetColorColumn().ColumnName)
                     {
-                        spalte.ColumnItemAccessor = entry => ((Data.EntriesRow)entry).Color;
-                        spalte.ColumnItemFormattedAccessor = entry => AppData.Workspace.FindColor((int)((Data.EntriesRow)entry).Color).ToString();
+                        spalte.ColumnItemAccessor = entry => ((Data.EntriesRow)entry).IsColorNull() ? 0 : ((Data.EntriesRow)entry).Color;
+                        spalte.ColumnItemFormattedAccessor = entry => ((Data.EntriesRow)entry).IsColorNull() ? string.Empty : AppData.Workspace.FindColor((int)((Data.EntriesRow)entry).Color).ToString();
                         spalte.ColumnItemBackgroundColorAccessor = entry => { if(!((Data.EntriesRow)entry).IsColorNull()) return Color.FromArgb((int)((Data.EntriesRow)entry).Color); else return Color.Empty; };
                         spalte.CellType = typeof(SuperListCustomizer.ColoredCellSection);
                     }
@@ -301,7 +301,7 @@ namespace calraFen
                             if (noteEdit.Enabled)
                             {
                                 foreach (Data.TagsRow tag in entry.GetTagsRows())
-                                    AppData.Database.GetReportsTable().Rows.Remove(tag);
+                                    tag.Delete();
 
                                 foreach (string token in noteEdit.GetTagCollection())
                                 {
@@ -331,6 +331,11 @@ namespace calraFen
         {
             ea.DrawBackground();
             ea.DrawFocusRectangle();
+
+            if (ea.Index < 0)
+            {
+                return;
+            }
 
             Color rectColor = ((ColorItem)colorCombo.Items[ea.Index]).GetColor();
             Color textColor = SystemColors.WindowText;
