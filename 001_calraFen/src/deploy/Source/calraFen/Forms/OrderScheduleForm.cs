@@ -148,6 +148,7 @@ public sealed class OrderScheduleForm : Form
 		autoAddCheckBox.Enabled = currentOrder != null;
 		workdayOnlyCheckBox.Enabled = currentOrder != null;
 		colorComboBox.Enabled = currentOrder != null;
+		lastInsertedLinkLabel.Enabled = currentOrder != null;
 
 	}
 
@@ -532,6 +533,11 @@ public sealed class OrderScheduleForm : Form
 
 		e.DrawBackground();
 		e.DrawFocusRectangle();
+
+		if (e.Index < 0)
+		{
+			return;
+		}
 
 		Color fillColor = ((ColorItem)colorComboBox.Items[e.Index]).GetColor();
 		Color textColor = SystemColors.WindowText;
