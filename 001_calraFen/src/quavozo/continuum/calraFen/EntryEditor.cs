@@ -441,7 +441,9 @@ public sealed class EntryEditor : UserControl
 			categoriesRow.ID = Guid.NewGuid();
 			AppData.Database.GetEntriesTable().AddCategoriesRow(categoriesRow);
 			AppData.SaveCategories();
+			Guid objectId = this.cboUoM.SelectedIndex > 0 ? ((NamedValue<Guid>)this.cboUoM.SelectedItem).GetValue() : Guid.Empty;
 			this.Refresh();
+			this.SelectObject(objectId);
 			this.SelectCategory(categoriesRow.ID);
 		}
 		if (this.SaveEntry(d))
