@@ -125,7 +125,20 @@ namespace Galvira.FinTS.Banks
 				&& m_nUserLabelID == aServer.m_nUserLabelID
 				&& m_nCustLabelID == aServer.m_nCustLabelID
 				&& m_nAdviceID == aServer.m_nAdviceID 
-				&& m_nUseBankCodeID == aServer.m_nUseBankCodeID;
+				&& m_nUseBankCodeID == aServer.m_nUseBankCodeID
+				&& HasSameTanProcsAs(aServer);
+		}
+
+		private bool HasSameTanProcsAs(FinBanksServer aServer) {
+			if (m_vTanProcIDs.Count != aServer.m_vTanProcIDs.Count) {
+				return false;
+			}
+			for (int i = 0; i < m_vTanProcIDs.Count; i++) {
+				if ((ushort)m_vTanProcIDs[i] != (ushort)aServer.m_vTanProcIDs[i]) {
+					return false;
+				}
+			}
+			return true;
 		}
 
 		internal int Encode(byte[] vbBuffer, int nOffset)
