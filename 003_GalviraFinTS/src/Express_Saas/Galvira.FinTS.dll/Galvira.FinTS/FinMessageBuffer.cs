@@ -356,6 +356,9 @@ namespace Galvira.FinTS
 				throw new ArgumentOutOfRangeException();
 
 			m_vaSegmentBuffers.RemoveAt(i);
+
+			this._CreateHNHBK();
+			this._PatchMsgSize();
 		}
 
 		/// <summary>
