@@ -299,6 +299,9 @@ namespace Galvira.FinTS
 				fSuccess = false;
 			}
 
+			if (!fSuccess && m_aDialog != null)
+				_DisposeDialog();
+
 			return fSuccess;
 		}
 		

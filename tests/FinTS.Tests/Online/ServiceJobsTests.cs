@@ -131,6 +131,11 @@ namespace FinTS.Tests.Online
 				Assert.False(aService.Synchronize("99999"));
 				Assert.Contains("9942", aService.Docket);
 				Assert.False(aService.Online);
+
+				Assert.True(aService.Synchronize("12345"));
+				Assert.False(aService.LogOn("99999"));
+				Assert.True(aService.LogOn("12345"));
+				aService.LogOff();
 			}
 		}
 
