@@ -216,7 +216,7 @@ namespace Galvira.FinTS
             // Eindeutige Identifikation des Zahlungsempfängers / -pflichtigen
             sCustNumber = _ReadNumString ( 13 );
 
-            aResult.DtausCustNumber = sCustNumber.Substring ( 1, 11 );
+            aResult.DtausCustNumber = Encoding.ASCII.GetString ( m_vbDtausData, m_nCurrentOffset - 12, 11 ).Trim();
 
             aResult.TextKey = _ReadNumString ( 2 );                     // Datei-Interner Datenbehälter / Schlüsselnummer
             aResult.TextKeyExt = _ReadNumString ( 3 );                  // Schlüsselergänzung
