@@ -332,6 +332,11 @@ namespace Galvira.FinTS
 						/*
 						 * Add a BinaryData FinDataElement to the segment.
 						 */
+						if (aSegmentScanner.BinLength < 0 || aSegmentScanner.BinLength > nLength)
+						{
+							throw new FinParseException(FinParseExceptionCode.IncompleteSegment,
+								"End of data inside of segment.");
+						}
 						this._AddBinaryElement(vbSegmentBytes,
 							nOffset,
 							aSegmentScanner.BinLength,
