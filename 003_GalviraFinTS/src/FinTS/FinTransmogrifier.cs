@@ -219,7 +219,8 @@ namespace Galvira.FinTS
 						_XmlToSegment( xmlSynSub, xmlNode, aSegment, ref nDEG, ref nGD );
 						if ( xmlSynSub.Name != "gdg" )
 						{
-							if ( xmlSyntax.Name == "seg" )
+							if ( xmlSyntax.Name == "seg" || ( xmlSyntax.Name == "gdg" &&
+								xmlSyntax.ParentNode.Name == "seg" ) )
 							{
 								nDEG += 1;
 								nGD = 1;
@@ -239,14 +240,16 @@ namespace Galvira.FinTS
 					 */
 					if ( xmlNodeList.Count == 0 )
 					{
-						if ( xmlSyntax.Name == "seg" )
+						int nSkip = ( xmlSynSub.Name == "gdg" ) ? xmlSynSub.ChildNodes.Count : 1;
+						if ( xmlSyntax.Name == "seg" || ( xmlSyntax.Name == "gdg" &&
+							xmlSyntax.ParentNode.Name == "seg" ) )
 						{
-							nDEG += 1;
+							nDEG += nSkip;
 							nGD = 1;
 						}
 						else
 						{
-							nGD += 1;
+							nGD += nSkip;
 						}
 					}
 				}
