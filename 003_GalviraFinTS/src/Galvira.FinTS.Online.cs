@@ -389,7 +389,7 @@ private FinAuthenticateResult
             aKey.KeyState = FinSecureKeyState.Active;
         AddKey(aKey);
 
-        nFileOffsetKeyData += _ExtractWord(nFileOffsetKeyData);
+        nFileOffsetKeyData += 3+_ExtractWord(nFileOffsetKeyData+1);
         nKeyCount--;
     }
 
