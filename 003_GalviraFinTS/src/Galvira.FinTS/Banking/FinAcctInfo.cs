@@ -265,7 +265,7 @@ namespace Galvira.FinTS
 			if (IsAllowed("HKFGB") && !fCover)
 				return 20;  // Termineinlagen
 			
-			if (m_aAcct.AcctNo.Length > 10)
+			if (m_aAcct.AcctNo != null && m_aAcct.AcctNo.Length > 10)
 				return 50;  // Gold, Edelmetalle
 
 			return 1; // Giro
