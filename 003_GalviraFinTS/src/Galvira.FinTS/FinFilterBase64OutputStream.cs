@@ -83,6 +83,7 @@ namespace Galvira.FinTS
 			if (m_fClosed)
 				throw new InvalidOperationException("Stream is already closed.");
 
+			Flush();
 			m_aBaseStream.Close();
 
 			base.Close();
@@ -119,6 +120,7 @@ namespace Galvira.FinTS
 				{
 				if (fDisposing)
 					{
+					Flush();
 					m_aBaseStream.Close();
 					base.Close();
 					}
