@@ -444,7 +444,9 @@ public class FinSecurityMediaFST : FinSecurityMediaKeyFile
         aRipeMD160.HashCore(vbSC);
         byte[] vbT = aRipeMD160.HashFinal();
 
-        byte[] vbDataPlain = _DecryptWithT(aDataEntry.Data, aDataEntry.Offset, aDataEntry.Length, vbT);
+        byte[] vbDataCopy = new byte[aDataEntry.Length];
+        Buffer.BlockCopy(aDataEntry.Data, aDataEntry.Offset, vbDataCopy, 0, aDataEntry.Length);
+        byte[] vbDataPlain = _DecryptWithT(vbDataCopy, 0, vbDataCopy.Length, vbT);
 
         if (vbDataPlain.Length < 20)
         {
