@@ -475,6 +475,7 @@ namespace Galvira.FinTS
 			}
 
 			Clear();
+			m_sCurrency = "EUR";
 
 			if (aXmlReader.IsStartElement("AcctNo"))
 			{
