@@ -116,8 +116,8 @@ namespace Galvira.FinTS
                 XmlDocument xmlDoc = g_aStatusTransmogrifier.Transmogrify(StatusSegment.Segment);
                 XmlDocumentFragment xmlDocFrag = xmlDoc.CreateDocumentFragment();
 
-                foreach (XmlNode xmlNode in xmlDoc.DocumentElement.ChildNodes) {
-                    xmlDocFrag.AppendChild(xmlNode);
+                while (xmlDoc.DocumentElement.HasChildNodes) {
+                    xmlDocFrag.AppendChild(xmlDoc.DocumentElement.FirstChild);
                 }
                 XmlNode xmlStatusCopy = xmlResponse.ImportNode(xmlDocFrag, true);
                 xmlRootResult.AppendChild(xmlStatusCopy);
