@@ -87,7 +87,7 @@ namespace Galvira.FinTS
 			}
 			aOrder.OrderAmount = aIntRemitt.Amount;
 			aOrder.OrderChallengeClass = (FinUtil.DigitCount(sPayeeAcct) < 2) ? 21 : 20;
-			aOrder.OrderChallengeParameter = sIbanPayeeAcct;
+			aOrder.OrderChallengeParameter = sPayeeAcct;
 			return aOrder;
 		}
 
