@@ -463,20 +463,11 @@ namespace Galvira.FinTS
 					continue;
 				}
 
-				FinSecurityMediaTLV aKV = _CreateBankContactTLV(aContact, vBankKeys);
-				aTLVs.Add(aKV);
-
 				int nSecurityProcVersion = aContact.SecurityProcVersion;
 				if (nSecurityProcVersion > nMaxSecurityProcVersion)
 				{
 					nMaxSecurityProcVersion = nSecurityProcVersion;
 				}
-			}
-
-			foreach (FinSecureKey aBankKey in vBankKeys)
-			{
-				FinSecurityMediaTLV aOS = _CreateBankKeyTLV(aBankKey);
-				aTLVs.Add(aOS);
 			}
 
 			//  Security procedure versions above 2 require the new file format.
@@ -489,6 +480,24 @@ namespace Galvira.FinTS
 			else
 			{
 				_ChangeFileFormat(false, 2);
+			}
+
+			for (int i = 0; i < nContacts; ++i)
+			{
+				FinContact aContact = ObtainContact(i);
+				if ((aContact == null) || (aContact.CountryCode == null) || (aContact.BankCode == null) || (aContact.UserID == null))
+				{
+					continue;
+				}
+
+				FinSecurityMediaTLV aKV = _CreateBankContactTLV(aContact, vBankKeys);
+				aTLVs.Add(aKV);
+			}
+
+			foreach (FinSecureKey aBankKey in vBankKeys)
+			{
+				FinSecurityMediaTLV aOS = _CreateBankKeyTLV(aBankKey);
+				aTLVs.Add(aOS);
 			}
 
 			if (m_fNewFileFormat)

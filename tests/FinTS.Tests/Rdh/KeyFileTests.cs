@@ -67,6 +67,26 @@ namespace Galvira.FinTS.Tests.Rdh
 			Assert.Equal(nKeyLength, aOpened.ObtainKey(aStored, FinSecureKeyType.UserAuthenticationKey, 999, 999).KeyLength);
 		}
 
+		[Fact]
+		public void KeyFileKeepsItsUserKeysWhenItsContactMovesToRdh10()
+		{
+			string sFile = _MakeKeyFile("RDH2", 128);
+			IFinSecurityMedia aMedia = FinSecurityMediaKeyFile.SelectKeyFile(sFile);
+			Assert.Equal(FinAuthenticateResult.Success, aMedia.Authenticate(null, "geheim12"));
+			FinContact aContact = aMedia.ObtainContact(0);
+			aContact.SecurityProcVersion = 10;
+			aMedia.GenerateKey(aContact, FinSecureKeyType.UserAuthenticationKey, 128, 10, 1);
+			aMedia.Release();
+
+			aMedia = FinSecurityMediaKeyFile.SelectKeyFile(sFile);
+			Assert.Equal(FinAuthenticateResult.Success, aMedia.Authenticate(null, "geheim12"));
+			aContact = aMedia.ObtainContact(0);
+			FinSecureKey aCipherKey = aMedia.ObtainKey(aContact, FinSecureKeyType.UserCipheringKey, 999, 999);
+			byte[] vbMessageKey = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 };
+			Assert.Equal(vbMessageKey, aMedia.Decrypt(aContact, aCipherKey, FinOperationMode.ZeroPad,
+				new FinSecureKey(aCipherKey.GetPublicModulus(), null).Encrypt(FinOperationMode.ZeroPad, vbMessageKey)));
+		}
+
 		[Theory]
 		[InlineData("RDH2", typeof(FinSecurityMediaRDH2))]
 		[InlineData("RDH", typeof(FinSecurityMediaRDH))]
