@@ -543,6 +543,15 @@ namespace Galvira.FinTS
             // calculate hash
 
             IFinHashAlgorithm aHash = FinHashAlgorithmFactory.CreateHashAlgorithm(nHashAlg);
+
+            FinSecurityProfile aVerifyProfile = aContact.SecurityProfile;
+            if ((aVerifyProfile.SecurityProcCode == "RDH") && (nHashAlg == FinHash.Sha256Sha256))
+            {
+              // single SHA-256 for RDH-7 and RDH-9
+              if (aVerifyProfile.SecurityProcVersion == 7 || aVerifyProfile.SecurityProcVersion == 9)
+                aHash = FinHashAlgorithmFactory.CreateHashAlgorithm(FinHash.Sha256);
+            }
+
             if (aHash == null)
             {
               m_nBankSignature = FinMessageBankSignature.VerifyFailed;
