@@ -381,7 +381,7 @@ namespace Galvira.FinTS
 
             int nSlot = 1 + _GetContactIndex(aContact);
             int nKeyLength = (aContact.SecurityProcVersion > 1) ? 128 : 96;
-            if (!m_fDidReadKeys)
+            if (!m_fDidReadKeys || m_nKeysSlot != nSlot)
             {
                 _ReadKeys(nSlot);
                 m_fDidReadKeys = true;
@@ -429,7 +429,7 @@ namespace Galvira.FinTS
 
             int nSlot = 1 + _GetContactIndex(aContact);
             aKey.KeyID = (int)CertgateTag.CGT_CLASS_PUBLIC_KEY + nSlot;
-            if (!m_fDidReadKeys)
+            if (!m_fDidReadKeys || m_nKeysSlot != nSlot)
             {
                 _ReadKeys(nSlot);
                 m_fDidReadKeys = true;
@@ -460,6 +460,11 @@ namespace Galvira.FinTS
             int nContactNum = 0;
             int nKeyNum = 0;
             nContactNum = 1 + _GetContactIndex(aContact);
+            if (!m_fDidReadKeys || m_nKeysSlot != nContactNum)
+            {
+                _ReadKeys(nContactNum);
+                m_fDidReadKeys = true;
+            }
             switch (nKeyType)
             {
                 case FinSecureKeyType.UserCipheringKey:
@@ -498,6 +503,11 @@ namespace Galvira.FinTS
                 return;
 
             int nSlot = 1 + _GetContactIndex(aContact);
+            if (!m_fDidReadKeys || m_nKeysSlot != nSlot)
+            {
+                _ReadKeys(nSlot);
+                m_fDidReadKeys = true;
+            }
             switch (aKey.KeyType)
             {
                 case FinSecureKeyType.BankCipheringKey:
@@ -690,6 +700,7 @@ namespace Galvira.FinTS
 
         private void _ReadKeys(int nSlot)
         {
+            m_nKeysSlot = nSlot;
             m_aUserCipheringKey = null;
             m_aUserAuthenticationKey = null;
             m_aBankCipheringKey = null;
@@ -840,6 +851,7 @@ namespace Galvira.FinTS
         private string m_sSecurityMediaID;
         private bool m_fAdmin;
         private bool m_fDidReadKeys;
+        private int m_nKeysSlot;
         // keys
         private FinSecureKey m_aUserCipheringKey;
         private FinSecureKey m_aUserAuthenticationKey;
