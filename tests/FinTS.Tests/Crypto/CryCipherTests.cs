@@ -17,7 +17,7 @@ namespace Galvira.Crypto.Tests
 		///     Row 1: a 2-key key with equal halves is single DES (the framework refuses it as
 		///     weak): the classic DES vector "Now is t". Row 2: the NIST SP 800-67 3-key vector,
 		///     whose first block is the published ECB value, chained by CBC with zero IV. Row 3:
-		///     2-key with a given IV (as SfmFST decrypts). CBC values cross-checked with OpenSSL.
+		///     2-key with a given IV (as FinSecurityMediaFST decrypts). CBC values cross-checked with OpenSSL.
 		///     Each row encrypts block by block, then decrypts in place.
 		/// </summary>
 		[Theory]
