@@ -44,39 +44,39 @@ namespace Galvira.FinTS
         throw new ArgumentException();
       if (!IsSupported)
         throw new InvalidOperationException();
-      int num1 = aDataBuffer.Offset + aDataBuffer.Length - 128 /*0x80*/;
+      int nERecordOffset = aDataBuffer.Offset + aDataBuffer.Length - 128 /*0x80*/;
       byte[] bytes = aDataBuffer.Bytes;
-      string str1 = Encoding.ASCII.GetString(bytes, num1 + 30, 17);
-      string str2 = Encoding.ASCII.GetString(bytes, num1 + 64 /*0x40*/, 13);
-      Decimal num2 = SwiftAmt.Parse(str2);
-      Decimal num3 = num2 / 100M;
-      string str3 = str1.TrimStart('0');
-      if (str3.Length > 10)
-        str3 = str3.Substring(0, 10);
+      string sAcctNoSum = Encoding.ASCII.GetString(bytes, nERecordOffset + 30, 17);
+      string sAmtSum = Encoding.ASCII.GetString(bytes, nERecordOffset + 64 /*0x40*/, 13);
+      Decimal dCents = SwiftAmt.Parse(sAmtSum);
+      Decimal dAmt = dCents / 100M;
+      string sChallengeParam = sAcctNoSum.TrimStart('0');
+      if (sChallengeParam.Length > 10)
+        sChallengeParam = sChallengeParam.Substring(0, 10);
       FinSegment segment = BuildSegment(aOrderingCustAcct, aDataBuffer);
       return new FinMultOrder(segment)
       {
-        OrderAmount = new SwiftAmt(num3, "EUR"),
+        OrderAmount = new SwiftAmt(dAmt, "EUR"),
         OrderChallengeClass = 50,
-        OrderChallengeParameter = str3
+        OrderChallengeParameter = sChallengeParam
       };
     }
 
     protected FinSegment BuildSegment(FinAcct aOrderingCustAcct, FinByteBuffer aDataBuffer)
     {
       FinSegment segment;
-      int num;
+      int nDEG;
       if (FinTSVersion >= 220)
       {
         segment = BuildOrderSegment(aOrderingCustAcct);
-        num = 3;
+        nDEG = 3;
       }
       else
       {
         segment = BuildOrderSegment();
-        num = 2;
+        nDEG = 2;
       }
-      segment.SetBinaryElement(num, 1, aDataBuffer);
+      segment.SetBinaryElement(nDEG, 1, aDataBuffer);
       return segment;
     }
   }

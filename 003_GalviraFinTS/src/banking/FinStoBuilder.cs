@@ -55,51 +55,51 @@ namespace Galvira.FinTS
 				throw new ArgumentException();
 
 			// Element of the standing order details...
-			int nDateTimeE = 12;
+			int nDetailsDEG = 12;
 
 			// Element of the standing order interruption...
-			int nBooleanE = 13;
+			int nInterruptionDEG = 13;
 
 			// Setup segments carry no interruption, and from version 5 on the details move up...
 			if (aStoSegment.Type == "HKDAE")
 			{
 				if (aStoSegment.Version >= 5)
 				{
-					nDateTimeE = 10;
+					nDetailsDEG = 10;
 				}
 
-				nBooleanE = 0;
+				nInterruptionDEG = 0;
 			}
 
-			aStoSegment.SetDateElement(nDateTimeE, 1, aDetails.ExecuteFirstTimeOn);
-			aStoSegment.SetStringElement(nDateTimeE, 2, ((char)aDetails.TimeUnit).ToString());
-			aStoSegment.SetIntegerElement(nDateTimeE, 3, aDetails.PeriodLen);
-			aStoSegment.SetIntegerElement(nDateTimeE, 4, aDetails.ExecDay);
+			aStoSegment.SetDateElement(nDetailsDEG, 1, aDetails.ExecuteFirstTimeOn);
+			aStoSegment.SetStringElement(nDetailsDEG, 2, ((char)aDetails.TimeUnit).ToString());
+			aStoSegment.SetIntegerElement(nDetailsDEG, 3, aDetails.PeriodLen);
+			aStoSegment.SetIntegerElement(nDetailsDEG, 4, aDetails.ExecDay);
 			if (!aDetails.LastScheduledDate.IsNull)
 			{
-				aStoSegment.SetDateElement(nDateTimeE, 5, aDetails.LastScheduledDate);
+				aStoSegment.SetDateElement(nDetailsDEG, 5, aDetails.LastScheduledDate);
 			}
 
 			// Fill in standing order interruption...
 			FinStoInterruption aInterruption = aSto.Interruption;
-			if ((aSto.Interruption != null) && (nBooleanE != 0))
+			if ((aSto.Interruption != null) && (nInterruptionDEG != 0))
 			{
-				aStoSegment.SetBoolElement(nBooleanE, 1, aInterruption.AnnualInterruption);
+				aStoSegment.SetBoolElement(nInterruptionDEG, 1, aInterruption.AnnualInterruption);
 				if (!aInterruption.InterruptionFrom.IsNull)
 				{
-					aStoSegment.SetDateElement(nBooleanE, 2, aInterruption.InterruptionFrom);
+					aStoSegment.SetDateElement(nInterruptionDEG, 2, aInterruption.InterruptionFrom);
 				}
 				if (!aInterruption.InterruptionTo.IsNull)
 				{
-					aStoSegment.SetDateElement(nBooleanE, 3, aInterruption.InterruptionTo);
+					aStoSegment.SetDateElement(nInterruptionDEG, 3, aInterruption.InterruptionTo);
 				}
 				if (aInterruption.PaymtSkippedNo > 0)
 				{
-					aStoSegment.SetIntegerElement(nBooleanE, 4, aInterruption.PaymtSkippedNo);
+					aStoSegment.SetIntegerElement(nInterruptionDEG, 4, aInterruption.PaymtSkippedNo);
 				}
 				if (!aInterruption.DifferingAmt.IsNull)
 				{
-					aStoSegment.SetAmount(nBooleanE, 5, aInterruption.DifferingAmt);
+					aStoSegment.SetAmount(nInterruptionDEG, 5, aInterruption.DifferingAmt);
 				}
 			}
 

@@ -25,8 +25,8 @@ namespace Galvira.FinTS.Online
       if (aContact == null) {
         throw new ArgumentNullException();
       }
-      FinScriptChangePin gscript = new FinScriptChangePin();
-      gscript.StartScript(aParentForm, "Online-PIN ändern...", aContact);
+      FinScriptChangePin aScript = new FinScriptChangePin();
+      aScript.StartScript(aParentForm, "Online-PIN ändern...", aContact);
     }
 
   }

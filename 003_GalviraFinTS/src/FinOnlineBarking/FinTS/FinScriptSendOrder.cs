@@ -57,8 +57,8 @@ namespace Galvira.FinTS.Online
       if (aContact == null || aOrder == null) {
         throw new ArgumentNullException();
       }
-      FinScriptSendOrder gscript = new FinScriptSendOrder(aOrder, sCustID);
-      gscript.StartScript(aParentForm, "Auftrag senden...", aContact);
+      FinScriptSendOrder aScript = new FinScriptSendOrder(aOrder, sCustID);
+      aScript.StartScript(aParentForm, "Auftrag senden...", aContact);
     }
 
     public static void Execute(System.Windows.Forms.Form aParentForm, FinContact aContact, FinOrder[] vOrders, string sCustID)
@@ -66,8 +66,8 @@ namespace Galvira.FinTS.Online
       if (aContact == null || vOrders == null) {
         throw new ArgumentNullException();
       }
-      FinScriptSendOrder gscript = new FinScriptSendOrder(vOrders, sCustID);
-      gscript.StartScript(aParentForm, "Aufträge senden...", aContact);
+      FinScriptSendOrder aScript = new FinScriptSendOrder(vOrders, sCustID);
+      aScript.StartScript(aParentForm, "Aufträge senden...", aContact);
     }
 
   }

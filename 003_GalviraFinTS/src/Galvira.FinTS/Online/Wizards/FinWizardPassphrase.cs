@@ -167,12 +167,12 @@ public class FinWizardPassphrase : FinWizardPanel {
         }
 
         // Create or open keyfile.
-        bool bok;
-        if (m_fCreate)  bok = _CreateKeyFile(aWiz1, sPassword, sUserName);
-        else            bok = _OpenKeyFile(aWiz1, sPassword, sUserName);
+        bool fOk;
+        if (m_fCreate)  fOk = _CreateKeyFile(aWiz1, sPassword, sUserName);
+        else            fOk = _OpenKeyFile(aWiz1, sPassword, sUserName);
         
-        if (bok)  aWiz1.UserName = sUserName;
-        return bok;
+        if (fOk)  aWiz1.UserName = sUserName;
+        return fOk;
     }
 
 

@@ -85,17 +85,17 @@ namespace Galvira.FinTS
       CardResponseAPDU cardResponseApdu1 = ((CardPcScTerminalBase) aCard).SendCommand(aCmdAPDU1);
       if (cardResponseApdu1.IsError)
         return (byte[]) null;
-      byte[] data3 = cardResponseApdu1.GetData();
+      byte[] vbID = cardResponseApdu1.GetData();
       CardCommandAPDU aCmdAPDU2 = new CardCommandAPDU((byte) 0, (byte) 176, (byte) 145, (byte) 1, 16);
       CardResponseAPDU cardResponseApdu2 = ((CardPcScTerminalBase) aCard).SendCommand(aCmdAPDU2);
       if (cardResponseApdu2.IsError)
         return (byte[]) null;
-      byte[] data4 = cardResponseApdu2.GetData();
+      byte[] vbKeyLog = cardResponseApdu2.GetData();
       CardResponseAPDU cardResponseApdu3 = aCard.SelectApplication(CardHex.ToByteArray("D27600006748420100"));
       if (cardResponseApdu3.IsError)
         return (byte[]) null;
-      m_vbUserKeyLog = data4;
-      return data3;
+      m_vbUserKeyLog = vbKeyLog;
+      return vbID;
     }
 
     protected override void OnReleaseCard()
@@ -146,58 +146,58 @@ namespace Galvira.FinTS
 
     protected override void OnReadContact(FinContact aContact, int nContactIndex)
     {
-      byte[] num = _ReadBnk((byte) (nContactIndex + 1));
-      if (num == null || this.IsBlank(num))
+      byte[] vbBnk = _ReadBnk((byte) (nContactIndex + 1));
+      if (vbBnk == null || this.IsBlank(vbBnk))
         return;
-      string str1 = this.ExtractField(num, 0, 3);
-      string str2 = this.ExtractField(num, 3, 30);
-      string str3 = this.ExtractField(num, 33, 30);
-      if (str1 != null)
+      string sCountryCode = this.ExtractField(vbBnk, 0, 3);
+      string sBankCode = this.ExtractField(vbBnk, 3, 30);
+      string sUserID = this.ExtractField(vbBnk, 33, 30);
+      if (sCountryCode != null)
       {
         try
         {
-          aContact.CountryCode = str1;
+          aContact.CountryCode = sCountryCode;
         }
         catch
         {
         }
       }
-      if (str2 != null)
+      if (sBankCode != null)
       {
         try
         {
-          aContact.BankCode = str2;
+          aContact.BankCode = sBankCode;
         }
         catch
         {
         }
       }
-      if (str3 != null)
+      if (sUserID != null)
       {
         try
         {
-          aContact.UserID = str3;
+          aContact.UserID = sUserID;
         }
         catch
         {
         }
       }
-      string str4 = this.ExtractField(num, 64, 28);
-      if (str4 != null)
+      string sCommAddress = this.ExtractField(vbBnk, 64, 28);
+      if (sCommAddress != null)
       {
         try
         {
-          aContact.SetCommService(FinCommService.TcpIp, str4, (string) null);
+          aContact.SetCommService(FinCommService.TcpIp, sCommAddress, (string) null);
         }
         catch
         {
         }
       }
-      if (num.Length >= 124)
-        aContact["BankUserID"] = this.ExtractField(num, 94, 30);
-      if (num.Length < 200)
+      if (vbBnk.Length >= 124)
+        aContact["BankUserID"] = this.ExtractField(vbBnk, 94, 30);
+      if (vbBnk.Length < 200)
         return;
-      aContact["DefaultCustID"] = this.ExtractField(num, 170, 30);
+      aContact["DefaultCustID"] = this.ExtractField(vbBnk, 170, 30);
     }
 
     protected override void OnWriteContact(FinContact aContact, int nContactIndex)
@@ -350,15 +350,15 @@ namespace Galvira.FinTS
 
     private byte[] _ReadBnk(byte nRecNo)
     {
-      byte[] vvbBnkCach = m_vvbBnkCache[(int) nRecNo - 1];
-      if (vvbBnkCach == null)
+      byte[] vbCachedBnk = m_vvbBnkCache[(int) nRecNo - 1];
+      if (vbCachedBnk == null)
       {
         SelectFile(42499);
         byte[] vbBnk = ReadRecord(nRecNo, 0);
         m_vvbBnkCache[(int) nRecNo - 1] = vbBnk;
-        vvbBnkCach = vbBnk;
+        vbCachedBnk = vbBnk;
       }
-      return vvbBnkCach;
+      return vbCachedBnk;
     }
 
     private void _WriteBnk(byte nRecNo, byte[] vbBnk)
@@ -372,79 +372,79 @@ namespace Galvira.FinTS
       FinContact aContact,
       FinSecureKeyType nKeyType)
     {
-      FinSecureKey src;
+      FinSecureKey aKey;
       long nSignatureID = -1;
       switch (nKeyType)
       {
         case FinSecureKeyType.UserAuthenticationKey:
         case FinSecureKeyType.UserSignatureKey:
-          src = m_aUserAuthenticationKey.Clone();
+          aKey = m_aUserAuthenticationKey.Clone();
           nSignatureID = _ReadSeq();
           break;
         case FinSecureKeyType.UserCipheringKey:
-          src = m_aUserCipheringKey.Clone();
+          aKey = m_aUserCipheringKey.Clone();
           break;
         default:
           return (FinSecureKey) null;
       }
-      src.CountryCode = aContact.CountryCode;
-      src.BankCode = aContact.BankCode;
-      src.UserID = aContact.UserID;
-      src.KeyID = GetContactIndex(aContact);
-      src.SignatureID = nSignatureID;
+      aKey.CountryCode = aContact.CountryCode;
+      aKey.BankCode = aContact.BankCode;
+      aKey.UserID = aContact.UserID;
+      aKey.KeyID = GetContactIndex(aContact);
+      aKey.SignatureID = nSignatureID;
       int contactIndex = GetContactIndex(aContact);
-      byte[] ipf = _ReadBnk((byte) (contactIndex + 1));
-      byte num = 0;
+      byte[] vbBnk = _ReadBnk((byte) (contactIndex + 1));
+      byte nKeyStatus = 0;
       switch (nKeyType)
       {
         case FinSecureKeyType.UserAuthenticationKey:
         case FinSecureKeyType.UserSignatureKey:
-          num = ipf[154];
+          nKeyStatus = vbBnk[154];
           break;
         case FinSecureKeyType.UserCipheringKey:
-          num = ipf[162];
+          nKeyStatus = vbBnk[162];
           break;
       }
-      switch (num)
+      switch (nKeyStatus)
       {
         case 16:
-          src.KeyState = FinSecureKeyState.Active;
+          aKey.KeyState = FinSecureKeyState.Active;
           break;
         case 6:
         case byte.MaxValue:
-          src.KeyState = FinSecureKeyState.New;
+          aKey.KeyState = FinSecureKeyState.New;
           break;
         default:
-          src.KeyState = FinSecureKeyState.Passive;
+          aKey.KeyState = FinSecureKeyState.Passive;
           break;
       }
-      return src;
+      return aKey;
     }
 
     private FinSecureKey _ReadPublicBankKey(FinContact aContact, FinSecureKeyType nKeyType)
     {
       int contactIndex = GetContactIndex(aContact);
-      byte[] num1 = _ReadBnk((byte) (contactIndex + 1));
-      byte num2;
-      int nOutIntegerVal1;
-      int nOutIntegerVal2;
+      byte[] vbBnk = _ReadBnk((byte) (contactIndex + 1));
+      byte nKeyStatus;
+      int nKeyNumber;
+      int nKeyVersion;
       switch (nKeyType)
       {
         case FinSecureKeyType.BankAuthenticationKey:
-          num2 = num1[155];
-          nOutIntegerVal1 = this.ExtractInteger(num1, 156, 3);
-          nOutIntegerVal2 = this.ExtractInteger(num1, 159, 3);
+          nKeyStatus = vbBnk[155];
+          nKeyNumber = this.ExtractInteger(vbBnk, 156, 3);
+          nKeyVersion = this.ExtractInteger(vbBnk, 159, 3);
           break;
         case FinSecureKeyType.BankCipheringKey:
-          num2 = num1[163];
-          nOutIntegerVal1 = this.ExtractInteger(num1, 164, 3);
-          nOutIntegerVal2 = this.ExtractInteger(num1, 167, 3);
+          nKeyStatus = vbBnk[163];
+          nKeyNumber = this.ExtractInteger(vbBnk, 164, 3);
+          nKeyVersion = this.ExtractInteger(vbBnk, 167, 3);
           break;
         default:
           throw new InvalidProgramException();
       }
       FinSecureKeyState nKeyState;
-      switch (num2)
+      switch (nKeyStatus)
       {
         case 16:
           nKeyState = FinSecureKeyState.Active;
@@ -465,8 +465,8 @@ namespace Galvira.FinTS
       aKey.KeyType = nKeyType;
       aKey.KeyID = contactIndex;
       aKey.KeyState = nKeyState;
-      aKey.KeyVersion = nOutIntegerVal2;
-      aKey.KeyNumber = nOutIntegerVal1;
+      aKey.KeyVersion = nKeyVersion;
+      aKey.KeyNumber = nKeyNumber;
       aKey.CountryCode = aContact.CountryCode;
       aKey.BankCode = aContact.BankCode;
       aKey.UserID = _GetBankUserID(aContact);
@@ -479,10 +479,10 @@ namespace Galvira.FinTS
       if (bankUserId == null)
       {
         int contactIndex = GetContactIndex(aContact);
-        byte[] num = _ReadBnk((byte) (contactIndex + 1));
-        if (num.Length >= 124)
+        byte[] vbBnk = _ReadBnk((byte) (contactIndex + 1));
+        if (vbBnk.Length >= 124)
         {
-          bankUserId = this.ExtractField(num, 94, 30);
+          bankUserId = this.ExtractField(vbBnk, 94, 30);
           aContact["BankUserID"] = bankUserId;
         }
       }
@@ -565,9 +565,9 @@ namespace Galvira.FinTS
 
     private FinSecureKey _CreateKey(byte[] vbKeyInIPF)
     {
-      byte count = vbKeyInIPF[14];
-      byte[] vbKeyData = new byte[(int) count];
-      Buffer.BlockCopy((Array) vbKeyInIPF, 20, (Array) vbKeyData, 0, (int) count);
+      byte nKeyLength = vbKeyInIPF[14];
+      byte[] vbKeyData = new byte[(int) nKeyLength];
+      Buffer.BlockCopy((Array) vbKeyInIPF, 20, (Array) vbKeyData, 0, (int) nKeyLength);
       if ((vbKeyInIPF[6] & 8) != 0)
         Array.Reverse((Array) vbKeyData, 0, vbKeyData.Length);
       return new FinSecureKey(vbKeyData, (byte[]) null);
@@ -576,8 +576,8 @@ namespace Galvira.FinTS
     private int _ReadSeq()
     {
       SelectFile(42497);
-      byte[] numArray = ReadRecord((byte) 1, 4);
-      return ((int) numArray[0] << 24) + ((int) numArray[1] << 16) + ((int) numArray[2] << 8) + (int) numArray[3];
+      byte[] vbSeq = ReadRecord((byte) 1, 4);
+      return ((int) vbSeq[0] << 24) + ((int) vbSeq[1] << 16) + ((int) vbSeq[2] << 8) + (int) vbSeq[3];
     }
 
     private void _WriteSeq(int nSeq)
@@ -613,22 +613,22 @@ namespace Galvira.FinTS
     private byte[] _ReadCert(int nFID)
     {
       SelectFile(nFID);
-      byte[] binary1 = ReadBinary(0, 4);
-      if ((int) binary1[0] != 48 /*0x30*/ || (int) binary1[1] != 130)
+      byte[] vbHeader = ReadBinary(0, 4);
+      if ((int) vbHeader[0] != 48 /*0x30*/ || (int) vbHeader[1] != 130)
         return (byte[]) null;
-      int binary2 = 4;
-      int length = ((int) binary1[2] << 8) + (int) binary1[3];
-      byte[] binary3 = new byte[length + 4];
-      Buffer.BlockCopy((Array) binary1, 0, (Array) binary3, 0, 4);
+      int nOffset = 4;
+      int length = ((int) vbHeader[2] << 8) + (int) vbHeader[3];
+      byte[] vbCert = new byte[length + 4];
+      Buffer.BlockCopy((Array) vbHeader, 0, (Array) vbCert, 0, 4);
       while (length > 0)
       {
-        int num = Math.Min(byte.MaxValue, length);
-        byte[] numArray = ReadBinary(binary2, num);
-        Buffer.BlockCopy((Array) numArray, 0, (Array) binary3, binary2, num);
-        binary2 += num;
-        length -= num;
+        int nChunkLength = Math.Min(byte.MaxValue, length);
+        byte[] vbChunk = ReadBinary(nOffset, nChunkLength);
+        Buffer.BlockCopy((Array) vbChunk, 0, (Array) vbCert, nOffset, nChunkLength);
+        nOffset += nChunkLength;
+        length -= nChunkLength;
       }
-      return binary3;
+      return vbCert;
     }
 
     private void _SetKeyStatus(int nContactIndex, FinSecureKeyType nKeyType, byte nKeyStatus)
