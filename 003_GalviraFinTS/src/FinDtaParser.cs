@@ -193,7 +193,7 @@ namespace Galvira.FinTS
         
         public FinRemitt ReadRecordC ( out string sCustNumber )
         {
-            sCustNumber = (string) null;
+            sCustNumber = null;
             if ( m_nCurrentOffset == m_nFinalOffset ) return (FinRemitt) null;
 
             int nRecordLength = (int) _ReadNum ( 4 );
@@ -407,7 +407,7 @@ namespace Galvira.FinTS
             m_aOrderingCustAcct = (FinAcct) null;
             m_nDtausType = DtausType.Null;
             m_tBuildDate = DateTime.MinValue;
-            m_sReferenceNo = (string) null;
+            m_sReferenceNo = null;
             m_tScheduleDate = DateTime.MinValue;
             ResetCount ();
         }
@@ -420,7 +420,7 @@ namespace Galvira.FinTS
         private FinAcct m_aOrderingCustAcct = (FinAcct) null;
         private DtausType m_nDtausType = DtausType.Null;
         private DateTime m_tBuildDate = DateTime.MinValue;
-        private string m_sReferenceNo = (string) null;
+        private string m_sReferenceNo = null;
         private DateTime m_tScheduleDate = DateTime.MinValue;
 
         private byte[] m_vbDtausData;               // DATUS0 Buffer

@@ -84,26 +84,26 @@ namespace Galvira.FinTS
       CardCommandAPDU aCmdAPDU1 = new CardCommandAPDU((byte) 0, (byte) 176, (byte) 144, (byte) 0, 0);
       CardResponseAPDU cardResponseApdu1 = ((CardPcScTerminalBase) aCard).SendCommand(aCmdAPDU1);
       if (cardResponseApdu1.IsError)
-        return (byte[]) null;
+        return null;
       byte[] vbID = cardResponseApdu1.GetData();
       CardCommandAPDU aCmdAPDU2 = new CardCommandAPDU((byte) 0, (byte) 176, (byte) 145, (byte) 1, 16);
       CardResponseAPDU cardResponseApdu2 = ((CardPcScTerminalBase) aCard).SendCommand(aCmdAPDU2);
       if (cardResponseApdu2.IsError)
-        return (byte[]) null;
+        return null;
       byte[] vbKeyLog = cardResponseApdu2.GetData();
       CardResponseAPDU cardResponseApdu3 = aCard.SelectApplication(CardHex.ToByteArray("D27600006748420100"));
       if (cardResponseApdu3.IsError)
-        return (byte[]) null;
+        return null;
       m_vbUserKeyLog = vbKeyLog;
       return vbID;
     }
 
     protected override void OnReleaseCard()
     {
-      m_vbUserKeyLog = (byte[]) null;
-      m_aUserAuthenticationKey = (FinSecureKey) null;
-      m_aUserCipheringKey = (FinSecureKey) null;
-      Array.Clear((Array) m_vvbBnkCache, 0, ((Array) m_vvbBnkCache).Length);
+      m_vbUserKeyLog = null;
+      m_aUserAuthenticationKey = null;
+      m_aUserCipheringKey = null;
+      Array.Clear(m_vvbBnkCache, 0, m_vvbBnkCache.Length);
     }
 
     protected override FinAuthenticateResult OnVerifyPin(string sPin) => VerifyPin(_GetPinControl(), sPin);
@@ -187,7 +187,7 @@ namespace Galvira.FinTS
       {
         try
         {
-          aContact.SetCommService(FinCommService.TcpIp, sCommAddress, (string) null);
+          aContact.SetCommService(FinCommService.TcpIp, sCommAddress, null);
         }
         catch
         {
@@ -324,9 +324,8 @@ namespace Galvira.FinTS
     {
       _SelectKID((byte) 6, (byte) 184);
       CardCommandAPDU aCmdAPDU = new CardCommandAPDU((byte) 0, (byte) 42, (byte) 128, (byte) 134, 0);
-      CardCommandAPDU cardCommandApdu = aCmdAPDU;
       byte[] vbData = new byte[1];
-      cardCommandApdu.AppendData(vbData);
+      aCmdAPDU.AppendData(vbData);
       aCmdAPDU.AppendData(vbCrypt);
       CardResponseAPDU aRspAPDU = SendCommand(aCmdAPDU);
       return aRspAPDU.GetData();
@@ -350,12 +349,12 @@ namespace Galvira.FinTS
 
     private byte[] _ReadBnk(byte nRecNo)
     {
-      byte[] vbCachedBnk = m_vvbBnkCache[(int) nRecNo - 1];
+      byte[] vbCachedBnk = m_vvbBnkCache[nRecNo - 1];
       if (vbCachedBnk == null)
       {
         SelectFile(42499);
         byte[] vbBnk = ReadRecord(nRecNo, 0);
-        m_vvbBnkCache[(int) nRecNo - 1] = vbBnk;
+        m_vvbBnkCache[nRecNo - 1] = vbBnk;
         vbCachedBnk = vbBnk;
       }
       return vbCachedBnk;
@@ -363,7 +362,7 @@ namespace Galvira.FinTS
 
     private void _WriteBnk(byte nRecNo, byte[] vbBnk)
     {
-      m_vvbBnkCache[(int) nRecNo - 1] = vbBnk;
+      m_vvbBnkCache[nRecNo - 1] = vbBnk;
       SelectFile(42499);
       UpdateRecord(nRecNo, vbBnk);
     }
@@ -385,7 +384,7 @@ namespace Galvira.FinTS
           aKey = m_aUserCipheringKey.Clone();
           break;
         default:
-          return (FinSecureKey) null;
+          return null;
       }
       aKey.CountryCode = aContact.CountryCode;
       aKey.BankCode = aContact.BankCode;
@@ -458,7 +457,7 @@ namespace Galvira.FinTS
           break;
       }
       if (nKeyState == FinSecureKeyState.Null)
-        return (FinSecureKey) null;
+        return null;
       int offsetInIpf = _FindOffsetInIPF(contactIndex, nKeyType);
       byte[] vbIpfData = _ReadKeyIPF(offsetInIpf);
       FinSecureKey aKey = _CreateKey(vbIpfData);
@@ -503,7 +502,7 @@ namespace Galvira.FinTS
       vbIpfData[14] = (byte) length;
       vbIpfData[18] = (byte) (128 /*0x80*/ - length);
       int destinationIndex1 = 20;
-      Buffer.BlockCopy((Array) publicModulus, 0, (Array) vbIpfData, destinationIndex1, length);
+      Buffer.BlockCopy(publicModulus, 0, vbIpfData, destinationIndex1, length);
       int destinationIndex2 = destinationIndex1 + length;
       int destinationIndex3 = destinationIndex2 + 1;
       vbIpfData[destinationIndex2] = (byte) 0;
@@ -566,28 +565,28 @@ namespace Galvira.FinTS
     private FinSecureKey _CreateKey(byte[] vbKeyInIPF)
     {
       byte nKeyLength = vbKeyInIPF[14];
-      byte[] vbKeyData = new byte[(int) nKeyLength];
-      Buffer.BlockCopy((Array) vbKeyInIPF, 20, (Array) vbKeyData, 0, (int) nKeyLength);
+      byte[] vbKeyData = new byte[nKeyLength];
+      Buffer.BlockCopy(vbKeyInIPF, 20, vbKeyData, 0, nKeyLength);
       if ((vbKeyInIPF[6] & 8) != 0)
-        Array.Reverse((Array) vbKeyData, 0, vbKeyData.Length);
-      return new FinSecureKey(vbKeyData, (byte[]) null);
+        Array.Reverse(vbKeyData, 0, vbKeyData.Length);
+      return new FinSecureKey(vbKeyData, null);
     }
 
     private int _ReadSeq()
     {
       SelectFile(42497);
       byte[] vbSeq = ReadRecord((byte) 1, 4);
-      return ((int) vbSeq[0] << 24) + ((int) vbSeq[1] << 16) + ((int) vbSeq[2] << 8) + (int) vbSeq[3];
+      return (vbSeq[0] << 24) + (vbSeq[1] << 16) + (vbSeq[2] << 8) + vbSeq[3];
     }
 
     private void _WriteSeq(int nSeq)
     {
       byte[] vbData = new byte[4]
       {
-        (byte) (nSeq >> 24 & (int) byte.MaxValue),
-        (byte) (nSeq >> 16 & (int) byte.MaxValue),
-        (byte) (nSeq >> 8 & (int) byte.MaxValue),
-        (byte) (nSeq & (int) byte.MaxValue)
+        (byte) (nSeq >> 24 & byte.MaxValue),
+        (byte) (nSeq >> 16 & byte.MaxValue),
+        (byte) (nSeq >> 8 & byte.MaxValue),
+        (byte) (nSeq & byte.MaxValue)
       };
       SelectFile(42497);
       UpdateRecord((byte) 1, vbData);
@@ -614,17 +613,17 @@ namespace Galvira.FinTS
     {
       SelectFile(nFID);
       byte[] vbHeader = ReadBinary(0, 4);
-      if ((int) vbHeader[0] != 48 /*0x30*/ || (int) vbHeader[1] != 130)
-        return (byte[]) null;
+      if (vbHeader[0] != 48 /*0x30*/ || vbHeader[1] != 130)
+        return null;
       int nOffset = 4;
-      int length = ((int) vbHeader[2] << 8) + (int) vbHeader[3];
+      int length = (vbHeader[2] << 8) + vbHeader[3];
       byte[] vbCert = new byte[length + 4];
-      Buffer.BlockCopy((Array) vbHeader, 0, (Array) vbCert, 0, 4);
+      Buffer.BlockCopy(vbHeader, 0, vbCert, 0, 4);
       while (length > 0)
       {
         int nChunkLength = Math.Min(byte.MaxValue, length);
         byte[] vbChunk = ReadBinary(nOffset, nChunkLength);
-        Buffer.BlockCopy((Array) vbChunk, 0, (Array) vbCert, nOffset, nChunkLength);
+        Buffer.BlockCopy(vbChunk, 0, vbCert, nOffset, nChunkLength);
         nOffset += nChunkLength;
         length -= nChunkLength;
       }
