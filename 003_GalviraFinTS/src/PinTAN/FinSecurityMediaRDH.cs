@@ -108,7 +108,7 @@ namespace Galvira.FinTS
 
       // Create a new RDH file
       byte[] vbFileContent = new byte[FinSecurityMediaRDH.RDHFILE_LENGTH];
-      g_aEncoding.GetBytes(FinSecurityMediaRDH.RDHFILE_COOKIE, 0, 8, vbFileContent, 0);
+      g_aEncoding.GetBytes(FinSecurityMediaRDH.RDHFILE_COOKIE, 0, FinSecurityMediaRDH.RDHFILE_COOKIE_LENGTH, vbFileContent, 0);
 
       _WriteFile(sSecurityMediaID, vbFileContent);
 
@@ -686,7 +686,7 @@ namespace Galvira.FinTS
         return null;
 
       // Check the cookie
-      string sCookie = g_aEncoding.GetString(vbFileContent, 0, 8);
+      string sCookie = g_aEncoding.GetString(vbFileContent, 0, FinSecurityMediaRDH.RDHFILE_COOKIE_LENGTH);
       if(sCookie != FinSecurityMediaRDH.RDHFILE_COOKIE)
         return null;
 
@@ -761,8 +761,8 @@ namespace Galvira.FinTS
       }
 
       // Extract key number and version
-      string sKeyNumber = _ExtractField(nKeyOffset + FinSecurityMediaRDH.RDHFILE_KEYNUMBER_OFFSET, 3);
-      string sKeyVersion = _ExtractField(nKeyOffset + FinSecurityMediaRDH.RDHFILE_KEYVERSION_OFFSET, 3);
+      string sKeyNumber = _ExtractField(nKeyOffset + FinSecurityMediaRDH.RDHFILE_KEYNUMBER_OFFSET, FinSecurityMediaRDH.RDHFILE_KEYNUMBER_LENGTH);
+      string sKeyVersion = _ExtractField(nKeyOffset + FinSecurityMediaRDH.RDHFILE_KEYVERSION_OFFSET, FinSecurityMediaRDH.RDHFILE_KEYVERSION_LENGTH);
       if(sKeyNumber == null || sKeyVersion == null)
         return null;
       try
@@ -794,11 +794,11 @@ namespace Galvira.FinTS
       {
         _SetKeyStatus(nKeyOffset, aKey.KeyState);
         
-        m_vbFileContent[nKeyOffset + 1] = (byte) aKey.KeyTypeLetter[0];
-        _InsertField(nKeyOffset + 2, 3, aKey.KeyNumber.ToString());
-        _InsertField(nKeyOffset + 5, 3, aKey.KeyVersion.ToString());
+        m_vbFileContent[nKeyOffset + FinSecurityMediaRDH.RDHFILE_KEYTYPE_OFFSET] = (byte) aKey.KeyTypeLetter[0];
+        _InsertField(nKeyOffset + FinSecurityMediaRDH.RDHFILE_KEYNUMBER_OFFSET, FinSecurityMediaRDH.RDHFILE_KEYNUMBER_LENGTH, aKey.KeyNumber.ToString());
+        _InsertField(nKeyOffset + FinSecurityMediaRDH.RDHFILE_KEYVERSION_OFFSET, FinSecurityMediaRDH.RDHFILE_KEYVERSION_LENGTH, aKey.KeyVersion.ToString());
 
-        aKey.GetPublicModulus(m_vbFileContent, nKeyOffset + 8, FinSecurityMediaRDH.RDHFILE_KEYMODULUS_LENGTH);
+        aKey.GetPublicModulus(m_vbFileContent, nKeyOffset + FinSecurityMediaRDH.RDHFILE_KEYMODULUS_OFFSET, FinSecurityMediaRDH.RDHFILE_KEYMODULUS_LENGTH);
 
         if(vbPassKey != null)
         {

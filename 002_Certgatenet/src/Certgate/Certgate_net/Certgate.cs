@@ -238,7 +238,7 @@ namespace TALVORIX.Certgate {
 			retcode = CertgateDll.certgate_Find((uint)nTag, (uint)nFilter, tagbuffer, ref numEntries);
 
 			//handle "not available" as 0 entries
-			if (retcode == 20){
+			if (retcode == (int)CertgateResult.CERTGATE_NOT_AVAILABLE){
 				numEntries = 0;
 			}
 			else {

@@ -68,10 +68,10 @@ namespace Galvira.FinTS
     [EntryPoint]
     public FinSecurityMediaVRN()
     {
-      m_vvbBnkCache = new byte[5][];
+      m_vvbBnkCache = new byte[MAXCONTACTCAPACITY][];
     }
 
-    protected override int OnGetContactCapacity() => 5;
+    protected override int OnGetContactCapacity() => MAXCONTACTCAPACITY;
 
     protected override FinSecurityMediaCaps OnGetCapabilities() => FinSecurityMediaCaps.CanStoreContact | FinSecurityMediaCaps.CanStoreBankKeys | FinSecurityMediaCaps.CanUpdateUserKeys | FinSecurityMediaCaps.CanVerifyEncrypt;
 
@@ -131,13 +131,13 @@ namespace Galvira.FinTS
       m_aUserCipheringKey.KeyType = FinSecureKeyType.UserCipheringKey;
       m_aUserCipheringKey.KeyVersion = ExtractInteger(m_vbUserKeyLog, 5, 3);
       m_aUserCipheringKey.KeyNumber = ExtractInteger(m_vbUserKeyLog, 2, 3);
-      byte[] vbCert1 = _ReadCert(49153);
+      byte[] vbCert1 = _ReadCert(FID_EF_ZERT_SIG);
       if (vbCert1 != null)
       {
         m_aUserAuthenticationKey.Certificate = vbCert1;
         m_aUserAuthenticationKey.CertificateType = (byte) 3;
       }
-      byte[] vbCert2 = _ReadCert(49921);
+      byte[] vbCert2 = _ReadCert(FID_EF_ZERT_CHIF);
       if (vbCert2 == null)
         return;
       m_aUserCipheringKey.Certificate = vbCert2;
@@ -149,9 +149,9 @@ namespace Galvira.FinTS
       byte[] vbBnk = _ReadBnk((byte) (nContactIndex + 1));
       if (vbBnk == null || this.IsBlank(vbBnk))
         return;
-      string sCountryCode = this.ExtractField(vbBnk, 0, 3);
-      string sBankCode = this.ExtractField(vbBnk, 3, 30);
-      string sUserID = this.ExtractField(vbBnk, 33, 30);
+      string sCountryCode = this.ExtractField(vbBnk, BNK_COUNTRYCODE_OFFSET, BNK_COUNTRYCODE_LENGTH);
+      string sBankCode = this.ExtractField(vbBnk, BNK_BANKCODE_OFFSET, BNK_BANKCODE_LENGTH);
+      string sUserID = this.ExtractField(vbBnk, BNK_USERID_OFFSET, BNK_USERID_LENGTH);
       if (sCountryCode != null)
       {
         try
@@ -182,7 +182,7 @@ namespace Galvira.FinTS
         {
         }
       }
-      string sCommAddress = this.ExtractField(vbBnk, 64, 28);
+      string sCommAddress = this.ExtractField(vbBnk, BNK_COMMADDRESS_OFFSET, BNK_COMMADDRESS_LENGTH);
       if (sCommAddress != null)
       {
         try
@@ -194,10 +194,10 @@ namespace Galvira.FinTS
         }
       }
       if (vbBnk.Length >= 124)
-        aContact["BankUserID"] = this.ExtractField(vbBnk, 94, 30);
+        aContact["BankUserID"] = this.ExtractField(vbBnk, BNK_BANKUSERID_OFFSET, BNK_BANKUSERID_LENGTH);
       if (vbBnk.Length < 200)
         return;
-      aContact["DefaultCustID"] = this.ExtractField(vbBnk, 170, 30);
+      aContact["DefaultCustID"] = this.ExtractField(vbBnk, BNK_CUSTID_OFFSET, BNK_CUSTID_LENGTH);
     }
 
     protected override void OnWriteContact(FinContact aContact, int nContactIndex)
@@ -205,18 +205,18 @@ namespace Galvira.FinTS
       byte[] vbData = _ReadBnk((byte) (nContactIndex + 1));
       if (vbData == null)
         return;
-      this.InsertField(vbData, 0, 3, aContact.CountryCode);
-      this.InsertField(vbData, 3, 30, aContact.BankCode);
-      this.InsertField(vbData, 33, 30, aContact.UserID);
-      vbData[63] = (byte) (48 + (int) aContact.CommService);
-      this.InsertField(vbData, 64, 28, aContact.CommAddress);
-      this.InsertField(vbData, 92, 2, aContact.CommAddressSuffix);
+      this.InsertField(vbData, BNK_COUNTRYCODE_OFFSET, BNK_COUNTRYCODE_LENGTH, aContact.CountryCode);
+      this.InsertField(vbData, BNK_BANKCODE_OFFSET, BNK_BANKCODE_LENGTH, aContact.BankCode);
+      this.InsertField(vbData, BNK_USERID_OFFSET, BNK_USERID_LENGTH, aContact.UserID);
+      vbData[BNK_COMMSERVICE_OFFSET] = (byte) (48 + (int) aContact.CommService);
+      this.InsertField(vbData, BNK_COMMADDRESS_OFFSET, BNK_COMMADDRESS_LENGTH, aContact.CommAddress);
+      this.InsertField(vbData, BNK_COMMSUFFIX_OFFSET, BNK_COMMSUFFIX_LENGTH, aContact.CommAddressSuffix);
       string sField = aContact["BankUserID"];
       if (sField != null && vbData.Length >= 124)
-        this.InsertField(vbData, 94, 30, sField);
+        this.InsertField(vbData, BNK_BANKUSERID_OFFSET, BNK_BANKUSERID_LENGTH, sField);
       string sField1 = aContact["DefaultCustID"];
       if (sField1 != null && vbData.Length >= 200)
-        this.InsertField(vbData, 170, 30, sField1);
+        this.InsertField(vbData, BNK_CUSTID_OFFSET, BNK_CUSTID_LENGTH, sField1);
       _WriteBnk((byte) (nContactIndex + 1), vbData);
     }
 
@@ -352,7 +352,7 @@ namespace Galvira.FinTS
       byte[] vbCachedBnk = m_vvbBnkCache[nRecNo - 1];
       if (vbCachedBnk == null)
       {
-        SelectFile(42499);
+        SelectFile(FID_EF_BNK);
         byte[] vbBnk = ReadRecord(nRecNo, 0);
         m_vvbBnkCache[nRecNo - 1] = vbBnk;
         vbCachedBnk = vbBnk;
@@ -363,7 +363,7 @@ namespace Galvira.FinTS
     private void _WriteBnk(byte nRecNo, byte[] vbBnk)
     {
       m_vvbBnkCache[nRecNo - 1] = vbBnk;
-      SelectFile(42499);
+      SelectFile(FID_EF_BNK);
       UpdateRecord(nRecNo, vbBnk);
     }
 
@@ -398,10 +398,10 @@ namespace Galvira.FinTS
       {
         case FinSecureKeyType.UserAuthenticationKey:
         case FinSecureKeyType.UserSignatureKey:
-          nKeyStatus = vbBnk[154];
+          nKeyStatus = vbBnk[BNK_USERSIGKEYSTATUS_OFFSET];
           break;
         case FinSecureKeyType.UserCipheringKey:
-          nKeyStatus = vbBnk[162];
+          nKeyStatus = vbBnk[BNK_USERCIPKEYSTATUS_OFFSET];
           break;
       }
       switch (nKeyStatus)
@@ -430,14 +430,14 @@ namespace Galvira.FinTS
       switch (nKeyType)
       {
         case FinSecureKeyType.BankAuthenticationKey:
-          nKeyStatus = vbBnk[155];
-          nKeyNumber = this.ExtractInteger(vbBnk, 156, 3);
-          nKeyVersion = this.ExtractInteger(vbBnk, 159, 3);
+          nKeyStatus = vbBnk[BNK_BANKSIGKEYSTATUS_OFFSET];
+          nKeyNumber = this.ExtractInteger(vbBnk, BNK_BANKSIGKEYNUM_OFFSET, BNK_BANKSIGKEYNUM_LENGTH);
+          nKeyVersion = this.ExtractInteger(vbBnk, BNK_BANKSIGKEYVER_OFFSET, BNK_BANKSIGKEYVER_LENGTH);
           break;
         case FinSecureKeyType.BankCipheringKey:
-          nKeyStatus = vbBnk[163];
-          nKeyNumber = this.ExtractInteger(vbBnk, 164, 3);
-          nKeyVersion = this.ExtractInteger(vbBnk, 167, 3);
+          nKeyStatus = vbBnk[BNK_BANKCIPKEYSTATUS_OFFSET];
+          nKeyNumber = this.ExtractInteger(vbBnk, BNK_BANKCIPKEYNUM_OFFSET, BNK_BANKCIPKEYNUM_LENGTH);
+          nKeyVersion = this.ExtractInteger(vbBnk, BNK_BANKCIPKEYVER_OFFSET, BNK_BANKCIPKEYVER_LENGTH);
           break;
         default:
           throw new InvalidProgramException();
@@ -481,7 +481,7 @@ namespace Galvira.FinTS
         byte[] vbBnk = _ReadBnk((byte) (contactIndex + 1));
         if (vbBnk.Length >= 124)
         {
-          bankUserId = this.ExtractField(vbBnk, 94, 30);
+          bankUserId = this.ExtractField(vbBnk, BNK_BANKUSERID_OFFSET, BNK_BANKUSERID_LENGTH);
           aContact["BankUserID"] = bankUserId;
         }
       }
@@ -517,19 +517,19 @@ namespace Galvira.FinTS
       byte nRecNo = (byte) (contactIndex + 1);
       byte[] bnk = _ReadBnk(nRecNo);
       if (bnk.Length >= 124)
-        this.InsertField(bnk, 94, 30, bankUserId);
+        this.InsertField(bnk, BNK_BANKUSERID_OFFSET, BNK_BANKUSERID_LENGTH, bankUserId);
       byte nKeyStatus = aKey.KeyState == FinSecureKeyState.Active ? (byte) 16 /*0x10*/ : (byte) 0;
       switch (aKey.KeyType)
       {
         case FinSecureKeyType.BankAuthenticationKey:
-          bnk[155] = nKeyStatus;
-          this.InsertInteger(bnk, 156, 3, aKey.KeyNumber);
-          this.InsertInteger(bnk, 159, 3, aKey.KeyVersion);
+          bnk[BNK_BANKSIGKEYSTATUS_OFFSET] = nKeyStatus;
+          this.InsertInteger(bnk, BNK_BANKSIGKEYNUM_OFFSET, BNK_BANKSIGKEYNUM_LENGTH, aKey.KeyNumber);
+          this.InsertInteger(bnk, BNK_BANKSIGKEYVER_OFFSET, BNK_BANKSIGKEYVER_LENGTH, aKey.KeyVersion);
           break;
         case FinSecureKeyType.BankCipheringKey:
-          bnk[163] = nKeyStatus;
-          this.InsertInteger(bnk, 164, 3, aKey.KeyNumber);
-          this.InsertInteger(bnk, 167, 3, aKey.KeyVersion);
+          bnk[BNK_BANKCIPKEYSTATUS_OFFSET] = nKeyStatus;
+          this.InsertInteger(bnk, BNK_BANKCIPKEYNUM_OFFSET, BNK_BANKCIPKEYNUM_LENGTH, aKey.KeyNumber);
+          this.InsertInteger(bnk, BNK_BANKCIPKEYVER_OFFSET, BNK_BANKCIPKEYVER_LENGTH, aKey.KeyVersion);
           break;
         default:
           throw new InvalidProgramException();
@@ -552,13 +552,13 @@ namespace Galvira.FinTS
 
     private byte[] _ReadKeyIPF(int nOffset)
     {
-      SelectFile(45824);
+      SelectFile(FID_IPF);
       return ReadBinary(nOffset, 154);
     }
 
     private void _UpdateKeyIPF(int nOffset, byte[] vbKeyData)
     {
-      SelectFile(45824);
+      SelectFile(FID_IPF);
       UpdateBinary(nOffset, vbKeyData);
     }
 
@@ -574,7 +574,7 @@ namespace Galvira.FinTS
 
     private int _ReadSeq()
     {
-      SelectFile(42497);
+      SelectFile(FID_EF_SEQ);
       byte[] vbSeq = ReadRecord((byte) 1, 4);
       return (vbSeq[0] << 24) + (vbSeq[1] << 16) + (vbSeq[2] << 8) + vbSeq[3];
     }
@@ -588,7 +588,7 @@ namespace Galvira.FinTS
         (byte) (nSeq >> 8 & byte.MaxValue),
         (byte) (nSeq & byte.MaxValue)
       };
-      SelectFile(42497);
+      SelectFile(FID_EF_SEQ);
       UpdateRecord((byte) 1, vbData);
     }
 
@@ -638,16 +638,16 @@ namespace Galvira.FinTS
       {
         case FinSecureKeyType.UserAuthenticationKey:
         case FinSecureKeyType.UserSignatureKey:
-          bnk[154] = nKeyStatus;
+          bnk[BNK_USERSIGKEYSTATUS_OFFSET] = nKeyStatus;
           break;
         case FinSecureKeyType.UserCipheringKey:
-          bnk[162] = nKeyStatus;
+          bnk[BNK_USERCIPKEYSTATUS_OFFSET] = nKeyStatus;
           break;
         case FinSecureKeyType.BankAuthenticationKey:
-          bnk[155] = nKeyStatus;
+          bnk[BNK_BANKSIGKEYSTATUS_OFFSET] = nKeyStatus;
           break;
         case FinSecureKeyType.BankCipheringKey:
-          bnk[163] = nKeyStatus;
+          bnk[BNK_BANKCIPKEYSTATUS_OFFSET] = nKeyStatus;
           break;
       }
       _WriteBnk(nRecNo, bnk);
