@@ -693,7 +693,7 @@ static class AppData
 
 
                             Cipher objCsle = Keys.DeriveKeyMaterial(Keys[account.ID]);
-                            byte[] encryptedCode = objCsle.cqb(strBuffer);
+                            byte[] encryptedCode = objCsle.Encrypt(strBuffer);
 
                             writerOut.WriteAttributeString(StringResolver.DecodeString(678237735), encryptedCode.Length.ToString());
                             writerOut.WriteString(Convert.ToBase64String(encryptedCode));
@@ -1598,7 +1598,7 @@ static class AppData
 
         try
         {
-            MemoryStream ms = new MemoryStream(csle.cqc(data.ToArray()));
+            MemoryStream ms = new MemoryStream(csle.Decrypt(data.ToArray()));
             ms.Position = 0;
             guReturn = LoadDecrypted(ms, fileName, version);
         }

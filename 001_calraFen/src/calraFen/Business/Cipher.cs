@@ -18,7 +18,7 @@ internal sealed class Cipher
     /// <summary>
     /// Encrypt
     /// </summary>
-    internal byte[] cqb(byte[] data)
+    internal byte[] Encrypt(byte[] data)
     {
         using (TripleDESCryptoServiceProvider des = new TripleDESCryptoServiceProvider())
             return Run(des.CreateEncryptor(key, iv), data);
@@ -27,7 +27,7 @@ internal sealed class Cipher
     /// <summary>
     /// Decrypt; throws CryptographicException for a wrong key
     /// </summary>
-    internal byte[] cqc(byte[] data)
+    internal byte[] Decrypt(byte[] data)
     {
         using (TripleDESCryptoServiceProvider des = new TripleDESCryptoServiceProvider())
             return Run(des.CreateDecryptor(key, iv), data);
