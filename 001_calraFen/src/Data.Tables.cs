@@ -117,16 +117,12 @@ namespace calraFen
 			public DataColumn GetNameColumn() { return Columns["Name"]; }
 			public DataColumn GetColorColumn() { return Columns["Color"]; }
 			public DataColumn GetValueColumn() { return Columns["Value"]; }
-			public DataColumn dqh() { return Columns["Color"]; }
-			public DataColumn dqi() { return Columns["Value"]; }
 
 			public CategoriesRow FindByID(Guid id) { return Find(id); }
 			public CategoriesRow FindById(Guid id) { return Find(id); }
 			public CategoriesRow GetCategoryRow(Guid id) { return Find(id); }
 			public CategoriesRow NewCategoriesRow() { return (CategoriesRow)NewRow(); }
-			public CategoriesRow dqz() { return NewCategoriesRow(); }
 			public void AddCategoriesRow(CategoriesRow row) { Rows.Add(row); }
-			public void dqu(CategoriesRow row) { Rows.Add(row); }
 
 			/// <summary>
 			/// Reads a category id from <paramref name="text"/> (from <paramref name="start"/> on); null if it is none
@@ -217,7 +213,6 @@ namespace calraFen
 			public DataColumn GetIdColumn() { return Columns["ID"]; }
 			public DataColumn GetAccountnameColumn() { return Columns["Accountname"]; }
 			public DataColumn GetNameColumn() { return Columns["Accountname"]; }
-			public DataColumn dvy() { return Columns["Accountname"]; }
 			public DataColumn GetBankColumn() { return Columns["Bank"]; }
 			public DataColumn GetNumberColumn() { return Columns["Accountnumber"]; }
 			public DataColumn GetOwnerColumn() { return Columns["Owner"]; }
@@ -229,11 +224,8 @@ namespace calraFen
 
 			public AccountsRow FindByID(Guid id) { return Find(id); }
 			public AccountsRow GetAccountsRowByID(Guid id) { return Find(id); }
-			public AccountsRow dwu(Guid id) { return Find(id); }
 			public AccountsRow NewAccountsRow() { return (AccountsRow)NewRow(); }
-			public AccountsRow dwx() { return NewAccountsRow(); }
 			public void AddAccountsRow(AccountsRow row) { Rows.Add(row); }
-			public void dws(AccountsRow row) { Rows.Add(row); }
 			public int dwi() { return Rows.Count; }
 			public AccountsRow dwj(int index) { return (AccountsRow)Rows[index]; }
 
@@ -334,7 +326,6 @@ namespace calraFen
 			public DataColumn GetAccountIdColumn() { return Columns["AccountID"]; }
 			public DataColumn GetAccountColumn() { return Columns["AccountID"]; }
 			public DataColumn AccountsColumn { get { return Columns["AccountID"]; } }
-			public DataColumn djt() { return Columns["AccountID"]; }
 			public DataColumn GetEntryIdColumn() { return Columns["CategoryID"]; }
 			public DataColumn GetCategoryIDColumn() { return Columns["CategoryID"]; }
 			public DataColumn GetCategoryColumn() { return Columns["CategoryID"]; }
@@ -346,73 +337,51 @@ namespace calraFen
 			public DataColumn GetDateColumn() { return Columns["Date"]; }
 			public DataColumn EntryDateColumn { get { return Columns["Date"]; } }
 			public DataColumn BookingColumn() { return Columns["Date"]; }
-			public DataColumn dju() { return Columns["Date"]; }
 			public DataColumn GetBookedAtColumn() { return Columns["BookedAt"]; }
 			public DataColumn GetValutaColumn() { return Columns["BookedAt"]; }
-			public DataColumn djz() { return Columns["BookedAt"]; }
 			public DataColumn GetCreatedAtColumn() { return Columns["CreatedAt"]; }
-			public DataColumn dka() { return Columns["CreatedAt"]; }
 			public DataColumn GetRecipientColumn() { return Columns["Recipient"]; }
 			public DataColumn GetPayeeColumn() { return Columns["Recipient"]; }
-			public DataColumn djv() { return Columns["Recipient"]; }
 			public DataColumn GetRecordColumn() { return Columns["Record"]; }
 			public DataColumn GetBookingTextColumn() { return Columns["Record"]; }
-			public DataColumn dkm() { return Columns["Record"]; }
 			public DataColumn GetPurposeColumn() { return Columns["Purpose"]; }
 			public DataColumn GetContentColumn() { return Columns["Purpose"]; }
-			public DataColumn djw() { return Columns["Purpose"]; }
 			public DataColumn GetMemoColumn() { return Columns["Notes"]; }
-			public DataColumn dkq() { return Columns["Notes"]; }
 			public DataColumn GetOperationTypeColumn() { return Columns["Type"]; }
 			public DataColumn GetValueColumn() { return Columns["Value"]; }
 			public DataColumn GetAmountColumn() { return Columns["Value"]; }
 			public DataColumn AmountColumn { get { return Columns["Value"]; } }
 			public DataColumn ValueColumn() { return Columns["Value"]; }
-			public DataColumn dkc() { return Columns["Value"]; }
 			public DataColumn dkj() { return Columns["Sum"]; }
 			public DataColumn GetSorterColumn() { return Columns["Sorter"]; }
-			public DataColumn dkk() { return Columns["Sorter"]; }
 			public DataColumn GetColorColumn() { return Columns["Color"]; }
 			public DataColumn GetMarkedColumn() { return Columns["Favorit"]; }
-			public DataColumn dkp() { return Columns["Color"]; }
 			public DataColumn GetFavoritColumn() { return Columns["Favorit"]; }
 			public DataColumn GetTaggedColumn() { return Columns["Color"]; }
 			public DataColumn FavoritColumn { get { return Columns["Favorit"]; } }
 			public DataColumn GetObjectValueColumn() { return Columns["ObjectValue"]; }
-			public DataColumn dkd() { return Columns["ObjectValue"]; }
 			public DataColumn GetObjectAmountColumn() { return Columns["ObjectAmount"]; }
 			public DataColumn GetObjectQuantityColumn() { return Columns["ObjectAmount"]; }
-			public DataColumn dke() { return Columns["ObjectAmount"]; }
 			public DataColumn GetObjectCostColumn() { return Columns["ObjectCost"]; }
-			public DataColumn djy() { return Columns["ObjectCost"]; }
 			public DataColumn GetCalculatedColumn1() { return Columns["CategoryName"]; }
-			public DataColumn dkl() { return Columns["CategoryID"]; }
 			public DataColumn GetCalculatedColumn2() { return Columns["ObjectName"]; }
 			public DataColumn GetObjectNameColumn() { return Columns["ObjectName"]; }
-			public DataColumn dkv() { return Columns["ObjectName"]; }
 			public DataColumn GetCalculatedColumn3() { return Columns["Debit"]; }
 			public DataColumn GetDebitColumn() { return Columns["Debit"]; }
-			public DataColumn dkn() { return Columns["Debit"]; }
 			public DataColumn GetCalculatedColumn4() { return Columns["Credit"]; }
 			public DataColumn GetCreditColumn() { return Columns["Credit"]; }
-			public DataColumn dko() { return Columns["Credit"]; }
 			public DataColumn GetCalculatedColumn5() { return Columns["ObjectUsage"]; }
 			public DataColumn GetObjectUsageColumn() { return Columns["ObjectUsage"]; }
-			public DataColumn dkg() { return Columns["Color"]; }
 
 			public EntriesRow FindByID(Guid id) { return Find(id); }
 			public EntriesRow NewEntriesRow() { return (EntriesRow)NewRow(); }
-			public EntriesRow dlm() { return NewEntriesRow(); }
 			public void AddEntriesRow(EntriesRow row) { Rows.Add(row); }
-			public void dlg(EntriesRow row) { Rows.Add(row); }
 
 			public int GetMaxSorter()
 			{
 				object max = Compute("Max(Sorter)", string.Empty);
 				return max == DBNull.Value ? 0 : (int)max;
 			}
-
-			public int dlq() { return GetMaxSorter(); }
 		}
 
 		public sealed class EntriesRow : TypedRow
@@ -555,9 +524,7 @@ namespace calraFen
 
 			public ObjectsRow FindByID(Guid id) { return Find(id); }
 			public ObjectsRow NewObjectsRow() { return (ObjectsRow)NewRow(); }
-			public ObjectsRow dsg() { return NewObjectsRow(); }
 			public void AddObjectsRow(ObjectsRow row) { Rows.Add(row); }
-			public void dsb(ObjectsRow row) { Rows.Add(row); }
 		}
 
 		public sealed class ObjectsRow : TypedRow
@@ -608,9 +575,7 @@ namespace calraFen
 			public DataColumn GetDescription3Column() { return Columns["Description3"]; }
 
 			public SplitEntriesRow NewSplitEntriesRow() { return (SplitEntriesRow)NewRow(); }
-			public SplitEntriesRow dmv() { return NewSplitEntriesRow(); }
 			public void AddSplitEntriesRow(SplitEntriesRow row) { Rows.Add(row); }
-			public void dmq(SplitEntriesRow row) { Rows.Add(row); }
 		}
 
 		public sealed class SplitEntriesRow : TypedRow
@@ -657,7 +622,6 @@ namespace calraFen
 			public ColumnsRow FindByName(string name) { return Find(name); }
 			public ColumnsRow FindByColumn(string name) { return Find(name); }
 			public ColumnsRow GetColumnLabel(string name) { return Find(name); }
-			public ColumnsRow dts(string name) { return Find(name); }
 
 			/// <summary>
 			/// Adds a column of the entry list
@@ -736,9 +700,7 @@ namespace calraFen
 
 			public OrdersRow FindByID(Guid id) { return Find(id); }
 			public OrdersRow NewOrdersRow() { return (OrdersRow)NewRow(); }
-			public OrdersRow dph() { return NewOrdersRow(); }
 			public void AddOrdersRow(OrdersRow row) { Rows.Add(row); }
-			public void dpc(OrdersRow row) { Rows.Add(row); }
 		}
 
 		public sealed partial class OrdersRow : TypedRow
@@ -793,9 +755,7 @@ namespace calraFen
 			public DataColumn GetPeriodIdColumn() { return Columns["TagName"]; }
 
 			public TagsRow NewTagsRow() { return (TagsRow)NewRow(); }
-			public TagsRow dyb() { return NewTagsRow(); }
 			public void AddTagsRow(TagsRow row) { Rows.Add(row); }
-			public void dxx(TagsRow row) { Rows.Add(row); }
 		}
 
 		public sealed class TagsRow : TypedRow

@@ -63,7 +63,7 @@ internal abstract class ChartReportBase : ChartBase
 
         PointPairList Points = new PointPairList();
 
-        string Name = string.Format(StringResolver.DecodeString(678255999) + startDate.ToString(StringResolver.DecodeString(678255872)) + StringResolver.DecodeString(678255927) + endDate.AddMonths(monthStep).ToString(StringResolver.DecodeString(678255872)) + StringResolver.DecodeString(678233727), AppData.Database.GetTransactionsTable().dju().ColumnName, AppData.Database.GetTransactionsTable().dkg().ColumnName);
+        string Name = string.Format(StringResolver.DecodeString(678255999) + startDate.ToString(StringResolver.DecodeString(678255872)) + StringResolver.DecodeString(678255927) + endDate.AddMonths(monthStep).ToString(StringResolver.DecodeString(678255872)) + StringResolver.DecodeString(678233727), AppData.Database.GetTransactionsTable().GetDateColumn().ColumnName, AppData.Database.GetTransactionsTable().GetColorColumn().ColumnName);
         if (filterExpression != null)
         {
             Name += StringResolver.DecodeString(678256110) + filterExpression + StringResolver.DecodeString(678247355);

@@ -261,7 +261,7 @@ public sealed class OptionsControl : UserControl
         //Write all the checkbox information to the column rows.
         foreach (NamedValue<string> kp in m_lbItems.Items)
         {
-            cr = AppData.Database.GetBalancesTable().dts(kp.GetValue());
+            cr = AppData.Database.GetBalancesTable().FindByName(kp.GetValue());
             //save order stuff
             cr.Visible = !(m_lbItems.CheckedItems.IndexOf(kp) == -1);
             cr.DisplayOrder = count;

@@ -361,7 +361,7 @@ static class AppData
     private static void OnEntryNewRow(object sender, DataTableNewRowEventArgs args)
     {
         ((Data.EntriesRow)args.Row).ID = Guid.NewGuid();
-        ((Data.EntriesRow)args.Row).Sorter = Database.GetTransactionsTable().dlq() + 1;
+        ((Data.EntriesRow)args.Row).Sorter = Database.GetTransactionsTable().GetMaxSorter() + 1;
     }
 
     /// <summary>
@@ -407,10 +407,10 @@ static class AppData
     /// </summary>
     private static void CreateDefaultAccount()
     {
-        Data.AccountsRow account = Database.GetAccountsTable().dwx();
+        Data.AccountsRow account = Database.GetAccountsTable().NewAccountsRow();
         account.ID = Guid.NewGuid();
         account.Accountname = ResourceStrings2.LocalizedText109();
-        Database.GetAccountsTable().dws(account);
+        Database.GetAccountsTable().AddAccountsRow(account);
         currentAccount = account;
 
         if (accountCreated != null)
@@ -559,7 +559,7 @@ static class AppData
 
         if (value is DateTime)
         {
-            if (columnName == Database.GetTransactionsTable().dka().ColumnName)
+            if (columnName == Database.GetTransactionsTable().GetCreatedAtColumn().ColumnName)
             {
                 DateTime dt = (DateTime)value;
                 DateTime toUni = dt.ToUniversalTime();
@@ -685,7 +685,7 @@ static class AppData
                         using (XmlTextWriter writerOut = new XmlTextWriter((Stream)output, null))
                         {
                             InitWriter(writerOut, StringResolver.DecodeString(678237700));
-                            writerOut.WriteAttributeString(Database.GetAccountsTable().dvy().ColumnName, account.Accountname);
+                            writerOut.WriteAttributeString(Database.GetAccountsTable().GetAccountnameColumn().ColumnName, account.Accountname);
                             writerOut.WriteStartElement(StringResolver.DecodeString(678237713));
                             strOutput.Position = 0;
                             byte[] strBuffer = strOutput.ToArray();
@@ -1041,13 +1041,13 @@ static class AppData
                 {
                     if (reader.Name == StringResolver.DecodeString(678238907))
                     {
-                        rwCategory = Database.GetEntriesTable().dqz();
+                        rwCategory = Database.GetEntriesTable().NewCategoriesRow();
 
                         if (reader.HasAttributes)
                         {
                             while (reader.MoveToNextAttribute())
                             {
-                                if (Database.GetEntriesTable().Columns.IndexOf(reader.Name) > -1 && !string.IsNullOrEmpty(reader.Value) && reader.Name.ToLowerInvariant() != Database.GetEntriesTable().dqh().ColumnName.ToLowerInvariant() && reader.Name.ToLowerInvariant() != Database.GetEntriesTable().dqi().ColumnName.ToLowerInvariant())
+                                if (Database.GetEntriesTable().Columns.IndexOf(reader.Name) > -1 && !string.IsNullOrEmpty(reader.Value) && reader.Name.ToLowerInvariant() != Database.GetEntriesTable().GetColorColumn().ColumnName.ToLowerInvariant() && reader.Name.ToLowerInvariant() != Database.GetEntriesTable().GetValueColumn().ColumnName.ToLowerInvariant())
                                 {
                                     rwCategory[reader.Name] = reader.Value;
                                 }
@@ -1055,7 +1055,7 @@ static class AppData
                             reader.MoveToElement();
                         }
                         blnConnect = !string.IsNullOrEmpty(rwCategory.Name);
-                        Database.GetEntriesTable().dqu(rwCategory);
+                        Database.GetEntriesTable().AddCategoriesRow(rwCategory);
                         continue;
                     }
 
@@ -1241,7 +1241,7 @@ static class AppData
                         case (System.Xml.XmlNodeType.Element):
                             if (reader.Name == StringResolver.DecodeString(678237787)) // New Object found
                             {
-                                rwObject = Database.GetTagsTable().dsg();
+                                rwObject = Database.GetTagsTable().NewObjectsRow();
                             }
                             else // Creates tag for current tag
                             {
@@ -1257,7 +1257,7 @@ static class AppData
                         case (System.Xml.XmlNodeType.EndElement):
                             if (reader.Name == StringResolver.DecodeString(678237787)) // End of current object found
                             {
-                                Database.GetTagsTable().dsb(rwObject);
+                                Database.GetTagsTable().AddObjectsRow(rwObject);
                             }
                             break;
                     }
@@ -1283,24 +1283,24 @@ static class AppData
         int intOrder = 0;
 
         // Default columns
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().dju().ColumnName, ResourceStrings2.LocalizedText050(), 100, StringResolver.DecodeString(678234251), StringResolver.DecodeString(678234270), intOrder++, true, true, StringResolver.DecodeString(678237403));
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().djv().ColumnName, ResourceStrings2.LocalizedText154(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, true, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().djw().ColumnName, ResourceStrings2.LocalizedText146(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, true, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().dkl().ColumnName, ResourceStrings2.LocalizedText025(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, true, true, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetDateColumn().ColumnName, ResourceStrings2.LocalizedText050(), 100, StringResolver.DecodeString(678234251), StringResolver.DecodeString(678234270), intOrder++, true, true, StringResolver.DecodeString(678237403));
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetRecipientColumn().ColumnName, ResourceStrings2.LocalizedText154(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, true, true, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetPurposeColumn().ColumnName, ResourceStrings2.LocalizedText146(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, true, true, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetCategoryIDColumn().ColumnName, ResourceStrings2.LocalizedText025(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, true, true, String.Empty);
         Database.GetBalancesTable().dtr(StringResolver.DecodeString(678242226), ResourceStrings2.LocalizedText232(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().djz().ColumnName, ResourceStrings2.LocalizedText020(), 100, StringResolver.DecodeString(678234251), StringResolver.DecodeString(678234270), intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().dka().ColumnName, ResourceStrings2.LocalizedText046(), 100, StringResolver.DecodeString(678234251), StringResolver.DecodeString(678234270), intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().dkm().ColumnName, ResourceStrings2.LocalizedText010(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().dkc().ColumnName, ResourceStrings2.LocalizedText014(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().dkd().ColumnName, ResourceStrings2.LocalizedText012(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().dke().ColumnName, ResourceStrings2.LocalizedText011(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().dkn().ColumnName, ResourceStrings2.LocalizedText075(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, true, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().dko().ColumnName, ResourceStrings2.LocalizedText227(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, true, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().djy().ColumnName, ResourceStrings2.LocalizedText004(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetBookedAtColumn().ColumnName, ResourceStrings2.LocalizedText020(), 100, StringResolver.DecodeString(678234251), StringResolver.DecodeString(678234270), intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetCreatedAtColumn().ColumnName, ResourceStrings2.LocalizedText046(), 100, StringResolver.DecodeString(678234251), StringResolver.DecodeString(678234270), intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetRecordColumn().ColumnName, ResourceStrings2.LocalizedText010(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetValueColumn().ColumnName, ResourceStrings2.LocalizedText014(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetObjectValueColumn().ColumnName, ResourceStrings2.LocalizedText012(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetObjectAmountColumn().ColumnName, ResourceStrings2.LocalizedText011(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetDebitColumn().ColumnName, ResourceStrings2.LocalizedText075(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, true, true, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetCreditColumn().ColumnName, ResourceStrings2.LocalizedText227(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, true, true, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetObjectCostColumn().ColumnName, ResourceStrings2.LocalizedText004(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
         Database.GetBalancesTable().dtr(Database.GetTransactionsTable().dkj().ColumnName, ResourceStrings2.LocalizedText016(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, true, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().dkp().ColumnName, ResourceStrings2.LocalizedText030(), 20, String.Empty, String.Empty, intOrder++, true, false, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().dkq().ColumnName, ResourceStrings2.LocalizedText127(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().dkv().ColumnName, ResourceStrings2.LocalizedText155(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetColorColumn().ColumnName, ResourceStrings2.LocalizedText030(), 20, String.Empty, String.Empty, intOrder++, true, false, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetMemoColumn().ColumnName, ResourceStrings2.LocalizedText127(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetObjectNameColumn().ColumnName, ResourceStrings2.LocalizedText155(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
 
         // Copy Columns File to Data Folder
         CopyDefaultFile(fileNames.zv, false);
@@ -1335,7 +1335,7 @@ static class AppData
                         case (System.Xml.XmlNodeType.Text):
                             if (strTag == StringResolver.DecodeString(678245341))
                             {
-                                rwColumns = Database.GetBalancesTable().dts(reader.Value);
+                                rwColumns = Database.GetBalancesTable().FindByName(reader.Value);
                             }
                             else
                                 if (rwColumns != null && Database.GetBalancesTable().Columns.IndexOf(strTag) > -1 && !Database.GetBalancesTable().Columns[strTag].ReadOnly)
@@ -1372,19 +1372,19 @@ static class AppData
         decimal decTmp = GetCurrentAccount().InitialValue;
 
         string strOption = string.Empty;
-        string strSort = string.Format(StringResolver.DecodeString(678234279), Database.GetTransactionsTable().dju().ColumnName, Database.GetTransactionsTable().dkk().ColumnName);
+        string strSort = string.Format(StringResolver.DecodeString(678234279), Database.GetTransactionsTable().GetDateColumn().ColumnName, Database.GetTransactionsTable().GetSorterColumn().ColumnName);
 
-        string strFind = string.Format(StringResolver.DecodeString(678245643), Database.GetTransactionsTable().djt().ColumnName, GetCurrentAccount().ID);
+        string strFind = string.Format(StringResolver.DecodeString(678245643), Database.GetTransactionsTable().GetAccountIdColumn().ColumnName, GetCurrentAccount().ID);
 
         if (date > DateTime.MinValue)
         {
-            strOption = string.Format(StringResolver.DecodeString(678234318), Database.GetTransactionsTable().dju().ColumnName, date.Date.ToString());
+            strOption = string.Format(StringResolver.DecodeString(678234318), Database.GetTransactionsTable().GetDateColumn().ColumnName, date.Date.ToString());
             Data.EntriesRow[] arrI = (Data.EntriesRow[])Database.GetTransactionsTable().Select(strFind + strOption, strSort);
             if (arrI.Length > 0)
             {
                 decTmp = arrI[arrI.Length - 1].Sum;
             }
-            strOption = string.Format(StringResolver.DecodeString(678234331), Database.GetTransactionsTable().dju().ColumnName, date.Date.ToString());
+            strOption = string.Format(StringResolver.DecodeString(678234331), Database.GetTransactionsTable().GetDateColumn().ColumnName, date.Date.ToString());
         }
 
         foreach (DataRow rw in Database.GetTransactionsTable().Select(strFind + strOption, strSort))
@@ -1515,7 +1515,7 @@ static class AppData
                     {
                         while (reader.MoveToNextAttribute())
                         {
-                            if (Database.GetAccountsTable().dvy().ColumnName == reader.Name)
+                            if (Database.GetAccountsTable().GetAccountnameColumn().ColumnName == reader.Name)
                             {
                                 strFilename = reader.Value;
                             }
@@ -1645,7 +1645,7 @@ static class AppData
         Data.OrdersRow rwOrder = null; // Current standing order
         Data.TagsRow rw = null;
         string strTag = null;
-        int intSorter = Database.GetTransactionsTable().dlq();
+        int intSorter = Database.GetTransactionsTable().GetMaxSorter();
 
         while (reader.Read())
         {
@@ -1655,14 +1655,14 @@ static class AppData
                 case (System.Xml.XmlNodeType.Element):
                     if (reader.Name == StringResolver.DecodeString(678245264))
                     {
-                        rwAccount = Database.GetAccountsTable().dwx();
+                        rwAccount = Database.GetAccountsTable().NewAccountsRow();
                         rwAccount.Filename = fileName;
 
                         // read guid
                         guReturn = reader.GetAttribute(StringResolver.DecodeString(678247456)) == null ? System.Guid.NewGuid() : new Guid(reader.GetAttribute(StringResolver.DecodeString(678247456)));
 
                         // avoid loading twice (problem with updates)
-                        if (Database.GetAccountsTable().dwu(guReturn) != null)
+                        if (Database.GetAccountsTable().FindByID(guReturn) != null)
                             return Guid.Empty;
 
                         rwAccount.ID = guReturn;
@@ -1681,28 +1681,28 @@ static class AppData
 
                         if (reader.IsEmptyElement)
                         {                                   
-                            Database.GetAccountsTable().dws(rwAccount);                                   
+                            Database.GetAccountsTable().AddAccountsRow(rwAccount);                                   
                         }
                     }
                     else if (reader.Name == StringResolver.DecodeString(678237933))
                     {
-                        rwEntry = Database.GetTransactionsTable().dlm();
+                        rwEntry = Database.GetTransactionsTable().NewEntriesRow();
                         rwEntry.AccountID = rwAccount.ID;
                         rwEntry.Sorter = ++intSorter;
                     }
                     else if (reader.Name == StringResolver.DecodeString(678237921))
                     {
-                        rwSplitEntry = Database.GetPostingsTable().dmv();
+                        rwSplitEntry = Database.GetPostingsTable().NewSplitEntriesRow();
                         rwSplitEntry.EntryID = rwEntry.ID;
                     }
                     else if (reader.Name == StringResolver.DecodeString(678237913))
                     {
-                        rwOrder = Database.GetLedgerTable().dph();
+                        rwOrder = Database.GetLedgerTable().NewOrdersRow();
                         rwOrder.AccountID = rwAccount.ID;
                     }
                     else if (reader.Name == StringResolver.DecodeString(678237938))
                     {
-                        rw = Database.GetReportsTable().dyb();
+                        rw = Database.GetReportsTable().NewTagsRow();
                         rw.EntryID = rwEntry.ID;
                     }
                     else
@@ -1733,26 +1733,26 @@ static class AppData
                 case (System.Xml.XmlNodeType.EndElement):
                     if (reader.Name == StringResolver.DecodeString(678245264))
                     {
-                        Database.GetAccountsTable().dws(rwAccount);
+                        Database.GetAccountsTable().AddAccountsRow(rwAccount);
                     }
                     else if (reader.Name == StringResolver.DecodeString(678237933))
                     {
-                        Database.GetTransactionsTable().dlg(rwEntry);
+                        Database.GetTransactionsTable().AddEntriesRow(rwEntry);
                     }
                     else if (reader.Name == StringResolver.DecodeString(678237921))
                     {
-                        Database.GetPostingsTable().dmq(rwSplitEntry);
+                        Database.GetPostingsTable().AddSplitEntriesRow(rwSplitEntry);
                         rwSplitEntry = null;
                         rwEntry.Type = StringResolver.DecodeString(678247481);
                     }
                     else if (reader.Name == StringResolver.DecodeString(678237913))
                     {
-                        Database.GetLedgerTable().dpc(rwOrder);
+                        Database.GetLedgerTable().AddOrdersRow(rwOrder);
                         rwOrder = null;
                     }
                     else if (reader.Name == StringResolver.DecodeString(678237938))
                     {
-                        Database.GetReportsTable().dxx(rw);
+                        Database.GetReportsTable().AddTagsRow(rw);
                         rw = null;
                     }
                     else if (reader.Name == StringResolver.DecodeString(678245997))
