@@ -220,14 +220,13 @@ namespace calraFen
 			public DataColumn GetOpeningBalanceColumn() { return Columns["InitialValue"]; }
 			public DataColumn GetRateColumn() { return Columns["Rate"]; }
 			public DataColumn GetLimitColumn() { return Columns["Limit"]; }
-			public DataColumn dwh() { return Columns["Position"]; }
+			public DataColumn GetPositionColumn() { return Columns["Position"]; }
 
 			public AccountsRow FindByID(Guid id) { return Find(id); }
 			public AccountsRow GetAccountsRowByID(Guid id) { return Find(id); }
 			public AccountsRow NewAccountsRow() { return (AccountsRow)NewRow(); }
 			public void AddAccountsRow(AccountsRow row) { Rows.Add(row); }
-			public int dwi() { return Rows.Count; }
-			public AccountsRow dwj(int index) { return (AccountsRow)Rows[index]; }
+			public AccountsRow GetRow(int index) { return (AccountsRow)Rows[index]; }
 
 			public int GetMaxPosition()
 			{
@@ -352,7 +351,7 @@ namespace calraFen
 			public DataColumn GetAmountColumn() { return Columns["Value"]; }
 			public DataColumn AmountColumn { get { return Columns["Value"]; } }
 			public DataColumn ValueColumn() { return Columns["Value"]; }
-			public DataColumn dkj() { return Columns["Sum"]; }
+			public DataColumn GetSumColumn() { return Columns["Sum"]; }
 			public DataColumn GetSorterColumn() { return Columns["Sorter"]; }
 			public DataColumn GetColorColumn() { return Columns["Color"]; }
 			public DataColumn GetMarkedColumn() { return Columns["Favorit"]; }
@@ -617,7 +616,7 @@ namespace calraFen
 
 			protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new ColumnsRow(builder); }
 
-			public DataColumn dtc() { return Columns["BounceIndex"]; }
+			public DataColumn GetDisplayOrderColumn() { return Columns["BounceIndex"]; }
 
 			public ColumnsRow FindByName(string name) { return Find(name); }
 			public ColumnsRow FindByColumn(string name) { return Find(name); }
@@ -626,7 +625,7 @@ namespace calraFen
 			/// <summary>
 			/// Adds a column of the entry list
 			/// </summary>
-			public ColumnsRow dtr(string name, string text, int width, string align, string format, int displayOrder, bool visible, bool sortable, string sort)
+			public ColumnsRow AddColumn(string name, string text, int width, string align, string format, int displayOrder, bool visible, bool sortable, string sort)
 			{
 				ColumnsRow row = (ColumnsRow)NewRow();
 				row["Name"] = name;
@@ -785,9 +784,9 @@ namespace calraFen
 			public DataColumn GetIdColumn() { return Columns["TagName"]; }
 			public DataColumn GetTagNameColumn() { return Columns["TagName"]; }
 
-			public TagNamesRow dvc(string name) { return Find(name); }
+			public TagNamesRow FindByTagName(string name) { return Find(name); }
 
-			public TagNamesRow dvb(string name)
+			public TagNamesRow AddTagName(string name)
 			{
 				TagNamesRow row = (TagNamesRow)NewRow();
 				row.TagName = name;

@@ -111,7 +111,7 @@ namespace calraFen
         {
             Data.TransactionsDataTable entries = AppData.Database.GetTransactionsTable();
             entryGrid.Columns.Clear();
-            foreach (DataRow row in AppData.Database.GetBalancesTable().Select(string.Empty, AppData.Database.GetBalancesTable().dtc().ColumnName))
+            foreach (DataRow row in AppData.Database.GetBalancesTable().Select(string.Empty, AppData.Database.GetBalancesTable().GetDisplayOrderColumn().ColumnName))
             {
                 Data.ColumnsRow column = (Data.ColumnsRow)row;
                 DataColumn source = entries.Columns[column.Name == entries.GetCategoryIDColumn().ColumnName ? entries.GetCalculatedColumn1().ColumnName : column.Name];

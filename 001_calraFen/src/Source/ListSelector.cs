@@ -213,7 +213,7 @@ public sealed class OptionsControl : UserControl
         cbUpdateInfo.Checked = AppData.Settings.UpdateInfo;
         cbAlternatingRowColor.Checked = AppData.Settings.UseAlternatingRowColor;
 
-        foreach (ColumnsRow cr in AppData.Database.GetBalancesTable().Select(string.Empty, AppData.Database.GetBalancesTable().dtc().ColumnName))
+        foreach (ColumnsRow cr in AppData.Database.GetBalancesTable().Select(string.Empty, AppData.Database.GetBalancesTable().GetDisplayOrderColumn().ColumnName))
         {
             m_lbItems.Items.Add(new NamedValue<string>(cr.Text, cr.Name), cr.Visible);
         }

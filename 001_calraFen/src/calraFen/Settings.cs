@@ -237,7 +237,7 @@ static class AppData
     /// </summary>
     internal static bool HasAccounts()
     {
-        return Database.GetAccountsTable().dwi() > 0;
+        return Database.GetAccountsTable().GetRowCount() > 0;
     }
 
     /// <summary>
@@ -371,13 +371,13 @@ static class AppData
     {
         if (currentAccount == null)
         {
-            if (Database.GetAccountsTable().dwi() == 0)
+            if (Database.GetAccountsTable().GetRowCount() == 0)
             {
                 CreateDefaultAccount();
             }
             else
             {
-                currentAccount = Database.GetAccountsTable().dwj(0);
+                currentAccount = Database.GetAccountsTable().GetRow(0);
             }
         }
         return currentAccount;
@@ -387,7 +387,7 @@ static class AppData
     /// </summary>
     internal static void SetCurrentAccount(Data.AccountsRow account)
     {
-        if (Database.GetAccountsTable().dwi() == 0)
+        if (Database.GetAccountsTable().GetRowCount() == 0)
         {
             CreateDefaultAccount();
             return;
@@ -395,7 +395,7 @@ static class AppData
 
         if (account == null)
         {
-            currentAccount = Database.GetAccountsTable().dwj(0);
+            currentAccount = Database.GetAccountsTable().GetRow(0);
         }
         else
         {
@@ -942,7 +942,7 @@ static class AppData
         using (StreamWriter sw = File.CreateText(strFile))
         {
             Data.AccountsRow rw;
-            foreach (DataRow rwId in Database.GetAccountsTable().Select(string.Empty, string.Format(StringResolver.DecodeString(678237208), Database.GetAccountsTable().dwh().ColumnName)))
+            foreach (DataRow rwId in Database.GetAccountsTable().Select(string.Empty, string.Format(StringResolver.DecodeString(678237208), Database.GetAccountsTable().GetPositionColumn().ColumnName)))
             {
                 rw = (Data.AccountsRow)rwId;
                 if (!rw.IsFilenameNull())
@@ -1091,8 +1091,8 @@ static class AppData
     {
         foreach (Data.TagsRow rw in Database.GetReportsTable().Rows)
         {
-            if (Database.GetPeriodsTable().dvc(rw.TagName) == null)
-                Database.GetPeriodsTable().dvb(rw.TagName);
+            if (Database.GetPeriodsTable().FindByTagName(rw.TagName) == null)
+                Database.GetPeriodsTable().AddTagName(rw.TagName);
         }
     }
 
@@ -1283,24 +1283,24 @@ static class AppData
         int intOrder = 0;
 
         // Default columns
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetDateColumn().ColumnName, ResourceStrings2.LocalizedText050(), 100, StringResolver.DecodeString(678234251), StringResolver.DecodeString(678234270), intOrder++, true, true, StringResolver.DecodeString(678237403));
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetRecipientColumn().ColumnName, ResourceStrings2.LocalizedText154(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, true, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetPurposeColumn().ColumnName, ResourceStrings2.LocalizedText146(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, true, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetCategoryIDColumn().ColumnName, ResourceStrings2.LocalizedText025(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, true, true, String.Empty);
-        Database.GetBalancesTable().dtr(StringResolver.DecodeString(678242226), ResourceStrings2.LocalizedText232(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetBookedAtColumn().ColumnName, ResourceStrings2.LocalizedText020(), 100, StringResolver.DecodeString(678234251), StringResolver.DecodeString(678234270), intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetCreatedAtColumn().ColumnName, ResourceStrings2.LocalizedText046(), 100, StringResolver.DecodeString(678234251), StringResolver.DecodeString(678234270), intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetRecordColumn().ColumnName, ResourceStrings2.LocalizedText010(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetValueColumn().ColumnName, ResourceStrings2.LocalizedText014(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetObjectValueColumn().ColumnName, ResourceStrings2.LocalizedText012(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetObjectAmountColumn().ColumnName, ResourceStrings2.LocalizedText011(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetDebitColumn().ColumnName, ResourceStrings2.LocalizedText075(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, true, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetCreditColumn().ColumnName, ResourceStrings2.LocalizedText227(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, true, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetObjectCostColumn().ColumnName, ResourceStrings2.LocalizedText004(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().dkj().ColumnName, ResourceStrings2.LocalizedText016(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, true, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetColorColumn().ColumnName, ResourceStrings2.LocalizedText030(), 20, String.Empty, String.Empty, intOrder++, true, false, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetMemoColumn().ColumnName, ResourceStrings2.LocalizedText127(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
-        Database.GetBalancesTable().dtr(Database.GetTransactionsTable().GetObjectNameColumn().ColumnName, ResourceStrings2.LocalizedText155(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetDateColumn().ColumnName, ResourceStrings2.LocalizedText050(), 100, StringResolver.DecodeString(678234251), StringResolver.DecodeString(678234270), intOrder++, true, true, StringResolver.DecodeString(678237403));
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetRecipientColumn().ColumnName, ResourceStrings2.LocalizedText154(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, true, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetPurposeColumn().ColumnName, ResourceStrings2.LocalizedText146(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, true, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetCategoryIDColumn().ColumnName, ResourceStrings2.LocalizedText025(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, true, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(StringResolver.DecodeString(678242226), ResourceStrings2.LocalizedText232(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetBookedAtColumn().ColumnName, ResourceStrings2.LocalizedText020(), 100, StringResolver.DecodeString(678234251), StringResolver.DecodeString(678234270), intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetCreatedAtColumn().ColumnName, ResourceStrings2.LocalizedText046(), 100, StringResolver.DecodeString(678234251), StringResolver.DecodeString(678234270), intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetRecordColumn().ColumnName, ResourceStrings2.LocalizedText010(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetValueColumn().ColumnName, ResourceStrings2.LocalizedText014(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetObjectValueColumn().ColumnName, ResourceStrings2.LocalizedText012(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetObjectAmountColumn().ColumnName, ResourceStrings2.LocalizedText011(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetDebitColumn().ColumnName, ResourceStrings2.LocalizedText075(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, true, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetCreditColumn().ColumnName, ResourceStrings2.LocalizedText227(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, true, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetObjectCostColumn().ColumnName, ResourceStrings2.LocalizedText004(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetSumColumn().ColumnName, ResourceStrings2.LocalizedText016(), 100, StringResolver.DecodeString(678237383), StringResolver.DecodeString(678238157), intOrder++, true, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetColorColumn().ColumnName, ResourceStrings2.LocalizedText030(), 20, String.Empty, String.Empty, intOrder++, true, false, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetMemoColumn().ColumnName, ResourceStrings2.LocalizedText127(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
+        Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetObjectNameColumn().ColumnName, ResourceStrings2.LocalizedText155(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
 
         // Copy Columns File to Data Folder
         CopyDefaultFile(fileNames.zv, false);

@@ -107,7 +107,7 @@ namespace calraFen
             //---------- Spalten einlesen und hinzufügen
             bool sorted = false;
             Column spalte = null;
-            foreach (DataRow row in AppData.Database.GetBalancesTable().Select(String.Empty, AppData.Database.GetBalancesTable().dtc().ColumnName + " ASC"))
+            foreach (DataRow row in AppData.Database.GetBalancesTable().Select(String.Empty, AppData.Database.GetBalancesTable().GetDisplayOrderColumn().ColumnName + " ASC"))
             {
                 Data.ColumnsRow maske = (Data.ColumnsRow)row;
                 string name = maske.Name;
