@@ -7,30 +7,30 @@ using System.IO;
 internal sealed class FileNames
 {
     /// <summary>categories</summary>
-    internal string zp = "Categories.xml";
+    internal string categories = "Categories.xml";
     /// <summary>objects</summary>
-    internal string zq = "Objects.xml";
+    internal string objects = "Objects.xml";
     /// <summary>rules</summary>
-    internal string zr = "Rules.xml";
+    internal string rules = "Rules.xml";
     /// <summary>account list</summary>
-    internal string zs = "Accounts.txt";
+    internal string accounts = "Accounts.txt";
     /// <summary>location marker next to the program</summary>
-    internal string zt = "calraFen.location";
+    internal string location = "calraFen.location";
     /// <summary>default data folder in the application data folder</summary>
-    internal string zu = "calraFen";
+    internal string defaultFolder = "calraFen";
     /// <summary>list columns</summary>
-    internal string zv = "Columns.xml";
+    internal string columns = "Columns.xml";
     /// <summary>settings</summary>
-    internal string zw = "Settings.xml";
+    internal string settings = "Settings.xml";
     /// <summary>backup list</summary>
-    internal string zx = "Backup.txt";
+    internal string backups = "Backup.txt";
 
     private static readonly List<string> computed = new List<string>(new string[] { "Filename", "Sum", "CategoryName", "ObjectName", "Debit", "Credit", "ObjectUsage" });
 
     /// <summary>
     /// Whether the column is computed or kept in memory only and so not written to a file
     /// </summary>
-    internal bool zz(string columnName)
+    internal bool IsComputed(string columnName)
     {
         return computed.Contains(columnName);
     }
@@ -44,7 +44,7 @@ internal sealed class BackupFiles : List<string>
     /// <summary>
     /// Load the list
     /// </summary>
-    internal void yx(string path)
+    internal void Load(string path)
     {
         Clear();
         if (File.Exists(path))
@@ -54,7 +54,7 @@ internal sealed class BackupFiles : List<string>
     /// <summary>
     /// Save the list
     /// </summary>
-    internal void yw(string path)
+    internal void Save(string path)
     {
         File.WriteAllLines(path, ToArray());
     }

@@ -199,7 +199,7 @@ static class AppData
         }
         try
         {
-            bool success = bralevoSettings<calraFenSettings>.OpenFile(Path.Combine(GetDataFolder(), fileNames.zw), ref Settings);
+            bool success = bralevoSettings<calraFenSettings>.OpenFile(Path.Combine(GetDataFolder(), fileNames.settings), ref Settings);
             Settings.HasFile = success;
         }
         catch (Exception ex)
@@ -213,7 +213,7 @@ static class AppData
     /// </summary>
     internal static void SaveSettings()
     {
-        bralevoSettings<calraFenSettings>.SaveFile(Path.Combine(GetDataFolder(), fileNames.zw), Settings);
+        bralevoSettings<calraFenSettings>.SaveFile(Path.Combine(GetDataFolder(), fileNames.settings), Settings);
     }
 
     /// <summary>
@@ -247,11 +247,11 @@ static class AppData
     {
         try
         {
-            string calraFenFile = Path.Combine(Application.StartupPath, fileNames.zt);
+            string calraFenFile = Path.Combine(Application.StartupPath, fileNames.location);
             if (File.Exists(calraFenFile))
                 File.Delete(calraFenFile);
 
-            if (GetDataFolder().TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant() == Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), fileNames.zu).TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant())
+            if (GetDataFolder().TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant() == Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), fileNames.defaultFolder).TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant())
                 return;
 
             using (StreamWriter sw = File.CreateText(calraFenFile))
@@ -272,7 +272,7 @@ static class AppData
         fileNames = new FileNames();
 
         // read path from local StartupPath     
-        string calraFenFile = Path.Combine(Application.StartupPath, fileNames.zt);
+        string calraFenFile = Path.Combine(Application.StartupPath, fileNames.location);
 
         string strLine = string.Empty;
         if (File.Exists(calraFenFile))
@@ -298,7 +298,7 @@ static class AppData
         }
 
         // fall back to the application data folder
-        TrySetDataFolder(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), fileNames.zu), true);
+        TrySetDataFolder(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), fileNames.defaultFolder), true);
     }
 
     /// <summary>
@@ -422,7 +422,7 @@ static class AppData
     /// </summary>
     internal static void LoadData()
     {
-        string calraFenFile = Path.Combine(GetDataFolder(), fileNames.zs);
+        string calraFenFile = Path.Combine(GetDataFolder(), fileNames.accounts);
 
         Database.BeginInit();
         if (File.Exists(calraFenFile))
@@ -499,7 +499,7 @@ static class AppData
     /// </summary>
     internal static void SaveColumns()
     {
-        string fileName = Path.Combine(GetDataFolder(), fileNames.zv) + StringResolver.DecodeString(678237881);
+        string fileName = Path.Combine(GetDataFolder(), fileNames.columns) + StringResolver.DecodeString(678237881);
 
         try
         {
@@ -541,7 +541,7 @@ static class AppData
     /// </summary>
     private static void WriteValue(XmlTextWriter writer, string columnName, Object value)
     {
-        if (fileNames.zz(columnName)) return;
+        if (fileNames.IsComputed(columnName)) return;
 
         if (value == null || value is System.DBNull)
             return;
@@ -614,7 +614,7 @@ static class AppData
 
                     foreach (DataColumn dc in Database.GetAccountsTable().Columns)
                     {
-                        if (fileNames.zz(dc.ColumnName)) continue;
+                        if (fileNames.IsComputed(dc.ColumnName)) continue;
                         writer.WriteAttributeString(dc.ColumnName, account[dc.ColumnName].ToString());
                     }
 
@@ -738,7 +738,7 @@ static class AppData
 
     public static void SaveObjects()
     {
-        string strFile = Path.Combine(GetDataFolder(), fileNames.zq) + StringResolver.DecodeString(678237881);
+        string strFile = Path.Combine(GetDataFolder(), fileNames.objects) + StringResolver.DecodeString(678237881);
 
         try
         {
@@ -780,7 +780,7 @@ static class AppData
     /// </summary>
     public static void SaveRules()
     {
-        string strFile = Path.Combine(GetDataFolder(), fileNames.zr) + StringResolver.DecodeString(678237881);
+        string strFile = Path.Combine(GetDataFolder(), fileNames.rules) + StringResolver.DecodeString(678237881);
 
         try
         {
@@ -893,7 +893,7 @@ static class AppData
 
     public static void SaveCategories()
     {
-        string strFile = Path.Combine(GetDataFolder(), fileNames.zp) + StringResolver.DecodeString(678237881);
+        string strFile = Path.Combine(GetDataFolder(), fileNames.categories) + StringResolver.DecodeString(678237881);
 
         try
         {
@@ -907,7 +907,7 @@ static class AppData
                     writer.WriteStartElement(StringResolver.DecodeString(678238907));
                     foreach (DataColumn dc in Database.GetEntriesTable().Columns)
                     {
-                        if (fileNames.zz(dc.ColumnName)) continue;
+                        if (fileNames.IsComputed(dc.ColumnName)) continue;
                         writer.WriteAttributeString(dc.ColumnName, rw[dc.ColumnName].ToString());
                     }
                     writer.WriteEndElement();
@@ -934,7 +934,7 @@ static class AppData
     /// </summary>
     internal static void SaveAccountList()
     {
-        string strFile = Path.Combine(GetDataFolder(), fileNames.zs);
+        string strFile = Path.Combine(GetDataFolder(), fileNames.accounts);
 
         if (File.Exists(strFile))
             File.Delete(strFile);
@@ -1004,13 +1004,13 @@ static class AppData
 
     internal static void ImportBackup()
     {
-        BackupFiles.yx(Path.Combine(GetDataFolder(), fileNames.zx));
+        BackupFiles.Load(Path.Combine(GetDataFolder(), fileNames.backups));
     }
 
     internal static void ExportBackup()
     {
-        string fileName = Path.Combine(GetDataFolder(), fileNames.zx) + StringResolver.DecodeString(678237881);
-        BackupFiles.yw(fileName);
+        string fileName = Path.Combine(GetDataFolder(), fileNames.backups) + StringResolver.DecodeString(678237881);
+        BackupFiles.Save(fileName);
         File.Copy(fileName, Path.Combine(Path.GetDirectoryName(fileName), Path.GetFileNameWithoutExtension(fileName)), true);
         File.Delete(fileName);
     }
@@ -1025,8 +1025,8 @@ static class AppData
         Data.CategoriesRow rwCategory = null;
         bool blnConnect = false;
 
-        string strFile = Path.Combine(GetDataFolder(), fileNames.zp);
-        EnsureFile(fileNames.zp);
+        string strFile = Path.Combine(GetDataFolder(), fileNames.categories);
+        EnsureFile(fileNames.categories);
 
         XmlTextReader reader = new XmlTextReader(strFile);
         reader.XmlResolver = null;
@@ -1103,7 +1103,7 @@ static class AppData
     {
         Rules = new List<FilterDefinition>();
         FilterDefinition rule = null; // Pointer to last rule
-        string strFile = Path.Combine(GetDataFolder(), fileNames.zr);
+        string strFile = Path.Combine(GetDataFolder(), fileNames.rules);
         if (!File.Exists(strFile))
         {
             return;
@@ -1226,7 +1226,7 @@ static class AppData
         Database.GetTagsTable().BeginLoadData();
         Data.ObjectsRow rwObject = null; // Current Object
         string strTag = string.Empty;
-        string strFile = Path.Combine(GetDataFolder(), fileNames.zq);
+        string strFile = Path.Combine(GetDataFolder(), fileNames.objects);
         if (File.Exists(strFile))
         {
             XmlTextReader reader = new XmlTextReader(strFile);
@@ -1303,8 +1303,8 @@ static class AppData
         Database.GetBalancesTable().AddColumn(Database.GetTransactionsTable().GetObjectNameColumn().ColumnName, ResourceStrings2.LocalizedText155(), 100, StringResolver.DecodeString(678234251), String.Empty, intOrder++, false, true, String.Empty);
 
         // Copy Columns File to Data Folder
-        CopyDefaultFile(fileNames.zv, false);
-        string strFile = Path.Combine(GetDataFolder(), fileNames.zv);
+        CopyDefaultFile(fileNames.columns, false);
+        string strFile = Path.Combine(GetDataFolder(), fileNames.columns);
         if (File.Exists(strFile))
         {
             XmlTextReader reader = new XmlTextReader(strFile);
