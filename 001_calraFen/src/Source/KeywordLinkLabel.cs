@@ -17,7 +17,7 @@ public sealed class KeywordLinkLabel : LinkLabel
     {
         InitializeComponent();
         LinkBehavior = LinkBehavior.HoverUnderline;
-        LinkColor = Theme.colorTable.blt();
+        LinkColor = Theme.colorTable.GetLinkColor();
     }
 
     public bool AreLinksEnabled()

@@ -230,7 +230,7 @@ public sealed class OptionsControl : UserControl
 
         if (m_lbItems.CheckedItems.Count == 0) //something has to be selected
         {
-            MessageDialogs.cew(ResourceStrings2.LocalizedText224(), ResourceStrings2.LocalizedText245());
+            MessageDialogs.ShowWarning(ResourceStrings2.LocalizedText224(), ResourceStrings2.LocalizedText245());
             return false;
         }
 

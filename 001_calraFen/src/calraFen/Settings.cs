@@ -1926,7 +1926,7 @@ static class AppData
 
     internal static decimal ParseAmount(string text)
     {
-        return Convert.ToDecimal(Amounts.bja(text));
+        return Convert.ToDecimal(Amounts.Evaluate(text));
     }
 
     internal static decimal ParseAmountForDate(string text, DateTime percentageDateReference)

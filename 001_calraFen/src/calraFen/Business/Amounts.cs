@@ -9,7 +9,7 @@ internal static class Amounts
     /// <summary>
     /// Returns the value of the formula <paramref name="text"/> as decimal; throws FormatException for text that is no formula
     /// </summary>
-    internal static object bja(string text)
+    internal static object Evaluate(string text)
     {
         int pos = 0;
         decimal result = ParseSum(text, ref pos);

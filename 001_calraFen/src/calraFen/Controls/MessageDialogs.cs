@@ -17,7 +17,7 @@ public static class MessageDialogs
 	}
 
 	/// <summary>Warnung</summary>
-	public static void cew(string text, string caption)
+	public static void ShowWarning(string text, string caption)
 	{
 		MessageBox.Show(text, caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 	}

@@ -47,7 +47,7 @@ public sealed class ToolStripColorTable : ProfessionalColorTable
 	}
 
 	/// <summary>Linkfarbe</summary>
-	public Color blt()
+	public Color GetLinkColor()
 	{
 		return Color.FromArgb(21, 66, 146);
 	}
