@@ -148,7 +148,7 @@ namespace calraFen.Tests.Main
 		{
 			EntryEditor editor = Editor;
 			Field<TextBox>(editor, "amountBox").Text = amount;
-			Field<TextBox>(editor, "cmboDebitAccount").Text = recipient;
+			Field<TextBox>(editor, "recipientBox").Text = recipient;
 			Field<TagTextBox>(editor, "textboxTags").Text = tags;
 			if (more != null)
 				more(editor);
@@ -538,11 +538,11 @@ namespace calraFen.Tests.Main
 				Enter("-70", "Tankstelle", "", e =>
 				{
 					Field<DateTimePicker>(e, "dtpEntryDate").Value = DateTime.Today.AddMonths(month);
-					ComboBox objects = Field<ComboBox>(e, "cboUoM");
+					ComboBox objects = Field<ComboBox>(e, "objectCombo");
 					objects.SelectedIndex = 1;
-					Field<TextBox>(e, "cmboObjectUseableValueUoM").Text = (10000 + 600 * month).ToString();
-					Field<TextBox>(e, "cmboObjectUseableQuantityUoM").Text = "40";
-					Field<TextBox>(e, "cmboObjectQuantityUoM").Text = "70";
+					Field<TextBox>(e, "objectValueBox").Text = (10000 + 600 * month).ToString();
+					Field<TextBox>(e, "objectAmountBox").Text = "40";
+					Field<TextBox>(e, "objectCostBox").Text = "70";
 				});
 
 			var charts = MainForm.Charts();

@@ -15,18 +15,18 @@ public sealed class EntryEditor : UserControl
 	
 	private EventHandler<ValueEventArgs<Guid>> cInternalEntryPropertiesSave;
 	
-	private Guid dgvColumnImageLeft = Guid.Empty;
+	private Guid editedEntryId = Guid.Empty;
 	private SplitEntryList splitEntries = new SplitEntryList();
 
 	private IContainer components;
-	private TextBox cmboObjectQuantityUoM;
+	private TextBox objectCostBox;
 	private Label lblCat;
-	private TextBox cmboObjectUseableQuantityUoM;
-	private ComboBox cboUoM;
+	private TextBox objectAmountBox;
+	private ComboBox objectCombo;
 	private Label lblObjectUseableQuantityUoM;
 	private Label lblObjectUnitOfMeasurement;
 	private Label lblObjectUseableValueUoM;
-	private TextBox cmboObjectUseableValueUoM;
+	private TextBox objectValueBox;
 	private Label lblBookedAt;
 	private ComboBox cmboEntryColor;
 	private Label lblColor;
@@ -52,7 +52,7 @@ public sealed class EntryEditor : UserControl
 	private RadioButton rbDebit;
 	private RadioButton rbCredit;
 	private Label lblValue;
-	private TextBox cmboDebitAccount;
+	private TextBox recipientBox;
 	private ComboBox cboAccounts;
 	private Panel panel3;
 	private Label lblObjectHint;
@@ -136,7 +136,7 @@ public sealed class EntryEditor : UserControl
 
 	private void okButtonEventEntriesPropertyChanged_Invoked(object e, CacheLoadedEventArgs dnEntries)
 	{
-		cmboDebitAccount.AutoCompleteCustomSource = AppData.AccountNameHints;
+		recipientBox.AutoCompleteCustomSource = AppData.AccountNameHints;
 		purposeBox.AutoCompleteCustomSource = AppData.FilenameHints;
 		textboxTags.SetAutoCompleteSource(AppData.TagHints);
 	}
@@ -164,12 +164,12 @@ public sealed class EntryEditor : UserControl
 
 	private string GetRecipient()
 	{
-		return this.cmboDebitAccount.Text;
+		return this.recipientBox.Text;
 	}
 
 	private void SetRecipient( string s )
 	{
-		this.cmboDebitAccount.Text = s;
+		this.recipientBox.Text = s;
 	}
 
 	private string GetRecord()
@@ -378,18 +378,18 @@ public sealed class EntryEditor : UserControl
 
 	private void LoadObjects()
 	{
-		this.cboUoM.Items.Clear();
-		this.cboUoM.Items.Add(string.Empty);
+		this.objectCombo.Items.Clear();
+		this.objectCombo.Items.Add(string.Empty);
 		foreach (DataRow dataRow in AppData.Database.GetTagsTable().Select(string.Empty, AppData.Database.GetTagsTable().GetNameColumn().ColumnName))
 		{
 			Data.ObjectsRow objectsRow = (Data.ObjectsRow)dataRow;
-			this.cboUoM.Items.Add(new NamedValue<Guid>(objectsRow.Name, objectsRow.ID));
+			this.objectCombo.Items.Add(new NamedValue<Guid>(objectsRow.Name, objectsRow.ID));
 		}
 	}
 
 	private bool Save()
 	{
-		if (!dgvColumnImageLeft.Equals(Guid.Empty) && MessageBox.Show(ResourceStrings2.LocalizedText038(), ResourceStrings2.LocalizedText039(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.No)
+		if (!editedEntryId.Equals(Guid.Empty) && MessageBox.Show(ResourceStrings2.LocalizedText038(), ResourceStrings2.LocalizedText039(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.No)
 			return false;
 
 		decimal d = this.GetAmount();
@@ -403,11 +403,11 @@ public sealed class EntryEditor : UserControl
 			this.ShowInfo(ResourceStrings2.LocalizedText098(), ResourceStrings2.LocalizedText094());
 			return false;
 		}
-		if (this.cboUoM.SelectedIndex > 0)
+		if (this.objectCombo.SelectedIndex > 0)
 		{
 			try
 			{
-				AppData.ParseAmount(this.cmboObjectUseableValueUoM.Text);
+				AppData.ParseAmount(this.objectValueBox.Text);
 			}
 			catch (Exception)
 			{
@@ -416,7 +416,7 @@ public sealed class EntryEditor : UserControl
 			}
 			try
 			{
-				AppData.ParseAmount(this.cmboObjectUseableQuantityUoM.Text);
+				AppData.ParseAmount(this.objectAmountBox.Text);
 			}
 			catch (Exception)
 			{
@@ -425,7 +425,7 @@ public sealed class EntryEditor : UserControl
 			}
 			try
 			{
-				AppData.ParseAmount(this.cmboObjectQuantityUoM.Text);
+				AppData.ParseAmount(this.objectCostBox.Text);
 			}
 			catch (Exception)
 			{
@@ -441,7 +441,7 @@ public sealed class EntryEditor : UserControl
 			categoriesRow.ID = Guid.NewGuid();
 			AppData.Database.GetEntriesTable().AddCategoriesRow(categoriesRow);
 			AppData.SaveCategories();
-			Guid objectId = this.cboUoM.SelectedIndex > 0 ? ((NamedValue<Guid>)this.cboUoM.SelectedItem).GetValue() : Guid.Empty;
+			Guid objectId = this.objectCombo.SelectedIndex > 0 ? ((NamedValue<Guid>)this.objectCombo.SelectedItem).GetValue() : Guid.Empty;
 			this.Refresh();
 			this.SelectObject(objectId);
 			this.SelectCategory(categoriesRow.ID);
@@ -461,9 +461,9 @@ public sealed class EntryEditor : UserControl
 	private bool SaveEntry( decimal num )
 	{
 		Data.EntriesRow entriesRow = null;
-		if (!this.dgvColumnImageLeft.Equals(Guid.Empty))
+		if (!this.editedEntryId.Equals(Guid.Empty))
 		{
-			entriesRow = AppData.Database.GetTransactionsTable().FindByID(this.dgvColumnImageLeft);
+			entriesRow = AppData.Database.GetTransactionsTable().FindByID(this.editedEntryId);
 			entriesRow.AcceptChanges();
 		}
 		if (entriesRow == null)
@@ -552,7 +552,7 @@ public sealed class EntryEditor : UserControl
 			AppData.Database.GetReportsTable().AddTagsRow(tagsRow);
 		}
 		AppData.ApplyRules(entriesRow, RuleScope.AfterEdit);
-		if (!this.dgvColumnImageLeft.Equals(Guid.Empty))
+		if (!this.editedEntryId.Equals(Guid.Empty))
 		{
 			if (entriesRow.Type == StringResolver.DecodeString(678247473))
 			{
@@ -627,57 +627,57 @@ public sealed class EntryEditor : UserControl
 		return true;
 	}
 
-	private void UpdateContraEntry( Data.EntriesRow checkEntry, Data.EntriesRow placebo, bool flag)
+	private void UpdateContraEntry( Data.EntriesRow checkEntry, Data.EntriesRow contraEntry, bool flag)
 	{
-		if (placebo == null)
+		if (contraEntry == null)
 		{
 			return;
 		}
 		Data.AccountsRow accountsRow = AppData.Database.GetAccountsTable().FindByID(checkEntry.TransferAccountID);
 		if (accountsRow != null)
 		{
-			if (!placebo.IsAccountIDNull())
+			if (!contraEntry.IsAccountIDNull())
 			{
-				AppData.MarkDirty(placebo.AccountID);
+				AppData.MarkDirty(contraEntry.AccountID);
 			}
 			if (!flag)
 			{
-				foreach (Data.TagsRow current in placebo.GetTagsRows())
+				foreach (Data.TagsRow current in contraEntry.GetTagsRows())
 				{
 					AppData.Database.GetReportsTable().Rows.Remove(current);
 				}
 				foreach (Data.TagsRow current2 in checkEntry.GetTagsRows())
 				{
 					Data.TagsRow tagsRow = AppData.Database.GetReportsTable().NewTagsRow();
-					tagsRow.EntryID = placebo.ID;
+					tagsRow.EntryID = contraEntry.ID;
 					tagsRow.TagName = current2.TagName;
 					AppData.Database.GetReportsTable().AddTagsRow(tagsRow);
 				}
-				Guid iD = placebo.ID;
-				int sorter = placebo.Sorter;
-				DateTime createdAt = placebo.CreatedAt;
-				DateTime date = placebo.Date;
-				placebo.BeginEdit();
+				Guid iD = contraEntry.ID;
+				int sorter = contraEntry.Sorter;
+				DateTime createdAt = contraEntry.CreatedAt;
+				DateTime date = contraEntry.Date;
+				contraEntry.BeginEdit();
 				foreach (DataColumn dataColumn in checkEntry.Table.Columns)
 				{
 					if (!dataColumn.ReadOnly)
 					{
-						placebo[dataColumn.ColumnName] = checkEntry[dataColumn.ColumnName];
+						contraEntry[dataColumn.ColumnName] = checkEntry[dataColumn.ColumnName];
 					}
 
 				}
-				placebo.ID = iD;
-				placebo.Sorter = sorter;
-				placebo.CreatedAt = createdAt;
-				placebo.Date = date;
-				placebo.EndEdit();
+				contraEntry.ID = iD;
+				contraEntry.Sorter = sorter;
+				contraEntry.CreatedAt = createdAt;
+				contraEntry.Date = date;
+				contraEntry.EndEdit();
 			}
-			placebo.Type = StringResolver.DecodeString(678247473);
-			checkEntry.ContraEntryID = placebo.ID;
-			placebo.ContraEntryID = checkEntry.ID;
-			placebo.AccountID = accountsRow.ID;
-			placebo.TransferAccountID = checkEntry.AccountID;
-			placebo.Value = checkEntry.Value * new decimal(-1);
+			contraEntry.Type = StringResolver.DecodeString(678247473);
+			checkEntry.ContraEntryID = contraEntry.ID;
+			contraEntry.ContraEntryID = checkEntry.ID;
+			contraEntry.AccountID = accountsRow.ID;
+			contraEntry.TransferAccountID = checkEntry.AccountID;
+			contraEntry.Value = checkEntry.Value * new decimal(-1);
 			AppData.MarkDirty(accountsRow.ID);
 		}
 	}
@@ -708,7 +708,7 @@ public sealed class EntryEditor : UserControl
 
 	private void ApplyObject( Data.EntriesRow er )
 	{
-		if (this.cboUoM.SelectedIndex < 1)
+		if (this.objectCombo.SelectedIndex < 1)
 		{
 			er.SetObjectIDNull();
 			er.ObjectValue = new decimal(0);
@@ -716,12 +716,12 @@ public sealed class EntryEditor : UserControl
 			er.ObjectCost = new decimal(0);
 			return;
 		}
-		er.ObjectID = ((NamedValue<Guid>)this.cboUoM.SelectedItem).GetValue();
+		er.ObjectID = ((NamedValue<Guid>)this.objectCombo.SelectedItem).GetValue();
 		try
 		{
-			er.ObjectValue = AppData.ParseAmount(this.cmboObjectUseableValueUoM.Text);
-			er.ObjectAmount = AppData.ParseAmount(this.cmboObjectUseableQuantityUoM.Text);
-			er.ObjectCost = AppData.ParseAmount(this.cmboObjectQuantityUoM.Text);
+			er.ObjectValue = AppData.ParseAmount(this.objectValueBox.Text);
+			er.ObjectAmount = AppData.ParseAmount(this.objectAmountBox.Text);
+			er.ObjectCost = AppData.ParseAmount(this.objectCostBox.Text);
 		}
 		catch (Exception)
 		{
@@ -733,7 +733,7 @@ public sealed class EntryEditor : UserControl
 	{
 		this.purposeBox.Text = string.Empty;
 		this.amountBox.Text = StringResolver.DecodeString(678242142);
-		this.cmboDebitAccount.Text = string.Empty;
+		this.recipientBox.Text = string.Empty;
 		this.cboContraAcount.Text = string.Empty;
 		this.cboAccounts.SelectedItem = null;
 		this.splitEntries.Clear();
@@ -744,10 +744,10 @@ public sealed class EntryEditor : UserControl
 		this.dtMvnt.Checked = false;
 		this.checkboxFavorite.Checked = false;
 		this.cmboEntryColor.SelectedIndex = 0;
-		this.cboUoM.SelectedIndex = 0;
-		this.cmboObjectUseableValueUoM.Text = string.Empty;
-		this.cmboObjectUseableQuantityUoM.Text = string.Empty;
-		this.cmboObjectQuantityUoM.Text = string.Empty;
+		this.objectCombo.SelectedIndex = 0;
+		this.objectValueBox.Text = string.Empty;
+		this.objectAmountBox.Text = string.Empty;
+		this.objectCostBox.Text = string.Empty;
 		this.dtpEntryDate.Focus();
 	}
 
@@ -779,7 +779,7 @@ public sealed class EntryEditor : UserControl
 	{
 		if (!be)
 		{
-			dgvColumnImageLeft = Guid.Empty;
+			editedEntryId = Guid.Empty;
 		}
 		this.commandBar.SetEditMode(be);
 	}
@@ -789,7 +789,7 @@ public sealed class EntryEditor : UserControl
 		this.ClearInputs();
 		if (be)
 		{
-			this.dgvColumnImageLeft = guid;
+			this.editedEntryId = guid;
 			this.SetEditMode(true);
 		}
 		else
@@ -885,22 +885,22 @@ public sealed class EntryEditor : UserControl
 		this.SelectObject(entriesRow.IsObjectIDNull() ? Guid.Empty : entriesRow.ObjectID);
 		if (be)
 		{
-			this.cmboObjectUseableValueUoM.Text = entriesRow.ObjectValue.ToString();
-			this.cmboObjectUseableQuantityUoM.Text = entriesRow.ObjectAmount.ToString();
-			this.cmboObjectQuantityUoM.Text = entriesRow.ObjectCost.ToString();
+			this.objectValueBox.Text = entriesRow.ObjectValue.ToString();
+			this.objectAmountBox.Text = entriesRow.ObjectAmount.ToString();
+			this.objectCostBox.Text = entriesRow.ObjectCost.ToString();
 		}
 	}
 
 	private void SelectObject( Guid objectId )
 	{
-		this.cboUoM.SelectedItem = this.cboUoM.Items[0];
+		this.objectCombo.SelectedItem = this.objectCombo.Items[0];
 		if (!objectId.Equals(Guid.Empty))
 		{
-			for (int i = 1; i < this.cboUoM.Items.Count; i++)
+			for (int i = 1; i < this.objectCombo.Items.Count; i++)
 			{
-				if (((NamedValue<Guid>)this.cboUoM.Items[i]).GetValue() == objectId)
+				if (((NamedValue<Guid>)this.objectCombo.Items[i]).GetValue() == objectId)
 				{
-					this.cboUoM.SelectedItem = this.cboUoM.Items[i];
+					this.objectCombo.SelectedItem = this.objectCombo.Items[i];
 				}
 			}
 		}
@@ -924,7 +924,7 @@ public sealed class EntryEditor : UserControl
 
 	internal void CancelIfEditing()
 	{
-		if (dgvColumnImageLeft != Guid.Empty)
+		if (editedEntryId != Guid.Empty)
 		{
 			this.CancelEdit();
 		}
@@ -932,9 +932,9 @@ public sealed class EntryEditor : UserControl
 
 	private void OnObjectChanged( object sender, EventArgs e )
 	{
-		if (this.cboUoM.SelectedIndex > 0)
+		if (this.objectCombo.SelectedIndex > 0)
 		{
-			NamedValue<Guid> selected = (NamedValue<Guid>)this.cboUoM.SelectedItem;
+			NamedValue<Guid> selected = (NamedValue<Guid>)this.objectCombo.SelectedItem;
 			Data.ObjectsRow objectsRow = AppData.Database.GetTagsTable().FindByID(selected.GetValue());
 			this.lblObjectUnitOfMeasurement.Text = string.Format(ResourceStrings2.LocalizedText234(), objectsRow.Unit);
 			this.lblObjectUseableQuantityUoM.Text = string.Format(ResourceStrings2.LocalizedText148(), objectsRow.UsageUnit);
@@ -1055,7 +1055,7 @@ public sealed class EntryEditor : UserControl
 		this.rbDebit = new RadioButton();
 		this.rbCredit = new RadioButton();
 		this.lblValue = new Label();
-		this.cmboDebitAccount = new TextBox();
+		this.recipientBox = new TextBox();
 		this.purposeBox = new TextBox();
 		this.lblCategory = new Label();
 		this.lblPurpose = new Label();
@@ -1064,13 +1064,13 @@ public sealed class EntryEditor : UserControl
 		this.categoryCombo = new CategoryComboBox();
 		this.cboAccounts = new ComboBox();
 		this.panel5 = new Panel();
-		this.cmboObjectQuantityUoM = new TextBox();
+		this.objectCostBox = new TextBox();
 		this.lblCat = new Label();
-		this.cmboObjectUseableValueUoM = new TextBox();
-		this.cmboObjectUseableQuantityUoM = new TextBox();
+		this.objectValueBox = new TextBox();
+		this.objectAmountBox = new TextBox();
 		this.lblObjectUseableValueUoM = new Label();
 		this.lblObjectUseableQuantityUoM = new Label();
-		this.cboUoM = new ComboBox();
+		this.objectCombo = new ComboBox();
 		this.lblObjectUnitOfMeasurement = new Label();
 		this.lblObjectHint = new Label();
 		this.panel10 = new Panel();
@@ -1112,7 +1112,7 @@ public sealed class EntryEditor : UserControl
 		this.panel3.Controls.Add(this.rbDebit);
 		this.panel3.Controls.Add(this.rbCredit);
 		this.panel3.Controls.Add(this.lblValue);
-		this.panel3.Controls.Add(this.cmboDebitAccount);
+		this.panel3.Controls.Add(this.recipientBox);
 		this.panel3.Controls.Add(this.purposeBox);
 		this.panel3.Controls.Add(this.lblCategory);
 		this.panel3.Controls.Add(this.lblPurpose);
@@ -1262,14 +1262,14 @@ public sealed class EntryEditor : UserControl
 		this.lblValue.Size = new System.Drawing.Size(58, 13);
 		this.lblValue.TabIndex = 7;
 		this.lblValue.Text = StringResolver.DecodeString(678238679);
-		this.cmboDebitAccount.AcceptsReturn = true;
-		this.cmboDebitAccount.AutoCompleteMode = System.Windows.Forms.AutoCompleteMode.Suggest;
-		this.cmboDebitAccount.AutoCompleteSource = System.Windows.Forms.AutoCompleteSource.CustomSource;
-		this.cmboDebitAccount.Location = new System.Drawing.Point(286, 32);
-		this.cmboDebitAccount.Name = StringResolver.DecodeString(678238695);
-		this.cmboDebitAccount.Size = new System.Drawing.Size(184, 20);
-		this.cmboDebitAccount.TabIndex = 6;
-		this.cmboDebitAccount.PreviewKeyDown += new System.Windows.Forms.PreviewKeyDownEventHandler(this.OnInputPreviewKeyDown);
+		this.recipientBox.AcceptsReturn = true;
+		this.recipientBox.AutoCompleteMode = System.Windows.Forms.AutoCompleteMode.Suggest;
+		this.recipientBox.AutoCompleteSource = System.Windows.Forms.AutoCompleteSource.CustomSource;
+		this.recipientBox.Location = new System.Drawing.Point(286, 32);
+		this.recipientBox.Name = StringResolver.DecodeString(678238695);
+		this.recipientBox.Size = new System.Drawing.Size(184, 20);
+		this.recipientBox.TabIndex = 6;
+		this.recipientBox.PreviewKeyDown += new System.Windows.Forms.PreviewKeyDownEventHandler(this.OnInputPreviewKeyDown);
 		this.purposeBox.AutoCompleteMode = System.Windows.Forms.AutoCompleteMode.Suggest;
 		this.purposeBox.AutoCompleteSource = System.Windows.Forms.AutoCompleteSource.CustomSource;
 		this.purposeBox.Location = new System.Drawing.Point(286, 85);
@@ -1333,12 +1333,12 @@ public sealed class EntryEditor : UserControl
 		this.panel5.Name = StringResolver.DecodeString(678238562);
 		this.panel5.Size = new System.Drawing.Size(1, 100);
 		this.panel5.TabIndex = 22;
-		this.cmboObjectQuantityUoM.Location = new System.Drawing.Point(84, 85);
-		this.cmboObjectQuantityUoM.Name = StringResolver.DecodeString(678238583);
-		this.cmboObjectQuantityUoM.Size = new System.Drawing.Size(88, 20);
-		this.cmboObjectQuantityUoM.TabIndex = 3;
-		this.cmboObjectQuantityUoM.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
-		this.cmboObjectQuantityUoM.KeyPress += new KeyPressEventHandler(this.OnInputKeyPress);
+		this.objectCostBox.Location = new System.Drawing.Point(84, 85);
+		this.objectCostBox.Name = StringResolver.DecodeString(678238583);
+		this.objectCostBox.Size = new System.Drawing.Size(88, 20);
+		this.objectCostBox.TabIndex = 3;
+		this.objectCostBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
+		this.objectCostBox.KeyPress += new KeyPressEventHandler(this.OnInputKeyPress);
 		this.lblCat.AutoSize = true;
 		this.lblCat.ImeMode = System.Windows.Forms.ImeMode.NoControl;
 		this.lblCat.Location = new System.Drawing.Point(3, 9);
@@ -1346,18 +1346,18 @@ public sealed class EntryEditor : UserControl
 		this.lblCat.Size = new System.Drawing.Size(51, 13);
 		this.lblCat.TabIndex = 10;
 		this.lblCat.Text = StringResolver.DecodeString(678238357);
-		this.cmboObjectUseableValueUoM.Location = new System.Drawing.Point(84, 33);
-		this.cmboObjectUseableValueUoM.Name = StringResolver.DecodeString(678238372);
-		this.cmboObjectUseableValueUoM.Size = new System.Drawing.Size(88, 20);
-		this.cmboObjectUseableValueUoM.TabIndex = 1;
-		this.cmboObjectUseableValueUoM.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
-		this.cmboObjectUseableValueUoM.KeyPress += new KeyPressEventHandler(this.OnInputKeyPress);
-		this.cmboObjectUseableQuantityUoM.Location = new System.Drawing.Point(84, 59);
-		this.cmboObjectUseableQuantityUoM.Name = StringResolver.DecodeString(678238394);
-		this.cmboObjectUseableQuantityUoM.Size = new System.Drawing.Size(88, 20);
-		this.cmboObjectUseableQuantityUoM.TabIndex = 2;
-		this.cmboObjectUseableQuantityUoM.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
-		this.cmboObjectUseableQuantityUoM.KeyPress += new KeyPressEventHandler(this.OnInputKeyPress);
+		this.objectValueBox.Location = new System.Drawing.Point(84, 33);
+		this.objectValueBox.Name = StringResolver.DecodeString(678238372);
+		this.objectValueBox.Size = new System.Drawing.Size(88, 20);
+		this.objectValueBox.TabIndex = 1;
+		this.objectValueBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
+		this.objectValueBox.KeyPress += new KeyPressEventHandler(this.OnInputKeyPress);
+		this.objectAmountBox.Location = new System.Drawing.Point(84, 59);
+		this.objectAmountBox.Name = StringResolver.DecodeString(678238394);
+		this.objectAmountBox.Size = new System.Drawing.Size(88, 20);
+		this.objectAmountBox.TabIndex = 2;
+		this.objectAmountBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
+		this.objectAmountBox.KeyPress += new KeyPressEventHandler(this.OnInputKeyPress);
 		this.lblObjectUseableValueUoM.AutoSize = true;
 		this.lblObjectUseableValueUoM.ImeMode = System.Windows.Forms.ImeMode.NoControl;
 		this.lblObjectUseableValueUoM.Location = new System.Drawing.Point(3, 88);
@@ -1372,12 +1372,12 @@ public sealed class EntryEditor : UserControl
 		this.lblObjectUseableQuantityUoM.Size = new System.Drawing.Size(40, 13);
 		this.lblObjectUseableQuantityUoM.TabIndex = 12;
 		this.lblObjectUseableQuantityUoM.Text = StringResolver.DecodeString(678238434);
-		this.cboUoM.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
-		this.cboUoM.Location = new System.Drawing.Point(84, 6);
-		this.cboUoM.Name = StringResolver.DecodeString(678238454);
-		this.cboUoM.Size = new System.Drawing.Size(155, 21);
-		this.cboUoM.TabIndex = 0;
-		this.cboUoM.SelectedIndexChanged += new System.EventHandler(this.OnObjectChanged);
+		this.objectCombo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+		this.objectCombo.Location = new System.Drawing.Point(84, 6);
+		this.objectCombo.Name = StringResolver.DecodeString(678238454);
+		this.objectCombo.Size = new System.Drawing.Size(155, 21);
+		this.objectCombo.TabIndex = 0;
+		this.objectCombo.SelectedIndexChanged += new System.EventHandler(this.OnObjectChanged);
 		this.lblObjectUnitOfMeasurement.AutoSize = true;
 		this.lblObjectUnitOfMeasurement.ImeMode = System.Windows.Forms.ImeMode.NoControl;
 		this.lblObjectUnitOfMeasurement.Location = new System.Drawing.Point(3, 36);
@@ -1483,12 +1483,12 @@ public sealed class EntryEditor : UserControl
 		this.lblBookedAt.Text = StringResolver.DecodeString(678242503);
 		this.panel4.Controls.Add(this.panel5);
 		this.panel4.Controls.Add(this.lblCat);
-		this.panel4.Controls.Add(this.cmboObjectQuantityUoM);
+		this.panel4.Controls.Add(this.objectCostBox);
 		this.panel4.Controls.Add(this.lblObjectHint);
-		this.panel4.Controls.Add(this.cmboObjectUseableValueUoM);
+		this.panel4.Controls.Add(this.objectValueBox);
 		this.panel4.Controls.Add(this.lblObjectUnitOfMeasurement);
-		this.panel4.Controls.Add(this.cmboObjectUseableQuantityUoM);
-		this.panel4.Controls.Add(this.cboUoM);
+		this.panel4.Controls.Add(this.objectAmountBox);
+		this.panel4.Controls.Add(this.objectCombo);
 		this.panel4.Controls.Add(this.lblObjectUseableValueUoM);
 		this.panel4.Controls.Add(this.lblObjectUseableQuantityUoM);
 		this.panel4.Location = new System.Drawing.Point(0, 31);
