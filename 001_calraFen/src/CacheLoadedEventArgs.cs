@@ -15,10 +15,10 @@ public sealed class CacheLoadedEventArgs : EventArgs
 	{
 		// Liste der Buchungstexte erstellen, wenn diese schon erstellt wurde, nur bei Bedarf neu aufbauen
 
-		if(AppData.AccountNameHints == null || force)
+		if(AppData.RecipientHints == null || force)
 		{
-			AppData.AccountNameHints	= new AutoCompleteStringCollection();
-			AppData.FilenameHints		= new AutoCompleteStringCollection();
+			AppData.RecipientHints		= new AutoCompleteStringCollection();
+			AppData.PurposeHints		= new AutoCompleteStringCollection();
 			AppData.TagHints			= new AutoCompleteStringCollection();
 
 			foreach(calraFen.Data.EntriesRow entry in AppData.Database.GetTransactionsTable())
@@ -29,12 +29,12 @@ public sealed class CacheLoadedEventArgs : EventArgs
 				{
 					if(entry.IsRecipientNull() == false)
 					{
-						AppData.AccountNameHints.Add(entry.Recipient);
+						AppData.RecipientHints.Add(entry.Recipient);
 					}
 
 					if(entry.IsPurposeNull() == false)
 					{
-						AppData.FilenameHints.Add(entry.Purpose);
+						AppData.PurposeHints.Add(entry.Purpose);
 					}
 				}
 			}

@@ -47,8 +47,8 @@ static class AppData
     internal static List<Guid> DirtyAccounts = new List<Guid>();
     internal static List<FilterDefinition> Rules;
     private static Data.AccountsRow currentAccount = null;
-    internal static AutoCompleteStringCollection AccountNameHints;
-    internal static AutoCompleteStringCollection FilenameHints;
+    internal static AutoCompleteStringCollection RecipientHints;
+    internal static AutoCompleteStringCollection PurposeHints;
     internal static AutoCompleteStringCollection TagHints;
 
     static AppData()

@@ -136,8 +136,8 @@ public sealed class EntryEditor : UserControl
 
 	private void okButtonEventEntriesPropertyChanged_Invoked(object e, CacheLoadedEventArgs dnEntries)
 	{
-		recipientBox.AutoCompleteCustomSource = AppData.AccountNameHints;
-		purposeBox.AutoCompleteCustomSource = AppData.FilenameHints;
+		recipientBox.AutoCompleteCustomSource = AppData.RecipientHints;
+		purposeBox.AutoCompleteCustomSource = AppData.PurposeHints;
 		textboxTags.SetAutoCompleteSource(AppData.TagHints);
 	}
 
