@@ -503,7 +503,7 @@ static class AppData
 
         try
         {
-            XmlTextWriter writer = new XmlTextWriter((string)fileName, null);
+            XmlTextWriter writer = new XmlTextWriter(fileName, null);
             try
             {
                 InitWriter(writer, StringResolver.DecodeString(678245659));
@@ -607,7 +607,7 @@ static class AppData
                     strOutput = new MemoryStream();
                 }
 
-                using (XmlTextWriter writer = new XmlTextWriter(strOutput == null ? (Stream)output : (Stream)strOutput, null))
+                using (XmlTextWriter writer = new XmlTextWriter(strOutput == null ? output : strOutput, null))
                 {
 
                     InitWriter(writer, StringResolver.DecodeString(678245264));
@@ -682,7 +682,7 @@ static class AppData
 
                     if (strOutput != null)
                     {
-                        using (XmlTextWriter writerOut = new XmlTextWriter((Stream)output, null))
+                        using (XmlTextWriter writerOut = new XmlTextWriter(output, null))
                         {
                             InitWriter(writerOut, StringResolver.DecodeString(678237700));
                             writerOut.WriteAttributeString(Database.GetAccountsTable().GetAccountnameColumn().ColumnName, account.Accountname);
@@ -742,7 +742,7 @@ static class AppData
 
         try
         {
-            XmlTextWriter writer = new XmlTextWriter((string)strFile, null);
+            XmlTextWriter writer = new XmlTextWriter(strFile, null);
             try
             {
                 InitWriter(writer, StringResolver.DecodeString(678240468));
@@ -784,7 +784,7 @@ static class AppData
 
         try
         {
-            XmlTextWriter writer = new XmlTextWriter((string)strFile, null);
+            XmlTextWriter writer = new XmlTextWriter(strFile, null);
             try
             {
                 InitWriter(writer, StringResolver.DecodeString(678237800));
@@ -816,7 +816,7 @@ static class AppData
                             if (conditionType != StringResolver.DecodeString(678234597))
                             {
                                 writer.WriteAttributeString(StringResolver.DecodeString(678234383), c.Comparison.ToString());
-                                writer.WriteAttributeString(StringResolver.DecodeString(678234393), (string)c.caption);
+                                writer.WriteAttributeString(StringResolver.DecodeString(678234393), c.caption);
                             }
                             writer.WriteAttributeString(StringResolver.DecodeString(678246100), Convert.ToString(c.value, NumberFormatInfo.InvariantInfo));
                             writer.WriteEndElement();
@@ -843,7 +843,7 @@ static class AppData
                             if (efType != StringResolver.DecodeString(678234597))
                             {
                                 writer.WriteAttributeString(StringResolver.DecodeString(678234383), cef.Comparison.ToString());
-                                writer.WriteAttributeString(StringResolver.DecodeString(678234393), (string)cef.caption);
+                                writer.WriteAttributeString(StringResolver.DecodeString(678234393), cef.caption);
                             }
                             writer.WriteAttributeString(StringResolver.DecodeString(678246100), Convert.ToString(cef.value, NumberFormatInfo.InvariantInfo));
                             writer.WriteEndElement();
@@ -864,7 +864,7 @@ static class AppData
                             writer.WriteAttributeString(StringResolver.DecodeString(678245978), efType);
                             if (efType != StringResolver.DecodeString(678234597))
                             {
-                                writer.WriteAttributeString(StringResolver.DecodeString(678234393), (string)cae.caption);
+                                writer.WriteAttributeString(StringResolver.DecodeString(678234393), cae.caption);
                             }
                             writer.WriteAttributeString(StringResolver.DecodeString(678246100), Convert.ToString(cae.value, NumberFormatInfo.InvariantInfo));
                             writer.WriteEndElement();
@@ -897,7 +897,7 @@ static class AppData
 
         try
         {
-            XmlTextWriter writer = new XmlTextWriter((string)strFile, null);
+            XmlTextWriter writer = new XmlTextWriter(strFile, null);
             try
             {
                 InitWriter(writer, StringResolver.DecodeString(678245324));

@@ -114,7 +114,7 @@ namespace calraFen
 
                 if (name != AppData.Database.GetTransactionsTable().GetIdColumn().ColumnName)
                 {
-                    spalte = new Column(maske.Name, maske.Text, (int)maske.Width, null);
+                    spalte = new Column(maske.Name, maske.Text, maske.Width, null);
 
                     if (maske.Align == "Right")
                         spalte.Alignment = Alignment.Right;
@@ -187,8 +187,8 @@ namespace calraFen
                     else if(name == AppData.Database.GetTransactionsTable().GetColorColumn().ColumnName)
                     {
                         spalte.ColumnItemAccessor = entry => ((Data.EntriesRow)entry).IsColorNull() ? 0 : ((Data.EntriesRow)entry).Color;
-                        spalte.ColumnItemFormattedAccessor = entry => ((Data.EntriesRow)entry).IsColorNull() ? string.Empty : AppData.Workspace.FindColor((int)((Data.EntriesRow)entry).Color).ToString();
-                        spalte.ColumnItemBackgroundColorAccessor = entry => { if(!((Data.EntriesRow)entry).IsColorNull()) return Color.FromArgb((int)((Data.EntriesRow)entry).Color); else return Color.Empty; };
+                        spalte.ColumnItemFormattedAccessor = entry => ((Data.EntriesRow)entry).IsColorNull() ? string.Empty : AppData.Workspace.FindColor(((Data.EntriesRow)entry).Color).ToString();
+                        spalte.ColumnItemBackgroundColorAccessor = entry => { if(!((Data.EntriesRow)entry).IsColorNull()) return Color.FromArgb(((Data.EntriesRow)entry).Color); else return Color.Empty; };
                         spalte.CellType = typeof(SuperListCustomizer.ColoredCellSection);
                     }
                     else if (name == @"Note")

@@ -30,7 +30,7 @@ public sealed class TagRule : ComparisonFilter
         {
             foreach (calraFen.Data.TagsRow row in _entry_row.GetTagsRows())
             {
-                if (row.TagName.ToLowerInvariant() == (string)this.value.ToString().ToLowerInvariant())
+                if (row.TagName.ToLowerInvariant() == this.value.ToString().ToLowerInvariant())
                 {
                     return true;
                 }

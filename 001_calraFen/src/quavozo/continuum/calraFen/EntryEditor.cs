@@ -865,7 +865,7 @@ public sealed class EntryEditor : UserControl
 		{
 			if (current2.GetColor() == Color.FromArgb(entriesRow.Color))
 			{
-				this.cmboEntryColor.SelectedItem = (object)current2;
+				this.cmboEntryColor.SelectedItem = current2;
 			}
 		}
 		this.dtMvnt.Checked = !entriesRow.IsBookedAtNull();
