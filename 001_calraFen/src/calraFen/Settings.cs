@@ -692,8 +692,8 @@ static class AppData
                             strOutput.Close();
 
 
-                            Cipher objCsle = Keys.DeriveKeyMaterial(Keys[account.ID]);
-                            byte[] encryptedCode = objCsle.Encrypt(strBuffer);
+                            Cipher cipher = Keys.DeriveKeyMaterial(Keys[account.ID]);
+                            byte[] encryptedCode = cipher.Encrypt(strBuffer);
 
                             writerOut.WriteAttributeString(StringResolver.DecodeString(678237735), encryptedCode.Length.ToString());
                             writerOut.WriteString(Convert.ToBase64String(encryptedCode));
@@ -1594,11 +1594,11 @@ static class AppData
     private static Guid TryDecrypt(MemoryStream data, string password, string fileName, string version, bool silent)
     {
         Guid guReturn = Guid.Empty;
-        Cipher csle = Keys.DeriveKeyMaterial(password);
+        Cipher cipher = Keys.DeriveKeyMaterial(password);
 
         try
         {
-            MemoryStream ms = new MemoryStream(csle.Decrypt(data.ToArray()));
+            MemoryStream ms = new MemoryStream(cipher.Decrypt(data.ToArray()));
             ms.Position = 0;
             guReturn = LoadDecrypted(ms, fileName, version);
         }

@@ -12,7 +12,7 @@ public sealed class CollapsiblePanel2 : Panel
     private bool isHovered;
     private int textWidth;
     private int textHeight;
-    private string csx;
+    private string caption;
     private IContainer components;
     private Color lcolor;
     private int llinethickness;
@@ -118,13 +118,13 @@ public sealed class CollapsiblePanel2 : Panel
             sf.Trimming = StringTrimming.EllipsisCharacter;
             sf.FormatFlags = StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.NoWrap;
 
-            SizeF size = e.Graphics.MeasureString(csx, f, this.Width, sf);
+            SizeF size = e.Graphics.MeasureString(caption, f, this.Width, sf);
 
             this.textWidth = (int)size.Width;
             this.textHeight = (int)size.Height;
 
             RectangleF rectangle = new RectangleF(0, 0, this.Width, this.textHeight);
-            e.Graphics.DrawString(csx, f, new SolidBrush(Color.Black), rectangle, sf);
+            e.Graphics.DrawString(caption, f, new SolidBrush(Color.Black), rectangle, sf);
         }
         else
             this.textHeight = this.Height;
@@ -163,11 +163,11 @@ public sealed class CollapsiblePanel2 : Panel
     {
         get
         {
-            return this.csx ?? string.Empty;
+            return this.caption ?? string.Empty;
         }
         set
         {
-            this.csx = value;
+            this.caption = value;
 
             Invalidate();
         }
