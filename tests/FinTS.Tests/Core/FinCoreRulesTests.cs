@@ -10,7 +10,7 @@ namespace FinTS.Tests.Core
 {
 	/// <summary>
 	/// Rules carried by the FinTS core classes: status segments, security
-	/// profiles, the Base64 filter, DTAUS conversion and the slips mended on the way.
+	/// profiles, the Base64 filter and DTAUS conversion.
 	/// </summary>
 	public class FinCoreRulesTests
 	{
