@@ -137,14 +137,7 @@ namespace Galvira.FinTS
           ? aProfile.SignatureOperationMode
           : aProfile.DigitalSignatureOperationMode;
 
-        IFinHashAlgorithm aHash = FinHashAlgorithmFactory.CreateHashAlgorithm(nHashAlg);
-        
-        if ((aProfile.SecurityProcCode == "RDH") && (nHashAlg == FinHash.Sha256Sha256))
-        {
-          // single SHA-256 for RDH-7 and RDH-9
-          if (aProfile.SecurityProcVersion == 7 || aProfile.SecurityProcVersion == 9)
-            aHash = FinHashAlgorithmFactory.CreateHashAlgorithm(FinHash.Sha256);
-        }
+        IFinHashAlgorithm aHash = _CreateHashAlgorithm(aProfile, nHashAlg);
         
         vbHash = m_aReqMsgBuf.Hash(aHash);
         vbSignature = aContact.SecurityMedia.SignHash(aContact, aKey, nOpMode, nHashAlg, vbHash);
@@ -542,16 +535,7 @@ namespace Galvira.FinTS
 
             // calculate hash
 
-            IFinHashAlgorithm aHash = FinHashAlgorithmFactory.CreateHashAlgorithm(nHashAlg);
-
-            FinSecurityProfile aVerifyProfile = aContact.SecurityProfile;
-            if ((aVerifyProfile.SecurityProcCode == "RDH") && (nHashAlg == FinHash.Sha256Sha256))
-            {
-              // single SHA-256 for RDH-7 and RDH-9
-              if (aVerifyProfile.SecurityProcVersion == 7 || aVerifyProfile.SecurityProcVersion == 9)
-                aHash = FinHashAlgorithmFactory.CreateHashAlgorithm(FinHash.Sha256);
-            }
-
+            IFinHashAlgorithm aHash = _CreateHashAlgorithm(aContact.SecurityProfile, nHashAlg);
             if (aHash == null)
             {
               m_nBankSignature = FinMessageBankSignature.VerifyFailed;
@@ -628,6 +612,17 @@ namespace Galvira.FinTS
 
     // ----------------------------------------------------------------------
     // PRIVATE METHODS
+
+    private static IFinHashAlgorithm _CreateHashAlgorithm (FinSecurityProfile aProfile, FinHash nHashAlg)
+    {
+      if ((aProfile.SecurityProcCode == "RDH") && (nHashAlg == FinHash.Sha256Sha256))
+      {
+        // single SHA-256 for RDH-7 and RDH-9
+        if (aProfile.SecurityProcVersion == 7 || aProfile.SecurityProcVersion == 9)
+          return FinHashAlgorithmFactory.CreateHashAlgorithm(FinHash.Sha256);
+      }
+      return FinHashAlgorithmFactory.CreateHashAlgorithm(nHashAlg);
+    }
 
     private void _BeforeSign (
       FinContact aContact)
