@@ -381,11 +381,7 @@ namespace Galvira.FinTS
 
             int nSlot = 1 + _GetContactIndex(aContact);
             int nKeyLength = (aContact.SecurityProcVersion > 1) ? 128 : 96;
-            if (!m_fDidReadKeys || m_nKeysSlot != nSlot)
-            {
-                _ReadKeys(nSlot);
-                m_fDidReadKeys = true;
-            }
+            _ReadKeys(nSlot);
             if (m_aUserCipheringKey == null && m_fAdmin)
             {
                 int nCryptNum = _FindCrypt(nKeyLength);
@@ -429,11 +425,7 @@ namespace Galvira.FinTS
 
             int nSlot = 1 + _GetContactIndex(aContact);
             aKey.KeyID = (int)CertgateTag.CGT_CLASS_PUBLIC_KEY + nSlot;
-            if (!m_fDidReadKeys || m_nKeysSlot != nSlot)
-            {
-                _ReadKeys(nSlot);
-                m_fDidReadKeys = true;
-            }
+            _ReadKeys(nSlot);
             switch (aKey.KeyType)
             {
                 case FinSecureKeyType.BankAuthenticationKey:
@@ -460,11 +452,7 @@ namespace Galvira.FinTS
             int nContactNum = 0;
             int nKeyNum = 0;
             nContactNum = 1 + _GetContactIndex(aContact);
-            if (!m_fDidReadKeys || m_nKeysSlot != nContactNum)
-            {
-                _ReadKeys(nContactNum);
-                m_fDidReadKeys = true;
-            }
+            _ReadKeys(nContactNum);
             switch (nKeyType)
             {
                 case FinSecureKeyType.UserCipheringKey:
@@ -503,11 +491,7 @@ namespace Galvira.FinTS
                 return;
 
             int nSlot = 1 + _GetContactIndex(aContact);
-            if (!m_fDidReadKeys || m_nKeysSlot != nSlot)
-            {
-                _ReadKeys(nSlot);
-                m_fDidReadKeys = true;
-            }
+            _ReadKeys(nSlot);
             switch (aKey.KeyType)
             {
                 case FinSecureKeyType.BankCipheringKey:
@@ -698,8 +682,13 @@ namespace Galvira.FinTS
             return nContactIndex;
         }
 
+        /// <summary>
+        ///     Reads the keys of the slot into the cache, unless they are the cached ones.
+        /// </summary>
         private void _ReadKeys(int nSlot)
         {
+            if (m_fDidReadKeys && m_nKeysSlot == nSlot)
+                return;
             m_nKeysSlot = nSlot;
             m_aUserCipheringKey = null;
             m_aUserAuthenticationKey = null;
@@ -741,6 +730,7 @@ namespace Galvira.FinTS
                 }
                 aMS.Close();
             }
+            m_fDidReadKeys = true;
         }
 
         private void _WriteKeys(int nSlot)
