@@ -825,7 +825,7 @@ namespace Galvira.FinTS
 		//  Constants.
 		//
 
-		private const int DEFAULT_ITERATION_COUNT = 2;
+		private const int DEFAULT_ITERATION_COUNT = 100000;
 
 		private const int USER_COUNTRYCODE_OFFSET = 0x0;	//  format A3
 		private const int USER_COUNTRYCODE_LENGTH = 3;

@@ -87,6 +87,29 @@ namespace Galvira.FinTS.Tests.Rdh
 				new FinSecureKey(aCipherKey.GetPublicModulus(), null).Encrypt(FinOperationMode.ZeroPad, vbMessageKey)));
 		}
 
+		[Fact]
+		public void Rdh2KeyFileStretchesItsPassphraseWhenCreatedAndWhenChanged()
+		{
+			string sFile = _MakeKeyFile("RDH2", 96);
+			Assert.True(_IterationCount(sFile) >= 100000);
+
+			IFinSecurityMedia aMedia = FinSecurityMediaKeyFile.SelectKeyFile(sFile);
+			Assert.Equal(FinAuthenticateResult.Success, aMedia.ChangePassphrase(null, "geheim12", "geheim34"));
+			aMedia.Release();
+			Assert.True(_IterationCount(sFile) >= 100000);
+		}
+
+		/// <summary>The iteration count at the end of the file's first record, VN.</summary>
+		private static int _IterationCount(string sFile)
+		{
+			using (FileStream aStream = File.OpenRead(sFile))
+			{
+				FinSecurityMediaTLV aVN = FinSecurityMediaTLV.Read(aStream);
+				byte[] vbValue = aVN.ExtractBlock(aVN.Length);
+				return BitConverter.ToInt32(vbValue, vbValue.Length - 4);
+			}
+		}
+
 		[Theory]
 		[InlineData("RDH2", typeof(FinSecurityMediaRDH2))]
 		[InlineData("RDH", typeof(FinSecurityMediaRDH))]
