@@ -8,7 +8,8 @@ namespace Galvira.Crypto
 	///     Reversible encryption of short texts (such as a PIN kept in a settings file) under a
 	///     password. The result is Base64 text, safe in XML: a random 8-byte vector followed by
 	///     the UTF-8 text, padded (PKCS #7) and encrypted with 3-key Triple DES (CBC); the key
-	///     is the first 24 bytes of SHA-256 over the UTF-8 password.
+	///     is derived from the password by PBKDF2 (HMAC-SHA-256, 100000 iterations) with the
+	///     random vector as salt.
 	/// </summary>
 	public class CrySimpleCrypt
 	{
@@ -23,9 +24,7 @@ namespace Galvira.Crypto
 		{
 			if (sPassword == null)
 				throw new ArgumentNullException();
-			byte[] vbHash = CryDigest.Compute(CryDigestAlgorithm.SHA256, Encoding.UTF8.GetBytes(sPassword));
-			m_vbKey = new byte[24];
-			Buffer.BlockCopy(vbHash, 0, m_vbKey, 0, 24);
+			m_sPassword = sPassword;
 		}
 
 
@@ -112,15 +111,17 @@ namespace Galvira.Crypto
 		/// </summary>
 		private void _Crypt(byte[] vbIV, byte[] vbData, bool fEncrypt)
 		{
-			if (m_vbKey == null)
+			if (m_sPassword == null)
 				throw new InvalidOperationException("No password set.");
 			CryTrippleDES aCipher = new CryTrippleDES(24, vbIV);
-			aCipher.Initialize(m_vbKey, fEncrypt);
+			aCipher.Initialize(new CryPasswordPKCS().DeriveKey(m_sPassword, vbIV, ITERATION_COUNT, CryDigestAlgorithm.SHA256, 24), fEncrypt);
 			for (int i = 8; i < vbData.Length; i += 8)
 				aCipher.CryptBlock(vbData, i, vbData, i);
 		}
 
 
-		private byte[] m_vbKey;
+		private const int ITERATION_COUNT = 100000;
+
+		private string m_sPassword;
 	}
 }
